@@ -230,7 +230,7 @@ namespace SpiderCocoon
         {
             // TickStandIns treats any other cause as someone else's kill. Both values here must
             // stay in that check.
-            return Plugin.SuffocationDeath.Value ? CauseOfDeath.Crushing : CauseOfDeath.Drowning;
+            return Plugin.SuffocationDeath.Value ? CauseOfDeath.Suffocation : CauseOfDeath.Mauling;
         }
         private static SandSpiderAI FindHeir(GameNetcodeStuff.PlayerControllerB victim, SandSpiderAI dead)
         {
@@ -3015,7 +3015,7 @@ namespace SpiderCocoon
                     {
                         PendingStandIns.RemoveAt(i);
                         if (body == s.StandIn && s.Player != null && s.Player.isPlayerDead
-                            && s.Player.causeOfDeath != CauseOfDeath.Crushing && s.Player.causeOfDeath != CauseOfDeath.Drowning)
+                            && s.Player.causeOfDeath != CauseOfDeath.Suffocation && s.Player.causeOfDeath != CauseOfDeath.Mauling)
                         {
                             Plugin.Log.LogInfo("Player " + s.Player.playerClientId + " was consumed (" + s.Player.causeOfDeath + "): the hanging body is removed, no corpse is left.");
                             DiscardStandIn(s, s.StandIn);

@@ -193,9 +193,6 @@ internal static class ConfigSync
             Plugin.Cfg.SaveOnConfigSet = saving;
         }
 
-        // The next session, hosting or not, starts its version handshake afresh.
-        VersionCheck.Forget();
-
         Plugin.Log.LogInfo($"Config sync: left the lobby, your own settings are back ({Originals.Count} restored).");
         Originals.Clear();
     }
@@ -244,6 +241,8 @@ internal static class ConfigSync
         if (nm == null || !nm.IsListening || !nm.IsConnectedClient || nm.IsServer)
         {
             requested = false;
+            // The next session, hosting or not, starts its version handshake afresh.
+            if (nm == null || !nm.IsListening) VersionCheck.Forget();
             Restore();
             return;
         }

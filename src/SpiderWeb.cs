@@ -347,7 +347,7 @@ namespace SpiderCocoon {
                 float ramp = Mathf.Clamp01((elapsed - 0.35f) / Mathf.Max(0.5f, Plugin.WebRampSeconds.Value));
                 ramp *= ramp * (3f - 2f * ramp); // smoothstep
                 // The starting force is never zero, so pulling begins at once.
-                float strength = Mathf.Lerp(0.8f, Plugin.WebPeakMultiplier.Value, ramp);
+                float strength = Mathf.Lerp(0.8f, 0.8f * Plugin.WebPeakMultiplier.Value, ramp);
                 Vector3 force = pull.normalized * 7f * Plugin.WebStrength.Value * strength;
                 // The downward part is dropped, so the pull never presses the player down.
                 force.y = Mathf.Max(force.y, 0f);

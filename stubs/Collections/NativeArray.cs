@@ -1,0 +1,35 @@
+// Stand-in for Unity.Collections (UnityEngine.CoreModule): Allocator and NativeArray<T>, a managed array here.
+namespace Unity.Collections
+{
+    public enum Allocator
+    {
+        Invalid = 0,
+        None = 1,
+        Temp = 2,
+        TempJob = 3,
+        Persistent = 4
+    }
+
+    /// <summary>Holds a copy of the given elements in a managed array.</summary>
+    public struct NativeArray<T> : System.IDisposable where T : struct
+    {
+        T[] items;
+
+        public NativeArray(T[] array, Allocator allocator)
+        {
+            items = (T[])array.Clone();
+        }
+
+        public int Length => items != null ? items.Length : 0;
+
+        public T[] ToArray()
+        {
+            return items != null ? (T[])items.Clone() : new T[0];
+        }
+
+        public void Dispose()
+        {
+            items = null;
+        }
+    }
+}

@@ -1,0 +1,26 @@
+using GameNetcodeStuff;
+using UnityEngine;
+
+// Stand-in for the game's GameNetworkManager (Assembly-CSharp): the session singleton that knows
+// the local player and the save file. Instance is set in Awake; a host assigns
+// localPlayerController.
+public class GameNetworkManager : MonoBehaviour
+{
+    public static GameNetworkManager Instance { get; set; }
+
+    public PlayerControllerB localPlayerController;
+    public string currentSaveFileName = "LCSaveFile1";
+
+    private void Awake()
+    {
+        Instance = this;
+    }
+
+    private void OnDestroy()
+    {
+        if (Instance == this)
+        {
+            Instance = null;
+        }
+    }
+}

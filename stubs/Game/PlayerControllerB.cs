@@ -1,0 +1,293 @@
+using System.Collections.Generic;
+using TMPro;
+using Unity.Netcode;
+using UnityEngine;
+
+namespace GameNetcodeStuff
+{
+    // Stand-in for the game's PlayerControllerB (Assembly-CSharp, namespace GameNetcodeStuff): a
+    // player. Plain behaviour only: DamagePlayer lowers health and kills at 0; KillPlayer marks the
+    // player dead with its cause, no longer controlled, drops what they hold and leaves a
+    // DeadBodyInfo (SpawnDeadBody); TeleportPlayer moves them; JumpToFearLevel, ChangeAudioListenerToObject
+    // and ShowNameBillboard remember what they were asked (fearLevel, audioListenerObject,
+    // nameBillboardShownAt) for a host to read.
+    public class PlayerControllerB : NetworkBehaviour
+    {
+        public ulong playerClientId;
+        public ulong actualClientId;
+        public string playerUsername = "Player";
+        public int health = 100;
+        public bool isPlayerControlled;
+        public bool isPlayerDead;
+        public CauseOfDeath causeOfDeath;
+        public DeadBodyInfo deadBody;
+        public int currentSuitID;
+
+        public bool isInsideFactory;
+        public bool isInHangarShipRoom;
+        public bool isInElevator;
+        public bool isSinking;
+        public bool isTypingChat;
+        public bool inTerminalMenu;
+        public bool inSpecialMenu;
+        public bool disableLookInput;
+        public bool disableMoveInput;
+        public int isMovementHindered;
+        public float hinderedMultiplier = 1f;
+        public Vector3 externalForces;
+        public bool overridePoisonValue;
+        public float poison;
+        public bool voiceMuffledByEnemy;
+        public EnemyAI inAnimationWithEnemy;
+        public EnemyAI redirectToEnemy;
+
+        public bool isHoldingObject;
+        public GrabbableObject currentlyHeldObjectServer;
+
+        public Camera gameplayCamera;
+        public Transform thisPlayerBody;
+        public Transform playerEye;
+        public Transform localVisor;
+        public Transform localItemHolder;
+        public Transform upperSpine;
+        public Transform upperSpineLocalPoint;
+        public CharacterController thisController;
+        public Collider playerCollider;
+        public Light nightVision;
+        public AudioSource statusEffectAudio;
+        public AudioSource currentVoiceChatAudioSource;
+        public TextMeshProUGUI cursorTip;
+        public QuickMenuManager quickMenuManager;
+        public Canvas usernameCanvas;
+        public CanvasGroup usernameAlpha;
+
+        private float cameraUp;
+
+        /// <summary>Stand-in only: the object ChangeAudioListenerToObject last moved the listener to.</summary>
+        public GameObject audioListenerObject;
+        /// <summary>Stand-in only: the fear level JumpToFearLevel last set.</summary>
+        public float fearLevel;
+        /// <summary>Stand-in only: Time.time of the last ShowNameBillboard (-1: never).</summary>
+        public float nameBillboardShownAt = -1f;
+        /// <summary>Stand-in only: every teleport target, in order.</summary>
+        public readonly List<Vector3> teleports = new List<Vector3>();
+
+        private void Awake()
+        {
+            if (thisPlayerBody == null)
+            {
+                thisPlayerBody = transform;
+            }
+        }
+
+        private static PlayerControllerB LocalPlayer()
+        {
+            return GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
+        }
+
+        public bool AllowPlayerDeath()
+        {
+            StartOfRound round = StartOfRound.Instance;
+            return round == null || round.allowLocalPlayerDeath;
+        }
+
+        public void DamagePlayer(int damageNumber, bool hasDamageSFX = true, bool callRPC = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, int deathAnimation = 0, bool fallDamage = false, Vector3 force = default(Vector3))
+        {
+            if (isPlayerDead || !AllowPlayerDeath())
+            {
+                return;
+            }
+            health = Mathf.Max(0, health - damageNumber);
+            if (health <= 0)
+            {
+                KillPlayer(force, true, causeOfDeath, deathAnimation);
+            }
+        }
+
+        public void KillPlayer(Vector3 bodyVelocity, bool spawnBody = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, int deathAnimation = 0)
+        {
+            if (isPlayerDead || !AllowPlayerDeath())
+            {
+                return;
+            }
+            isPlayerDead = true;
+            isPlayerControlled = false;
+            health = 0;
+            this.causeOfDeath = causeOfDeath;
+            isMovementHindered = 0;
+            hinderedMultiplier = 1f;
+            if (isHoldingObject || currentlyHeldObjectServer != null)
+            {
+                Vector3 at = transform.position;
+                DropAllHeldItemsAndSync(at, at, Vector3.zero, at, Vector3.zero);
+            }
+            if (spawnBody)
+            {
+                SpawnDeadBody((int)playerClientId, bodyVelocity, (int)causeOfDeath, this, deathAnimation);
+            }
+            StartOfRound round = StartOfRound.Instance;
+            if (round != null)
+            {
+                round.UpdatePlayersDead();
+            }
+            if (this == LocalPlayer() && HUDManager.Instance != null && HUDManager.Instance.gameOverAnimator != null)
+            {
+                HUDManager.Instance.gameOverAnimator.SetTrigger("gameOver");
+            }
+        }
+
+        /// <summary>
+        /// Leaves a body: an instance of StartOfRound.playerRagdolls[deathAnimation] (or [0]) at the
+        /// player's position, or, when there is none, a plain body of 11 parts. Sets deadBody on
+        /// deadPlayerController.
+        /// </summary>
+        public void SpawnDeadBody(int playerId, Vector3 bodyVelocity, int causeOfDeath, PlayerControllerB deadPlayerController, int deathAnimation = 0)
+        {
+            if (deadPlayerController == null)
+            {
+                deadPlayerController = this;
+            }
+            Transform at = deadPlayerController.thisPlayerBody != null ? deadPlayerController.thisPlayerBody : deadPlayerController.transform;
+            StartOfRound round = StartOfRound.Instance;
+            GameObject prefab = null;
+            if (round != null && round.playerRagdolls != null && round.playerRagdolls.Count > 0)
+            {
+                prefab = deathAnimation >= 0 && deathAnimation < round.playerRagdolls.Count && round.playerRagdolls[deathAnimation] != null
+                    ? round.playerRagdolls[deathAnimation]
+                    : round.playerRagdolls[0];
+            }
+            Transform parent = round != null ? round.propsContainer : null;
+            GameObject go = prefab != null
+                ? Instantiate(prefab, at.position, at.rotation, parent)
+                : MakePlainBody(at.position, at.rotation, parent);
+            DeadBodyInfo body = go.GetComponent<DeadBodyInfo>();
+            if (body == null)
+            {
+                body = go.AddComponent<DeadBodyInfo>();
+            }
+            if (body.bodyParts == null || body.bodyParts.Length == 0)
+            {
+                body.bodyParts = go.GetComponentsInChildren<Rigidbody>(true);
+            }
+            body.playerScript = deadPlayerController;
+            body.playerObjectId = playerId;
+            body.causeOfDeath = (CauseOfDeath)causeOfDeath;
+            foreach (Rigidbody part in body.bodyParts)
+            {
+                if (part != null)
+                {
+                    part.velocity = bodyVelocity;
+                }
+            }
+            if (body.grabBodyObject == null && round != null && round.ragdollGrabbableObjectPrefab != null)
+            {
+                GameObject grab = Instantiate(round.ragdollGrabbableObjectPrefab, at.position, Quaternion.identity, parent);
+                RagdollGrabbableObject item = grab.GetComponent<RagdollGrabbableObject>();
+                if (item != null)
+                {
+                    item.bodyID = playerId;
+                    item.ragdoll = body;
+                    body.grabBodyObject = item;
+                }
+            }
+            deadPlayerController.deadBody = body;
+        }
+
+        private static GameObject MakePlainBody(Vector3 position, Quaternion rotation, Transform parent)
+        {
+            GameObject go = new GameObject("PlayerRagdoll");
+            go.tag = "PlayerRagdoll";
+            if (parent != null)
+            {
+                go.transform.SetParent(parent, false);
+            }
+            go.transform.position = position;
+            go.transform.rotation = rotation;
+            // 11 parts from the head (1.8 m) down to the legs (0.8 m); index 5/6 are about the hips.
+            var parts = new Rigidbody[11];
+            for (int i = 0; i < parts.Length; i++)
+            {
+                GameObject part = new GameObject("BodyPart" + i);
+                part.transform.SetParent(go.transform, false);
+                part.transform.localPosition = new Vector3(0f, 1.8f - i * 0.1f, 0f);
+                parts[i] = part.AddComponent<Rigidbody>();
+            }
+            DeadBodyInfo body = go.AddComponent<DeadBodyInfo>();
+            body.bodyParts = parts;
+            body.bodyAudio = go.AddComponent<AudioSource>();
+            return go;
+        }
+
+        public void DropAllHeldItemsAndSync(Vector3 targetFloorPosition, Vector3 itemPosition, Vector3 itemRotation, Vector3 eyePosition, Vector3 eyeRotation)
+        {
+            GrabbableObject item = currentlyHeldObjectServer;
+            if (item != null)
+            {
+                item.isHeld = false;
+                item.playerHeldBy = null;
+                item.transform.SetParent(null, true);
+                item.transform.position = targetFloorPosition;
+            }
+            isHoldingObject = false;
+            currentlyHeldObjectServer = null;
+        }
+
+        public void TeleportPlayer(Vector3 pos, bool withRotation = false, float rot = 0f, bool allowInteractTrigger = false, bool enableController = true)
+        {
+            transform.position = pos;
+            if (withRotation)
+            {
+                transform.rotation = Quaternion.Euler(0f, rot, 0f);
+            }
+            teleports.Add(pos);
+        }
+
+        public void JumpToFearLevel(float targetFearLevel, bool onlyGoUp = true)
+        {
+            if (onlyGoUp && targetFearLevel < fearLevel)
+            {
+                return;
+            }
+            fearLevel = targetFearLevel;
+        }
+
+        public bool HasLineOfSightToPosition(Vector3 pos, float width = 45f, int range = 60, float proximityAwareness = -1f, int layerMask = -1)
+        {
+            Transform eye = gameplayCamera != null ? gameplayCamera.transform : (playerEye != null ? playerEye : transform);
+            float d = Vector3.Distance(eye.position, pos);
+            if (d >= range)
+            {
+                return false;
+            }
+            if (Vector3.Angle(eye.forward, pos - eye.position) >= width && !(proximityAwareness > 0f && d < proximityAwareness))
+            {
+                return false;
+            }
+            int mask = layerMask != -1 ? layerMask : (StartOfRound.Instance != null ? StartOfRound.Instance.collidersAndRoomMaskAndDefault : -5);
+            return !Physics.Linecast(eye.position, pos, mask, QueryTriggerInteraction.Ignore);
+        }
+
+        public void ChangeAudioListenerToObject(GameObject addToObject)
+        {
+            audioListenerObject = addToObject;
+        }
+
+        public bool CheckConditionsForSinkingInQuicksand()
+        {
+            return isPlayerControlled && !isPlayerDead && !isInHangarShipRoom && !isInsideFactory;
+        }
+
+        public void ShowNameBillboard()
+        {
+            nameBillboardShownAt = Time.time;
+            if (usernameAlpha != null)
+            {
+                usernameAlpha.alpha = 1f;
+            }
+            if (usernameCanvas != null)
+            {
+                usernameCanvas.gameObject.SetActive(true);
+            }
+        }
+    }
+}

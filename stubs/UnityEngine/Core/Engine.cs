@@ -1,0 +1,193 @@
+// Stand-in-only (no Unity counterpart): the frame driver a host calls to run the engine stand-in,
+// and the few settings a host makes (assets, layer names, screen size, shader properties).
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine.StandIn
+{
+    public static class Engine
+    {
+        // Called once a frame after Update, with the frame's delta time (engine work such as
+        // NavMeshAgents moving hooks in here).
+        public static event Action<float> Tick;
+
+        // Called once a frame after everything else (input clears its "this frame" flags here).
+        public static event Action FrameEnd;
+
+        // What GUI drew in the last OnGUI pass, in drawing order.
+        public static List<GuiDraw> Drawn { get; } = new List<GuiDraw>();
+
+        // Exceptions thrown by messages, coroutines and engine hooks, also written to the console.
+        public static List<Exception> Exceptions { get; } = new List<Exception>();
+
+        // Layer names by index; LayerMask.NameToLayer looks names up here. A host names its layers.
+        public static string[] Layers { get; } = NewLayers();
+
+        private static string[] NewLayers()
+        {
+            string[] l = new string[32];
+            l[0] = "Default";
+            l[1] = "TransparentFX";
+            l[2] = "Ignore Raycast";
+            l[4] = "Water";
+            l[5] = "UI";
+            return l;
+        }
+
+        // Float time adds up with rounding errors: a wait that ends within this of now has ended.
+        internal const float TimeSlack = 1e-4f;
+
+        // Runs one frame of dt simulated seconds.
+        public static void Frame(float dt = 1f / 60f)
+        {
+            Time.deltaTime = dt;
+            Time.time += dt;
+            Time.realtimeSinceStartup += dt;
+            Time.frameCount++;
+
+            MonoBehaviour[] all = MonoBehaviour.All.ToArray();
+            foreach (MonoBehaviour mb in all)
+            {
+                Lifecycle.StartIfDue(mb);
+            }
+            Pass(all, "Update");
+            Raise(Tick, dt);
+            Coroutines.RunFrame();
+            Pass(all, "LateUpdate");
+            Application.RaiseBeforeRender();
+
+            Drawn.Clear();
+            Event.current = new Event { type = EventType.Repaint };
+            foreach (MonoBehaviour mb in MonoBehaviour.All.ToArray())
+            {
+                if (mb.started && Lifecycle.Runs(mb) && Lifecycle.Has(mb, "OnGUI"))
+                {
+                    GUI.color = Color.white;
+                    Lifecycle.Send(mb, "OnGUI");
+                }
+            }
+            Event.current = null;
+
+            Lifecycle.DestroyDue();
+            Action end = FrameEnd;
+            if (end != null)
+            {
+                foreach (Action a in end.GetInvocationList())
+                {
+                    try
+                    {
+                        a();
+                    }
+                    catch (Exception e)
+                    {
+                        LogException(e);
+                    }
+                }
+            }
+        }
+
+        private static void Pass(MonoBehaviour[] all, string message)
+        {
+            foreach (MonoBehaviour mb in all)
+            {
+                if (mb.started && Lifecycle.Runs(mb))
+                {
+                    Lifecycle.Send(mb, message);
+                }
+            }
+        }
+
+        private static void Raise(Action<float> handlers, float dt)
+        {
+            if (handlers == null)
+            {
+                return;
+            }
+            foreach (Action<float> a in handlers.GetInvocationList())
+            {
+                try
+                {
+                    a(dt);
+                }
+                catch (Exception e)
+                {
+                    LogException(e);
+                }
+            }
+        }
+
+        // Runs frames of dt until at least the given simulated seconds have passed.
+        public static void Run(float seconds, float dt = 1f / 60f)
+        {
+            int frames = Math.Max(1, (int)Math.Ceiling(seconds / dt - 1e-4));
+            for (int i = 0; i < frames; i++)
+            {
+                Frame(dt);
+            }
+        }
+
+        // Destroys every object and asset at once (OnDisable/OnDestroy run) and starts the clock,
+        // the registries, the GUI record and the random sequence afresh.
+        public static void Reset()
+        {
+            foreach (Object o in Object.Live.ToArray())
+            {
+                if (o is GameObject go && go.transform.parentT == null)
+                {
+                    Lifecycle.DestroyNow(go);
+                }
+            }
+            foreach (Object o in Object.Live.ToArray())
+            {
+                Lifecycle.DestroyNow(o);
+            }
+            Object.Live.Clear();
+            MonoBehaviour.All.Clear();
+            Coroutines.Running.Clear();
+            Lifecycle.Clear();
+            Shader.ForgetAll();
+            Drawn.Clear();
+            Exceptions.Clear();
+            Event.current = null;
+            GUI.color = Color.white;
+            GUI.skin = null;
+            Time.time = 0f;
+            Time.deltaTime = 0f;
+            Time.frameCount = 0;
+            Time.realtimeSinceStartup = 0f;
+            Random.Reseed(1);
+        }
+
+        // Makes go (and everything under it) an asset, a prefab: not in the scene, no messages.
+        // Mark it before adding components so that none of them wakes; Instantiate makes live
+        // scene copies.
+        public static void MarkAsset(GameObject go)
+        {
+            go.assetMark = true;
+        }
+
+        public static void SetScreenSize(int width, int height)
+        {
+            Screen.width = width;
+            Screen.height = height;
+        }
+
+        // Declares the properties a shader has (Material.HasProperty answers from them).
+        public static void DeclareShaderProperties(string shader, params string[] names)
+        {
+            Shader.Find(shader).properties.UnionWith(names);
+        }
+
+        // Like Unity's console: an exception is printed and the frame goes on.
+        internal static void LogException(Exception e)
+        {
+            Exceptions.Add(e);
+            Console.WriteLine(e.GetType().FullName + ": " + e.Message + Environment.NewLine + e.StackTrace);
+        }
+
+        internal static void LogError(string message)
+        {
+            Console.WriteLine(message);
+        }
+    }
+}

@@ -1,0 +1,75 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using BepInEx;
+using BepInEx.Bootstrap;
+using BepInEx.Configuration;
+using SpiderCocoon;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace SpiderCocoon.Tests
+{
+    /// <summary>
+    /// The plug-in is loaded once per test run, through the stand-in loader from a game folder, as
+    /// BepInEx loads it in the game: its state is static and its Harmony patches are process-wide.
+    /// </summary>
+    public static class Game
+    {
+        public static readonly string Root = Path.Combine(Path.GetTempPath(), "hungtodry-tests-" + Environment.ProcessId);
+        public static string ConfigFile => Path.Combine(Paths.ConfigPath, "Landevia.HungToDry.cfg");
+
+        static Game()
+        {
+            string plugins = Path.Combine(Root, "BepInEx", "plugins");
+            string config = Path.Combine(Root, "BepInEx", "config");
+            Directory.CreateDirectory(plugins);
+            Directory.CreateDirectory(config);
+            foreach (string name in new[] { "SpiderCocoon.dll", "trapdoor_burrow.obj", "trapdoor_spots.txt" })
+                File.Copy(Path.Combine(AppContext.BaseDirectory, name), Path.Combine(plugins, name), true);
+            // A file a player already has: one value the plug-in keeps, one outside its range.
+            File.WriteAllText(Path.Combine(config, "Landevia.HungToDry.cfg"), "[Tree]\nTreeHangOut = 2.5\nTreeLegSpread = 500\n");
+            BepInEx.Logging.Logger.ConsoleEnabled = false;
+            Paths.SetGameRoot(Root);
+            Chainloader.Start(withLethalConfig: true);
+        }
+
+        public static void Load() { }
+    }
+
+    [CollectionDefinition("Game")]
+    public class GameCollection { }
+
+    /// <summary>
+    /// Each test gets a fresh round with the local player (the host) standing indoors; after it the
+    /// round ends and the ship is reset as the game does, and every setting the test changed is put
+    /// back.
+    /// </summary>
+    [Collection("Game")]
+    public abstract class RoundTest : IDisposable
+    {
+        protected readonly StandInRound Round;
+        private readonly Dictionary<ConfigEntryBase, string> settings = new Dictionary<ConfigEntryBase, string>();
+
+        protected RoundTest()
+        {
+            Game.Load();
+            foreach (ConfigEntryBase e in Plugin.Cfg.GetConfigEntries())
+                settings[e] = e.GetSerializedValue();
+            Round = StandInRound.Host();
+            BepInEx.Logging.Logger.ClearLines();
+        }
+
+        protected static List<string> Log => BepInEx.Logging.Logger.LineTexts;
+        protected static bool Logged(string part) => Log.Exists(l => l.Contains(part));
+
+        public void Dispose()
+        {
+            Round.EndRound();
+            Round.ResetShip();
+            foreach (KeyValuePair<ConfigEntryBase, string> kv in settings)
+                if (kv.Key.GetSerializedValue() != kv.Value)
+                    kv.Key.SetSerializedValue(kv.Value);
+        }
+    }
+}
