@@ -238,10 +238,26 @@ namespace SpiderCocoon
                 }
                 BeginCarry(s, td, "it is holding a body");
             }
-            // The cocoon's own approach (to a bitten player, or back to a dropped cocoon) runs on
-            // the game's chase, so it is left alone until the spider has the body.
-            if (held == null && s.currentBehaviourStateIndex != 0 && Pending(s))
-                return true;
+            if (held == null && s.currentBehaviourStateIndex != 0)
+            {
+                // The cocoon's own approach (to a bitten player, or back to a dropped cocoon) runs
+                // on the game's chase, so it is left alone until the spider has the body; it comes
+                // out of its burrow for it and walks back afterwards.
+                if (Pending(s))
+                {
+                    if (td.M == Mode.Dig || td.M == Mode.Wait || td.M == Mode.Peek)
+                    {
+                        td.M = Mode.Walk;
+                        td.Node = td.Home;
+                        td.HasNode = td.HasHome;
+                        td.Since = Time.time;
+                    }
+                    return true;
+                }
+                // A chase on the way to its site (it was hit, say) is the game's too.
+                if (td.M == Mode.Walk)
+                    return true;
+            }
             if (td.M == Mode.Carry && held == null && !HasVictim(s) && Time.time - td.Since > 3f)
             {
                 // The victim got away while it was being carried: back to the burrow.
@@ -255,15 +271,24 @@ namespace SpiderCocoon
                 return WalkInterval(s, td);
 
             // "The spider never leaves its burrow": a chase it was put into is called off.
-            if (s.currentBehaviourStateIndex == 2 && held == null)
+            if (s.currentBehaviourStateIndex != 0 && held == null)
             {
                 s.targetPlayer = null;
                 s.SwitchToBehaviourState(0);
             }
             Vector3 home = td.HasHome ? td.Home : s.transform.position;
+            // Held still, except a catch made away from home is carried back first.
             bool away = td.M == Mode.Carry && held != null && Flat(s.transform.position, home) > 1.2f;
-            s.destination = away ? home : s.transform.position;
-            float speed = away ? WalkSpeed : 0f;
+            Drive(s, away ? home : s.transform.position, away);
+            return false;
+        }
+
+        // The work the skipped base tick would have done: the destination, the speeds, the sync and
+        // the mesh, which walks with the spider or is pinned to it while it stands.
+        private static void Drive(SandSpiderAI s, Vector3 goal, bool walking)
+        {
+            s.destination = goal;
+            float speed = walking ? WalkSpeed : 0f;
             if (s.agent != null)
                 s.agent.speed = speed;
             s.spiderSpeed = speed;   // SyncPositionToClients reads this, not the agent
@@ -272,13 +297,12 @@ namespace SpiderCocoon
                 s.agent.SetDestination(s.destination);
             s.SyncPositionToClients();
             // Pinned, since the base targeting may have moved the mesh toward a player nearby.
-            if (!away)
+            if (!walking)
                 s.meshContainerTarget = s.meshContainerPosition;
             else if (s.navigateMeshTowardsPosition && CalcMeshPath != null)
                 CalcMeshPath.Invoke(s, null);
             else
                 s.meshContainerTarget = s.transform.position;
-            return false;
         }
 
         // One victim at a time: a venomed one (SpiderHasVictim), or any cocoon of this spider's,
@@ -327,10 +351,6 @@ namespace SpiderCocoon
             // No site yet: it wanders as the game's own spider would.
             if (!td.HasNode)
                 return true;
-            s.destination = td.Node;
-            if (s.agent != null)
-                s.agent.speed = WalkSpeed;
-            s.spiderSpeed = WalkSpeed;
             bool arrived = Flat(s.transform.position, td.Node) < 1.2f;
             // After 60 s it digs in wherever it stands.
             bool timeout = Time.time - td.Since > 60f;
@@ -342,10 +362,6 @@ namespace SpiderCocoon
                 td.Node = td.Home;
                 td.M = Mode.Dig;
                 td.Since = Time.time;
-                s.destination = s.transform.position;
-                if (s.agent != null)
-                    s.agent.speed = 0f;
-                s.spiderSpeed = 0f;
                 // The guaranteed ones are placed "already dug in at their burrow spots".
                 if (!td.DugOnce && TrapdoorMinimum.IsForced(s))
                 {
@@ -354,21 +370,10 @@ namespace SpiderCocoon
                     Plugin.Log.LogInfo("Trapdoor spider: placed dug in at its burrow " + td.Home.ToString("F1") + ".");
                 }
                 else
-                {
-                    Plugin.Log.LogInfo("Trapdoor spider: " + (timeout && !arrived ? "gave up walking; " : "") + "digs in at " + td.Home.ToString("F1") + ".");
-                }
+                    Plugin.Log.LogInfo("Trapdoor spider: " + (arrived ? "" : "gave up walking; ") + "digs in at " + td.Home.ToString("F1") + ".");
                 td.DugOnce = true;
             }
-            s.movingTowardsTargetPlayer = false;
-            if (!s.inSpecialAnimation && s.agent != null && s.agent.enabled && s.agent.isOnNavMesh)
-                s.agent.SetDestination(s.destination);
-            s.SyncPositionToClients();
-            if (td.M != Mode.Walk)
-                s.meshContainerTarget = s.meshContainerPosition;
-            else if (s.navigateMeshTowardsPosition && CalcMeshPath != null)
-                CalcMeshPath.Invoke(s, null);
-            else
-                s.meshContainerTarget = s.transform.position;
+            Drive(s, td.M == Mode.Walk ? td.Node : s.transform.position, td.M == Mode.Walk);
             return false;
         }
 

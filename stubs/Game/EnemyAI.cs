@@ -48,6 +48,8 @@ public class EnemyAI : NetworkBehaviour
             allAINodes = GameObject.FindGameObjectsWithTag(isOutside ? "OutsideAINode" : "AINode");
         }
         serverPosition = transform.position;
+        // An idle enemy stays where it is until something gives it a destination.
+        destination = transform.position;
         if (RoundManager.Instance != null && !RoundManager.Instance.SpawnedEnemies.Contains(this))
         {
             RoundManager.Instance.SpawnedEnemies.Add(this);

@@ -553,6 +553,13 @@ public class SandSpiderAI : EnemyAI
         if (webTrapPrefab != null)
         {
             go = Instantiate(webTrapPrefab, startPosition, rotation, parent);
+            // The prefab's trigger is stretched to the strand, so it trips where the web is drawn.
+            BoxCollider stretched = go.GetComponent<BoxCollider>();
+            if (stretched != null)
+            {
+                stretched.center = new Vector3(stretched.center.x, stretched.center.y, length / 2f);
+                stretched.size = new Vector3(stretched.size.x, stretched.size.y, Mathf.Max(0.1f, length));
+            }
         }
         else
         {
