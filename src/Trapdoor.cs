@@ -19,8 +19,8 @@ namespace SpiderCocoon
     /// </summary>
     internal static class Trapdoor
     {
-        // Metres per second: sinking in, rising to the lid when someone trips a line, dragging a
-        // victim under, and settling back after a peek.
+        // Metres per second: sinking in (and back after a grip), bursting up to the lid when someone
+        // trips a line, dragging a victim under, and walking to the burrow site.
         private const float DigSpeed = 0.8f;
         private const float RiseSpeed = 7f;
         private const float PullSpeed = 1.3f;
@@ -45,6 +45,7 @@ namespace SpiderCocoon
         private static readonly MethodInfo CalcMeshPath = AccessTools.Method(typeof(SandSpiderAI), "CalculateSpiderPathToPosition");
         private static readonly ConditionalWeakTable<SandSpiderAI, MeshOff> Offsets = new ConditionalWeakTable<SandSpiderAI, MeshOff>();
         private static Material dirt;
+        private static Material brown;
         private static bool dirtSearched;
         private static int puffs;
         private static float lastNoSite = -100f;
@@ -275,6 +276,12 @@ namespace SpiderCocoon
             {
                 s.targetPlayer = null;
                 s.SwitchToBehaviourState(0);
+            }
+            // Told to fight back but still holding its catch: it keeps carrying it.
+            else if (s.currentBehaviourStateIndex == 2 && held != null)
+            {
+                s.targetPlayer = null;
+                s.SwitchToBehaviourState(1);
             }
             Vector3 home = td.HasHome ? td.Home : s.transform.position;
             // Held still, except a catch made away from home is carried back first.
@@ -729,22 +736,32 @@ namespace SpiderCocoon
         {
             // Lets Cocoon.Begin put the body in its mouth first.
             yield return null;
-            float waited = 0f;
-            while (s != null && !s.isEnemyDead && td.M == Mode.Carry && td.HasHome && HeldBody != null && HeldBody.GetValue(s) != null
-                && Flat(s.transform.position, td.Home) > 1.5f && waited < 12f)
-            {
-                waited += Time.deltaTime;
-                yield return null;
-            }
-            if (s == null || s.isEnemyDead || td.M != Mode.Carry)
-                yield break;
             // WrapOnCatch wraps at the catch already; a second wrap would spin the body twice.
-            if (!Plugin.WrapOnCatch.Value)
-                yield return Cocoon.WrapWhenReady(s);
-            if (s == null || s.isEnemyDead || td.M != Mode.Carry)
-                yield break;
-            yield return Cocoon.HangWhenReady(s);
-            if (s != null && td.M == Mode.Carry)
+            bool wrapped = Plugin.WrapOnCatch.Value;
+            // A hang refused while it fought back is tried again once it has the body home.
+            for (int attempt = 0; attempt < 3; attempt++)
+            {
+                float waited = 0f;
+                while (Alive(s) && td.M == Mode.Carry && Holding(s) && waited < 30f
+                    && (s.currentBehaviourStateIndex == 2 || (td.HasHome && Flat(s.transform.position, td.Home) > 1.5f)))
+                {
+                    waited += Time.deltaTime;
+                    yield return null;
+                }
+                if (!Alive(s) || td.M != Mode.Carry)
+                    yield break;
+                if (attempt > 0 && !Holding(s))
+                    break;
+                if (!wrapped)
+                {
+                    wrapped = true;
+                    yield return Cocoon.WrapWhenReady(s);
+                }
+                yield return Cocoon.HangWhenReady(s);
+                if (!Alive(s) || td.M != Mode.Carry)
+                    break;
+            }
+            if (Alive(s) && td.M == Mode.Carry)
             {
                 // No body came to hang: back into the burrow.
                 Plugin.Log.LogInfo("Trapdoor spider: had nothing to drag under; it sinks back.");
@@ -753,12 +770,22 @@ namespace SpiderCocoon
             }
             // HangWhenReady runs the hang on this game only; the RPC repeats it on the others,
             // the way WatchSpiders does.
-            if (s != null && !s.isEnemyDead && td.M == Mode.Pull && !td.HangSent)
+            if (Alive(s) && td.M == Mode.Pull && !td.HangSent)
             {
                 td.HangSent = true;
                 try { s.SpiderHangBodyServerRpc(); }
                 catch (Exception e) { Plugin.Log.LogWarning("Trapdoor spider: could not send the hang (" + e.Message + ")."); }
             }
+        }
+
+        private static bool Alive(SandSpiderAI s)
+        {
+            return s != null && !s.isEnemyDead;
+        }
+
+        private static bool Holding(SandSpiderAI s)
+        {
+            return HeldBody != null && HeldBody.GetValue(s) != null;
         }
 
         // The owner's hang of a trapdoor spider: the body goes under with it instead of up a wall.
@@ -771,6 +798,12 @@ namespace SpiderCocoon
             // one); the pull already under way is kept.
             if (td.M == Mode.Pull)
                 return;
+            // Fighting back after a hit made it drop the catch: not now; the carry tries again.
+            if (s.currentBehaviourStateIndex == 2)
+            {
+                Plugin.Dbg("Trapdoor spider: the hang waits, it is fighting back.");
+                return;
+            }
             // Dragged under where it stands when its catch did not bring it home.
             if (!td.HasHome || Flat(s.transform.position, td.Home) > 2f)
             {
@@ -1178,9 +1211,7 @@ namespace SpiderCocoon
                 if (c != null) UnityEngine.Object.Destroy(c);
                 go.transform.position = at;
                 go.transform.localScale = new Vector3(1.3f, 0.18f, 1.1f);
-                Renderer r = go.GetComponent<Renderer>();
-                Material m = DirtMaterial();
-                if (r != null && m != null) r.sharedMaterial = m;
+                Earthy(go.GetComponent<Renderer>());
                 return go;
             }
             catch (Exception e)
@@ -1285,7 +1316,6 @@ namespace SpiderCocoon
                 return;
             try
             {
-                Material m = DirtMaterial();
                 int n = 7;
                 GameObject[] clods = new GameObject[n];
                 Vector3[] vel = new Vector3[n];
@@ -1299,8 +1329,7 @@ namespace SpiderCocoon
                     if (c != null) UnityEngine.Object.Destroy(c);
                     go.transform.position = at + dir * 0.6f + Vector3.up * 0.15f;
                     go.transform.localScale = Vector3.one * Random.Range(0.1f, 0.22f);
-                    Renderer r = go.GetComponent<Renderer>();
-                    if (r != null && m != null) r.sharedMaterial = m;
+                    Earthy(go.GetComponent<Renderer>());
                     clods[i] = go;
                     vel[i] = dir * Random.Range(1f, 2.2f) + Vector3.up * Random.Range(2.5f, 4f);
                 }
@@ -1333,6 +1362,25 @@ namespace SpiderCocoon
             foreach (GameObject go in clods)
                 if (go != null) UnityEngine.Object.Destroy(go);
             puffs = Mathf.Max(0, puffs - 1);
+        }
+
+        // The game's dirt on a marker or clod, else a plain brown copy of its own material.
+        private static void Earthy(Renderer r)
+        {
+            if (r == null)
+                return;
+            Material m = DirtMaterial();
+            if (m == null)
+            {
+                if (brown == null && r.sharedMaterial != null)
+                {
+                    brown = new Material(r.sharedMaterial);
+                    brown.color = new Color(0.24f, 0.16f, 0.09f);
+                }
+                m = brown;
+            }
+            if (m != null)
+                r.sharedMaterial = m;
         }
 
         /// <summary>The game's dirt, found once per round among the loaded materials, or null.</summary>

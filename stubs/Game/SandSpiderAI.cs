@@ -12,8 +12,10 @@ using UnityEngine.AI;
 //   elsewhere) at spiderSpeed; the owner syncs the mesh position every 0.1 s.
 // - OnCollideWithPlayer: the bite (90 damage, Mauling) once a second, then HitPlayerServerRpc.
 // - GrabBody holds a body at mouthTarget; turnBodyIntoWeb wraps it (spooling for 2 s, then spooled);
+//   CancelSpoolingBody stops the wrap and lets go of the body;
 //   HangBodyFromCeiling hangs the held body from a rope under the ceiling above it and lets go.
 // - AttemptPlaceWebTrap / SpawnWebTrap*Rpc place web traps into webTraps.
+// - HitEnemy: the owner's spider chases the player who hit it (state 2).
 // - KillEnemy drops the held body and frees players from its webs.
 public class SandSpiderAI : EnemyAI
 {
@@ -255,6 +257,16 @@ public class SandSpiderAI : EnemyAI
     public override void HitEnemy(int force = 1, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1)
     {
         base.HitEnemy(force, playerWhoHit, playHitSFX, hitID);
+        if (IsOwner && !isEnemyDead)
+        {
+            // A hit spider turns on whoever hit it and chases them.
+            targetPlayer = playerWhoHit;
+            destination = playerWhoHit.transform.position;
+            movingTowardsTargetPlayer = true;
+            watchFromDistance = false;
+            chaseTimer = 12.5f;
+            SwitchToBehaviourState(2);
+        }
     }
 
     public override void KillEnemy(bool destroy = false)
@@ -331,8 +343,10 @@ public class SandSpiderAI : EnemyAI
         }
     }
 
+    /// <summary>Stops the wrap and lets go of the held body (it is set down where it is).</summary>
     public void CancelSpoolingBody()
     {
+        DropHeldBody();
         wrapEpoch++;
         spoolingPlayerBody = false;
         turnBodyIntoWebCoroutine = null;

@@ -92,7 +92,8 @@ public class StartOfRound : NetworkBehaviour
         revives++;
         foreach (PlayerControllerB p in allPlayerScripts)
         {
-            if (p == null)
+            // A player slot nobody has joined stays empty.
+            if (p == null || (!p.isPlayerDead && !p.isPlayerControlled))
             {
                 continue;
             }

@@ -27,11 +27,14 @@ namespace SpiderCocoon.Tests
             Directory.CreateDirectory(config);
             foreach (string name in new[] { "SpiderCocoon.dll", "trapdoor_burrow.obj", "trapdoor_spots.txt" })
                 File.Copy(Path.Combine(AppContext.BaseDirectory, name), Path.Combine(plugins, name), true);
-            // A file a player already has: one value the plug-in keeps, one outside its range.
-            File.WriteAllText(Path.Combine(config, "Landevia.HungToDry.cfg"), "[Tree]\nTreeHangOut = 2.5\nTreeLegSpread = 500\n");
+            // A file a player already has: values the plug-in keeps, one outside its range. DebugLogging
+            // is read at start-up to add the one-shot sound patch; it goes back off once loaded.
+            File.WriteAllText(Path.Combine(config, "Landevia.HungToDry.cfg"),
+                "[Testing]\nDebugLogging = true\n[Tree]\nTreeHangOut = 2.5\nTreeLegSpread = 500\n");
             BepInEx.Logging.Logger.ConsoleEnabled = false;
             Paths.SetGameRoot(Root);
             Chainloader.Start(withLethalConfig: true);
+            Plugin.DebugLogging.Value = false;
         }
 
         public static void Load() { }

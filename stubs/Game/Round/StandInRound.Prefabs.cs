@@ -173,6 +173,7 @@ public partial class StandInRound
         normal.rootBone = body.transform;
         normal.sharedMesh = BoxMesh("SpiderBodyMesh", new Vector3(0f, 0.8f, 0f), new Vector3(1.4f, 0.9f, 2f));
         normal.sharedMaterial = NamedMaterial("SpiderBody", Shader.Find("HDRP/Lit"));
+        normal.sharedMaterial.SetColor("_BaseColor", Color.white);
         s.spiderNormalMesh = normal;
         GameObject safe = Child("SpiderSafeModeMesh", anim, Vector3.zero, EnemiesLayer);
         SkinnedMeshRenderer safeMesh = safe.AddComponent<SkinnedMeshRenderer>();
@@ -221,6 +222,8 @@ public partial class StandInRound
     {
         HoarderBugAI h = EnemyKind<HoarderBugAI>("Hoarding bug", "HoarderBug", 4.5f, false);
         h.animationContainer = h.transform.Find("AnimContainer");
+        // The point on the model where the bug holds what it grabs.
+        h.grabTarget = Child("GrabTarget", h.animationContainer, new Vector3(0f, 0.5f, 0.4f), EnemiesLayer);
         return h.enemyType;
     }
 
@@ -307,6 +310,9 @@ public partial class StandInRound
             body.bodyParts[i] = parts[i].AddComponent<Rigidbody>();
         }
         body.bodyAudio = go.AddComponent<AudioSource>();
+        // The body's drawn model (the spider's wrap swaps its mesh for the web mesh).
+        SkinnedMeshRenderer skin = Child("ScavengerModel", go.transform, Vector3.zero, RagdollLayer).AddComponent<SkinnedMeshRenderer>();
+        skin.sharedMesh = BoxMesh("PlayerBodyMesh", new Vector3(0f, 0.9f, 0f), new Vector3(0.6f, 1.8f, 0.4f));
         return go;
     }
 

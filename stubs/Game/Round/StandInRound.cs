@@ -220,6 +220,8 @@ public partial class StandInRound
         GameObject voice = Child("VoiceAudio", go.transform, new Vector3(0f, 1.5f, 0f));
         GameObject nameCanvas = Child("PlayerNameCanvas", go.transform, new Vector3(0f, 2.4f, 0f));
         GameObject tip = Child("CursorTip", go.transform, Vector3.zero);
+        // The player's drawn body model.
+        Child("ScavengerModel", go.transform, Vector3.zero).AddComponent<SkinnedMeshRenderer>();
 
         CharacterController controller = go.AddComponent<CharacterController>();
         controller.center = new Vector3(0f, 1f, 0f);
