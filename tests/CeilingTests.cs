@@ -66,6 +66,7 @@ namespace SpiderCocoon.Tests
             Plugin.TreeChance.Value = 100f;
             Plugin.StalkDirectChance.Value = 0f;
             Plugin.TreeStalk.Value = stalk;
+            Plugin.CeilingChance.Value = 100f;
         }
 
         // ---- ceiling spiders --------------------------------------------------------------------

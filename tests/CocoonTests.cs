@@ -9,13 +9,6 @@ namespace SpiderCocoon.Tests
 {
     public class CocoonTests : RoundTest
     {
-        // Plain spiders: no ceiling climbing or stalking of their own.
-        public CocoonTests()
-        {
-            Plugin.CeilingChance.Value = 0f;
-            Plugin.IndoorStalkChance.Value = 0f;
-        }
-
         static readonly FieldInfo Held = typeof(SandSpiderAI).GetField("currentlyHeldBody", BindingFlags.NonPublic | BindingFlags.Instance);
 
         PlayerControllerB Victim => Round.LocalPlayer;

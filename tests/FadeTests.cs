@@ -21,8 +21,6 @@ namespace SpiderCocoon.Tests
 
         private SandSpiderAI StillSpider(Vector3 offset)
         {
-            Plugin.CeilingChance.Value = 0f;
-            Plugin.IndoorStalkChance.Value = 0f;
             return Round.SpawnSpider(Round.Indoors + offset);
         }
 
@@ -86,7 +84,7 @@ namespace SpiderCocoon.Tests
         {
             Plugin.WaitingFadeEnabled.Value = false;
             Plugin.WaitingOpacityPercent.Value = 30f;
-            Plugin.IndoorStalkChance.Value = 0f;
+            Plugin.CeilingChance.Value = 100f;
             Round.MovePlayer(Round.LocalPlayer, Round.Outdoors);
             SandSpiderAI spider = Round.SpawnSpider(Round.Indoors + new Vector3(8f, 0f, 0f));
             for (int i = 0; i < 60 && !Logged("Ceiling spider: in place, waiting"); i++)
@@ -98,8 +96,6 @@ namespace SpiderCocoon.Tests
         [Fact]
         public void BrackenInAmbushTreatsAFadedSpiderAsGone()
         {
-            Plugin.CeilingChance.Value = 0f;
-            Plugin.IndoorStalkChance.Value = 0f;
             Plugin.VenomSeconds.Value = 0f;
             Plugin.BrackenStealChancePercent.Value = 100f;
             Plugin.BrackenStealDelaySeconds.Value = 0f;

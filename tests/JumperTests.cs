@@ -3,22 +3,11 @@ using GameNetcodeStuff;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace SpiderCocoon.Tests
 {
-    public class JumperTests : RoundTest, System.IDisposable
+    public class JumperTests : RoundTest
     {
-        private readonly ITestOutputHelper output;
-        public JumperTests(ITestOutputHelper o) { output = o; MaskAndAbandonedTests.ForgetSpiderlings(); MaskAndAbandonedTests.Reseed(); }
-
-        void System.IDisposable.Dispose()
-        {
-            Dispose();
-            MaskAndAbandonedTests.ForgetSpiderlings();
-        }
-
-        private void Dump() { foreach (string l in Log) output.WriteLine(l); }
 
         private SandSpiderAI LandWithOneJumper()
         {
@@ -45,6 +34,15 @@ namespace SpiderCocoon.Tests
             return me;
         }
 
+        // A tree like the level's (the stand-in round's own maker).
+        private void PlantTree(Vector3 at)
+        {
+            typeof(StandInRound).GetMethod("Tree", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
+                .Invoke(null, new object[] { "ExtraTree", Round.Trees[0].transform.parent, at });
+        }
+
+        private static float Flat(Vector3 a, Vector3 b) => new Vector2(a.x - b.x, a.z - b.z).magnitude;
+
         [Fact]
         public void JumperWaitsUpATreeThenStaresHuntsLeapsAndBites()
         {
@@ -59,7 +57,6 @@ namespace SpiderCocoon.Tests
 
             PlayerControllerB me = StandBy(s, 2.5f, false);
             Engine.Run(16f, 0.05f);
-            Dump();
             Assert.True(Logged("Jumping spider: gets curious"));
             Assert.True(Logged("Jumping spider: decides to hunt."));
             Assert.True(Logged("Jumping spider: rears up"));
@@ -67,7 +64,7 @@ namespace SpiderCocoon.Tests
             Assert.True(Logged("Jumping spider: landed and bit. Runs for cover."));
             Assert.Equal(75, me.health);
         }
-    
+
         [Fact]
         public void WatchedJumperFreezesAndRearsOnlyOnceUnseen()
         {
@@ -82,7 +79,6 @@ namespace SpiderCocoon.Tests
             Assert.False(Logged("Jumping spider: rears up"));
             eye.rotation = me.transform.rotation;
             Engine.Run(2f, 0.05f);
-            Dump();
             Assert.True(Logged("Jumping spider: rears up"));
         }
 
@@ -97,7 +93,6 @@ namespace SpiderCocoon.Tests
             bird.agent.enabled = false;
             bird.transform.position += Vector3.up * 0.5f;
             Engine.Run(12f, 0.05f);
-            Dump();
             Assert.True(Logged("Jumping spider: spots a manticoil, hunts it."));
             Assert.True(bird.isEnemyDead);
             string start = Log.First(l => l.Contains("starts eating (hunger "));
@@ -106,8 +101,10 @@ namespace SpiderCocoon.Tests
             Assert.InRange(Hunger(start) - Hunger(end), 43f, 47f);
 
             StandBy(s, 15f, false);
-            Engine.Run(5f, 0.05f);
+            Round.SpawnManticoil(new Vector3(at.x - 6f, 0f, at.z + 5f)).transform.position += Vector3.up * 0.5f;
+            Engine.Run(8f, 0.05f);
             Assert.False(Logged("gets curious"));
+            Assert.Single(Log, l => l.Contains("spots a manticoil"));
         }
 
         [Fact]
@@ -121,7 +118,6 @@ namespace SpiderCocoon.Tests
             Assert.True(s.meshContainer.position.y < 1f);
             PlayerControllerB me = StandBy(s, 10f, false);
             Engine.Run(16f, 0.05f);
-            Dump();
             Assert.True(Logged("Jumping spider: bites Player #0 for 25."));
             Assert.Equal(75, me.health);
         }
@@ -135,6 +131,53 @@ namespace SpiderCocoon.Tests
             PlayerControllerB me = StandBy(s, 2.5f, false);
             Engine.Run(16f, 0.05f);
             Assert.True(Logged("Jumping spider: loses interest."));
+            Assert.Equal(100, me.health);
+        }
+
+        [Fact]
+        public void StalkingJumperHopsToATreeNearerItsPrey()
+        {
+            Plugin.JumpingSpiderHunger.Value = false;
+            Plugin.JumpingSpiderHuntChance.Value = 100;
+            Vector3 near = new Vector3(20f, 0f, -50.5f);
+            PlantTree(near);
+            SandSpiderAI s = LandWithOneJumper();
+            Assert.True(Flat(s.meshContainer.position, StandInRound.TreeSpots[3]) < 1f);
+            PlayerControllerB me = Round.LocalPlayer;
+            Round.MovePlayer(me, new Vector3(20f, 0f, -58f));
+            me.transform.rotation = Quaternion.LookRotation(Vector3.back);
+            Engine.Run(16f, 0.05f);
+            Assert.True(Logged("Jumping spider: decides to hunt."));
+            Assert.True(Flat(s.meshContainer.position, near) < 1f);
+            Assert.True(s.meshContainer.position.y > 3f);
+        }
+
+        [Fact]
+        public void MoonWithTenTreesGetsItsTreeMoonJumpers()
+        {
+            Plugin.JumpingSpidersOnTreeMoons.Value = 2;
+            Plugin.JumpingSpiders.Value = 0;
+            for (int i = 0; i < 5; i++) PlantTree(new Vector3(-10f + 20f * i, 0f, 45f));
+            Round.LoadLevel();
+            Engine.Frame();
+            Assert.True(Logged("Jumping spiders: this moon has trees (10), at least 2 are placed."));
+            Assert.Equal(2, Object.FindObjectsOfType<SandSpiderAI>().Count(Jumper.Is));
+        }
+
+        [Fact]
+        public void TulipSnakeClingingToANearbyPlayerIsStillHuntedAndCaught()
+        {
+            SandSpiderAI s = LandWithOneJumper();
+            PlayerControllerB me = StandBy(s, 4f, true);
+            FlowerSnakeEnemy snake = Round.SpawnTulipSnake(me.transform.position);
+            snake.agent.enabled = false;
+            snake.clingingToPlayer = me;
+            snake.transform.position = me.transform.position + Vector3.up * 1.8f;
+            Engine.Run(4f, 0.05f);
+            Assert.True(Logged("Jumping spider: spots a tulip snake clinging to a player, hunts it."));
+            Assert.True(Logged("Jumping spider: catches a tulip snake that was clinging to a player."));
+            Assert.True(Logged("Jumping spider: a player came too close, it abandons its meal."));
+            Assert.True(snake.isEnemyDead);
             Assert.Equal(100, me.health);
         }
 
@@ -165,5 +208,5 @@ namespace SpiderCocoon.Tests
             Assert.True(bird.birdRigidbody.isKinematic);
             Assert.Equal(Vector3.zero, bird.birdRigidbody.velocity);
         }
-}
+    }
 }

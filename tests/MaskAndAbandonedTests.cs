@@ -1,37 +1,15 @@
 using System.Linq;
 using GameNetcodeStuff;
-using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.StandIn;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace SpiderCocoon.Tests
 {
-    public class MaskAndAbandonedTests : RoundTest, System.IDisposable
+    public class MaskAndAbandonedTests : RoundTest
     {
-        private readonly ITestOutputHelper output;
-        public MaskAndAbandonedTests(ITestOutputHelper o) { output = o; ForgetSpiderlings(); Reseed(); }
-
-        // The plug-in never forgets a spiderling's id, and each stand-in host numbers objects from 1.
-        internal static void ForgetSpiderlings()
-        {
-            ((System.Collections.Generic.HashSet<ulong>)typeof(Spiderling).GetField("Ids", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Clear();
-        }
-
-        // The same rolls whatever ran before (the engine seeds Random only when it is reset).
-        internal static void Reseed()
-        {
-            typeof(UnityEngine.Random).GetMethod("Reseed", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, new object[] { 1 });
-        }
-
-        void System.IDisposable.Dispose()
-        {
-            Dispose();
-            ForgetSpiderlings();
-        }
 
         private HauntedMaskItem MaskOn(PlayerControllerB p)
         {
@@ -54,10 +32,11 @@ namespace SpiderCocoon.Tests
             return spider;
         }
 
-        private void ClientCuts(int victim)
+        // A teammate's game asks the host to release player 0 by a cut.
+        private void TeammateCutsMeDown()
         {
             Round.AddPlayer(1, Round.Indoors + new Vector3(0f, 0f, 3f));
-            Round.Net.CustomMessagingManager.Receive("SpiderCocoon.RequestRelease", 1, new byte[] { (byte)victim, 1 });
+            Round.Net.CustomMessagingManager.Receive("SpiderCocoon.RequestRelease", 1, new byte[] { 0, 1 });
         }
 
         [Fact]
@@ -90,10 +69,9 @@ namespace SpiderCocoon.Tests
                 Engine.Frame(0.05f);
             }
             Engine.Run(3f, 0.05f);
-            foreach (string l in Log) output.WriteLine(l);
             Assert.True(Logged("Player 0 struggled free of the cocoon."));
             Assert.False(victim.isPlayerDead);
-            Assert.Empty(Object.FindObjectsOfType<MaskedPlayerEnemy>());
+            Assert.False(Logged("Mask trap"));
         }
 
         [Fact]
@@ -104,9 +82,8 @@ namespace SpiderCocoon.Tests
             SandSpiderAI spider = Wrap(victim);
             spider.SpiderHangBodyServerRpc();
             Engine.Run(2f, 0.05f);
-            ClientCuts(0);
+            TeammateCutsMeDown();
             Engine.Run(4f, 0.05f);
-            foreach (string l in Log) output.WriteLine(l);
             MaskedPlayerEnemy masked = Object.FindObjectsOfType<MaskedPlayerEnemy>().FirstOrDefault();
             Assert.NotNull(masked);
             Assert.Equal(victim, masked.mimickingPlayer);
@@ -114,7 +91,24 @@ namespace SpiderCocoon.Tests
             Assert.True(victim.isPlayerDead);
             Assert.Equal(masked, victim.redirectToEnemy);
         }
-    
+
+        [Fact]
+        public void MaskTrapSpringsFromADeadVictimsCocoonToo()
+        {
+            Plugin.HangSeconds.Value = 2f;
+            PlayerControllerB victim = Round.LocalPlayer;
+            MaskOn(victim);
+            Wrap(victim).SpiderHangBodyServerRpc();
+            Engine.Run(4f, 0.05f);
+            Assert.True(victim.isPlayerDead);
+            Assert.Empty(Object.FindObjectsOfType<MaskedPlayerEnemy>());
+            TeammateCutsMeDown();
+            Engine.Run(4f, 0.05f);
+            MaskedPlayerEnemy masked = Object.FindObjectsOfType<MaskedPlayerEnemy>().Single();
+            Assert.Equal(victim, masked.mimickingPlayer);
+            Assert.Equal(masked, victim.redirectToEnemy);
+        }
+
         private static string Record => System.IO.Path.Combine(BepInEx.Paths.ConfigPath, "Landevia.HungToDry.Abandoned.txt");
 
         private GameObject LandWithRecord(params string[] lines)
@@ -131,6 +125,7 @@ namespace SpiderCocoon.Tests
         {
             Round.MovePlayer(Round.LocalPlayer, cocoon.transform.position + new Vector3(1.5f, 0f, 0f));
             Engine.Run(1.5f, 0.05f);
+            Assert.Equal("[Hold E] Cut the cocoon open", Round.LocalPlayer.cursorTip.text);
             Keyboard.current.Press(Plugin.CutDownKey.Value);
             Engine.Run(Plugin.CutDownSeconds.Value + 0.3f, 0.05f);
             Keyboard.current.Release(Plugin.CutDownKey.Value);
@@ -138,27 +133,27 @@ namespace SpiderCocoon.Tests
         }
 
         [Fact]
-        public void CocoonLeftHangingIsRecordedAndHangsThereNextLandingUntilAPlayerComesNear()
+        public void CocoonLeftHangingIsRecordedUpToTwoAndHangsThereNextLandingUntilAPlayerComesNear()
         {
             Plugin.JumpingSpiders.Value = 0;
-            Plugin.VenomSeconds.Value = 0f;
+            System.IO.File.WriteAllLines(Record, new[] { "LCSaveFile1;9 Proving Ground;2" });
             SandSpiderAI spider = Wrap(Round.LocalPlayer);
             spider.SpiderHangBodyServerRpc();
             Engine.Run(1f, 0.05f);
             Round.EndRound();
-            Assert.Contains("LCSaveFile1;9 Proving Ground;1", System.IO.File.ReadAllLines(Record));
-            Assert.True(Logged("Abandoned cocoons: 1 left behind on 9 Proving Ground (now 1 waiting there)."));
+            Assert.Equal(new[] { "LCSaveFile1;9 Proving Ground;2" }, System.IO.File.ReadAllLines(Record));
+            Assert.True(Logged("Abandoned cocoons: 1 left behind on 9 Proving Ground (now 2 waiting there)."));
 
             Round.MovePlayer(Round.LocalPlayer, Round.Outdoors);
             Round.LoadLevel();
             Engine.Run(1f, 0.05f);
-            GameObject cocoon = Object.FindObjectsOfType<Transform>().Select(t => t.gameObject).First(g => g.name == "HungToDry.AbandonedCocoon");
-            Transform body = cocoon.transform.Find("Cocoon");
-            Assert.True(Logged("is hanging inside on 9 Proving Ground"));
+            GameObject[] cocoons = Object.FindObjectsOfType<Transform>().Select(t => t.gameObject).Where(g => g.name == "HungToDry.AbandonedCocoon").ToArray();
+            Assert.Equal(2, cocoons.Length);
+            Assert.True(Vector3.Distance(cocoons[0].transform.position, cocoons[1].transform.position) >= 10f);
+            Transform body = cocoons[0].transform.Find("Cocoon");
             Assert.True(body.localPosition.y > 1f);
-            Round.MovePlayer(Round.LocalPlayer, cocoon.transform.position + new Vector3(8f, 0f, 0f));
+            Round.MovePlayer(Round.LocalPlayer, cocoons[0].transform.position + new Vector3(0f, 0f, 11f));
             Engine.Run(2f, 0.05f);
-            foreach (string l in Log) output.WriteLine(l);
             Assert.InRange(body.localPosition.y, 0.25f, 1f);
             Assert.Equal(90f, body.localEulerAngles.z, 1);
         }
@@ -169,7 +164,6 @@ namespace SpiderCocoon.Tests
             Plugin.AbandonedCocoonLootChance.Value = 100;
             GameObject cocoon = LandWithRecord("LCSaveFile1;9 Proving Ground;1");
             CutOpen(cocoon);
-            foreach (string l in Log) output.WriteLine(l);
             Assert.True(Logged("was cut open; it held Brass Lamp worth"));
             GrabbableObject loot = Round.Manager.spawnedScrapContainer.GetComponentInChildren<GrabbableObject>();
             Assert.InRange(loot.scrapValue, 52, 87);
@@ -185,7 +179,6 @@ namespace SpiderCocoon.Tests
             Plugin.AbandonedCocoonSpidersMax.Value = 2;
             Plugin.AbandonedCocoonSpiderScale.Value = 0.3f;
             CutOpen(LandWithRecord("LCSaveFile1;9 Proving Ground;1"));
-            foreach (string l in Log) output.WriteLine(l);
             Assert.True(Logged("is wriggling: spiders are coming."));
             Assert.True(Logged("4 spider(s) burst out"));
             SandSpiderAI[] spiders = Object.FindObjectsOfType<SandSpiderAI>().Where(Spiderling.Is).ToArray();
@@ -222,5 +215,5 @@ namespace SpiderCocoon.Tests
             spiderling.GrabBodyClientRpc(1);
             Assert.Null(mate.deadBody.attachedTo);
         }
-}
+    }
 }

@@ -52,8 +52,6 @@ namespace SpiderCocoon.Tests
         [Fact]
         public void WebPullPeaksAtItsMultipleOfTheStart()
         {
-            Plugin.CeilingChance.Value = 0f;
-            Plugin.IndoorStalkChance.Value = 0f;
             PlayerControllerB player = Round.LocalPlayer;
             SandSpiderAI spider = Round.SpawnSpider(Round.Indoors + new Vector3(6f, 0f, 0f));
             Engine.Run(0.5f);

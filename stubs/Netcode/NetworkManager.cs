@@ -198,7 +198,9 @@ namespace Unity.Netcode
     /// <summary>The spawned network objects by id.</summary>
     public class NetworkSpawnManager
     {
-        private ulong nextId = 1;
+        // Numbered across sessions in this process, so an id a past session gave out is not met
+        // again by a plug-in that remembers ids.
+        private static ulong nextId = 1;
 
         public NetworkManager NetworkManager { get; private set; }
 

@@ -59,6 +59,11 @@ namespace SpiderCocoon.Tests
             Game.Load();
             foreach (ConfigEntryBase e in Plugin.Cfg.GetConfigEntries())
                 settings[e] = e.GetSerializedValue();
+            // Plain bunker spiders indoors unless a test asks for ceiling spiders or stalkers.
+            Plugin.CeilingChance.Value = 0f;
+            Plugin.IndoorStalkChance.Value = 0f;
+            // The same rolls whatever ran before.
+            UnityEngine.Random.InitState(1);
             Round = StandInRound.Host();
             BepInEx.Logging.Logger.ClearLines();
         }

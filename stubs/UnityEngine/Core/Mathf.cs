@@ -90,6 +90,8 @@ namespace UnityEngine
             rng = new System.Random(seed);
         }
 
+        public static void InitState(int seed) => Reseed(seed);
+
         public static float value => (float)rng.NextDouble();
 
         public static float Range(float minInclusive, float maxInclusive)
