@@ -287,12 +287,8 @@ namespace SpiderCocoon.Tests
             Assert.NotNull(sent);
 
             ulong id = spider.NetworkObjectId;
-            Round.Net.Shutdown();
-            try
+            OnClient(spider.NetworkObject, () =>
             {
-                Round.Net.StartClient(1);
-                Engine.Frame();
-                spider.NetworkObject.SpawnAs(id);
                 Trapdoor.Remote.Remove(id);
                 Assert.True(Round.Net.CustomMessagingManager.Deliver(sent));
                 Trapdoor.RemoteInfo info = Trapdoor.Remote[id];
@@ -300,12 +296,7 @@ namespace SpiderCocoon.Tests
                 Assert.Equal(180f, info.RollTarget, 1);
                 Assert.Equal(cs.Opacity, info.OpTarget, 2);
                 Assert.True(Logged("Depth message received: spider " + id));
-            }
-            finally
-            {
-                Round.Net.Shutdown();
-                Round.Net.StartHost();
-            }
+            });
         }
     }
 }

@@ -209,24 +209,13 @@ namespace SpiderCocoon.Tests
             Engine.Run(2.5f, 0.05f);
             OutboxMessage sent = Round.Net.CustomMessagingManager.TakeOutbox().FindLast(m => m.Name == OutdoorSync.Name);
             Assert.NotNull(sent);
-
-            ulong id = spider.NetworkObjectId;
-            Round.Net.Shutdown();
-            try
+            OnClient(spider.NetworkObject, () =>
             {
-                Round.Net.StartClient(1);
-                Engine.Frame();
-                spider.NetworkObject.SpawnAs(id);
                 spider.isOutside = false;
                 Assert.True(Round.Net.CustomMessagingManager.Deliver(sent));
                 Assert.True(spider.isOutside);
                 Assert.True(Logged("Outdoor sync: the host says this spider is outdoors"));
-            }
-            finally
-            {
-                Round.Net.Shutdown();
-                Round.Net.StartHost();
-            }
+            });
         }
     }
 }

@@ -260,12 +260,8 @@ namespace SpiderCocoon.Tests
             Assert.NotNull(sent);
 
             ulong id = spider.NetworkObjectId;
-            Round.Net.Shutdown();
-            try
+            OnClient(spider.NetworkObject, () =>
             {
-                Round.Net.StartClient(1);
-                Engine.Frame();
-                spider.NetworkObject.SpawnAs(id);
                 Trapdoor.Remote.Remove(id);
                 Assert.True(Round.Net.CustomMessagingManager.Deliver(sent));
                 Assert.Equal(Plugin.TrapdoorDepth.Value, Trapdoor.Remote[id].Target, 2);
@@ -276,12 +272,7 @@ namespace SpiderCocoon.Tests
                 }
                 Assert.Equal(Plugin.TrapdoorDepth.Value, Trapdoor.DepthOf(spider), 1);
                 Assert.Equal(-Plugin.TrapdoorDepth.Value, spider.meshContainer.position.y - spider.transform.position.y, 1);
-            }
-            finally
-            {
-                Round.Net.Shutdown();
-                Round.Net.StartHost();
-            }
+            });
         }
 
         // ---- issue 5: the files shipped next to the plug-in --------------------------------------

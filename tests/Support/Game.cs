@@ -68,6 +68,28 @@ namespace SpiderCocoon.Tests
             BepInEx.Logging.Logger.ClearLines();
         }
 
+        /// <summary>
+        /// Runs a check on client 1's game: the host's session ends, this process joins as client 1
+        /// with the object entered under its id, and the host's session comes back afterwards.
+        /// </summary>
+        protected void OnClient(Unity.Netcode.NetworkObject spawned, Action check)
+        {
+            ulong id = spawned.NetworkObjectId;
+            Round.Net.Shutdown();
+            try
+            {
+                Round.Net.StartClient(1);
+                Engine.Frame();
+                spawned.SpawnAs(id);
+                check();
+            }
+            finally
+            {
+                Round.Net.Shutdown();
+                Round.Net.StartHost();
+            }
+        }
+
         protected static List<string> Log => BepInEx.Logging.Logger.LineTexts;
         protected static bool Logged(string part) => Log.Exists(l => l.Contains(part));
 
