@@ -285,6 +285,9 @@ namespace SpiderCocoon.Tests
             SpikeRoofTrap spikes = Round.PlaceHazard<SpikeRoofTrap>(Me.transform.position);
             SandSpiderWebTrap web = Round.PlaceHazard<SandSpiderWebTrap>(Me.transform.position);
             Assert.Null(turret.CheckForPlayersInLineOfSight(2f, false));
+            typeof(Turret).GetField("targetPlayerWithRotation", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(turret, Me);
+            typeof(Turret).GetMethod("TurnTowardsTargetIfHasLOS", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(turret, null);
+            Assert.False(turret.hasLineOfSight);
             Send(mine, "OnTriggerEnter", Me.playerCollider);
             Send(mine, "OnTriggerExit", Me.playerCollider);
             Send(spikes, "OnTriggerStay", Me.playerCollider);
