@@ -80,11 +80,6 @@ namespace BepInEx.Logging
             get { return Paths.BepInExRootPath == null ? null : Path.Combine(Paths.BepInExRootPath, "LogOutput.log"); }
         }
 
-        public static ManualLogSource CreateLogSource(string sourceName)
-        {
-            return new ManualLogSource(sourceName);
-        }
-
         /// <summary>Starts LogOutput.log afresh, as a new game launch does (the loader calls it).</summary>
         internal static void NewLogFile()
         {
@@ -143,11 +138,9 @@ namespace BepInEx.Logging
             Logger.Write(level, SourceName, data);
         }
 
-        public void LogFatal(object data) { Log(LogLevel.Fatal, data); }
         public void LogError(object data) { Log(LogLevel.Error, data); }
         public void LogWarning(object data) { Log(LogLevel.Warning, data); }
         public void LogMessage(object data) { Log(LogLevel.Message, data); }
         public void LogInfo(object data) { Log(LogLevel.Info, data); }
-        public void LogDebug(object data) { Log(LogLevel.Debug, data); }
     }
 }

@@ -3,10 +3,4 @@
 public class CadaverGrowthAI : EnemyAI
 {
     private bool hinderingLocalPlayer;
-
-    /// <summary>Stand-in only: a host starts or stops the slow-down.</summary>
-    public void SetHinderingLocalPlayer(bool value)
-    {
-        hinderingLocalPlayer = value;
-    }
 }

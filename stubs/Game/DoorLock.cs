@@ -4,5 +4,4 @@ using Unity.Netcode;
 // name (FindObjectsOfType / GetComponentInParent); no member is used.
 public class DoorLock : NetworkBehaviour
 {
-    public bool isLocked;
 }

@@ -25,7 +25,6 @@ namespace GameNetcodeStuff
 
         public bool isInsideFactory;
         public bool isInHangarShipRoom;
-        public bool isInElevator;
         public bool isSinking;
         public bool isTypingChat;
         public bool inTerminalMenu;

@@ -31,12 +31,6 @@ namespace Unity.Netcode
 
         public NetworkDelivery Delivery { get; internal set; }
 
-        /// <summary>A reader over the payload, from its start.</summary>
-        public FastBufferReader ToReader()
-        {
-            return new FastBufferReader(Data, Allocator.Temp);
-        }
-
         public bool IsFor(ulong clientId)
         {
             return Array.IndexOf(Targets, clientId) >= 0;
@@ -96,11 +90,6 @@ namespace Unity.Netcode
         {
             if (name == null) throw new ArgumentNullException("name");
             handlers[name] = callback;
-        }
-
-        public void UnregisterNamedMessageHandler(string name)
-        {
-            handlers.Remove(name);
         }
 
         public void SendNamedMessage(string messageName, ulong clientId, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)

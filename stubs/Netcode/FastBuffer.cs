@@ -54,11 +54,6 @@ namespace Unity.Netcode
             get { Handle h = H; return Math.Max(h.Length, h.Position); }
         }
 
-        public int Capacity
-        {
-            get { return H.Buffer.Length; }
-        }
-
         public int MaxCapacity
         {
             get { return H.MaxCapacity; }
@@ -244,12 +239,6 @@ namespace Unity.Netcode
         public byte[] ToArray()
         {
             return (byte[])H.Buffer.Clone();
-        }
-
-        public bool TryBeginRead(int bytes)
-        {
-            Handle h = H;
-            return bytes >= 0 && h.Position + bytes <= h.Buffer.Length;
         }
 
         private ReadOnlySpan<byte> Take(int bytes)

@@ -66,11 +66,6 @@ namespace Unity.Netcode
             get { return new NetworkTime(Time.time); }
         }
 
-        public NetworkTime LocalTime
-        {
-            get { return ServerTime; }
-        }
-
         public event Action<ulong> OnClientConnectedCallback;
         public event Action<ulong> OnClientDisconnectCallback;
 
@@ -187,11 +182,6 @@ namespace Unity.Netcode
         public double Time
         {
             get { return time; }
-        }
-
-        public float TimeAsFloat
-        {
-            get { return (float)time; }
         }
     }
 

@@ -118,12 +118,6 @@ namespace Unity.Netcode
             ownerClientId = newOwnerClientId;
         }
 
-        /// <summary>On the server: gives the object back to the server.</summary>
-        public void RemoveOwnership()
-        {
-            ChangeOwnership(NetworkManager.ServerClientId);
-        }
-
         internal void SetOwner(ulong clientId)
         {
             ownerClientId = clientId;

@@ -340,11 +340,6 @@ public partial class StandInRound
         return Spawn<CentipedeAI>(CentipedeType, at, outside);
     }
 
-    public CrawlerAI SpawnCrawler(Vector3 at, bool? outside = null)
-    {
-        return Spawn<CrawlerAI>(CrawlerType, at, outside);
-    }
-
     // ---- the round's course -----------------------------------------------------------------------
 
     /// <summary>

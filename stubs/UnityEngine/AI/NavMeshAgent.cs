@@ -36,7 +36,6 @@ namespace UnityEngine.AI
             set { SetDestination(value); }
         }
 
-        public float remainingDistance => hasPath ? (target - transform.position).magnitude : 0f;
         public Vector3 steeringTarget => hasPath ? target : transform.position;
 
         public bool isOnNavMesh => enabled && gameObject.activeInHierarchy

@@ -37,7 +37,6 @@ namespace UnityEngine
         public float GetFloat(string name) => floats.TryGetValue(name, out float v) ? v : 0f;
         public void SetFloat(string name, float value) => floats[name] = value;
         public int GetInteger(string name) => ints.TryGetValue(name, out int v) ? v : 0;
-        public void SetInteger(string name, int value) => ints[name] = value;
         public void SetTrigger(string name) => bools[name] = true;
         public void ResetTrigger(string name) => bools[name] = false;
 
