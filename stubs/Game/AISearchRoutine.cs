@@ -1,8 +1,8 @@
+// Stand-in for the game's AISearchRoutine (Assembly-CSharp): an enemy's node search. The plug-in
+// reads inProgress and sets searchWidth; EnemyAI.StopSearch ends it.
 using System.Collections.Generic;
 using UnityEngine;
 
-// Stand-in for the game's AISearchRoutine (Assembly-CSharp): an enemy's node search. The plug-in
-// reads inProgress and sets searchWidth; EnemyAI.StopSearch ends it.
 public class AISearchRoutine
 {
     public bool inProgress;

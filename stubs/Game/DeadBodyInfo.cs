@@ -1,10 +1,10 @@
-using GameNetcodeStuff;
-using UnityEngine;
-
 // Stand-in for the game's DeadBodyInfo (Assembly-CSharp): a player's ragdoll. bodyParts are its
 // rigidbodies (index 5/6 read as the hips by the plug-in). While attachedTo is set, LateUpdate keeps
 // attachedLimb at attachedTo (matchPositionExactly: at once; otherwise it eases there) by moving the
 // whole body, so the parts stay together. DeactivateBody shows or hides it.
+using GameNetcodeStuff;
+using UnityEngine;
+
 public class DeadBodyInfo : MonoBehaviour
 {
     public PlayerControllerB playerScript;

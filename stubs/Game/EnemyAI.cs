@@ -1,15 +1,15 @@
-using System.Collections.Generic;
-using GameNetcodeStuff;
-using Unity.Netcode;
-using UnityEngine;
-using UnityEngine.AI;
-
 // Stand-in for the game's EnemyAI (Assembly-CSharp): the base of every enemy. Plain behaviour only:
 // Update runs DoAIInterval every AIIntervalTime seconds on the owner while alive; DoAIInterval sends
 // the agent to `destination` when moveTowardsDestination; the line-of-sight checks use distance, a
 // view angle and a line test against StartOfRound.collidersAndRoomMaskAndDefault; HitEnemy lowers
 // enemyHP and kills at 0; KillEnemy marks the enemy dead (and destroys it when its type says so).
 // None of the game's own decisions: a host's driver calls what the game would decide.
+using System.Collections.Generic;
+using GameNetcodeStuff;
+using Unity.Netcode;
+using UnityEngine;
+using UnityEngine.AI;
+
 public class EnemyAI : NetworkBehaviour
 {
     public EnemyType enemyType;

@@ -1,9 +1,9 @@
-using GameNetcodeStuff;
-using UnityEngine;
-
 // Stand-in for the game's GameNetworkManager (Assembly-CSharp): the session singleton that knows
 // the local player and the save file. Instance is set in Awake; a host assigns
 // localPlayerController.
+using GameNetcodeStuff;
+using UnityEngine;
+
 public class GameNetworkManager : MonoBehaviour
 {
     public static GameNetworkManager Instance { get; set; }

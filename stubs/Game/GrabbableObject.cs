@@ -1,10 +1,10 @@
+// Stand-in for the game's GrabbableObject and its kinds (Assembly-CSharp): an item in the world.
+// isHeld / playerHeldBy say who carries it (PlayerControllerB.DropAllHeldItemsAndSync clears them);
+// SetScrapValue sets scrapValue and the scan node's sub text.
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
 
-// Stand-in for the game's GrabbableObject and its kinds (Assembly-CSharp): an item in the world.
-// isHeld / playerHeldBy say who carries it (PlayerControllerB.DropAllHeldItemsAndSync clears them);
-// SetScrapValue sets scrapValue and the scan node's sub text.
 public class GrabbableObject : NetworkBehaviour
 {
     public Item itemProperties;

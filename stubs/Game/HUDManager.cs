@@ -1,11 +1,11 @@
-using System.Collections.Generic;
-using Unity.Netcode;
-using UnityEngine;
-
 // Stand-in for the game's HUDManager (Assembly-CSharp): the player's HUD. Instance is set in Awake.
 // DisplayStatusEffect and DisplayTip keep what they were asked to show in lists a host reads
 // (StatusEffectsShown, TipsShown); gameOverAnimator gets the "gameOver" trigger when the local
 // player dies.
+using System.Collections.Generic;
+using Unity.Netcode;
+using UnityEngine;
+
 public class HUDManager : NetworkBehaviour
 {
     /// <summary>Stand-in only: one tip as shown by DisplayTip.</summary>

@@ -1,8 +1,8 @@
+// Stand-in for the game's HauntedMaskItem (Assembly-CSharp): the mask that attaches to whoever
+// holds it. The plug-in finds it by type name and reads/cancels the attaching state by reflection.
 using GameNetcodeStuff;
 using UnityEngine;
 
-// Stand-in for the game's HauntedMaskItem (Assembly-CSharp): the mask that attaches to whoever
-// holds it. The plug-in finds it by type name and reads/cancels the attaching state by reflection.
 public class HauntedMaskItem : GrabbableObject
 {
     public PlayerControllerB previousPlayerHeldBy;

@@ -1,11 +1,11 @@
-using GameNetcodeStuff;
-using Unity.Netcode;
-using UnityEngine;
-
 // Stand-in for the game's Landmine (Assembly-CSharp): a mine. The local player stepping on it
 // (OnTriggerEnter) sets localPlayerOnMine; stepping off (OnTriggerExit) sets it off; a body
 // (a collider tagged "PlayerRagdoll...") landing on it sets it off at once. Going off (Detonate)
 // kills the living players within 5.7 m (CauseOfDeath.Blast). Update lets go of a dead local player.
+using GameNetcodeStuff;
+using Unity.Netcode;
+using UnityEngine;
+
 public class Landmine : NetworkBehaviour
 {
     public bool hasExploded;

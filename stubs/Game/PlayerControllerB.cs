@@ -1,3 +1,9 @@
+// Stand-in for the game's PlayerControllerB (Assembly-CSharp, namespace GameNetcodeStuff): a
+// player. Plain behaviour only: DamagePlayer lowers health and kills at 0; KillPlayer marks the
+// player dead with its cause, no longer controlled, drops what they hold and leaves a
+// DeadBodyInfo (SpawnDeadBody); TeleportPlayer moves them; JumpToFearLevel, ChangeAudioListenerToObject
+// and ShowNameBillboard remember what they were asked (fearLevel, audioListenerObject,
+// nameBillboardShownAt) for a host to read.
 using System.Collections.Generic;
 using TMPro;
 using Unity.Netcode;
@@ -5,12 +11,6 @@ using UnityEngine;
 
 namespace GameNetcodeStuff
 {
-    // Stand-in for the game's PlayerControllerB (Assembly-CSharp, namespace GameNetcodeStuff): a
-    // player. Plain behaviour only: DamagePlayer lowers health and kills at 0; KillPlayer marks the
-    // player dead with its cause, no longer controlled, drops what they hold and leaves a
-    // DeadBodyInfo (SpawnDeadBody); TeleportPlayer moves them; JumpToFearLevel, ChangeAudioListenerToObject
-    // and ShowNameBillboard remember what they were asked (fearLevel, audioListenerObject,
-    // nameBillboardShownAt) for a host to read.
     public class PlayerControllerB : NetworkBehaviour
     {
         public ulong playerClientId;

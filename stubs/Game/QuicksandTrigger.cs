@@ -1,9 +1,9 @@
-using GameNetcodeStuff;
-using UnityEngine;
-
 // Stand-in for the game's QuicksandTrigger (Assembly-CSharp): quicksand or water. While the local
 // player stays in it (OnTriggerStay, called by a host) and CheckConditionsForSinkingInQuicksand
 // allows it, sinkingLocalPlayer is set and the player is slowed and sinking; OnTriggerExit undoes it.
+using GameNetcodeStuff;
+using UnityEngine;
+
 public class QuicksandTrigger : MonoBehaviour
 {
     public bool sinkingLocalPlayer;

@@ -1,13 +1,13 @@
-using System.Collections.Generic;
-using Unity.Netcode;
-using UnityEngine;
-using UnityEngine.AI;
-
 // Stand-in for the game's RoundManager (Assembly-CSharp): the level's singleton. Instance is set in
 // Awake. LoadNewLevel sets currentLevel; FinishGeneratingNewLevelClientRpc marks the level generated
 // (dungeonFinishedGeneratingCount counts it); SpawnEnemyGameObject makes an enemy from its EnemyType
 // on the ground and spawns it; GetNavMeshPosition samples the NavMesh; GetOutsideAINodes collects
 // the "OutsideAINode" objects.
+using System.Collections.Generic;
+using Unity.Netcode;
+using UnityEngine;
+using UnityEngine.AI;
+
 public class RoundManager : NetworkBehaviour
 {
     public static RoundManager Instance { get; set; }

@@ -1,9 +1,3 @@
-using System.Collections;
-using System.Collections.Generic;
-using GameNetcodeStuff;
-using UnityEngine;
-using UnityEngine.AI;
-
 // Stand-in for the game's SandSpiderAI (Assembly-CSharp): the spider. Plain behaviour only, each
 // method doing what its name says and no more of the game's own AI (a host's driver calls what the
 // game would decide, e.g. HangBodyFromCeiling when the spider has reached its wall):
@@ -17,6 +11,12 @@ using UnityEngine.AI;
 // - AttemptPlaceWebTrap / SpawnWebTrap*Rpc place web traps into webTraps.
 // - HitEnemy: the owner's spider chases the player who hit it (state 2).
 // - KillEnemy drops the held body and frees players from its webs.
+using System.Collections;
+using System.Collections.Generic;
+using GameNetcodeStuff;
+using UnityEngine;
+using UnityEngine.AI;
+
 public class SandSpiderAI : EnemyAI
 {
     public Transform abdomen;

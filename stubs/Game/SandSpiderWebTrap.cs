@@ -1,12 +1,12 @@
-using GameNetcodeStuff;
-using UnityEngine;
-
 // Stand-in for the game's SandSpiderWebTrap (Assembly-CSharp): one web strand. The local player
 // inside it (OnTriggerStay) is slowed (isMovementHindered, hinderedMultiplier), becomes
 // currentTrappedPlayer, the web's sound loops, and the spider hears of it (PlayerTripWebServerRpc).
 // PlayerLeaveWeb undoes the slow-down. Update stands in for the physics trigger messages: it calls
 // OnTriggerStay while the local player's controller overlaps the web's collider, and lets the player
 // go when they no longer overlap or are dead.
+using GameNetcodeStuff;
+using UnityEngine;
+
 public class SandSpiderWebTrap : MonoBehaviour
 {
     public SandSpiderAI mainScript;

@@ -1,10 +1,10 @@
+// Stand-in for the game's SpikeRoofTrap (Assembly-CSharp): a ceiling of spikes. OnTriggerStay (a
+// host calls it while the spikes come down on a collider) crushes the living local player
+// (CauseOfDeath.Crushing) while trapActive.
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
 
-// Stand-in for the game's SpikeRoofTrap (Assembly-CSharp): a ceiling of spikes. OnTriggerStay (a
-// host calls it while the spikes come down on a collider) crushes the living local player
-// (CauseOfDeath.Crushing) while trapActive.
 public class SpikeRoofTrap : NetworkBehaviour
 {
     public bool trapActive = true;

@@ -1,13 +1,13 @@
-using System.Collections.Generic;
-using GameNetcodeStuff;
-using Unity.Netcode;
-using UnityEngine;
-
 // Stand-in for the game's StartOfRound (Assembly-CSharp): the round and ship singleton. Instance is
 // set in Awake and in Start. It holds the players (allPlayerScripts, ClientPlayerList), the body
 // prefabs (playerRagdolls, ragdollGrabbableObjectPrefab), the level and the sight masks.
 // ReviveDeadPlayers brings every player back; ResetShip and RefreshPlayerVoicePlaybackObjects only
 // count their calls; SwitchCamera remembers the camera (activeCamera).
+using System.Collections.Generic;
+using GameNetcodeStuff;
+using Unity.Netcode;
+using UnityEngine;
+
 public class StartOfRound : NetworkBehaviour
 {
     public static StartOfRound Instance { get; set; }

@@ -1,9 +1,9 @@
-using Unity.Netcode;
-using UnityEngine;
-
 // Stand-in for the game's TimeOfDay (Assembly-CSharp): the day's weather and lighting. Instance is
 // set in Awake. SetInsideLightingDimness remembers what it was asked (insideLightingDimness: 1 when
 // set to full dimness, else 0) so a host can read it.
+using Unity.Netcode;
+using UnityEngine;
+
 public class TimeOfDay : NetworkBehaviour
 {
     public static TimeOfDay Instance { get; set; }

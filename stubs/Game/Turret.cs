@@ -1,13 +1,13 @@
-using GameNetcodeStuff;
-using Unity.Netcode;
-using UnityEngine;
-
 // Stand-in for the game's Turret (Assembly-CSharp): a gun turret. CheckForPlayersInLineOfSight
 // returns the first living player within range (and within rotationRange degrees of its aim when
 // angleRangeCheck) with nothing in between; Update keeps that player as targetPlayerWithRotation
 // and TurnTowardsTargetIfHasLOS turns the turret to them unless the target is dead
 // (targetingDeadPlayer), then shoots them every fireInterval seconds (50 damage, Gunshots) when it
 // has line of sight. shotsFired counts the shots.
+using GameNetcodeStuff;
+using Unity.Netcode;
+using UnityEngine;
+
 public class Turret : NetworkBehaviour
 {
     public Transform centerPoint;
