@@ -12,13 +12,6 @@ namespace SpiderCocoon.Tests
     {
         private PlayerControllerB Player => Round.LocalPlayer;
 
-        private static bool RunUntil(Func<bool> done, float seconds)
-        {
-            for (float t = 0f; t < seconds && !done(); t += 0.05f)
-                Engine.Frame(0.05f);
-            return done();
-        }
-
         // Turns the player so that their view is `degrees` away from the point.
         private static void Face(PlayerControllerB p, Vector3 point, float degrees = 0f)
         {

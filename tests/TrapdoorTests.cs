@@ -15,13 +15,6 @@ namespace SpiderCocoon.Tests
     {
         private PlayerControllerB Me => Round.LocalPlayer;
 
-        private static bool RunUntil(Func<bool> done, float seconds)
-        {
-            for (float t = 0f; t < seconds && !done(); t += 0.05f)
-                Engine.Frame(0.05f);
-            return done();
-        }
-
         // Every outdoor spider a trapdoor spider: no stalkers, no tree spiders.
         private static void TrapdoorsOnly()
         {

@@ -90,6 +90,14 @@ namespace SpiderCocoon.Tests
             }
         }
 
+        /// <summary>Runs frames of 0.05 s until done holds or the seconds are up; says whether it holds.</summary>
+        protected static bool RunUntil(Func<bool> done, float seconds)
+        {
+            for (float t = 0f; t < seconds && !done(); t += 0.05f)
+                Engine.Frame(0.05f);
+            return done();
+        }
+
         protected static List<string> Log => BepInEx.Logging.Logger.LineTexts;
         protected static bool Logged(string part) => Log.Exists(l => l.Contains(part));
 
