@@ -326,8 +326,8 @@ internal static class BurrowSpots
                 // With worldPositionStays false, the beam's local scale and position below are
                 // multiplied by the pad's scale (2.1, 0.02, 2.1).
                 beam.transform.SetParent(m.transform, false);
-                beam.transform.localScale = new Vector3(0.01904762f, 75f, 0.01904762f);
-                beam.transform.localPosition = new Vector3(0f, 75f, 0f);
+                beam.transform.localScale = new Vector3(0.1904762f, 7500f, 0.1904762f);
+                beam.transform.localPosition = new Vector3(0f, 3750f, 0f);
                 beam.GetComponent<Renderer>().sharedMaterial = markMat;
                 markers.Add(m);
             }
