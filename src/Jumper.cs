@@ -1278,7 +1278,7 @@ namespace SpiderCocoon
                         Vector3 nav = RoundManager.Instance != null ? RoundManager.Instance.GetNavMeshPosition(pp, default(NavMeshHit), 8f, -1) : pp;
                         Move(s, j, nav == Vector3.zero ? pp : nav, 4.8f);
                     }
-                    bool clear = !Physics.Linecast(at + Vector3.up * 0.5f, pp, StartOfRound.Instance.collidersAndRoomMaskAndDefault);
+                    bool clear = !Physics.Linecast(at + Vector3.up * 0.5f, pp + Vector3.up * 0.3f, StartOfRound.Instance.collidersAndRoomMaskAndDefault);
                     if (d <= reach && clear)
                     {
                         j.PS = 2;

@@ -72,6 +72,19 @@ namespace SpiderCocoon.Tests
         }
 
         [Fact]
+        public void JumperCatchesAManticoilOnTheGround()
+        {
+            Plugin.JumpingSpiders.Value = 1;
+            Plugin.TrapdoorEnabled.Value = false;
+            Round.LoadLevel();
+            Engine.Run(1f, 0.05f);
+            Vector3 at = System.Array.Find(Object.FindObjectsOfType<SandSpiderAI>(), Jumper.Is).meshContainer.position;
+            DoublewingAI bird = Round.SpawnManticoil(new Vector3(at.x + 6f, 0f, at.z + 5f));
+            Engine.Run(12f, 0.05f);
+            Assert.True(bird.isEnemyDead);
+        }
+
+        [Fact]
         public void WebPullPeaksAtItsMultipleOfTheStart()
         {
             PlayerControllerB player = Round.LocalPlayer;
