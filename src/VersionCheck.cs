@@ -19,6 +19,9 @@ internal static class VersionCheck
     /// </summary>
     private static readonly HashSet<ulong> Heard = new HashSet<ulong>();
 
+    // Counts Forget calls, so a wait begun in a lobby that has since ended can tell.
+    private static int Lobby;
+
     // When set, this is given out instead of the plugin's own version.
     internal static string Override;
 
@@ -68,9 +71,10 @@ internal static class VersionCheck
 
     private static IEnumerator WaitFor(ulong client)
     {
+        int lobby = Lobby;
         // A version that arrives after 6 s still gets reported as an old build first.
         yield return new WaitForSeconds(6f);
-        if (Heard.Contains(client)) yield break;
+        if (Heard.Contains(client) || lobby != Lobby) yield break;
         string who = NameOf(client);
         Plugin.Log.LogWarning("Version check: " + who + " (client " + client + ") sent no version: they have a Hung to Dry older than 1.12.0. Everyone in the lobby needs the same version.");
         Tip(who + " has an older Hung to Dry (before 1.12.0). Everyone in the lobby needs the same version.");
@@ -115,7 +119,7 @@ internal static class VersionCheck
 
     // =====================================================================
 
-    internal static void Forget() => Heard.Clear();
+    internal static void Forget() { Heard.Clear(); Lobby++; }
 
     private static string NameOf(ulong client)
     {

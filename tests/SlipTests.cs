@@ -85,6 +85,22 @@ namespace SpiderCocoon.Tests
         }
 
         [Fact]
+        public void WaitFromALobbyTheHostLeftSaysNothing()
+        {
+            Round.AddPlayer(1, Round.Indoors + new Vector3(2f, 0f, 0f));
+            Round.Net.CustomMessagingManager.Receive(ConfigSync.RequestName, 1, new byte[] { 1 });
+            using (FastBufferWriter w = new FastBufferWriter(64, Allocator.Temp))
+            {
+                w.WriteValueSafe(VersionCheck.Mine(), false);
+                Round.Net.CustomMessagingManager.Receive(VersionCheck.Name, 1, w.ToArray());
+            }
+            Engine.Run(1f);
+            Round.Net.Shutdown();
+            Engine.Run(7f);
+            Assert.False(Logged("sent no version"));
+        }
+
+        [Fact]
         public void WebPullPeaksAtItsMultipleOfTheStart()
         {
             PlayerControllerB player = Round.LocalPlayer;
