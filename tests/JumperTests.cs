@@ -89,9 +89,6 @@ namespace SpiderCocoon.Tests
             SandSpiderAI s = LandWithOneJumper();
             Vector3 at = s.meshContainer.position;
             DoublewingAI bird = Round.SpawnManticoil(new Vector3(at.x + 6f, 0f, at.z + 5f));
-            // Flying low: the spider's sight line ends at the bird, which on the ground lies in the ground's face.
-            bird.agent.enabled = false;
-            bird.transform.position += Vector3.up * 0.5f;
             Engine.Run(12f, 0.05f);
             Assert.True(Logged("Jumping spider: spots a manticoil, hunts it."));
             Assert.True(bird.isEnemyDead);
@@ -101,7 +98,7 @@ namespace SpiderCocoon.Tests
             Assert.InRange(Hunger(start) - Hunger(end), 43f, 47f);
 
             StandBy(s, 15f, false);
-            Round.SpawnManticoil(new Vector3(at.x - 6f, 0f, at.z + 5f)).transform.position += Vector3.up * 0.5f;
+            Round.SpawnManticoil(new Vector3(at.x - 6f, 0f, at.z + 5f));
             Engine.Run(8f, 0.05f);
             Assert.False(Logged("gets curious"));
             Assert.Single(Log, l => l.Contains("spots a manticoil"));

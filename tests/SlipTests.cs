@@ -2,7 +2,6 @@ using GameNetcodeStuff;
 using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
-using UnityEngine.InputSystem;
 using UnityEngine.StandIn;
 using Xunit;
 
@@ -48,40 +47,6 @@ namespace SpiderCocoon.Tests
             Round.Net.CustomMessagingManager.Receive(ConfigSync.RequestName, 1, new byte[] { 1 });
             Engine.Run(7f);
             Assert.True(Logged("(client 1) sent no version"));
-        }
-
-        [Fact]
-        public void BurrowSpotBeamIsFortyCentimetresWideAndRises150MetresFromThePad()
-        {
-            Plugin.EnableDebugSpawn.Value = true;
-            Round.MovePlayer(Round.LocalPlayer, Round.Outdoors + new Vector3(0f, 0f, 40f));
-            Keyboard.current.Press(Key.Numpad8);
-            Engine.Frame();
-            Keyboard.current.ReleaseAll();
-            Engine.Frame();
-            Bounds b = default;
-            foreach (MeshRenderer r in Object.FindObjectsOfType<MeshRenderer>())
-                if (r.transform.parent != null && r.transform.parent.name == "HungToDry_BurrowSpot_1") b = r.bounds;
-            // The spot is removed again before the checks, so other tests find none left over.
-            Keyboard.current.Press(Key.NumpadMinus);
-            Engine.Frame();
-            Keyboard.current.ReleaseAll();
-            Assert.Equal(0.4f, b.size.x, 2);
-            Assert.Equal(150f, b.size.y, 1);
-            Assert.Equal(0.03f, b.min.y, 2);
-        }
-
-        [Fact]
-        public void JumperCatchesAManticoilOnTheGround()
-        {
-            Plugin.JumpingSpiders.Value = 1;
-            Plugin.TrapdoorEnabled.Value = false;
-            Round.LoadLevel();
-            Engine.Run(1f, 0.05f);
-            Vector3 at = System.Array.Find(Object.FindObjectsOfType<SandSpiderAI>(), Jumper.Is).meshContainer.position;
-            DoublewingAI bird = Round.SpawnManticoil(new Vector3(at.x + 6f, 0f, at.z + 5f));
-            Engine.Run(12f, 0.05f);
-            Assert.True(bird.isEnemyDead);
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using BepInEx;
 using GameNetcodeStuff;
@@ -170,6 +171,11 @@ namespace SpiderCocoon.Tests
             Assert.Contains("ProvingGround;40.00;0.00;40.00", File.ReadAllLines(file));
             Assert.Contains(Round.Hud.TipsShown, t => t.Body.StartsWith("Burrow spot ") && t.Body.EndsWith(" marked on this moon."));
             Assert.Equal(new Vector3(40f, 0.03f, 40f), Marker().transform.position);
+            // the beam: 0.4 m wide, 150 m tall, rising from the pad
+            Bounds beam = Object.FindObjectsOfType<MeshRenderer>().First(r => r.transform.parent == Marker().transform).bounds;
+            Assert.Equal(0.4f, beam.size.x, 2);
+            Assert.Equal(150f, beam.size.y, 1);
+            Assert.Equal(0.03f, beam.min.y, 2);
 
             Round.MovePlayer(Round.LocalPlayer, Round.Outdoors + new Vector3(3f, 0f, 41f));
             Press(Key.NumpadMinus);
