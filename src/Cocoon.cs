@@ -1590,6 +1590,8 @@ namespace SpiderCocoon
             {
                 EnsureCorpseGrabbable(state);
             }
+            // The state has left Active, so RemoveDeadVictims never brings a buried body up here.
+            SurfaceIfBuried(state, victim.deadBody);
 
             if (!victim.isPlayerDead)
             {
@@ -2888,6 +2890,8 @@ namespace SpiderCocoon
                     {
                         DiscardStandIn(s, s.StandIn);
                         discarded = true;
+                        // The fresh body is left as the death made it, save that a buried one comes up.
+                        SurfaceIfBuried(s, s.Player.deadBody);
                     }
                 }
                 catch (Exception e)

@@ -268,6 +268,35 @@ namespace SpiderCocoon.Tests
             });
         }
 
+        // ---- issue 18 --------------------------------------------------------------------------
+
+        // Whoever dies buried is brought up at the dig spot, on their own game and on the others.
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void BuriedVictimWhoDiesLiesAtTheSurfaceByTheDigSpot(bool own)
+        {
+            Plugin.DeadStayHanging.Value = false;
+            Plugin.HangSeconds.Value = 3f;
+            PlayerControllerB victim = Me;
+            if (own)
+                Gripped();
+            else
+                victim = TeammateBuried(out _);
+            Assert.True(RunUntil(() => Logged("its victim is buried"), 15f));
+            CocoonState st = Cocoon.ActiveStates[(int)victim.playerClientId];
+            if (!own)
+            {
+                // Their death as their own game sends it, from 1.32 m under the cocoon's hip.
+                Round.MovePlayer(victim, st.StandIn.bodyParts[5].transform.position - Vector3.up * 1.32f);
+                victim.KillPlayer(Vector3.zero, true, CauseOfDeath.Suffocation);
+            }
+            Assert.True(RunUntil(() => victim.isPlayerDead, 5f));
+            Engine.Run(1f, 0.05f);
+            // Laid on the ground there: the hip about 1 m up, not 2 m down.
+            Assert.True(Vector3.Distance(victim.deadBody.bodyParts[5].transform.position, st.DigSpot + Vector3.up) < 0.5f);
+        }
+
         // ---- issue 5: the files shipped next to the plug-in --------------------------------------
 
         private static readonly string Dir = Path.GetDirectoryName(typeof(Plugin).Assembly.Location);
