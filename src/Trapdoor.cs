@@ -1424,7 +1424,9 @@ namespace SpiderCocoon
             {
                 TD td = kv.Value;
                 SandSpiderAI s = td.Spider;
-                if (s != null && !s.isEnemyDead)
+                // Despawned with the round, it is only destroyed at the end of the frame; kept, its
+                // LateUpdate would build the burrow again.
+                if (s != null && !s.isEnemyDead && s.IsSpawned)
                     continue;
                 if (s != null)
                     SetHidden(s, td.Hidden, false);

@@ -297,6 +297,16 @@ namespace SpiderCocoon.Tests
             Assert.True(Vector3.Distance(victim.deadBody.bodyParts[5].transform.position, st.DigSpot + Vector3.up) < 0.5f);
         }
 
+        [Fact]
+        public void RoundEndLeavesNoBurrowOrTrapdoorState()
+        {
+            DugIn();
+            Round.EndRound();
+            Engine.Frame(0.05f);
+            Assert.Empty(Trapdoor.AllStates());
+            Assert.DoesNotContain(UnityEngine.Object.FindObjectsOfType<Transform>(), t => t.name == "HungToDry_TrapdoorBurrow");
+        }
+
         // ---- issue 5: the files shipped next to the plug-in --------------------------------------
 
         private static readonly string Dir = Path.GetDirectoryName(typeof(Plugin).Assembly.Location);
