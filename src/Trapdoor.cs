@@ -669,10 +669,12 @@ namespace SpiderCocoon
             bool lost = Time.time - td.Since > 1.5f && !TrapdoorGrip.Gripping(s);
             if (!lost && Time.time - td.Since <= 25f)
                 return;
+            Plugin.Log.LogInfo("Trapdoor spider: the grip on player " + td.Victim + " " + (lost ? "is gone" : "lasted too long") + "; it sinks back.");
             if (!lost && td.Victim >= 0)
                 TrapdoorGrip.Send(s.NetworkObjectId, td.Victim, 0f, TrapdoorGrip.Abort);
-            Plugin.Log.LogInfo("Trapdoor spider: the grip on player " + td.Victim + " " + (lost ? "is gone" : "lasted too long") + "; it sinks back.");
-            SinkBack(td, td.Victim, Grace);
+            // On the host the abort's echo has already sunk it through GripEnded, with the victim's cool-down.
+            if (td.M == Mode.Grip)
+                SinkBack(td, td.Victim, Grace);
         }
 
         private static void SinkBack(TD td, int victim, float cool)

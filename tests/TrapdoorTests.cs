@@ -307,6 +307,18 @@ namespace SpiderCocoon.Tests
             Assert.DoesNotContain(UnityEngine.Object.FindObjectsOfType<Transform>(), t => t.name == "HungToDry_TrapdoorBurrow");
         }
 
+        // A teammate's game that never answers: the host's grip times out after 25 s.
+        [Fact]
+        public void GripThatLastsTooLongNamesItsVictimAndKeepsTheirCoolDown()
+        {
+            SandSpiderAI spider = DugIn();
+            Round.AddPlayer(1, Home(spider) + new Vector3(2.5f, 0f, 0f));
+            Assert.True(RunUntil(() => Logged("the grip on player 1 lasted too long"), 27f));
+            // Dug in again and past the grace, but the let-go's 6 s keep the teammate off its lines.
+            Engine.Run(5.5f, 0.05f);
+            Assert.False(TrapdoorGrip.Gripping(spider));
+        }
+
         // ---- issue 5: the files shipped next to the plug-in --------------------------------------
 
         private static readonly string Dir = Path.GetDirectoryName(typeof(Plugin).Assembly.Location);
