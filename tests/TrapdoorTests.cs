@@ -33,11 +33,11 @@ namespace SpiderCocoon.Tests
 
         private static Vector3 Home(SandSpiderAI s) => Trapdoor.Get(s, false).Home;
 
-        // The spider's burrow: the newest one at its home (an earlier round may have left one there).
+        // The spider's burrow: the one at its home.
         private static Transform Burrow(SandSpiderAI s, string part = null)
         {
             Transform root = UnityEngine.Object.FindObjectsOfType<Transform>()
-                .Last(t => t.name == "HungToDry_TrapdoorBurrow" && Vector3.Distance(t.position, Home(s)) < 0.5f);
+                .Single(t => t.name == "HungToDry_TrapdoorBurrow" && Vector3.Distance(t.position, Home(s)) < 0.5f);
             return part == null ? root : root.GetComponentsInChildren<Transform>().First(t => t.name == part);
         }
 
