@@ -142,10 +142,9 @@ namespace SpiderCocoon.Tests
         public void WebPullReelsAnEscapingPlayerInAndSnapsPastWebBreakMeters()
         {
             SandSpiderAI spider = WebShot();
-            Engine.Run(0.4f, 0.05f);
-            Player.externalForces = Vector3.zero;
-            Engine.Frame();
-            Assert.True(Player.externalForces.x < 0f, "pull " + Player.externalForces);
+            float x = Player.transform.position.x;
+            Engine.Run(0.8f, 0.05f);
+            Assert.True(Player.transform.position.x < x - 1f, "at " + Player.transform.position);
             Round.MovePlayer(Player, spider.transform.position + new Vector3(Plugin.WebBreakMeters.Value + 0.5f, 0f, 0f));
             Assert.True(RunUntil(() => Logged("Spider web: the line snapped"), 0.5f));
             Assert.Equal(2, spider.currentBehaviourStateIndex);
@@ -155,9 +154,8 @@ namespace SpiderCocoon.Tests
         [Fact]
         public void StalkGrabNotFoughtWrapsThePlayer()
         {
-            SandSpiderAI spider = WebShot();
-            Round.MovePlayer(Player, spider.transform.position + new Vector3(2f, 0f, 0f));
-            Assert.True(RunUntil(() => Logged("Stalker grab: the spider has hold of player 0"), 0.5f));
+            WebShot();
+            Assert.True(RunUntil(() => Logged("Stalker grab: the spider has hold of player 0"), 3f));
             Assert.True(RunUntil(() => Logged("the spider wraps them"), 5f));
             Assert.True(RunUntil(() => Cocoon.IsCocooned(Player), 3f));
         }

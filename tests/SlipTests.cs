@@ -61,7 +61,8 @@ namespace SpiderCocoon.Tests
             Engine.Frame();
             float start = player.externalForces.magnitude;
             Engine.Run(4.6f);
-            player.externalForces = Vector3.zero;
+            // The pull has reeled them in by now; the peak is read from where it began.
+            Round.MovePlayer(player, Round.Indoors);
             Engine.Frame();
             float peak = player.externalForces.magnitude;
             Assert.True(start > 0f);

@@ -1,5 +1,6 @@
 // Stand-in for the game's PlayerControllerB (Assembly-CSharp, namespace GameNetcodeStuff): a
-// player. Plain behaviour only: DamagePlayer lowers health and kills at 0; KillPlayer marks the
+// player. Plain behaviour only: each frame the owner moves a living, controlled player by
+// externalForces and clears them; DamagePlayer lowers health and kills at 0; KillPlayer marks the
 // player dead with its cause, no longer controlled, drops what they hold and leaves a
 // DeadBodyInfo (SpawnDeadBody); TeleportPlayer moves them; JumpToFearLevel, ChangeAudioListenerToObject
 // and ShowNameBillboard remember what they were asked (fearLevel, audioListenerObject,
@@ -76,6 +77,17 @@ namespace GameNetcodeStuff
             if (thisPlayerBody == null)
             {
                 thisPlayerBody = transform;
+            }
+        }
+
+        // As in the game, the owner's movement each frame moves a living, controlled player by its
+        // external forces (a velocity, as the web pull adds it each frame) and then clears them.
+        private void Update()
+        {
+            if (IsOwner && isPlayerControlled && !isPlayerDead && thisController != null)
+            {
+                thisController.Move(externalForces * Time.deltaTime);
+                externalForces = Vector3.zero;
             }
         }
 
