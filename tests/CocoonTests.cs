@@ -186,7 +186,6 @@ namespace SpiderCocoon.Tests
         public void VictimWatchesTheCocoonAndOrbitsItWithTheMouse()
         {
             Plugin.VenomSeconds.Value = 0f;
-            Cursor.lockState = CursorLockMode.Locked;
             SandSpiderAI spider = SpiderAt(1f);
             Bite(spider);
             Engine.Run(1f, 0.05f);
@@ -201,7 +200,6 @@ namespace SpiderCocoon.Tests
             before.y = 0f;
             after.y = 0f;
             Assert.InRange(Vector3.Angle(before, after), 80f, 100f);
-            Cursor.lockState = CursorLockMode.None;
         }
 
         [Fact]

@@ -147,6 +147,8 @@ public partial class StandInRound
         MovePlayer(LocalPlayer, Indoors);
         spawnSpots[0] = Indoors;
         LocalPlayer.isPlayerControlled = true;
+        // The game keeps the cursor locked while the local player plays.
+        Cursor.lockState = CursorLockMode.Locked;
     }
 
     // ---- players ----------------------------------------------------------------------------------
