@@ -92,6 +92,8 @@ namespace SpiderCocoon.Tests
             Assert.True(Logged("Player 0's cocoon was cut open: the body is freed."));
             Assert.False(Cocoon.Dormants.ContainsKey(0) || Cocoon.ActiveStates.ContainsKey(0));
             Assert.True(cocoon != null);
+            Assert.Null(cocoon.attachedTo);
+            Assert.NotNull(cocoon.grabBodyObject);
         }
 
         [Fact]

@@ -2,7 +2,8 @@
 // player. Plain behaviour only: each frame the owner moves a living, controlled player by
 // externalForces and clears them; DamagePlayer lowers health and kills at 0; KillPlayer marks the
 // player dead with its cause, no longer controlled, drops what they hold and leaves a
-// DeadBodyInfo (SpawnDeadBody); TeleportPlayer moves them; JumpToFearLevel, ChangeAudioListenerToObject
+// DeadBodyInfo (SpawnDeadBody) and, on the host, its RagdollGrabbableObject; TeleportPlayer moves
+// them; JumpToFearLevel, ChangeAudioListenerToObject
 // and ShowNameBillboard remember what they were asked (fearLevel, audioListenerObject,
 // nameBillboardShownAt) for a host to read.
 using System.Collections.Generic;
@@ -135,6 +136,15 @@ namespace GameNetcodeStuff
             if (spawnBody)
             {
                 SpawnDeadBody((int)playerClientId, bodyVelocity, (int)causeOfDeath, this, deathAnimation);
+                // As in the game, the host spawns the body's grab object with the death (not with
+                // every body); it finds its body by bodyID.
+                StartOfRound sr = StartOfRound.Instance;
+                if (IsServer && sr != null && sr.ragdollGrabbableObjectPrefab != null)
+                {
+                    GameObject grab = Instantiate(sr.ragdollGrabbableObjectPrefab, transform.position, Quaternion.identity, sr.propsContainer);
+                    grab.GetComponent<RagdollGrabbableObject>().bodyID = (int)playerClientId;
+                    grab.GetComponent<NetworkObject>().Spawn(false);
+                }
             }
             StartOfRound round = StartOfRound.Instance;
             if (round != null)
@@ -188,17 +198,6 @@ namespace GameNetcodeStuff
                 if (part != null)
                 {
                     part.velocity = bodyVelocity;
-                }
-            }
-            if (body.grabBodyObject == null && round != null && round.ragdollGrabbableObjectPrefab != null)
-            {
-                GameObject grab = Instantiate(round.ragdollGrabbableObjectPrefab, at.position, Quaternion.identity, parent);
-                RagdollGrabbableObject item = grab.GetComponent<RagdollGrabbableObject>();
-                if (item != null)
-                {
-                    item.bodyID = playerId;
-                    item.ragdoll = body;
-                    body.grabBodyObject = item;
                 }
             }
             deadPlayerController.deadBody = body;
