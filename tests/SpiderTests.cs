@@ -34,6 +34,11 @@ namespace SpiderCocoon.Tests
             spider.SwitchToBehaviourState(2);
             Engine.Run(2.5f, 0.05f);
             Assert.True(spider.agent.speed > 6.5f, "boosted speed " + spider.agent.speed);
+            // Running at the player, the body keeps up with the boosted agent.
+            spider.SetMovingTowardsTargetPlayer(player);
+            Engine.Run(0.8f, 0.05f);
+            Assert.True(Vector3.Distance(spider.meshContainer.position, spider.transform.position) < 0.5f, "body behind");
+            spider.SetDestinationToPosition(spider.transform.position);
             // Behind the corridor's two walls.
             Round.MovePlayer(player, new Vector3(-26f, 0f, 7f));
             Engine.Run(1.5f, 0.05f);
@@ -56,8 +61,10 @@ namespace SpiderCocoon.Tests
             Engine.Run(0.2f, 0.05f);
             Assert.Equal(0, spider.lastTripTrapID);
             Assert.True(spider.agent.speed > 8.5f, "rush speed " + spider.agent.speed);
-            Engine.Run(4f, 0.05f);
-            Assert.Equal(4.25f, spider.agent.speed, 2);
+            // Sent to the web, the rush ends as the body gets there, before its 4 s are up.
+            spider.SetDestinationToPosition(spider.webTraps[0].centerOfWeb.position);
+            Assert.True(RunUntil(() => spider.agent.speed < 4.3f, 3f), "still rushing");
+            Assert.True(Vector3.Distance(spider.meshContainer.position, spider.webTraps[0].centerOfWeb.position) < 2.5f);
         }
 
         [Fact]

@@ -1,9 +1,10 @@
 // Stand-in for the game's SandSpiderAI (Assembly-CSharp): the spider. Plain behaviour only, each
 // method doing what its name says and no more of the game's own AI (a host's driver calls what the
 // game would decide, e.g. HangBodyFromCeiling when the spider has reached its wall):
-// - Update: per-frame speeds (agent and spiderSpeed, 0 while stunned), timers, the mesh container
-//   eases toward meshContainerTarget (the spider's own position on the owner, the synced position
-//   elsewhere) at spiderSpeed; the owner syncs the mesh position every 0.1 s.
+// - Update: per-frame speeds (agent and spiderSpeed, 0 while stunned), timers, meshContainerTarget
+//   (the spider's own position on the owner, the synced position elsewhere); the owner syncs the
+//   mesh position every 0.1 s. LateUpdate: the mesh container eases toward meshContainerTarget at
+//   spiderSpeed, then turns and the legs step.
 // - OnCollideWithPlayer: the bite (90 damage, Mauling) once a second, then HitPlayerServerRpc.
 // - GrabBody holds a body at mouthTarget; turnBodyIntoWeb wraps it (spooling for 2 s, then spooled);
 //   CancelSpoolingBody stops the wrap and lets go of the body;
@@ -148,11 +149,6 @@ public class SandSpiderAI : EnemyAI
         {
             meshContainerTarget = meshContainerServerPosition;
         }
-        meshContainerPosition = Vector3.MoveTowards(meshContainerPosition, meshContainerTarget, spiderSpeed * Time.deltaTime);
-        if (meshContainer != null)
-        {
-            meshContainer.position = meshContainerPosition;
-        }
     }
 
     private void LateUpdate()
@@ -161,6 +157,10 @@ public class SandSpiderAI : EnemyAI
         {
             return;
         }
+        // The body steps here, after every Update postfix has scaled spiderSpeed and the LateUpdate
+        // prefixes have set meshContainerTarget.
+        meshContainerPosition = Vector3.MoveTowards(meshContainerPosition, meshContainerTarget, spiderSpeed * Time.deltaTime);
+        meshContainer.position = meshContainerPosition;
         if (!overrideSpiderLookRotation)
         {
             Vector3 move = meshContainerTarget - meshContainerPosition;
