@@ -36,6 +36,12 @@ namespace SpiderCocoon.Tests
             Engine.Run(2.5f, 0.05f);
             Assert.InRange(Shown(spider), 0.19f, 0.21f);
             Assert.Equal(1, SpiderFadePatch.HiddenState(spider));
+            // WaitingDissolve (on by default) fades it with the Barber's dissolve shader; off, smoothly.
+            Assert.Equal("Shader Graphs/BarberDissolve", spider.spiderNormalMesh.sharedMaterial.shader.name);
+            Plugin.WaitingDissolve.Value = false;
+            Engine.Frame(0.05f);
+            Assert.Equal("HDRP/Lit", spider.spiderNormalMesh.sharedMaterial.shader.name);
+            Assert.InRange(Shown(spider), 0.19f, 0.21f);
         }
 
         [Fact]

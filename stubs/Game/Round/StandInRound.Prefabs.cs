@@ -94,6 +94,7 @@ public partial class StandInRound
         TulipSnakeType = EnemyKind<FlowerSnakeEnemy>("Tulip Snake", "FlowerSnakeEnemy", 4f, false).enemyType;
         CentipedeType = EnemyKind<CentipedeAI>("Centipede", "Centipede", 3f, true).enemyType;
         CrawlerType = EnemyKind<CrawlerAI>("Crawler", "Crawler", 6f, false).enemyType;
+        MakeBarber();
 
         MakeLevelAsset();
     }
@@ -237,6 +238,15 @@ public partial class StandInRound
         d.bodyAnimator = d.creatureAnimator;
         d.flappingAudio = Child("FlappingAudio", d.transform, Vector3.zero, EnemiesLayer).AddComponent<AudioSource>();
         return d.enemyType;
+    }
+
+    // The Barber: loaded though it never spawns here; its model's material has the dissolve shader
+    // that the spider's waiting fade borrows.
+    private static void MakeBarber()
+    {
+        EnemyAI b = EnemyKind<EnemyAI>("Barber", "Barber", 3f, false);
+        GameObject model = Child("BarberMesh", b.transform.Find("AnimContainer"), Vector3.zero, EnemiesLayer);
+        model.AddComponent<SkinnedMeshRenderer>().sharedMaterial = NamedMaterial("BarberBody", Shader.Find("Shader Graphs/BarberDissolve"));
     }
 
     // ---- the spider's web and rope ----------------------------------------------------------------
