@@ -112,6 +112,18 @@ namespace SpiderCocoon.Tests
         }
 
         [Fact]
+        public void PlayerInsideOnlyAShortStrandsCapsuleIsCaught()
+        {
+            SandSpiderAI spider = Spider(Round.Indoors + new Vector3(0f, 0f, 5f));
+            Vector3 top = Round.Indoors + new Vector3(4f, 4.95f, 0f);
+            // 2.6 m down, ending above the player's head; the capsule reaches 4 m down the strand.
+            spider.SpawnWebTrapServerRpc(top, top + new Vector3(0.5f, -2.6f, 0f));
+            Round.MovePlayer(Round.LocalPlayer, Ground(top) + new Vector3(0.6f, 0f, 0f));
+            Engine.Run(0.2f, 0.05f);
+            Assert.Equal(0, spider.lastTripTrapID);
+        }
+
+        [Fact]
         public void FootstepRangeShortensTheSpidersSteps()
         {
             Plugin.SpiderFootstepRange.Value = 0.5f;

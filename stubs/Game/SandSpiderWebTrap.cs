@@ -2,8 +2,8 @@
 // inside it (OnTriggerStay) is slowed (isMovementHindered, hinderedMultiplier), becomes
 // currentTrappedPlayer, the web's sound loops, and the spider hears of it (PlayerTripWebServerRpc).
 // PlayerLeaveWeb undoes the slow-down. Update stands in for the physics trigger messages: it calls
-// OnTriggerStay while the local player's controller overlaps the web's collider, and lets the player
-// go when they no longer overlap or are dead.
+// OnTriggerStay while the local player's controller overlaps any of the web's colliders, and lets the
+// player go when they no longer overlap or are dead.
 using GameNetcodeStuff;
 using UnityEngine;
 
@@ -31,9 +31,12 @@ public class SandSpiderWebTrap : MonoBehaviour
         {
             return;
         }
-        Collider web = GetComponent<Collider>();
         Collider body = local.thisController != null ? (Collider)local.thisController : local.playerCollider;
-        bool overlapping = web != null && web.enabled && body != null && web.bounds.Intersects(body.bounds);
+        bool overlapping = false;
+        foreach (Collider web in gameObject.GetComponents<Collider>())
+        {
+            overlapping |= web.enabled && body != null && web.bounds.Intersects(body.bounds);
+        }
         if (overlapping && !local.isPlayerDead)
         {
             OnTriggerStay(body);
