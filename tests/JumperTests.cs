@@ -117,6 +117,10 @@ namespace SpiderCocoon.Tests
             Assert.False(Logged("waits up a tree"));
             Assert.True(s.meshContainer.position.y < 1f);
             PlayerControllerB me = StandBy(s, 10f, false);
+            Assert.True(RunUntil(() => Logged("Jumping spider: rears up"), 16f));
+            // Reared up, its front legs are lifted above its back legs (7: front left, 4: back left).
+            Engine.Run(0.3f, 0.05f);
+            Assert.True(s.legTargets[7].position.y - s.legTargets[4].position.y > 0.3f);
             Engine.Run(16f, 0.05f);
             Assert.True(Logged("Jumping spider: bites Player #0 for 25."));
             Assert.Equal(75, me.health);

@@ -153,7 +153,9 @@ public partial class StandInRound
         s.mouthTarget = mouth.transform;
 
         // Eight legs: a default spot on the body for each foot (moves with the body) and the IK
-        // target the foot is drawn at.
+        // target the foot is drawn at, named by its pair and side as the plug-in's leg poses read
+        // them (clockwise from the front right, +x being the spider's right).
+        string[] legNames = { "FrontRight", "SecondRight", "SideRight", "BackRight", "BackLeft", "SideLeft", "SecondLeft", "FrontLeft" };
         GameObject defaults = Child("LegDefaultPositions", mesh.transform, Vector3.zero, EnemiesLayer);
         GameObject targets = Child("LegTargets", root, Vector3.zero, EnemiesLayer);
         s.legDefaultPositions = new Transform[8];
@@ -164,7 +166,7 @@ public partial class StandInRound
             float a = (i * 45f + 22.5f) * Mathf.Deg2Rad;
             Vector3 foot = new Vector3(Mathf.Sin(a) * 1.3f, 0f, Mathf.Cos(a) * 1.3f);
             s.legDefaultPositions[i] = Child("LegDefault" + i, defaults.transform, foot, EnemiesLayer).transform;
-            s.legTargets[i] = Child("LegTarget" + i, targets.transform, foot, EnemiesLayer).transform;
+            s.legTargets[i] = Child(legNames[i], targets.transform, foot, EnemiesLayer).transform;
             s.legPositions[i] = foot;
         }
 
