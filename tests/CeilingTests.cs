@@ -197,7 +197,7 @@ namespace SpiderCocoon.Tests
             SandSpiderAI spider = Round.SpawnSpider(Round.Outdoors);
             Assert.True(RunUntil(() => Logged("Ceiling spider: in place, waiting"), 30f));
             Assert.True(Logged("Tree spider: heading to a tree"));
-            Assert.True(spider.meshContainer.position.y > 5f);
+            Assert.InRange(spider.meshContainer.position.y, 5f, StandInRound.TreeHeight);
             return spider;
         }
 

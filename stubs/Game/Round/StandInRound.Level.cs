@@ -46,7 +46,8 @@ public partial class StandInRound
     };
 
     public const float CeilingHeight = 5f;
-    public const float TreeHeight = 14f;
+    // The trunks rise above a tree spider's default climb (the plug-in's TreeHeight, 16 m).
+    public const float TreeHeight = 20f;
 
     public static SelectableLevel Level;
     public List<GameObject> InsideNodes = new List<GameObject>();
