@@ -155,7 +155,7 @@ public partial class StandInRound
         // Eight legs: a default spot on the body for each foot (moves with the body) and the IK
         // target the foot is drawn at, named by its pair and side as the plug-in's leg poses read
         // them (clockwise from the front right, +x being the spider's right).
-        string[] legNames = { "FrontRight", "SecondRight", "SideRight", "BackRight", "BackLeft", "SideLeft", "SecondLeft", "FrontLeft" };
+        string[] legNames = { "FrontRight", "TallRight", "SecondRight", "BackRight", "BackLeft", "SecondLeft", "TallLeft", "FrontLeft" };
         GameObject defaults = Child("LegDefaultPositions", mesh.transform, Vector3.zero, EnemiesLayer);
         GameObject targets = Child("LegTargets", root, Vector3.zero, EnemiesLayer);
         s.legDefaultPositions = new Transform[8];
