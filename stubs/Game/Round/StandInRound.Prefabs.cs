@@ -94,6 +94,7 @@ public partial class StandInRound
         TulipSnakeType = EnemyKind<FlowerSnakeEnemy>("Tulip Snake", "FlowerSnakeEnemy", 4f, false).enemyType;
         CentipedeType = EnemyKind<CentipedeAI>("Centipede", "Centipede", 3f, true).enemyType;
         CrawlerType = EnemyKind<CrawlerAI>("Crawler", "Crawler", 6f, false).enemyType;
+        MakeBarber();
 
         MakeLevelAsset();
     }
@@ -152,7 +153,9 @@ public partial class StandInRound
         s.mouthTarget = mouth.transform;
 
         // Eight legs: a default spot on the body for each foot (moves with the body) and the IK
-        // target the foot is drawn at.
+        // target the foot is drawn at, named by its pair and side as the plug-in's leg poses read
+        // them (clockwise from the front right, +x being the spider's right).
+        string[] legNames = { "FrontRight", "TallRight", "SecondRight", "BackRight", "BackLeft", "SecondLeft", "TallLeft", "FrontLeft" };
         GameObject defaults = Child("LegDefaultPositions", mesh.transform, Vector3.zero, EnemiesLayer);
         GameObject targets = Child("LegTargets", root, Vector3.zero, EnemiesLayer);
         s.legDefaultPositions = new Transform[8];
@@ -163,7 +166,7 @@ public partial class StandInRound
             float a = (i * 45f + 22.5f) * Mathf.Deg2Rad;
             Vector3 foot = new Vector3(Mathf.Sin(a) * 1.3f, 0f, Mathf.Cos(a) * 1.3f);
             s.legDefaultPositions[i] = Child("LegDefault" + i, defaults.transform, foot, EnemiesLayer).transform;
-            s.legTargets[i] = Child("LegTarget" + i, targets.transform, foot, EnemiesLayer).transform;
+            s.legTargets[i] = Child(legNames[i], targets.transform, foot, EnemiesLayer).transform;
             s.legPositions[i] = foot;
         }
 
@@ -237,6 +240,15 @@ public partial class StandInRound
         d.bodyAnimator = d.creatureAnimator;
         d.flappingAudio = Child("FlappingAudio", d.transform, Vector3.zero, EnemiesLayer).AddComponent<AudioSource>();
         return d.enemyType;
+    }
+
+    // The Barber: loaded though it never spawns here; its model's material has the dissolve shader
+    // that the spider's waiting fade borrows.
+    private static void MakeBarber()
+    {
+        EnemyAI b = EnemyKind<EnemyAI>("Barber", "Barber", 3f, false);
+        GameObject model = Child("BarberMesh", b.transform.Find("AnimContainer"), Vector3.zero, EnemiesLayer);
+        model.AddComponent<SkinnedMeshRenderer>().sharedMaterial = NamedMaterial("BarberBody", Shader.Find("Shader Graphs/BarberDissolve"));
     }
 
     // ---- the spider's web and rope ----------------------------------------------------------------
