@@ -133,20 +133,19 @@ namespace GameNetcodeStuff
                 Vector3 at = transform.position;
                 DropAllHeldItemsAndSync(at, at, Vector3.zero, at, Vector3.zero);
             }
+            StartOfRound round = StartOfRound.Instance;
             if (spawnBody)
             {
                 SpawnDeadBody((int)playerClientId, bodyVelocity, (int)causeOfDeath, this, deathAnimation);
                 // As in the game, the host spawns the body's grab object with the death (not with
                 // every body); it finds its body by bodyID.
-                StartOfRound sr = StartOfRound.Instance;
-                if (IsServer && sr != null && sr.ragdollGrabbableObjectPrefab != null)
+                if (IsServer && round != null && round.ragdollGrabbableObjectPrefab != null)
                 {
-                    GameObject grab = Instantiate(sr.ragdollGrabbableObjectPrefab, transform.position, Quaternion.identity, sr.propsContainer);
+                    GameObject grab = Instantiate(round.ragdollGrabbableObjectPrefab, transform.position, Quaternion.identity, round.propsContainer);
                     grab.GetComponent<RagdollGrabbableObject>().bodyID = (int)playerClientId;
                     grab.GetComponent<NetworkObject>().Spawn(false);
                 }
             }
-            StartOfRound round = StartOfRound.Instance;
             if (round != null)
             {
                 round.UpdatePlayersDead();
