@@ -189,6 +189,20 @@ internal static class CocoonNet
         }
     }
 
+    /// <summary>
+    /// On the host: hands a client's message on to everyone as it came. The host's own copy
+    /// comes back from id 0 and is applied then.
+    /// </summary>
+    internal static void Relay(string name, FastBufferReader reader)
+    {
+        byte[] data = reader.ToArray();
+        using (FastBufferWriter writer = new FastBufferWriter(data.Length, Allocator.Temp))
+        {
+            foreach (byte b in data) writer.WriteByteSafe(b);
+            NetworkManager.Singleton.CustomMessagingManager.SendNamedMessageToAll(name, writer, NetworkDelivery.ReliableSequenced);
+        }
+    }
+
     private static void BroadcastDrop(int victimId, int attackerId)
     {
         NetworkManager nm = NetworkManager.Singleton;

@@ -47,6 +47,8 @@ namespace SpiderCocoon {
                 reader.ReadValueSafe(out float y);
                 reader.ReadValueSafe(out float z);
                 NetworkManager nm = NetworkManager.Singleton;
+                // The host passes a client's position on to everyone, and follows its own copy.
+                if (nm != null && nm.IsServer && sender != NetworkManager.ServerClientId) { CocoonNet.Relay(Name, reader); return; }
                 if (nm == null || nm.SpawnManager == null || !nm.SpawnManager.SpawnedObjects.TryGetValue(spiderId, out NetworkObject obj) || obj == null) return;
                 SandSpiderAI sp = obj.GetComponent<SandSpiderAI>();
                 if (sp == null || sp.IsOwner) return;
@@ -127,9 +129,10 @@ namespace SpiderCocoon {
                     NetworkManager nm = NetworkManager.Singleton;
                     SandSpiderAI sp = st.Spider;
                     if (nm == null || !nm.IsListening || nm.CustomMessagingManager == null || sp == null || sp.NetworkObject == null || !sp.NetworkObject.IsSpawned || !st.Hung) yield break;
-                    // With fewer than two connected clients nothing is sent, but the loop keeps
-                    // going so sending starts once someone joins.
-                    if (nm.ConnectedClientsIds.Count >= 2) {
+                    // On the host, with fewer than two connected clients nothing is sent, but the
+                    // loop keeps going so sending starts once someone joins. A client always has
+                    // the host to send to.
+                    if (!nm.IsServer || nm.ConnectedClientsIds.Count >= 2) {
                         DeadBodyInfo body = st.StandIn != null ? st.StandIn : st.Player != null ? st.Player.deadBody : null;
                         if (body == null || body.attachedTo == null) yield break;
                         Vector3 pos = body.attachedTo.position;
@@ -145,8 +148,9 @@ namespace SpiderCocoon {
                             w.WriteValueSafe(pos.y);
                             w.WriteValueSafe(pos.z);
                             // Sequenced delivery means an older position never overrides a newer
-                            // one.
-                            nm.CustomMessagingManager.SendNamedMessageToAll(Name, w, NetworkDelivery.ReliableSequenced);
+                            // one. A client can only reach the host, which hands it on in OnMessage.
+                            if (nm.IsServer) nm.CustomMessagingManager.SendNamedMessageToAll(Name, w, NetworkDelivery.ReliableSequenced);
+                            else nm.CustomMessagingManager.SendNamedMessage(Name, NetworkManager.ServerClientId, w, NetworkDelivery.ReliableSequenced);
                         }
                         // Logs only the first send.
                         if (sent++ == 0) {

@@ -122,11 +122,12 @@ namespace SpiderCocoon
     {
         internal const string Name = "SpiderCocoon.Depth";
         /// <summary>
-        /// Holds the ids whose last sent value was non-zero. When a value drops to about zero, one
-        /// final zero entry is still sent so that receivers settle back to rest; after that the
-        /// spider is left out.
+        /// Holds the ids whose last sent trapdoor value (ActiveCeiling: ceiling value) was
+        /// non-zero. When a value drops to about zero, one final zero entry is still sent so that
+        /// receivers settle back to rest; after that the spider is left out.
         /// </summary>
         private static readonly HashSet<ulong> Active = new HashSet<ulong>();
+        private static readonly HashSet<ulong> ActiveCeiling = new HashSet<ulong>();
         private static float next;
         private static float nextLog;
 
@@ -139,8 +140,8 @@ namespace SpiderCocoon
                 return;
             }
             next = Time.time + 0.1f;
-            // With one player there is no one to send to.
-            if (manager.ConnectedClientsIds.Count < 2)
+            // A host alone has no one to send to; a client always has the host.
+            if (manager.IsServer && manager.ConnectedClientsIds.Count < 2)
             {
                 return;
             }
@@ -190,9 +191,9 @@ namespace SpiderCocoon
 
                 if (ceiling.Height > 0.001f)
                 {
-                    Active.Add(networkObjectId);
+                    ActiveCeiling.Add(networkObjectId);
                 }
-                else if (!Active.Remove(networkObjectId))
+                else if (!ActiveCeiling.Remove(networkObjectId))
                 {
                     continue;
                 }
@@ -224,13 +225,22 @@ namespace SpiderCocoon
                 float opacity = opacities[i];
                 writer.WriteValueSafe(in opacity);
             }
-            manager.CustomMessagingManager.SendNamedMessageToAll(Name, writer, NetworkDelivery.ReliableSequenced);
+            // A client can only reach the host, which hands it on in OnMessage.
+            if (manager.IsServer) manager.CustomMessagingManager.SendNamedMessageToAll(Name, writer, NetworkDelivery.ReliableSequenced);
+            else manager.CustomMessagingManager.SendNamedMessage(Name, NetworkManager.ServerClientId, writer, NetworkDelivery.ReliableSequenced);
         }
 
         internal static void OnMessage(ulong senderClientId, FastBufferReader reader)
         {
             try
             {
+                NetworkManager manager = NetworkManager.Singleton;
+                // The host passes a client's states on to everyone, and applies its own copy.
+                if (manager != null && manager.IsServer && senderClientId != NetworkManager.ServerClientId)
+                {
+                    CocoonNet.Relay(Name, reader);
+                    return;
+                }
                 reader.ReadValueSafe(out int count);
                 for (int i = 0; i < count; i++)
                 {

@@ -324,14 +324,7 @@ namespace SpiderCocoon.Tests
         [Fact]
         public void RopeEndFollowsTheSpiderOwnersHangPosition()
         {
-            Plugin.VenomSeconds.Value = 0f;
-            PlayerControllerB mate = Round.AddPlayer(1, Round.Indoors + new Vector3(2f, 0f, 0f));
-            SandSpiderAI spider = Round.SpawnSpider(Round.Indoors + new Vector3(3f, 0f, 0f));
-            spider.NetworkObject.ChangeOwnership(1);
-            Engine.Run(1f, 0.05f);
-            spider.HitPlayerServerRpc(1);
-            spider.GrabBodyServerRpc(1);
-            Engine.Run(1f, 0.05f);
+            SandSpiderAI spider = MateInTheMouthOfTheirSpider(out PlayerControllerB mate);
             spider.SpiderHangBodyServerRpc();
             Transform end = mate.deadBody.attachedTo;
             Vector3 there = end.position + new Vector3(0.6f, 0f, 0.3f);
@@ -344,9 +337,39 @@ namespace SpiderCocoon.Tests
                 w.WriteValueSafe(there.z);
                 FromTeammate(HangSync.Name, w.ToArray());
             }
+            // Handed on to client 2 as well.
+            Assert.Contains(Round.Net.CustomMessagingManager.Outbox, m => m.Name == HangSync.Name && m.IsFor(2));
             Engine.Run(1f, 0.05f);
             Assert.True(Vector3.Distance(end.position, there) < 0.01f);
             Assert.True(Logged("Hang position sync: holding the rope end at the spider owner's position (was 0.67 m away"));
+        }
+
+        // Player 1 is bitten and held by the spider that client 1 owns; client 2 is in the lobby too.
+        private SandSpiderAI MateInTheMouthOfTheirSpider(out PlayerControllerB mate)
+        {
+            Plugin.VenomSeconds.Value = 0f;
+            mate = Round.AddPlayer(1, Round.Indoors + new Vector3(2f, 0f, 0f));
+            Round.AddPlayer(2, Round.Indoors + new Vector3(-2f, 0f, 0f));
+            SandSpiderAI spider = Round.SpawnSpider(Round.Indoors + new Vector3(3f, 0f, 0f));
+            spider.NetworkObject.ChangeOwnership(1);
+            Engine.Run(1f, 0.05f);
+            spider.HitPlayerServerRpc(1);
+            spider.GrabBodyServerRpc(1);
+            Engine.Run(1f, 0.05f);
+            return spider;
+        }
+
+        [Fact]
+        public void ClientOwnerSendsTheHangPositionToTheHost()
+        {
+            SandSpiderAI spider = MateInTheMouthOfTheirSpider(out _);
+            OnClient(spider.NetworkObject, () =>
+            {
+                spider.HangBodyFromCeiling();
+                Engine.Run(0.5f, 0.05f);
+                OutboxMessage sent = Round.Net.CustomMessagingManager.TakeOutbox().FindLast(m => m.Name == HangSync.Name);
+                Assert.Equal(new[] { NetworkManager.ServerClientId }, sent.Targets);
+            }, 1);
         }
 
         [Fact]

@@ -268,6 +268,48 @@ namespace SpiderCocoon.Tests
             });
         }
 
+        // A spider that client 1 owns: its depth goes to the host, which hands it on to client 2.
+        [Fact]
+        public void ClientOwnersDepthGoesThroughTheHost()
+        {
+            Round.AddPlayer(1, Round.Indoors + new Vector3(0f, 0f, 5f));
+            Round.AddPlayer(2, Round.Indoors + new Vector3(0f, 0f, 7f));
+            SandSpiderAI spider = DugIn();
+            Engine.Run(0.2f, 0.05f);
+            byte[] depth = Round.Net.CustomMessagingManager.TakeOutbox().FindLast(m => m.Name == DepthSync.Name).Data;
+            ulong id = spider.NetworkObjectId;
+            spider.NetworkObject.ChangeOwnership(1);
+            Trapdoor.Remote.Remove(id);
+            Assert.True(Round.Net.CustomMessagingManager.Receive(DepthSync.Name, 1, depth));
+            Assert.Equal(new ulong[] { 1, 2 }, Round.Net.CustomMessagingManager.TakeOutbox().Single(m => m.Name == DepthSync.Name).Targets);
+            Assert.Equal(Plugin.TrapdoorDepth.Value, Trapdoor.Remote[id].Target, 2);
+
+            OnClient(spider.NetworkObject, () =>
+            {
+                Engine.Run(0.2f, 0.05f);
+                OutboxMessage sent = Round.Net.CustomMessagingManager.TakeOutbox().FindLast(m => m.Name == DepthSync.Name);
+                Assert.Equal(new[] { NetworkManager.ServerClientId }, sent.Targets);
+            }, 1);
+        }
+
+        // A spider that was indoors first has a ceiling state of height 0; that must not send a
+        // zero after its trapdoor depth.
+        [Fact]
+        public void SpiderFromIndoorsKeepsSendingItsDepth()
+        {
+            TrapdoorsOnly();
+            Round.AddPlayer(1, Round.Indoors + new Vector3(0f, 0f, 5f));
+            SandSpiderAI spider = Round.SpawnSpider(Round.Indoors + new Vector3(3f, 0f, 0f));
+            Engine.Run(1f, 0.05f);
+            Assert.NotNull(Ceiling.Get(spider, false));
+            spider.agent.Warp(Round.Outdoors);
+            Assert.True(RunUntil(() => Logged("Trapdoor spider: dug in, waiting under its lid."), 40f));
+            Engine.Run(0.2f, 0.05f);
+            byte[] depth = Round.Net.CustomMessagingManager.TakeOutbox().FindLast(m => m.Name == DepthSync.Name).Data;
+            Round.Net.CustomMessagingManager.Receive(DepthSync.Name, 0, depth);
+            Assert.Equal(Plugin.TrapdoorDepth.Value, Trapdoor.Remote[spider.NetworkObjectId].Target, 2);
+        }
+
         // ---- issue 18 --------------------------------------------------------------------------
 
         // Whoever dies buried is brought up at the dig spot, on their own game and on the others.

@@ -104,15 +104,12 @@ namespace Unity.Netcode
         }
 
         /// <summary>
-        /// The server sends to every connected client (a host is one of them); a client can only
-        /// reach the server, so its "to all" goes to the server.
+        /// The server sends to every connected client (a host is one of them). It reads the
+        /// connected clients, so on a client it throws.
         /// </summary>
         public void SendNamedMessageToAll(string messageName, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
         {
-            ulong[] targets = manager.IsServer
-                ? new List<ulong>(manager.ConnectedClientsIds).ToArray()
-                : new[] { NetworkManager.ServerClientId };
-            Send(messageName, targets, messageStream, networkDelivery);
+            Send(messageName, new List<ulong>(manager.ConnectedClientsIds).ToArray(), messageStream, networkDelivery);
         }
 
         private void Send(string messageName, ulong[] targets, FastBufferWriter messageStream, NetworkDelivery delivery)

@@ -48,10 +48,14 @@ namespace Unity.Netcode
         /// <summary>This peer's client id (the server's is 0).</summary>
         public ulong LocalClientId { get; private set; }
 
-        /// <summary>The connected clients' ids as this peer knows them (a host lists itself first).</summary>
+        /// <summary>The connected clients' ids (a host lists itself first); only a server may read them.</summary>
         public IReadOnlyList<ulong> ConnectedClientsIds
         {
-            get { return connectedClientsIds.AsReadOnly(); }
+            get
+            {
+                if (!IsServer) throw new InvalidOperationException("ConnectedClientsIds should only be accessed on server.");
+                return connectedClientsIds.AsReadOnly();
+            }
         }
 
         /// <summary>Null until the first start; a new one at each start.</summary>

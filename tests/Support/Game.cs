@@ -70,9 +70,9 @@ namespace SpiderCocoon.Tests
 
         /// <summary>
         /// Runs a check on client 1's game: the host's session ends, this process joins as client 1
-        /// with the object entered under its id, and the host's session comes back afterwards.
+        /// with the object entered under its id (and owner), and the host's session comes back afterwards.
         /// </summary>
-        protected void OnClient(Unity.Netcode.NetworkObject spawned, Action check)
+        protected void OnClient(Unity.Netcode.NetworkObject spawned, Action check, ulong owner = 0)
         {
             ulong id = spawned.NetworkObjectId;
             Round.Net.Shutdown();
@@ -80,7 +80,7 @@ namespace SpiderCocoon.Tests
             {
                 Round.Net.StartClient(1);
                 Engine.Frame();
-                spawned.SpawnAs(id);
+                spawned.SpawnAs(id, owner);
                 check();
             }
             finally
