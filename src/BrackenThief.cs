@@ -583,8 +583,9 @@ internal static class BrackenThief {
                 return;
             }
             // A Bracken already carrying a body, or one without a hand grip, cannot take the
-            // cocoon.
+            // cocoon; its claim goes, so another Bracken may.
             if (b.isEnemyDead || b.carryingPlayerBody || b.rightHandGrip == null) {
+                DropClaim(s, b);
                 return;
             }
 

@@ -237,6 +237,13 @@ namespace SpiderCocoon
             return new List<CS>(All.Values);
         }
 
+        // At the round's end: forgets the spiders that are gone.
+        internal static void PruneGone()
+        {
+            foreach (KeyValuePair<int, CS> kv in new List<KeyValuePair<int, CS>>(All))
+                if (kv.Value.Spider == null || !kv.Value.Spider.IsSpawned) All.Remove(kv.Key);
+        }
+
         /// <summary>
         /// With create false this only looks up; creating also rolls Skip.
         /// </summary>

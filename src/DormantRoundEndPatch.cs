@@ -16,6 +16,7 @@ namespace SpiderCocoon {
                 Trapdoor.PruneGone();
                 TrapdoorBurrow.PruneGone();
                 TrapdoorGrip.PruneGone();
+                Ceiling.PruneGone();
                 TrapdoorMinimum.RoundOver();
             }
             catch (Exception ex) { Plugin.Log.LogWarning("Round-end trapdoor clean-up failed: " + ex.Message); }

@@ -177,6 +177,7 @@ namespace SpiderCocoon
         static float nextPlan, nextDbg;
         static Vector3 lastDest;
         static bool logged;
+        static SandSpiderAI episodeOf; // the spider whose avoiding these statics hold
         static Vector3 hidePos;
         static bool hasHide;
         static Vector3 fallbackDest;
@@ -286,8 +287,12 @@ namespace SpiderCocoon
                     // usual state, so it is left out to keep the log quiet.
                     if (Plugin.DebugLogging.Value && Plugin.VerboseLogs.Value && why != "no bitten player recorded for this spider" && Time.time >= nextDbg) { nextDbg = Time.time + 1f; Plugin.Dbg("Spider not avoiding: " + why); }
                     // Clearing these makes the next armed episode start fresh in the block below.
-                    logged = false;
-                    hasHide = false;
+                    // Only the spider that is avoiding ends its own episode.
+                    if (__instance == episodeOf)
+                    {
+                        logged = false;
+                        hasHide = false;
+                    }
                     return true;
                 }
                 // It is hauling a body: running from here would drop it.
@@ -296,9 +301,11 @@ namespace SpiderCocoon
                     if (Plugin.DebugLogging.Value && Plugin.VerboseLogs.Value && Time.time >= nextDbg) { nextDbg = Time.time + 1f; Plugin.Dbg("Spider not avoiding: it is carrying a body."); }
                     return true;
                 }
-                if (!logged)
+                // Another spider's episode is not carried over.
+                if (!logged || __instance != episodeOf)
                 {
                     logged = true;
+                    episodeOf = __instance;
                     Plugin.Verbose("The spider backs off from an armed, bitten player.");
                     // A far-off sentinel, so the first destination always counts as changed and
                     // gets sent to the agent.

@@ -42,11 +42,10 @@ namespace SpiderCocoon {
 
         static void Postfix(SandSpiderAI __instance) {
             try {
-                // Sources are searched only on the first Update for each spider. Sources added
-                // later are not handled.
+                // Sources are searched on each spider's Updates until a search completes. Sources
+                // added later are not handled.
                 if (!Table.TryGetValue(__instance, out Found found)) {
                     found = new Found();
-                    Table.Add(__instance, found);
                     HashSet<AudioSource> picked = new HashSet<AudioSource>();
                     // Fields of type AudioSource whose name contains "foot" or "step", then child
                     // objects named that way. The picked set prevents a source from being added
@@ -79,6 +78,7 @@ namespace SpiderCocoon {
                         }
                     }
                     Plugin.Verbose("Spider footsteps: found " + found.Sources.Count + " audio source(s) to turn down.");
+                    Table.Add(__instance, found);
                 }
                 for (int i = 0; i < found.Sources.Count; i++) {
                     if (found.Sources[i] == null) continue;

@@ -14,6 +14,7 @@ namespace SpiderCocoon {
         internal const string Name = "SpiderCocoon.Web";
 
         private static bool hooked;
+        private static Material plainLine;
         private static readonly Dictionary<ulong, Entry> Active = new Dictionary<ulong, Entry>();
 
         private sealed class Entry {
@@ -174,8 +175,9 @@ namespace SpiderCocoon {
                 lr.textureMode = template.textureMode;
             }
             else {
-                // Without a template, each web makes its own material.
-                lr.material = new Material(Shader.Find("Sprites/Default"));
+                // Without a template, every web shares one plain material.
+                if (plainLine == null) plainLine = new Material(Shader.Find("Sprites/Default"));
+                lr.sharedMaterial = plainLine;
                 lr.startWidth = 0.05f;
                 lr.endWidth = 0.05f;
             }

@@ -66,9 +66,17 @@ namespace SpiderCocoon {
         /// </summary>
         internal static void PruneGone() {
             int n = 0;
-            foreach (B b in All) { if (b != null && (UnityEngine.Object)b.Root != (UnityEngine.Object)null) { UnityEngine.Object.Destroy(b.Root); n++; } }
+            foreach (B b in All) { if (b != null && (UnityEngine.Object)b.Root != (UnityEngine.Object)null) { Destroy(b); n++; } }
             All.Clear(); BySpider.Clear(); FirstSeen.Clear();
             if (n > 0) Plugin.Dbg($"Round over: removed {n} trapdoor burrow(s).");
+        }
+
+        /// <summary>Destroys a burrow and the meshes made for it; the web mesh is the game's and stays.</summary>
+        static void Destroy(B b) {
+            if ((UnityEngine.Object)b.Root != (UnityEngine.Object)null)
+                foreach (MeshFilter mf in b.Root.GetComponentsInChildren<MeshFilter>(true))
+                    if ((UnityEngine.Object)mf.sharedMesh != (UnityEngine.Object)webMesh) UnityEngine.Object.Destroy(mf.sharedMesh);
+            UnityEngine.Object.Destroy(b.Root);
         }
 
         static void SendPlace(ulong spider, Vector3 at) {
@@ -105,7 +113,7 @@ namespace SpiderCocoon {
                     // Placements within .25 m horizontally of the existing burrow are ignored, so
                     // tiny position differences don't rebuild it.
                     if (new Vector2(placedB.Pos.x - at.x, placedB.Pos.z - at.z).magnitude < .25f) return;
-                    UnityEngine.Object.Destroy(placedB.Root);
+                    Destroy(placedB);
                     TrapdoorBurrow.All.Remove(placedB);
                     Plugin.Log.LogInfo("Trapdoor burrow: moved this game's burrow to where the spider's owner has it.");
                 }
@@ -237,7 +245,7 @@ namespace SpiderCocoon {
                         // SurfacedAt stays -1 while she is under, so a burrow in use never fills
                         // in. An owned burrow waits 60 s after surfacing, an unowned one 30 s, and
                         // none goes within 10 s of being made.
-                        UnityEngine.Object.Destroy(b.Root);
+                        Destroy(b);
                         All.RemoveAt(i);
                         Plugin.Dbg("Trapdoor burrow at " + b.Pos.ToString("F1") + " filled in (the spider moved on).");
                     }
