@@ -176,8 +176,7 @@ namespace SpiderCocoon
     {
         static float nextPlan, nextDbg;
         static Vector3 lastDest;
-        static bool logged;
-        static SandSpiderAI episodeOf; // the spider whose avoiding these statics hold
+        static SandSpiderAI episodeOf; // the spider whose avoiding these statics hold (null: none)
         static Vector3 hidePos;
         static bool hasHide;
         static Vector3 fallbackDest;
@@ -290,7 +289,7 @@ namespace SpiderCocoon
                     // Only the spider that is avoiding ends its own episode.
                     if (__instance == episodeOf)
                     {
-                        logged = false;
+                        episodeOf = null;
                         hasHide = false;
                     }
                     return true;
@@ -302,9 +301,8 @@ namespace SpiderCocoon
                     return true;
                 }
                 // Another spider's episode is not carried over.
-                if (!logged || __instance != episodeOf)
+                if (__instance != episodeOf)
                 {
-                    logged = true;
                     episodeOf = __instance;
                     Plugin.Verbose("The spider backs off from an armed, bitten player.");
                     // A far-off sentinel, so the first destination always counts as changed and
