@@ -1157,9 +1157,9 @@ namespace SpiderCocoon
                 Plugin.Log.LogInfo("Player " + id + " was wrapped with a mask on: cutting them down will spring a Masked enemy.");
             }
             MaskCancel.Run(victim);
-            if (ImmuneUntil.TryGetValue(id, out float wasImmune))
+            if (ImmuneUntil.TryGetValue(id, out float immunityEnd))
             {
-                Plugin.Dbg("Player " + id + " caught again; their immunity ended " + (Time.time - wasImmune).ToString("F1") + "s ago (negative = they were still immune).");
+                Plugin.Dbg("Player " + id + " caught again; their immunity ended " + (Time.time - immunityEnd).ToString("F1") + "s ago (negative = they were still immune).");
             }
             bool isLocal = IsLocal(victim);
             if (isLocal)
@@ -1179,8 +1179,8 @@ namespace SpiderCocoon
                         continue;
                     }
                     // the player's model only: skinned or mesh renderers that are not part of a held item
-                    bool metal = r is SkinnedMeshRenderer || r is MeshRenderer;
-                    if (metal && r.GetComponentInParent<GrabbableObject>() == null)
+                    bool isMesh = r is SkinnedMeshRenderer || r is MeshRenderer;
+                    if (isMesh && r.GetComponentInParent<GrabbableObject>() == null)
                     {
                         // Renderers and WereEnabled are parallel lists, and End restores each
                         // renderer by the same index.
