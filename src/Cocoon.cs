@@ -2108,10 +2108,10 @@ namespace SpiderCocoon
                                 // The spider gets one extra wrap before a forced hang. The
                                 // stillness clock restarts, and while that wrap spools the spider
                                 // counts as busy, which also holds back the timeout.
-                                if (!s.NetWrapped && !(bool)SpooledField.GetValue(spider))
+                                if (!s.ExtraWrapGiven && !(bool)SpooledField.GetValue(spider))
                                 {
                                     // not wrapped yet: one more chance to spool the body first
-                                    s.NetWrapped = true;
+                                    s.ExtraWrapGiven = true;
                                     s.StillSince = Time.time;
                                     StartWrap(spider, "because it stalled");
                                 }
@@ -2377,8 +2377,8 @@ namespace SpiderCocoon
             s.BeganAt = Time.time; // the stuck timer starts when the spider really goes for it
             s.StillSince = -1f;
             s.LostSince = -1f;
-            // Clearing NetWrapped gives the new carry its own extra wrap.
-            s.NetWrapped = false;
+            // Clearing ExtraWrapGiven gives the new carry its own extra wrap.
+            s.ExtraWrapGiven = false;
             CocoonRunner.Run(SpiderApproach(s));
         }
 

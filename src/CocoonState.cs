@@ -80,7 +80,7 @@ internal class CocoonState
         public Vector3 SavedLocalPos;
         public Quaternion SavedLocalRot;
 
-        public bool NetWrapped;      // clientRagdollCocoon_ClientRpc has been seen for this player
+        public bool ExtraWrapGiven;  // the stalled spider already got its one extra wrap for this carry
         public bool Dropped;         // set once we confirm the ragdoll has left the cocoon
 
         public bool RegrabActive;    // a periodic regrab of a loose body is working through its cycle
