@@ -2535,14 +2535,14 @@ namespace SpiderCocoon
             {
                 // Without a given spot, the cocoon spot is bodyParts[6]. A missing body throws,
                 // and the catch below handles it.
-                Vector3 spotEarly = spot ?? p.deadBody.bodyParts[6].transform.position;
+                Vector3 cocoonSpot = spot ?? p.deadBody.bodyParts[6].transform.position;
                 // The side comes from the spider, or else from the player's flag. The position
                 // test then overrides either one.
                 bool want = spider != null ? !SpiderOutdoors(spider) : p.isInsideFactory;
                 if (RoundManager.Instance != null)
                 {
-                    float dIn = NearestNodeDistance(RoundManager.Instance.insideAINodes, spotEarly);
-                    float dOut = NearestNodeDistance(RoundManager.Instance.outsideAINodes, spotEarly);
+                    float dIn = NearestNodeDistance(RoundManager.Instance.insideAINodes, cocoonSpot);
+                    float dOut = NearestNodeDistance(RoundManager.Instance.outsideAINodes, cocoonSpot);
                     bool byPos = dIn < dOut;
                     if (byPos != want)
                     {
@@ -2581,7 +2581,7 @@ namespace SpiderCocoon
                             {
                                 continue;
                             }
-                            float d = Vector3.Distance(o.transform.position, spotEarly);
+                            float d = Vector3.Distance(o.transform.position, cocoonSpot);
                             if (d < best)
                             {
                                 best = d;
@@ -3479,12 +3479,12 @@ namespace SpiderCocoon
                     Vector3 fromSide = new Vector3(s.CamDir.x, 0f, s.CamDir.z);
                     if (spider != null && !spider.isEnemyDead && spider.meshContainer != null)
                     {
-                        Vector3 mb = spider.meshContainer.forward;
-                        mb.y = 0f;
-                        if (mb.sqrMagnitude > 0.01f)
+                        Vector3 facing = spider.meshContainer.forward;
+                        facing.y = 0f;
+                        if (facing.sqrMagnitude > 0.01f)
                         {
                             // The port view sits 90 degrees to the right of the spider's facing.
-                            fromSide = Quaternion.Euler(0f, 90f, 0f) * mb;
+                            fromSide = Quaternion.Euler(0f, 90f, 0f) * facing;
                         }
                     }
                     if (fromSide.sqrMagnitude < 0.01f)
