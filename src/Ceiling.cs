@@ -180,7 +180,7 @@ namespace SpiderCocoon
             public bool Skip;
             public float NextLog;
             public float Roll;
-            public float Goal0;
+            public float StartGoal;
             public float DropFrom;
             public float DropRoll;
             public bool Tree;
@@ -526,7 +526,7 @@ namespace SpiderCocoon
                         if (goal >= 0.5f)
                         {
                             cs.Goal = goal;
-                            cs.Goal0 = goal;
+                            cs.StartGoal = goal;
                             cs.CeilY = lastCeilY;   // which ceiling this spider is going to go up against
                             cs.M = Mode.Rising;
                             cs.Since = Time.time;
@@ -707,10 +707,10 @@ namespace SpiderCocoon
             outward.y = 0f;
             outward = outward.sqrMagnitude > 0.01f ? outward.normalized : Vector3.forward;
             Quaternion upright = Quaternion.Euler(0f, mesh.eulerAngles.y, 0f);
-            // The turn onto the trunk ramps over the last 20% of the climb. Example: with Goal0 5
+            // The turn onto the trunk ramps over the last 20% of the climb. Example: with StartGoal 5
             // it starts at 4 m, is half done at 4.5 m and complete at 5 m.
             if (cs.M == Mode.Rising)
-                cs.Turn = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((cs.Height - cs.Goal0 * 0.8f) / Mathf.Max(0.01f, cs.Goal0 * 0.2f)));
+                cs.Turn = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((cs.Height - cs.StartGoal * 0.8f) / Mathf.Max(0.01f, cs.StartGoal * 0.2f)));
             else if (cs.M == Mode.Waiting)
                 cs.Turn = 1f;
             // While dropping, the head-down turn is scaled by the roll fraction, so it rights
@@ -759,7 +759,7 @@ namespace SpiderCocoon
         // stand TreeGap off it.
         private static void FitTrunk(SandSpiderAI s, CS cs)
         {
-            if ((cs.M != Mode.Rising && cs.M != Mode.Waiting) || cs.Height < cs.Goal0 * 0.75f)
+            if ((cs.M != Mode.Rising && cs.M != Mode.Waiting) || cs.Height < cs.StartGoal * 0.75f)
                 return;
             float feet = FootDot(s, cs);
             if (float.IsNaN(feet))
@@ -861,9 +861,9 @@ namespace SpiderCocoon
             {
                 case Mode.Rising:
                     cs.Height = Mathf.MoveTowards(cs.Height, cs.Goal, Plugin.CeilingRiseSpeed.Value * dt);
-                    // The 0.75 * Goal0 floor keeps a Goal pulled down by the ceiling fit from
+                    // The 0.75 * StartGoal floor keeps a Goal pulled down by the ceiling fit from
                     // ending the climb early.
-                    if (Mathf.Abs(cs.Height - cs.Goal) < 0.03f && cs.Height >= cs.Goal0 * 0.75f)
+                    if (Mathf.Abs(cs.Height - cs.Goal) < 0.03f && cs.Height >= cs.StartGoal * 0.75f)
                     {
                         cs.M = Mode.Waiting;
                         cs.Since = Time.time;
@@ -1017,7 +1017,7 @@ namespace SpiderCocoon
             }
 
             // The roll onto its back follows the height; on the way down it rights itself over the first quarter.
-            float climb = cs.Goal0 > 0.01f ? Mathf.Clamp01(cs.Height / (cs.Goal0 * (cs.Tree ? 0.2f : 0.75f))) : 0f;
+            float climb = cs.StartGoal > 0.01f ? Mathf.Clamp01(cs.Height / (cs.StartGoal * (cs.Tree ? 0.2f : 0.75f))) : 0f;
             cs.Roll = 180f * Mathf.SmoothStep(0f, 1f, climb);
             if (cs.M == Mode.Dropping && cs.DropFrom > 0.01f)
             {
@@ -1026,9 +1026,9 @@ namespace SpiderCocoon
                 float back = Mathf.Clamp01((1f - cs.Height / cs.DropFrom) / 0.25f);
                 cs.Roll = cs.DropRoll * (1f - Mathf.SmoothStep(0f, 1f, back));
             }
-            // The fade runs from 30% to 85% of Goal0. Example: with Goal0 4 it starts at 1.2 m and
+            // The fade runs from 30% to 85% of StartGoal. Example: with StartGoal 4 it starts at 1.2 m and
             // reaches the minimum opacity at 3.4 m.
-            float fade = cs.Goal0 > 0.01f ? Mathf.Clamp01((cs.Height / cs.Goal0 - 0.3f) / 0.55f) : 0f;
+            float fade = cs.StartGoal > 0.01f ? Mathf.Clamp01((cs.Height / cs.StartGoal - 0.3f) / 0.55f) : 0f;
             float minOp = Mathf.Clamp01(Plugin.WaitingOpacityPercent.Value / 100f);
             cs.Opacity = Plugin.CeilingCloak.Value ? 1f - fade * (1f - minOp) : 1f;
             // FadeActive stays set until ForcedOpacity sees the spider down and uncloaked.
@@ -1095,13 +1095,13 @@ namespace SpiderCocoon
                 else
                     LegsFollow(s);
                 // Near the top, aim for the highest foot to stop CeilingGap under the ceiling.
-                if (cs.M == Mode.Rising && cs.CeilY > -1000f && cs.Goal0 > 0.01f && cs.Height >= cs.Goal0 * 0.75f)
+                if (cs.M == Mode.Rising && cs.CeilY > -1000f && cs.StartGoal > 0.01f && cs.Height >= cs.StartGoal * 0.75f)
                 {
                     float top = TopY(s);
                     if (top > -1000f)
                     {
                         float room = cs.CeilY - Plugin.CeilingGap.Value - top;
-                        cs.Goal = Mathf.Clamp(cs.Height + room, 0.5f, cs.Goal0 + 3f);
+                        cs.Goal = Mathf.Clamp(cs.Height + room, 0.5f, cs.StartGoal + 3f);
                     }
                 }
             }
