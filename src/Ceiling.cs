@@ -21,7 +21,7 @@ namespace SpiderCocoon
     {
         private const int RoomMask = 256;
         private const int Walls = 1 << 25;
-        private const float Spread = 20f;
+        private const float RoamBeforeStalk = 20f;
 
         private static float YawOf(Transform tr)
         {
@@ -398,7 +398,7 @@ namespace SpiderCocoon
             {
                 // A roaming spider that has roamed a while starts stalking the nearest player close enough
                 // who is not looking at it.
-                if (Plugin.TreeStalk.Value && Time.time - cs.Since > Spread)
+                if (Plugin.TreeStalk.Value && Time.time - cs.Since > RoamBeforeStalk)
                 {
                     bool out_ = Cocoon.SpiderOutdoors(s);
                     PlayerControllerB pick = null;
@@ -1320,7 +1320,7 @@ namespace SpiderCocoon
             cs.GrabCoolUntil = Time.time + wait;
             cs.GrabCoolFor = victim;
             // Set so a roaming spider may pick a new stalk as soon as the cooldown ends.
-            cs.Since = Time.time - Spread + wait;
+            cs.Since = Time.time - RoamBeforeStalk + wait;
             if (s.IsOwner && s.currentBehaviourStateIndex != 0)
             {
                 s.targetPlayer = null;
@@ -1381,7 +1381,7 @@ namespace SpiderCocoon
                 cs.M = Mode.Walk;
                 cs.HasNode = false;
                 // Backdating Since by 10 s lets a roaming spider pick a new stalk after 10 s
-                // instead of the full Spread of 20 s.
+                // instead of the full RoamBeforeStalk of 20 s.
                 cs.Since = Time.time - 10f;
                 return;
             }
