@@ -400,11 +400,11 @@ namespace SpiderCocoon
                 // who is not looking at it.
                 if (Plugin.TreeStalk.Value && Time.time - cs.Since > RoamBeforeStalk)
                 {
-                    bool out_ = Cocoon.SpiderOutdoors(s);
+                    bool outdoors = Cocoon.SpiderOutdoors(s);
                     PlayerControllerB pick = null;
                     // dist shrinks to each pick, so the loop ends with the nearest unseen player
                     // within range.
-                    float dist = out_ ? Plugin.StalkTriggerMeters.Value : Plugin.IndoorStalkTriggerMeters.Value;
+                    float dist = outdoors ? Plugin.StalkTriggerMeters.Value : Plugin.IndoorStalkTriggerMeters.Value;
                     Vector3 spot = s.transform.position;
                     foreach (PlayerControllerB p in StartOfRound.Instance.allPlayerScripts)
                     {
@@ -413,7 +413,7 @@ namespace SpiderCocoon
                         float d = Vector2.Distance(new Vector2(pp.x, pp.z), new Vector2(spot.x, spot.z));
                         // Indoors, a player more than 3 m above or below is treated as on another
                         // floor.
-                        if (d >= dist || (!out_ && Mathf.Abs(pp.y - spot.y) > 3f)) continue;
+                        if (d >= dist || (!outdoors && Mathf.Abs(pp.y - spot.y) > 3f)) continue;
                         float ang;
                         bool seen = SeenBy(p, spot + Vector3.up * 0.7f, out ang);
                         if (seen)
@@ -488,17 +488,17 @@ namespace SpiderCocoon
                     bool timeout = Time.time - cs.Since > 45f;
                     // If the body lags behind the spider on arrival, wait up to 8 s for it to catch up,
                     // then move it onto the spider before the climb.
-                    float gap0 = 0f;
+                    float bodyGap = 0f;
                     if (s.meshContainer != null)
                     {
                         Vector3 m = s.meshContainer.position;
                         Vector3 t = s.transform.position;
-                        gap0 = Vector2.Distance(new Vector2(m.x, m.z), new Vector2(t.x, t.z));
+                        bodyGap = Vector2.Distance(new Vector2(m.x, m.z), new Vector2(t.x, t.z));
                     }
                     bool wait = false;
                     // Waits for the body only while not timed out, and for at most 8 s from
                     // arrival.
-                    if (arrived && !timeout && gap0 > 0.6f)
+                    if (arrived && !timeout && bodyGap > 0.6f)
                     {
                         if (cs.ArriveAt < 0f) cs.ArriveAt = Time.time;
                         wait = Time.time - cs.ArriveAt < 8f;
@@ -509,13 +509,13 @@ namespace SpiderCocoon
                         cs.ArriveAt = -1f;
                         // All three mesh fields are set so the interpolation has nothing left to
                         // pull the body back toward.
-                        if (gap0 > 0.6f && s.meshContainer != null)
+                        if (bodyGap > 0.6f && s.meshContainer != null)
                         {
                             Vector3 spot = s.transform.position;
                             s.meshContainerPosition = spot;
                             s.meshContainer.position = spot;
                             s.meshContainerTarget = spot;
-                            Plugin.Log.LogInfo("Ceiling spider: its body was " + gap0.ToString("0.0") + " m behind"
+                            Plugin.Log.LogInfo("Ceiling spider: its body was " + bodyGap.ToString("0.0") + " m behind"
                                 + (waited > 0f ? " after waiting " + waited.ToString("0.0") + " s for it" : "")
                                 + "; moved it onto the spider before the climb.");
                         }
@@ -611,14 +611,14 @@ namespace SpiderCocoon
                 Plugin.Dbg("Tree spider: no trunk to cling to at that spot; picking another tree.");
                 return -1f;
             }
-            Vector3 out_ = h.normal;
-            out_.y = 0f;
+            Vector3 outward = h.normal;
+            outward.y = 0f;
             // A near-vertical hit normal has no horizontal part, so the direction from the hit
             // back to the spider is used instead.
-            if (out_.sqrMagnitude < 0.01f) out_ = s.transform.position - h.point;
-            out_.y = 0f;
+            if (outward.sqrMagnitude < 0.01f) outward = s.transform.position - h.point;
+            outward.y = 0f;
             cs.WallP = h.point;
-            cs.WallN = out_.normalized;
+            cs.WallN = outward.normalized;
             cs.HasWall = true;
             cs.Stand = 1f;
             cs.Turn = 0f;
@@ -1280,14 +1280,14 @@ namespace SpiderCocoon
             cs.Since = Time.time;
             cs.GrabTarget = tg;
             s.destination = s.transform.position;
-            int me = (int)tg.playerClientId;
-            Plugin.Log.LogInfo("Spider web: reeled player " + me + " in; the spider grabs them and bites.");
+            int victim = (int)tg.playerClientId;
+            Plugin.Log.LogInfo("Spider web: reeled player " + victim + " in; the spider grabs them and bites.");
             // Phase 5 marks a grip started by the web pull; phase 3 elsewhere marks a release.
-            TrapdoorGrip.Send(s.NetworkObjectId, me, Plugin.TrapdoorGripStart.Value, 5 /* web pull */);
+            TrapdoorGrip.Send(s.NetworkObjectId, victim, Plugin.TrapdoorGripStart.Value, 5 /* web pull */);
             // Grabs an already venomed player without biting again.
             if (!Cocoon.IsVenomed(tg))
             {
-                try { s.HitPlayerServerRpc(me); }
+                try { s.HitPlayerServerRpc(victim); }
                 catch (Exception e) { Plugin.Log.LogWarning("Stalker grab: could not send the bite (" + e.Message + ")."); }
             }
         }
@@ -1304,10 +1304,10 @@ namespace SpiderCocoon
             if (tg != null && !gone && Cocoon.IsCocooned(tg)) return;
             if (gone || Time.time - cs.Since > 30f)
             {
-                int me = tg != null ? (int)tg.playerClientId : -1;
-                Plugin.Log.LogInfo("Stalker grab: the spider lets go of player " + me + " (" + (gone ? "they are gone" : "held too long") + ").");
-                if (me >= 0) TrapdoorGrip.Send(s.NetworkObjectId, me, 0f, 3 /* released */);
-                LetGo(s, cs, me);
+                int victim = tg != null ? (int)tg.playerClientId : -1;
+                Plugin.Log.LogInfo("Stalker grab: the spider lets go of player " + victim + " (" + (gone ? "they are gone" : "held too long") + ").");
+                if (victim >= 0) TrapdoorGrip.Send(s.NetworkObjectId, victim, 0f, 3 /* released */);
+                LetGo(s, cs, victim);
             }
         }
 
@@ -1505,13 +1505,13 @@ namespace SpiderCocoon
             if (Time.time >= cs.NextLog)
             {
                 cs.NextLog = Time.time + 1f;
-                NavMeshAgent ag1 = s.agent;
+                NavMeshAgent agent = s.agent;
                 if (Plugin.VerboseLogs.Value)
                     Plugin.Log.LogInfo("Stalk: dist " + dist.ToString("0.0") + " seen=" + seen.ToString() + " angle " + angle.ToString("0")
-                        + " meter " + cs.Meter.ToString("0.0") + " agentSpeed " + (ag1 != null ? ag1.speed.ToString("0.0") : "-")
-                        + " vel " + (ag1 != null ? ag1.velocity.magnitude.ToString("0.0") : "-") + " stopped " + (ag1 != null && ag1.isStopped).ToString()
-                        + " enabled " + (ag1 != null && ag1.enabled).ToString() + " onMesh " + (ag1 != null && ag1.isOnNavMesh).ToString()
-                        + " path " + (ag1 != null && ag1.enabled && ag1.isOnNavMesh ? ag1.pathStatus.ToString() : "-")
+                        + " meter " + cs.Meter.ToString("0.0") + " agentSpeed " + (agent != null ? agent.speed.ToString("0.0") : "-")
+                        + " vel " + (agent != null ? agent.velocity.magnitude.ToString("0.0") : "-") + " stopped " + (agent != null && agent.isStopped).ToString()
+                        + " enabled " + (agent != null && agent.enabled).ToString() + " onMesh " + (agent != null && agent.isOnNavMesh).ToString()
+                        + " path " + (agent != null && agent.enabled && agent.isOnNavMesh ? agent.pathStatus.ToString() : "-")
                         + " special " + s.inSpecialAnimation.ToString() + " spiderSpeed " + s.spiderSpeed.ToString("0.0"));
             }
 
