@@ -849,7 +849,7 @@ namespace SpiderCocoon
             {
                 int victim = cs.GrabTarget != null ? (int)cs.GrabTarget.playerClientId : -1;
                 Plugin.Log.LogInfo("Stalker grab: the spider lets go of player " + victim + " (it was hit).");
-                if (victim >= 0) TrapdoorGrip.Send(s.NetworkObjectId, victim, 0f, 3 /* released */);
+                if (victim >= 0) TrapdoorGrip.Send(s.NetworkObjectId, victim, 0f, TrapdoorGrip.Abort /* released */);
                 cs.GrabTarget = null;
                 cs.M = Mode.Done;
                 float wait = Mathf.Max(0f, Plugin.StalkGrabCooldownSeconds.Value);
@@ -1283,7 +1283,7 @@ namespace SpiderCocoon
             int victim = (int)tg.playerClientId;
             Plugin.Log.LogInfo("Spider web: reeled player " + victim + " in; the spider grabs them and bites.");
             // Phase 5 marks a grip started by the web pull; phase 3 elsewhere marks a release.
-            TrapdoorGrip.Send(s.NetworkObjectId, victim, Plugin.TrapdoorGripStart.Value, 5 /* web pull */);
+            TrapdoorGrip.Send(s.NetworkObjectId, victim, Plugin.TrapdoorGripStart.Value, TrapdoorGrip.StartStalk /* web pull */);
             // Grabs an already venomed player without biting again.
             if (!Cocoon.IsVenomed(tg))
             {
@@ -1306,7 +1306,7 @@ namespace SpiderCocoon
             {
                 int victim = tg != null ? (int)tg.playerClientId : -1;
                 Plugin.Log.LogInfo("Stalker grab: the spider lets go of player " + victim + " (" + (gone ? "they are gone" : "held too long") + ").");
-                if (victim >= 0) TrapdoorGrip.Send(s.NetworkObjectId, victim, 0f, 3 /* released */);
+                if (victim >= 0) TrapdoorGrip.Send(s.NetworkObjectId, victim, 0f, TrapdoorGrip.Abort /* released */);
                 LetGo(s, cs, victim);
             }
         }
@@ -1336,14 +1336,14 @@ namespace SpiderCocoon
                 return;
             // Phase 1 (bitten) ends the grab with no cooldown, phase 2 logs the break-free, and
             // every other phase lets go with the cooldown.
-            if (phase == 1)
+            if (phase == TrapdoorGrip.Lost)
             {
                 cs.M = Mode.Done;
                 cs.GrabTarget = null;
                 cs.Since = Time.time;
                 return;
             }
-            if (phase == 2)
+            if (phase == TrapdoorGrip.Escaped)
             {
                 Plugin.Log.LogInfo("Stalker grab: player " + victim + " broke free; the spider leaves them alone for "
                     + Plugin.StalkGrabCooldownSeconds.Value.ToString("0") + " s.");
