@@ -246,10 +246,10 @@ namespace SpiderCocoon
 
             // With a recorded trunk each foot goes onto the trunk's surface, straight
             // out from its axis towards the leg's rest point, at that point's height.
-            if (ClingInfo.TryGetValue(s.NetworkObjectId, out Vector4 gi))
+            if (ClingInfo.TryGetValue(s.NetworkObjectId, out Vector4 cling))
             {
-                Vector3 cen = new Vector3(gi.x, gi.y, gi.z);
-                float rad = gi.w;
+                Vector3 cen = new Vector3(cling.x, cling.y, cling.z);
+                float rad = cling.w;
                 for (int i = 0; i < s.legTargets.Length && i < s.legDefaultPositions.Length; i++)
                 {
                     Transform rt = s.legDefaultPositions[i];
@@ -900,7 +900,7 @@ namespace SpiderCocoon
         // A tree between minD and maxD from a point, other than the current one. With
         // a target it is the tree that gets closest to the target, at least two metres
         // closer than the current tree; without one it is a random one.
-        private static bool PickTrunk(Vector3 from, float minD, float maxD, Vector3 center0, bool hasTarget, Vector3 target, out Vector3 p, out Vector3 n, out Vector3 c)
+        private static bool PickTrunk(Vector3 from, float minD, float maxD, Vector3 currentTree, bool hasTarget, Vector3 target, out Vector3 p, out Vector3 n, out Vector3 c)
         {
             p = Vector3.zero;
             n = Vector3.forward;
@@ -910,13 +910,13 @@ namespace SpiderCocoon
             bool found = false;
             Vector3 bestTC = Vector3.zero;
             float bestTR = 0.85f;
-            float current = hasTarget ? Flat(center0, target) : 0f;
+            float current = hasTarget ? Flat(currentTree, target) : 0f;
             for (int i = 0; i < trees.Length; i++)
             {
                 GameObject tree = trees[i];
                 if (tree == null) { continue; }
                 Vector3 tp = tree.transform.position;
-                if (Flat(from, tp) > maxD || Flat(from, tp) < minD || Flat(tp, center0) < 2.5f) { continue; }
+                if (Flat(from, tp) > maxD || Flat(from, tp) < minD || Flat(tp, currentTree) < 2.5f) { continue; }
                 float score;
                 if (hasTarget)
                 {
