@@ -356,9 +356,6 @@ namespace SpiderCocoon
             PlantLegs(s);
             if (!Modes.TryGetValue(nid, out int mode) || mode == PoseNone) { return; }
             float age = Time.time - ModeSince[nid];
-            float from = 0.0f;
-            float to = 1.0f;
-            float t = age;
             float dur;
             switch (mode)
             {
@@ -376,7 +373,7 @@ namespace SpiderCocoon
                     dur = 0.1f;
                     break;
             }
-            float w = Mathf.SmoothStep(from, to, Mathf.Clamp01(t / dur));
+            float w = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(age / dur));
             float scale = Mathf.Clamp(s.transform.localScale.x, 0.2f, 2.0f);
             // Forward is taken from the drawn model, where there is one.
             Transform facing = s.meshContainer != null ? s.meshContainer : s.transform;
