@@ -21,7 +21,7 @@ namespace SpiderCocoon
     {
         private const int RoomMask = 256;
         private const int Walls = 1 << 25;
-        private const float Spread = 20f;
+        private const float RoamBeforeStalk = 20f;
 
         private static float YawOf(Transform tr)
         {
@@ -180,7 +180,7 @@ namespace SpiderCocoon
             public bool Skip;
             public float NextLog;
             public float Roll;
-            public float Goal0;
+            public float StartGoal;
             public float DropFrom;
             public float DropRoll;
             public bool Tree;
@@ -398,13 +398,13 @@ namespace SpiderCocoon
             {
                 // A roaming spider that has roamed a while starts stalking the nearest player close enough
                 // who is not looking at it.
-                if (Plugin.TreeStalk.Value && Time.time - cs.Since > Spread)
+                if (Plugin.TreeStalk.Value && Time.time - cs.Since > RoamBeforeStalk)
                 {
-                    bool out_ = Cocoon.SpiderOutdoors(s);
+                    bool outdoors = Cocoon.SpiderOutdoors(s);
                     PlayerControllerB pick = null;
                     // dist shrinks to each pick, so the loop ends with the nearest unseen player
                     // within range.
-                    float dist = out_ ? Plugin.StalkTriggerMeters.Value : Plugin.IndoorStalkTriggerMeters.Value;
+                    float dist = outdoors ? Plugin.StalkTriggerMeters.Value : Plugin.IndoorStalkTriggerMeters.Value;
                     Vector3 spot = s.transform.position;
                     foreach (PlayerControllerB p in StartOfRound.Instance.allPlayerScripts)
                     {
@@ -413,7 +413,7 @@ namespace SpiderCocoon
                         float d = Vector2.Distance(new Vector2(pp.x, pp.z), new Vector2(spot.x, spot.z));
                         // Indoors, a player more than 3 m above or below is treated as on another
                         // floor.
-                        if (d >= dist || (!out_ && Mathf.Abs(pp.y - spot.y) > 3f)) continue;
+                        if (d >= dist || (!outdoors && Mathf.Abs(pp.y - spot.y) > 3f)) continue;
                         float ang;
                         bool seen = SeenBy(p, spot + Vector3.up * 0.7f, out ang);
                         if (seen)
@@ -488,17 +488,17 @@ namespace SpiderCocoon
                     bool timeout = Time.time - cs.Since > 45f;
                     // If the body lags behind the spider on arrival, wait up to 8 s for it to catch up,
                     // then move it onto the spider before the climb.
-                    float gap0 = 0f;
+                    float bodyGap = 0f;
                     if (s.meshContainer != null)
                     {
                         Vector3 m = s.meshContainer.position;
                         Vector3 t = s.transform.position;
-                        gap0 = Vector2.Distance(new Vector2(m.x, m.z), new Vector2(t.x, t.z));
+                        bodyGap = Vector2.Distance(new Vector2(m.x, m.z), new Vector2(t.x, t.z));
                     }
                     bool wait = false;
                     // Waits for the body only while not timed out, and for at most 8 s from
                     // arrival.
-                    if (arrived && !timeout && gap0 > 0.6f)
+                    if (arrived && !timeout && bodyGap > 0.6f)
                     {
                         if (cs.ArriveAt < 0f) cs.ArriveAt = Time.time;
                         wait = Time.time - cs.ArriveAt < 8f;
@@ -509,13 +509,13 @@ namespace SpiderCocoon
                         cs.ArriveAt = -1f;
                         // All three mesh fields are set so the interpolation has nothing left to
                         // pull the body back toward.
-                        if (gap0 > 0.6f && s.meshContainer != null)
+                        if (bodyGap > 0.6f && s.meshContainer != null)
                         {
                             Vector3 spot = s.transform.position;
                             s.meshContainerPosition = spot;
                             s.meshContainer.position = spot;
                             s.meshContainerTarget = spot;
-                            Plugin.Log.LogInfo("Ceiling spider: its body was " + gap0.ToString("0.0") + " m behind"
+                            Plugin.Log.LogInfo("Ceiling spider: its body was " + bodyGap.ToString("0.0") + " m behind"
                                 + (waited > 0f ? " after waiting " + waited.ToString("0.0") + " s for it" : "")
                                 + "; moved it onto the spider before the climb.");
                         }
@@ -526,7 +526,7 @@ namespace SpiderCocoon
                         if (goal >= 0.5f)
                         {
                             cs.Goal = goal;
-                            cs.Goal0 = goal;
+                            cs.StartGoal = goal;
                             cs.CeilY = lastCeilY;   // which ceiling this spider is going to go up against
                             cs.M = Mode.Rising;
                             cs.Since = Time.time;
@@ -611,14 +611,14 @@ namespace SpiderCocoon
                 Plugin.Dbg("Tree spider: no trunk to cling to at that spot; picking another tree.");
                 return -1f;
             }
-            Vector3 out_ = h.normal;
-            out_.y = 0f;
+            Vector3 outward = h.normal;
+            outward.y = 0f;
             // A near-vertical hit normal has no horizontal part, so the direction from the hit
             // back to the spider is used instead.
-            if (out_.sqrMagnitude < 0.01f) out_ = s.transform.position - h.point;
-            out_.y = 0f;
+            if (outward.sqrMagnitude < 0.01f) outward = s.transform.position - h.point;
+            outward.y = 0f;
             cs.WallP = h.point;
-            cs.WallN = out_.normalized;
+            cs.WallN = outward.normalized;
             cs.HasWall = true;
             cs.Stand = 1f;
             cs.Turn = 0f;
@@ -707,10 +707,10 @@ namespace SpiderCocoon
             outward.y = 0f;
             outward = outward.sqrMagnitude > 0.01f ? outward.normalized : Vector3.forward;
             Quaternion upright = Quaternion.Euler(0f, mesh.eulerAngles.y, 0f);
-            // The turn onto the trunk ramps over the last 20% of the climb. Example: with Goal0 5
+            // The turn onto the trunk ramps over the last 20% of the climb. Example: with StartGoal 5
             // it starts at 4 m, is half done at 4.5 m and complete at 5 m.
             if (cs.M == Mode.Rising)
-                cs.Turn = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((cs.Height - cs.Goal0 * 0.8f) / Mathf.Max(0.01f, cs.Goal0 * 0.2f)));
+                cs.Turn = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((cs.Height - cs.StartGoal * 0.8f) / Mathf.Max(0.01f, cs.StartGoal * 0.2f)));
             else if (cs.M == Mode.Waiting)
                 cs.Turn = 1f;
             // While dropping, the head-down turn is scaled by the roll fraction, so it rights
@@ -759,7 +759,7 @@ namespace SpiderCocoon
         // stand TreeGap off it.
         private static void FitTrunk(SandSpiderAI s, CS cs)
         {
-            if ((cs.M != Mode.Rising && cs.M != Mode.Waiting) || cs.Height < cs.Goal0 * 0.75f)
+            if ((cs.M != Mode.Rising && cs.M != Mode.Waiting) || cs.Height < cs.StartGoal * 0.75f)
                 return;
             float feet = FootDot(s, cs);
             if (float.IsNaN(feet))
@@ -849,7 +849,7 @@ namespace SpiderCocoon
             {
                 int victim = cs.GrabTarget != null ? (int)cs.GrabTarget.playerClientId : -1;
                 Plugin.Log.LogInfo("Stalker grab: the spider lets go of player " + victim + " (it was hit).");
-                if (victim >= 0) TrapdoorGrip.Send(s.NetworkObjectId, victim, 0f, 3 /* released */);
+                if (victim >= 0) TrapdoorGrip.Send(s.NetworkObjectId, victim, 0f, TrapdoorGrip.Abort /* released */);
                 cs.GrabTarget = null;
                 cs.M = Mode.Done;
                 float wait = Mathf.Max(0f, Plugin.StalkGrabCooldownSeconds.Value);
@@ -861,9 +861,9 @@ namespace SpiderCocoon
             {
                 case Mode.Rising:
                     cs.Height = Mathf.MoveTowards(cs.Height, cs.Goal, Plugin.CeilingRiseSpeed.Value * dt);
-                    // The 0.75 * Goal0 floor keeps a Goal pulled down by the ceiling fit from
+                    // The 0.75 * StartGoal floor keeps a Goal pulled down by the ceiling fit from
                     // ending the climb early.
-                    if (Mathf.Abs(cs.Height - cs.Goal) < 0.03f && cs.Height >= cs.Goal0 * 0.75f)
+                    if (Mathf.Abs(cs.Height - cs.Goal) < 0.03f && cs.Height >= cs.StartGoal * 0.75f)
                     {
                         cs.M = Mode.Waiting;
                         cs.Since = Time.time;
@@ -1017,7 +1017,7 @@ namespace SpiderCocoon
             }
 
             // The roll onto its back follows the height; on the way down it rights itself over the first quarter.
-            float climb = cs.Goal0 > 0.01f ? Mathf.Clamp01(cs.Height / (cs.Goal0 * (cs.Tree ? 0.2f : 0.75f))) : 0f;
+            float climb = cs.StartGoal > 0.01f ? Mathf.Clamp01(cs.Height / (cs.StartGoal * (cs.Tree ? 0.2f : 0.75f))) : 0f;
             cs.Roll = 180f * Mathf.SmoothStep(0f, 1f, climb);
             if (cs.M == Mode.Dropping && cs.DropFrom > 0.01f)
             {
@@ -1026,9 +1026,9 @@ namespace SpiderCocoon
                 float back = Mathf.Clamp01((1f - cs.Height / cs.DropFrom) / 0.25f);
                 cs.Roll = cs.DropRoll * (1f - Mathf.SmoothStep(0f, 1f, back));
             }
-            // The fade runs from 30% to 85% of Goal0. Example: with Goal0 4 it starts at 1.2 m and
+            // The fade runs from 30% to 85% of StartGoal. Example: with StartGoal 4 it starts at 1.2 m and
             // reaches the minimum opacity at 3.4 m.
-            float fade = cs.Goal0 > 0.01f ? Mathf.Clamp01((cs.Height / cs.Goal0 - 0.3f) / 0.55f) : 0f;
+            float fade = cs.StartGoal > 0.01f ? Mathf.Clamp01((cs.Height / cs.StartGoal - 0.3f) / 0.55f) : 0f;
             float minOp = Mathf.Clamp01(Plugin.WaitingOpacityPercent.Value / 100f);
             cs.Opacity = Plugin.CeilingCloak.Value ? 1f - fade * (1f - minOp) : 1f;
             // FadeActive stays set until ForcedOpacity sees the spider down and uncloaked.
@@ -1095,13 +1095,13 @@ namespace SpiderCocoon
                 else
                     LegsFollow(s);
                 // Near the top, aim for the highest foot to stop CeilingGap under the ceiling.
-                if (cs.M == Mode.Rising && cs.CeilY > -1000f && cs.Goal0 > 0.01f && cs.Height >= cs.Goal0 * 0.75f)
+                if (cs.M == Mode.Rising && cs.CeilY > -1000f && cs.StartGoal > 0.01f && cs.Height >= cs.StartGoal * 0.75f)
                 {
                     float top = TopY(s);
                     if (top > -1000f)
                     {
                         float room = cs.CeilY - Plugin.CeilingGap.Value - top;
-                        cs.Goal = Mathf.Clamp(cs.Height + room, 0.5f, cs.Goal0 + 3f);
+                        cs.Goal = Mathf.Clamp(cs.Height + room, 0.5f, cs.StartGoal + 3f);
                     }
                 }
             }
@@ -1280,14 +1280,14 @@ namespace SpiderCocoon
             cs.Since = Time.time;
             cs.GrabTarget = tg;
             s.destination = s.transform.position;
-            int me = (int)tg.playerClientId;
-            Plugin.Log.LogInfo("Spider web: reeled player " + me + " in; the spider grabs them and bites.");
+            int victim = (int)tg.playerClientId;
+            Plugin.Log.LogInfo("Spider web: reeled player " + victim + " in; the spider grabs them and bites.");
             // Phase 5 marks a grip started by the web pull; phase 3 elsewhere marks a release.
-            TrapdoorGrip.Send(s.NetworkObjectId, me, Plugin.TrapdoorGripStart.Value, 5 /* web pull */);
+            TrapdoorGrip.Send(s.NetworkObjectId, victim, Plugin.TrapdoorGripStart.Value, TrapdoorGrip.StartStalk /* web pull */);
             // Grabs an already venomed player without biting again.
             if (!Cocoon.IsVenomed(tg))
             {
-                try { s.HitPlayerServerRpc(me); }
+                try { s.HitPlayerServerRpc(victim); }
                 catch (Exception e) { Plugin.Log.LogWarning("Stalker grab: could not send the bite (" + e.Message + ")."); }
             }
         }
@@ -1304,10 +1304,10 @@ namespace SpiderCocoon
             if (tg != null && !gone && Cocoon.IsCocooned(tg)) return;
             if (gone || Time.time - cs.Since > 30f)
             {
-                int me = tg != null ? (int)tg.playerClientId : -1;
-                Plugin.Log.LogInfo("Stalker grab: the spider lets go of player " + me + " (" + (gone ? "they are gone" : "held too long") + ").");
-                if (me >= 0) TrapdoorGrip.Send(s.NetworkObjectId, me, 0f, 3 /* released */);
-                LetGo(s, cs, me);
+                int victim = tg != null ? (int)tg.playerClientId : -1;
+                Plugin.Log.LogInfo("Stalker grab: the spider lets go of player " + victim + " (" + (gone ? "they are gone" : "held too long") + ").");
+                if (victim >= 0) TrapdoorGrip.Send(s.NetworkObjectId, victim, 0f, TrapdoorGrip.Abort /* released */);
+                LetGo(s, cs, victim);
             }
         }
 
@@ -1320,7 +1320,7 @@ namespace SpiderCocoon
             cs.GrabCoolUntil = Time.time + wait;
             cs.GrabCoolFor = victim;
             // Set so a roaming spider may pick a new stalk as soon as the cooldown ends.
-            cs.Since = Time.time - Spread + wait;
+            cs.Since = Time.time - RoamBeforeStalk + wait;
             if (s.IsOwner && s.currentBehaviourStateIndex != 0)
             {
                 s.targetPlayer = null;
@@ -1336,14 +1336,14 @@ namespace SpiderCocoon
                 return;
             // Phase 1 (bitten) ends the grab with no cooldown, phase 2 logs the break-free, and
             // every other phase lets go with the cooldown.
-            if (phase == 1)
+            if (phase == TrapdoorGrip.Lost)
             {
                 cs.M = Mode.Done;
                 cs.GrabTarget = null;
                 cs.Since = Time.time;
                 return;
             }
-            if (phase == 2)
+            if (phase == TrapdoorGrip.Escaped)
             {
                 Plugin.Log.LogInfo("Stalker grab: player " + victim + " broke free; the spider leaves them alone for "
                     + Plugin.StalkGrabCooldownSeconds.Value.ToString("0") + " s.");
@@ -1381,7 +1381,7 @@ namespace SpiderCocoon
                 cs.M = Mode.Walk;
                 cs.HasNode = false;
                 // Backdating Since by 10 s lets a roaming spider pick a new stalk after 10 s
-                // instead of the full Spread of 20 s.
+                // instead of the full RoamBeforeStalk of 20 s.
                 cs.Since = Time.time - 10f;
                 return;
             }
@@ -1505,13 +1505,13 @@ namespace SpiderCocoon
             if (Time.time >= cs.NextLog)
             {
                 cs.NextLog = Time.time + 1f;
-                NavMeshAgent ag1 = s.agent;
+                NavMeshAgent agent = s.agent;
                 if (Plugin.VerboseLogs.Value)
                     Plugin.Log.LogInfo("Stalk: dist " + dist.ToString("0.0") + " seen=" + seen.ToString() + " angle " + angle.ToString("0")
-                        + " meter " + cs.Meter.ToString("0.0") + " agentSpeed " + (ag1 != null ? ag1.speed.ToString("0.0") : "-")
-                        + " vel " + (ag1 != null ? ag1.velocity.magnitude.ToString("0.0") : "-") + " stopped " + (ag1 != null && ag1.isStopped).ToString()
-                        + " enabled " + (ag1 != null && ag1.enabled).ToString() + " onMesh " + (ag1 != null && ag1.isOnNavMesh).ToString()
-                        + " path " + (ag1 != null && ag1.enabled && ag1.isOnNavMesh ? ag1.pathStatus.ToString() : "-")
+                        + " meter " + cs.Meter.ToString("0.0") + " agentSpeed " + (agent != null ? agent.speed.ToString("0.0") : "-")
+                        + " vel " + (agent != null ? agent.velocity.magnitude.ToString("0.0") : "-") + " stopped " + (agent != null && agent.isStopped).ToString()
+                        + " enabled " + (agent != null && agent.enabled).ToString() + " onMesh " + (agent != null && agent.isOnNavMesh).ToString()
+                        + " path " + (agent != null && agent.enabled && agent.isOnNavMesh ? agent.pathStatus.ToString() : "-")
                         + " special " + s.inSpecialAnimation.ToString() + " spiderSpeed " + s.spiderSpeed.ToString("0.0"));
             }
 
