@@ -46,7 +46,7 @@ namespace SpiderCocoon {
 
         /// <summary>The horizontal direction from the spider's lid hinge to the burrow mid.</summary>
         internal static bool AwayFromHinge(SandSpiderAI s, out Vector3 away) {
-            away = Vector3.forward; if ((UnityEngine.Object)s == (UnityEngine.Object)null || !BySpider.TryGetValue(s.GetInstanceID(), out B b) || b == null || (UnityEngine.Object)b.Root == (UnityEngine.Object)null || (UnityEngine.Object)b.Lid == (UnityEngine.Object)null) return false;
+            away = Vector3.forward; if (s == null || !BySpider.TryGetValue(s.GetInstanceID(), out B b) || b == null || b.Root == null || b.Lid == null) return false;
             // Fails if the hinge is within .1 m of the burrow mid horizontally, where there's no
             // usable direction.
             Vector3 d = b.Pos - b.Lid.position; d.y = 0f; if (d.sqrMagnitude < .01f) return false; away = d.normalized; return true;
@@ -54,8 +54,8 @@ namespace SpiderCocoon {
 
         /// <summary>While her lid is being pulled, a point past the lid's far edge, in the lid's own frame, and whose burrow it is.</summary>
         internal static bool PullPoint(SandSpiderAI s, out Vector3 edge, out B burrow) {
-            edge = Vector3.zero; burrow = null; if ((UnityEngine.Object)s == (UnityEngine.Object)null || !Plugin.TrapdoorLidFollows.Value) return false;
-            if (!BySpider.TryGetValue(s.GetInstanceID(), out B b) || b == null || (UnityEngine.Object)b.Root == (UnityEngine.Object)null || (UnityEngine.Object)b.Lid == (UnityEngine.Object)null || !b.Pull) return false;
+            edge = Vector3.zero; burrow = null; if (s == null || !Plugin.TrapdoorLidFollows.Value) return false;
+            if (!BySpider.TryGetValue(s.GetInstanceID(), out B b) || b == null || b.Root == null || b.Lid == null || !b.Pull) return false;
             // Only x and z are scaled. For the code lid the mid is 1.05 from the hinge, so this
             // point is 1.89 out along the lid.
             Vector3 lm = b.LidMid; edge = b.Lid.TransformPoint(new Vector3(lm.x * 1.8f, lm.y, lm.z * 1.8f)); burrow = b; return true;
@@ -66,23 +66,23 @@ namespace SpiderCocoon {
         /// </summary>
         internal static void PruneGone() {
             int n = 0;
-            foreach (B b in All) { if (b != null && (UnityEngine.Object)b.Root != (UnityEngine.Object)null) { Destroy(b); n++; } }
+            foreach (B b in All) { if (b != null && b.Root != null) { Destroy(b); n++; } }
             All.Clear(); BySpider.Clear(); FirstSeen.Clear();
             if (n > 0) Plugin.Dbg($"Round over: removed {n} trapdoor burrow(s).");
         }
 
         /// <summary>Destroys a burrow and the meshes made for it; the web mesh is the game's and stays.</summary>
         static void Destroy(B b) {
-            if ((UnityEngine.Object)b.Root != (UnityEngine.Object)null)
+            if (b.Root != null)
                 foreach (MeshFilter mf in b.Root.GetComponentsInChildren<MeshFilter>(true))
-                    if ((UnityEngine.Object)mf.sharedMesh != (UnityEngine.Object)webMesh) UnityEngine.Object.Destroy(mf.sharedMesh);
+                    if (mf.sharedMesh != webMesh) UnityEngine.Object.Destroy(mf.sharedMesh);
             UnityEngine.Object.Destroy(b.Root);
         }
 
         static void SendPlace(ulong spider, Vector3 at) {
             try {
                 NetworkManager nm = NetworkManager.Singleton;
-                if ((UnityEngine.Object)nm == (UnityEngine.Object)null || nm.CustomMessagingManager == null || !nm.IsListening) return;
+                if (nm == null || nm.CustomMessagingManager == null || !nm.IsListening) return;
                 // 32 bytes hold the 8-byte id and the 12-byte vector.
                 using (FastBufferWriter w = new FastBufferWriter(32, Allocator.Temp)) {
                     w.WriteValueSafe(in spider); w.WriteValueSafe(in at);
@@ -99,17 +99,17 @@ namespace SpiderCocoon {
                 // Any sender but the server (client id 0) is a client. The server only forwards
                 // the placement to everyone and does not place it here. A relayed copy arrives
                 // from id 0 and falls through to placement.
-                if ((UnityEngine.Object)nm != (UnityEngine.Object)null && nm.IsServer && sender != 0) {
+                if (nm != null && nm.IsServer && sender != 0) {
                     SendPlace(spider, at);
                     return;
                 }
-                if ((UnityEngine.Object)nm == (UnityEngine.Object)null || nm.SpawnManager == null || !nm.SpawnManager.SpawnedObjects.TryGetValue(spider, out NetworkObject no) || (UnityEngine.Object)no == (UnityEngine.Object)null) return;
+                if (nm == null || nm.SpawnManager == null || !nm.SpawnManager.SpawnedObjects.TryGetValue(spider, out NetworkObject no) || no == null) return;
                 // The owner already built its burrow in Tick, so it ignores its own placement.
-                SandSpiderAI s = no.GetComponentInChildren<SandSpiderAI>(); if ((UnityEngine.Object)s == (UnityEngine.Object)null || s.IsOwner) return;
+                SandSpiderAI s = no.GetComponentInChildren<SandSpiderAI>(); if (s == null || s.IsOwner) return;
                 s.serverPosition = at;
                 s.meshContainerServerPosition = at;
                 int k = s.GetInstanceID();
-                if (BySpider.TryGetValue(k, out B placedB) && placedB != null && (UnityEngine.Object)placedB.Root != (UnityEngine.Object)null) {
+                if (BySpider.TryGetValue(k, out B placedB) && placedB != null && placedB.Root != null) {
                     // Placements within .25 m horizontally of the existing burrow are ignored, so
                     // tiny position differences don't rebuild it.
                     if (new Vector2(placedB.Pos.x - at.x, placedB.Pos.z - at.z).magnitude < .25f) return;
@@ -140,12 +140,12 @@ namespace SpiderCocoon {
 
         internal static void Tick(SandSpiderAI s, float depth, bool remote = false, bool mayMove = true) {
             try {
-                if ((UnityEngine.Object)s == (UnityEngine.Object)null) return;
+                if (s == null) return;
                 int k = s.GetInstanceID();
                 BySpider.TryGetValue(k, out B b);
                 // The root was destroyed elsewhere, so the stale entry is dropped and a new one
                 // may be made.
-                if (b != null && (UnityEngine.Object)b.Root == (UnityEngine.Object)null) { BySpider.Remove(k); b = null; }
+                if (b != null && b.Root == null) { BySpider.Remove(k); b = null; }
                 if (remote && depth > .01f && !FirstSeen.ContainsKey(k)) FirstSeen[k] = Time.time;
                 // Cleared on surfacing, so every dive restarts the 2 s wait.
                 if (remote && depth <= .01f) FirstSeen.Remove(k);
@@ -176,7 +176,7 @@ namespace SpiderCocoon {
             for (int i = All.Count - 1; i >= 0; i--) {
                 var b = All[i];
                 try {
-                    if ((UnityEngine.Object)b.Root == (UnityEngine.Object)null) { All.RemoveAt(i); continue; }
+                    if (b.Root == null) { All.RemoveAt(i); continue; }
                     // A burrow not ticked for more than .5 s counts as depth 0, so a spider that
                     // stops reporting, or a burrow left behind by a move, behaves as if she
                     // surfaced.
@@ -237,7 +237,7 @@ namespace SpiderCocoon {
                     b.Angle = Mathf.MoveTowards(b.Angle, target, speed * dt);
                     // The rotation is negative about x, so a positive Angle lifts the side away
                     // from the hinge.
-                    if ((UnityEngine.Object)b.Lid != (UnityEngine.Object)null) b.Lid.localRotation = Quaternion.Euler(-b.Angle, 0f, 0f);
+                    if (b.Lid != null) b.Lid.localRotation = Quaternion.Euler(-b.Angle, 0f, 0f);
                     bool owned = false;
                     foreach (B o in BySpider.Values) { if (o == b) { owned = true; break; } }
                     /// A shut burrow nobody has used for a while fills in; one its spider still has waits longer.
@@ -276,10 +276,10 @@ namespace SpiderCocoon {
             }
             lift = Mathf.Min(lift, .25f);
             Material earth = Earth(GroundMaterial(hit, s));
-            Renderer groundR = (UnityEngine.Object)hit.collider != (UnityEngine.Object)null ? (hit.collider.GetComponent<Renderer>() ?? hit.collider.GetComponentInParent<Renderer>()) : null;
+            Renderer groundR = hit.collider != null ? (hit.collider.GetComponent<Renderer>() ?? hit.collider.GetComponentInParent<Renderer>()) : null;
             // Part reads this static while Create runs and copies it to every renderer, so the
             // burrow shares the ground's rendering layers.
-            PartLayers = (UnityEngine.Object)groundR != (UnityEngine.Object)null ? groundR.renderingLayerMask : 0u;
+            PartLayers = groundR != null ? groundR.renderingLayerMask : 0u;
             Material black = Plain(s, ref blackMat, new Color(.015f, .012f, .01f));
             Material silk = Silk(s);
             GameObject root = new GameObject("HungToDry_TrapdoorBurrow");
@@ -324,7 +324,7 @@ namespace SpiderCocoon {
                 GameObject lid = Part(hinge.transform, "Lid", BurrowModel.Build("Burrow_Lid", null, p => UV(p.x, p.z)), earth, true);
                 lid.transform.localPosition = -hp;
                 Renderer lr = lid.GetComponent<Renderer>();
-                if ((UnityEngine.Object)lr != (UnityEngine.Object)null) {
+                if (lr != null) {
                     // One earth material for each lid sub-mesh, so every part of the lid is drawn.
                     Material[] mats = new Material[BurrowModel.SubCount("Burrow_Lid")];
                     for (int i = 0; i < mats.Length; i++) mats[i] = earth;
@@ -334,7 +334,7 @@ namespace SpiderCocoon {
                     Part(lid.transform, "LidSilk", Annulus(rim, 0f, .95f, -.006f, -.006f, true), silk, false);
                     if (Plugin.TrapdoorBurrowWebs.Value) {
                         Mesh wm = WebMesh(s);
-                        if ((UnityEngine.Object)wm != (UnityEngine.Object)null && (UnityEngine.Object)silk != (UnityEngine.Object)null) {
+                        if (wm != null && silk != null) {
                             Web(lid.transform, wm, silk, new Vector3(0f, -.03f, 0f), Vector3.down, .95f, rnd.Next(360));
                             Web(lid.transform, wm, silk, new Vector3(.55f, -.03f, .25f), Vector3.down, .6f, rnd.Next(360));
                             Web(lid.transform, wm, silk, new Vector3(-.5f, -.03f, -.3f), Vector3.down, .55f, rnd.Next(360));
@@ -367,18 +367,18 @@ namespace SpiderCocoon {
                 GameObject lid = Part(hinge.transform, "Lid", Lid(rim, .045f, .02f), earth, true);
                 lid.transform.localPosition = new Vector3(0f, 0f, Radius);
                 Renderer lr = lid.GetComponent<Renderer>();
-                if ((UnityEngine.Object)lr != (UnityEngine.Object)null) lr.sharedMaterials = new[] { earth, earth };
+                if (lr != null) lr.sharedMaterials = new[] { earth, earth };
                 Part(lid.transform, "LidSilk", Annulus(rim, 0f, .95f, -.006f, -.006f, true), silk, false);
             }
             UvF = null;
             PartLayers = 0u;
             // This is the lid's centre in the hinge's frame. PullPoint scales it.
             Vector3 mid = useModel ? -BurrowModel.Hinge() : new Vector3(0f, 0f, Radius);
-            B nb = new B { Root = root, Lid = hinge.transform, Pos = hit.point, BornAt = Time.time, LastTick = Time.time, Burst = false, LidMid = new Vector3(mid.x, .02f, mid.z), Spider = (UnityEngine.Object)s != (UnityEngine.Object)null ? s.NetworkObjectId : 0UL };
+            B nb = new B { Root = root, Lid = hinge.transform, Pos = hit.point, BornAt = Time.time, LastTick = Time.time, Burst = false, LidMid = new Vector3(mid.x, .02f, mid.z), Spider = s != null ? s.NetworkObjectId : 0UL };
             All.Add(nb);
             // Only the owner sends, and it sends the spider's position rather than the hit point.
-            if (s.IsOwner && (UnityEngine.Object)s.NetworkObject != (UnityEngine.Object)null) SendPlace(s.NetworkObjectId, at);
-            Plugin.Log.LogInfo("Trapdoor burrow made at " + hit.point.ToString("F1") + (useModel ? " from the model" : " in code") + " (lid: " + ((UnityEngine.Object)earth != (UnityEngine.Object)null ? earth.name : "none") + ", silk: " + ((UnityEngine.Object)silk != (UnityEngine.Object)null ? silk.name : "none") + ", ground: " + ((UnityEngine.Object)hit.collider != (UnityEngine.Object)null ? hit.collider.name : "?") + ", texture laid flat: " + lastUvOk.ToString() + ").");
+            if (s.IsOwner && s.NetworkObject != null) SendPlace(s.NetworkObjectId, at);
+            Plugin.Log.LogInfo("Trapdoor burrow made at " + hit.point.ToString("F1") + (useModel ? " from the model" : " in code") + " (lid: " + (earth != null ? earth.name : "none") + ", silk: " + (silk != null ? silk.name : "none") + ", ground: " + (hit.collider != null ? hit.collider.name : "?") + ", texture laid flat: " + lastUvOk.ToString() + ").");
             return nb;
         }
 
@@ -388,21 +388,21 @@ namespace SpiderCocoon {
             if (!webMeshSearched) {
                 webMeshSearched = true;
                 try {
-                    GameObject prefab = (UnityEngine.Object)s != (UnityEngine.Object)null ? s.webTrapPrefab : null;
-                    MeshFilter mf = (UnityEngine.Object)prefab != (UnityEngine.Object)null ? prefab.GetComponentInChildren<MeshFilter>(true) : null;
-                    if ((UnityEngine.Object)mf != (UnityEngine.Object)null && (UnityEngine.Object)mf.sharedMesh != (UnityEngine.Object)null) webMesh = mf.sharedMesh;
-                    if ((UnityEngine.Object)webMesh == (UnityEngine.Object)null && (UnityEngine.Object)prefab != (UnityEngine.Object)null) {
+                    GameObject prefab = s != null ? s.webTrapPrefab : null;
+                    MeshFilter mf = prefab != null ? prefab.GetComponentInChildren<MeshFilter>(true) : null;
+                    if (mf != null && mf.sharedMesh != null) webMesh = mf.sharedMesh;
+                    if (webMesh == null && prefab != null) {
                         SkinnedMeshRenderer sr = prefab.GetComponentInChildren<SkinnedMeshRenderer>(true);
-                        if ((UnityEngine.Object)sr != (UnityEngine.Object)null && (UnityEngine.Object)sr.sharedMesh != (UnityEngine.Object)null) webMesh = sr.sharedMesh;
+                        if (sr != null && sr.sharedMesh != null) webMesh = sr.sharedMesh;
                     }
-                    if ((UnityEngine.Object)webMesh == (UnityEngine.Object)null && (UnityEngine.Object)prefab != (UnityEngine.Object)null) {
+                    if (webMesh == null && prefab != null) {
                         string parts = "";
                         foreach (Component c in prefab.GetComponentsInChildren<Component>(true))
-                            if ((UnityEngine.Object)c != (UnityEngine.Object)null) parts = parts + c.gameObject.name + ":" + c.GetType().Name + " ";
+                            if (c != null) parts = parts + c.gameObject.name + ":" + c.GetType().Name + " ";
                         Plugin.Log.LogInfo("Trapdoor burrow: the web prefab holds " + parts);
                     }
                 } catch (Exception) { }
-                Plugin.Log.LogInfo("Trapdoor burrow: web mesh " + ((UnityEngine.Object)webMesh != (UnityEngine.Object)null ? "'" + webMesh.name + "' size " + webMesh.bounds.size.ToString("F2") : "not found, no webs inside the burrow"));
+                Plugin.Log.LogInfo("Trapdoor burrow: web mesh " + (webMesh != null ? "'" + webMesh.name + "' size " + webMesh.bounds.size.ToString("F2") : "not found, no webs inside the burrow"));
             }
             return webMesh;
         }
@@ -431,7 +431,7 @@ namespace SpiderCocoon {
 
         static void TunnelWebs(Transform root, SandSpiderAI s, Material silk, System.Random rnd) {
             Mesh wm = WebMesh(s);
-            if ((UnityEngine.Object)wm == (UnityEngine.Object)null || (UnityEngine.Object)silk == (UnityEngine.Object)null) return;
+            if (wm == null || silk == null) return;
             // Depths below the rim in metres. The last two fill gaps between the first six.
             float[] depths = { .35f, .8f, 1.2f, 1.6f, 2f, 2.45f, 1f, 1.8f };
             float start = (float)rnd.NextDouble() * 360f;
@@ -457,7 +457,7 @@ namespace SpiderCocoon {
             go.transform.SetParent(parent, false);
             go.AddComponent<MeshFilter>().sharedMesh = mesh;
             MeshRenderer mr = go.AddComponent<MeshRenderer>();
-            if ((UnityEngine.Object)mat != (UnityEngine.Object)null) mr.sharedMaterial = mat;
+            if (mat != null) mr.sharedMaterial = mat;
             mr.shadowCastingMode = shadows ? ShadowCastingMode.On : ShadowCastingMode.Off;
             if (PartLayers != 0u) mr.renderingLayerMask = PartLayers;
             return go;
@@ -473,8 +473,8 @@ namespace SpiderCocoon {
         static System.Func<float, float, Vector2> Planar(Material m, Transform root) {
             Vector2 til = Vector2.one;
             try {
-                if ((UnityEngine.Object)m != (UnityEngine.Object)null && m.HasProperty("_BaseColorMap")) til = m.GetTextureScale("_BaseColorMap");
-                else if ((UnityEngine.Object)m != (UnityEngine.Object)null && m.HasProperty("_MainTex")) til = m.GetTextureScale("_MainTex");
+                if (m != null && m.HasProperty("_BaseColorMap")) til = m.GetTextureScale("_BaseColorMap");
+                else if (m != null && m.HasProperty("_MainTex")) til = m.GetTextureScale("_MainTex");
             } catch (Exception) { }
             // Zero tiling would divide by zero below, so it is treated as 1.
             if (Mathf.Abs(til.x) < .0001f) til.x = 1f;
@@ -585,8 +585,8 @@ namespace SpiderCocoon {
 
         /// <summary>A darker, matte copy of the ground for the tunnel walls.</summary>
         static Material Deep(Material g) {
-            if ((UnityEngine.Object)g == (UnityEngine.Object)null) return null;
-            if (DeepCache.TryGetValue(g, out Material m) && (UnityEngine.Object)m != (UnityEngine.Object)null) return m;
+            if (g == null) return null;
+            if (DeepCache.TryGetValue(g, out Material m) && m != null) return m;
             m = new Material(g);
             try {
                 if (m.HasProperty("_BaseColor")) { Color c = m.GetColor("_BaseColor"); m.SetColor("_BaseColor", new Color(c.r * .5f, c.g * .45f, c.b * .42f, c.a)); }
@@ -604,7 +604,7 @@ namespace SpiderCocoon {
 
         internal static void OneSided(Material m) {
             try {
-                if ((UnityEngine.Object)m == (UnityEngine.Object)null) return;
+                if (m == null) return;
                 if (m.HasProperty("_DoubleSidedEnable")) m.SetFloat("_DoubleSidedEnable", 0f);
                 // 2 is back-face culling in Unity's CullMode.
                 if (m.HasProperty("_CullMode")) m.SetFloat("_CullMode", 2f);
@@ -615,10 +615,10 @@ namespace SpiderCocoon {
         }
 
         static Material DenseSilk(Material g) {
-            if ((UnityEngine.Object)g == (UnityEngine.Object)null) return null;
+            if (g == null) return null;
             // Built once, from the first ground material passed in. Later grounds get the same
             // copy.
-            if ((UnityEngine.Object)denseSilk != (UnityEngine.Object)null) return denseSilk;
+            if (denseSilk != null) return denseSilk;
             denseSilk = new Material(g);
             denseSilk.name = "Burrow dense silk";
             try {
@@ -635,8 +635,8 @@ namespace SpiderCocoon {
         }
 
         static Material TunnelSilk(Material silk) {
-            if ((UnityEngine.Object)silk == (UnityEngine.Object)null) return null;
-            if ((UnityEngine.Object)tunnelSilk == (UnityEngine.Object)null) {
+            if (silk == null) return null;
+            if (tunnelSilk == null) {
                 tunnelSilk = new Material(silk);
                 tunnelSilk.name = silk.name + " (tunnel)";
                 OneSided(tunnelSilk);
@@ -646,8 +646,8 @@ namespace SpiderCocoon {
 
         /// <summary>A slightly darker, matte copy of the ground for the lip and lid.</summary>
         static Material Earth(Material g) {
-            if ((UnityEngine.Object)g == (UnityEngine.Object)null) return null;
-            if (EarthCache.TryGetValue(g, out Material m) && (UnityEngine.Object)m != (UnityEngine.Object)null) return m;
+            if (g == null) return null;
+            if (EarthCache.TryGetValue(g, out Material m) && m != null) return m;
             m = new Material(g);
             try {
                 // 10 percent darker than the ground.
@@ -661,10 +661,10 @@ namespace SpiderCocoon {
 
         static Material GroundMaterial(RaycastHit hit, SandSpiderAI s) {
             try {
-                Terrain terrain = (UnityEngine.Object)hit.collider != (UnityEngine.Object)null ? hit.collider.GetComponent<Terrain>() : null;
-                if ((UnityEngine.Object)terrain != (UnityEngine.Object)null && (UnityEngine.Object)terrain.materialTemplate != (UnityEngine.Object)null) return terrain.materialTemplate;
-                Renderer r = (UnityEngine.Object)hit.collider != (UnityEngine.Object)null ? (hit.collider.GetComponent<Renderer>() ?? hit.collider.GetComponentInParent<Renderer>()) : null;
-                if ((UnityEngine.Object)r != (UnityEngine.Object)null && (UnityEngine.Object)r.sharedMaterial != (UnityEngine.Object)null) return r.sharedMaterial;
+                Terrain terrain = hit.collider != null ? hit.collider.GetComponent<Terrain>() : null;
+                if (terrain != null && terrain.materialTemplate != null) return terrain.materialTemplate;
+                Renderer r = hit.collider != null ? (hit.collider.GetComponent<Renderer>() ?? hit.collider.GetComponentInParent<Renderer>()) : null;
+                if (r != null && r.sharedMaterial != null) return r.sharedMaterial;
             } catch (Exception) { }
             // Falls back to the game's dirt, and then to a plain brown copy of the spider's
             // material.
@@ -678,8 +678,8 @@ namespace SpiderCocoon {
                 if (!(hit.collider is MeshCollider)) return null;
                 Vector2 c0 = hit.textureCoord;
                 int mask = StartOfRound.Instance.collidersAndRoomMaskAndDefault;
-                if (!Physics.Raycast(hit.point + Vector3.right + Vector3.up * 2f, Vector3.down, out RaycastHit hx, 4f, mask, QueryTriggerInteraction.Ignore) || (UnityEngine.Object)hx.collider != (UnityEngine.Object)hit.collider) return null;
-                if (!Physics.Raycast(hit.point + Vector3.forward + Vector3.up * 2f, Vector3.down, out RaycastHit hz, 4f, mask, QueryTriggerInteraction.Ignore) || (UnityEngine.Object)hz.collider != (UnityEngine.Object)hit.collider) return null;
+                if (!Physics.Raycast(hit.point + Vector3.right + Vector3.up * 2f, Vector3.down, out RaycastHit hx, 4f, mask, QueryTriggerInteraction.Ignore) || hx.collider != hit.collider) return null;
+                if (!Physics.Raycast(hit.point + Vector3.forward + Vector3.up * 2f, Vector3.down, out RaycastHit hz, 4f, mask, QueryTriggerInteraction.Ignore) || hz.collider != hit.collider) return null;
                 Vector2 dx = hx.textureCoord - c0;
                 Vector2 dz = hz.textureCoord - c0;
                 if (c0 == Vector2.zero && dx == Vector2.zero) return null;
@@ -698,12 +698,12 @@ namespace SpiderCocoon {
             if (!silkSearched) {
                 silkSearched = true;
                 try {
-                    GameObject prefab = (UnityEngine.Object)s != (UnityEngine.Object)null ? s.webTrapPrefab : null;
-                    Renderer r = (UnityEngine.Object)prefab != (UnityEngine.Object)null ? prefab.GetComponentInChildren<Renderer>(true) : null;
-                    if ((UnityEngine.Object)r != (UnityEngine.Object)null && (UnityEngine.Object)r.sharedMaterial != (UnityEngine.Object)null) silkMat = r.sharedMaterial;
+                    GameObject prefab = s != null ? s.webTrapPrefab : null;
+                    Renderer r = prefab != null ? prefab.GetComponentInChildren<Renderer>(true) : null;
+                    if (r != null && r.sharedMaterial != null) silkMat = r.sharedMaterial;
                 } catch (Exception) { }
-                Plugin.Log.LogInfo("Trapdoor burrow: silk material " + ((UnityEngine.Object)silkMat != (UnityEngine.Object)null ? "'" + silkMat.name + "'" : "not found, using a pale colour"));
-                if ((UnityEngine.Object)silkMat == (UnityEngine.Object)null) {
+                Plugin.Log.LogInfo("Trapdoor burrow: silk material " + (silkMat != null ? "'" + silkMat.name + "'" : "not found, using a pale colour"));
+                if (silkMat == null) {
                     Material none = null;
                     silkMat = Plain(s, ref none, new Color(.62f, .6f, .54f));
                 }
@@ -715,9 +715,9 @@ namespace SpiderCocoon {
         static Material Plain(SandSpiderAI s, ref Material cache, Color c) {
             // The cache is per ref. Silk passes a throwaway local, so its colour lives only in
             // silkMat.
-            if ((UnityEngine.Object)cache != (UnityEngine.Object)null) return cache;
-            Renderer r = (UnityEngine.Object)s != (UnityEngine.Object)null ? s.GetComponentInChildren<Renderer>() : null;
-            if ((UnityEngine.Object)r == (UnityEngine.Object)null || (UnityEngine.Object)r.sharedMaterial == (UnityEngine.Object)null) return null;
+            if (cache != null) return cache;
+            Renderer r = s != null ? s.GetComponentInChildren<Renderer>() : null;
+            if (r == null || r.sharedMaterial == null) return null;
             Material m = new Material(r.sharedMaterial);
             try {
                 m.SetTexture("_BaseColorMap", null);
