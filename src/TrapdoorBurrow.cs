@@ -314,7 +314,7 @@ namespace SpiderCocoon {
                 float a = (i + (float)rnd.NextDouble() * .8f) * Mathf.PI * 2f / 7f;
                 float len = reach * (.75f + (float)rnd.NextDouble() * .25f);
                 // The far end is at least .6 past the rim, whatever the reach setting.
-                Part(root.transform, "TripLine", Strand(a, rim(a) * 1f, Mathf.Max(len, rim(a) + .6f), .012f), line, false);
+                Part(root.transform, "TripLine", Strand(a, rim(a), Mathf.Max(len, rim(a) + .6f), .012f), line, false);
             }
             GameObject hinge = new GameObject("LidHinge");
             hinge.transform.SetParent(root.transform, false);
@@ -363,7 +363,7 @@ namespace SpiderCocoon {
             else {
                 // The hinge sits at the back edge (-Radius), and the lid is moved +Radius from it,
                 // so the shut lid is centred over the hole.
-                hinge.transform.localPosition = new Vector3(0f, .02f, -1.05f);
+                hinge.transform.localPosition = new Vector3(0f, .02f, -Radius);
                 GameObject lid = Part(hinge.transform, "Lid", Lid(rim, .045f, .02f), earth, true);
                 lid.transform.localPosition = new Vector3(0f, 0f, Radius);
                 Renderer lr = lid.GetComponent<Renderer>();
