@@ -149,8 +149,8 @@ namespace SpiderCocoon {
                 if (remote && depth > .01f && !FirstSeen.ContainsKey(k)) FirstSeen[k] = Time.time;
                 // Cleared on surfacing, so every dive restarts the 2 s wait.
                 if (remote && depth <= .01f) FirstSeen.Remove(k);
-                bool out_ = !remote || (FirstSeen.TryGetValue(k, out var t0) && Time.time - t0 > 2f);
-                if (depth > (remote ? .5f : .01f) && (b != null || out_)) {
+                bool waited = !remote || (FirstSeen.TryGetValue(k, out var t0) && Time.time - t0 > 2f);
+                if (depth > (remote ? .5f : .01f) && (b != null || waited)) {
                     Vector3 p = s.transform.position;
                     // The owner rebuilds when she is more than 2 m away horizontally. The old
                     // burrow stays in All with no ticks, so it reads as surfaced and fills in
@@ -240,7 +240,7 @@ namespace SpiderCocoon {
                     if (b.Lid != null) b.Lid.localRotation = Quaternion.Euler(-b.Angle, 0f, 0f);
                     bool owned = false;
                     foreach (B o in BySpider.Values) { if (o == b) { owned = true; break; } }
-                    /// A shut burrow nobody has used for a while fills in; one its spider still has waits longer.
+                    // A shut burrow nobody has used for a while fills in; one its spider still has waits longer.
                     if (b.SurfacedAt > 0f && b.Angle < .5f && Time.time - b.SurfacedAt > (owned ? 60f : 30f) && Time.time - b.BornAt > 10f) {
                         // SurfacedAt stays -1 while she is under, so a burrow in use never fills
                         // in. An owned burrow waits 60 s after surfacing, an unowned one 30 s, and
@@ -265,7 +265,7 @@ namespace SpiderCocoon {
             System.Random rnd = new System.Random(Mathf.RoundToInt(hit.point.x * 10f) * 73856093 ^ Mathf.RoundToInt(hit.point.z * 10f) * 19349663);
             // Ground tilted more than 60 degrees (normal y at or under .5) uses world up instead.
             Vector3 up = hit.normal.y > .5f ? hit.normal : Vector3.up;
-            /// How far the ground around the rim rises above the hit, so the lip sits on it.
+            // How far the ground around the rim rises above the hit, so the lip sits on it.
             float lift = 0f;
             // Eight samples at 1.155 m, which is 1.1 times Radius, just outside the lip's inner
             // edge. The rise is capped at .25 on the next line.
