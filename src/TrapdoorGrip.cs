@@ -164,7 +164,7 @@ namespace SpiderCocoon
             g.Done = false;
             if (g.Mine && me != null) Release(me, g);
             g.Mine = false;
-            var spd = SpiderById(spider);
+            var s = SpiderById(spider);
             if (was)
                 Plugin.Log.LogInfo((g.Stalk ? "Stalker grab" : "Trapdoor grip")
                                    + " on player " + victim + " ended: "
@@ -173,18 +173,18 @@ namespace SpiderCocoon
                                       : "the spider let go"));
             // Only the spider's owner passes the ending to Trapdoor and Ceiling, so that follow-up
             // runs once.
-            if (spd != null && spd.IsOwner)
+            if (s != null && s.IsOwner)
             {
-                Trapdoor.GripEnded(spd, victim, phase);
-                Ceiling.GripEnded(spd, victim, phase);
+                Trapdoor.GripEnded(s, victim, phase);
+                Ceiling.GripEnded(s, victim, phase);
             }
             // Every peer that applies Lost starts the cocoon locally, and only for a living
             // victim.
-            if (phase == Lost && spd != null)
+            if (phase == Lost && s != null)
             {
                 var ps = StartOfRound.Instance.allPlayerScripts;
                 if (victim >= 0 && victim < ps.Length && ps[victim] != null && !ps[victim].isPlayerDead)
-                    Cocoon.Begin(ps[victim], spd);
+                    Cocoon.Begin(ps[victim], s);
             }
         }
 
@@ -204,10 +204,10 @@ namespace SpiderCocoon
             {
                 var g = kv.Value;
                 if (!g.Active || !g.Mine || g.Done) continue;
-                var spd = SpiderById(kv.Key);
+                var s = SpiderById(kv.Key);
                 // The grip is given up if the spider is gone or dead, the victim died, or no start
                 // or hold message has refreshed Last for 20 s.
-                if (spd == null || spd.isEnemyDead || me.isPlayerDead || Time.time - g.Last > 20f)
+                if (s == null || s.isEnemyDead || me.isPlayerDead || Time.time - g.Last > 20f)
                 { g.Done = true; Release(me, g); Send(kv.Key, g.Victim, 0f, Abort); continue; }
                 if (Cocoon.IsCocooned(me))
                 { g.Done = true; Release(me, g); Send(kv.Key, g.Victim, 1f, Lost); continue; }
@@ -233,7 +233,7 @@ namespace SpiderCocoon
                 // freeze that something else had already set.
                 if (!me.disableMoveInput) { me.disableMoveInput = true; g.FrozeMove = true; }
                 // The victim is pulled toward the spider, harder the more it has won.
-                var pull = spd.transform.position - me.transform.position; pull.y = 0f;
+                var pull = s.transform.position - me.transform.position; pull.y = 0f;
                 // Pull speed is 0.25 + 1.1 × grip units per second, or 0.8 at grip 0.5. The pull
                 // stops within 0.8 units of the spider on the flat.
                 if (pull.magnitude > 0.8f && me.thisController != null)
@@ -559,25 +559,25 @@ namespace SpiderCocoon
                         int[] lr = RolesFor(s);
                         Vector3 fwdB = s.meshContainer != null ? s.meshContainer.forward : s.transform.forward;
                         fwdB.y = 0f; fwdB = fwdB.sqrMagnitude < 0.01f ? Vector3.forward : fwdB.normalized;
-                        var lft = Vector3.Cross(Vector3.up, fwdB);
-                        float gy = Mathf.Clamp(s.transform.localScale.x, 0.3f, 2f);
+                        var rgt = Vector3.Cross(Vector3.up, fwdB);
+                        float sc = Mathf.Clamp(s.transform.localScale.x, 0.3f, 2f);
                         for (int i = 0; i < s.legTargets.Length; i++)
                         {
                             var t = s.legTargets[i];
                             if (t == null) continue;
                             var off = t.position - target; off.y = 0f;
-                            float across = Vector3.Dot(off, lft);
+                            float across = Vector3.Dot(off, rgt);
                             // Legs without a role take their side from where they lie across the
                             // body.
                             float side = i < lr.Length && lr[i] >= 0 ? (lr[i] % 2 == 0 ? -1f : 1f)
                                 : (across < 0f ? -1f : 1f);
-                            Vector3 along = off - lft * across;
+                            Vector3 along = off - rgt * across;
                             // Feet are drawn to a quarter of their sideways reach, but kept at
                             // least 0.5 × scale out to each side.
-                            float spread = side * Mathf.Max(Mathf.Abs(across) * 0.25f, 0.5f * gy);
+                            float spread = side * Mathf.Max(Mathf.Abs(across) * 0.25f, 0.5f * sc);
                             // Downward reach is 0.6 × depth up to depth 1, rising to the full
                             // depth at depth 2. At depth 1.5 the feet go 1.2 below the target.
-                            Vector3 want = target + along * 0.25f + lft * spread
+                            Vector3 want = target + along * 0.25f + rgt * spread
                                            + Vector3.down * depth * (0.6f + 0.4f * Mathf.Clamp01((depth - 1f) / 1f));
                             t.position = Vector3.Lerp(t.position, want, riseW);
                         }
