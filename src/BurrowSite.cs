@@ -184,19 +184,19 @@ namespace SpiderCocoon
                         // A normal y of 0.82 is a slope of about 35 degrees.
                         if (floor.normal.y < 0.82f) continue; // not a place a spider stops on
 
-                        int s3 = LeavesNear(floor.point, 1.85f), cl = InClumps(floor.point);
-                        bool over = false;
+                        int leaves = LeavesNear(floor.point, 1.85f), cl = InClumps(floor.point);
+                        bool cramped = false;
                         // Any collider other than the floor within 1.25 m of a point 0.9 m up
                         // makes the spot cramped.
                         foreach (Collider col in Physics.OverlapSphere(floor.point + Vector3.up * 0.9f, 1.25f, mask, QueryTriggerInteraction.Ignore))
-                            if (col != null && col != floor.collider) { over = true; break; }
-                        bool lit = sun != null && sun.enabled
+                            if (col != null && col != floor.collider) { cramped = true; break; }
+                        bool shaded = sun != null && sun.enabled
                             && Physics.Raycast(floor.point + Vector3.up * 0.3f, -sun.transform.forward, 80f, mask, QueryTriggerInteraction.Ignore);
                         bool crowded = Crowded(floor.point, self);
                         // Lower wins. Example: a 5 m spot with 40 leaf points in one bush box
                         // scores 40 + 80 + 30 = 150. Crowded spots are not skipped, so one can
                         // still win when every spot is crowded.
-                        float score = s3 + cl * 80 + (over ? 400 : 0) + (lit ? 150 : 0) + (crowded ? 1000 : 0) + radius * 6;
+                        float score = leaves + cl * 80 + (cramped ? 400 : 0) + (shaded ? 150 : 0) + (crowded ? 1000 : 0) + radius * 6;
                         if (ring == 0) nodeScore = score;
                         // The comparison is strict, so on a tie the earlier spot, nearer the node,
                         // is kept.
@@ -205,11 +205,11 @@ namespace SpiderCocoon
                             bestScore = score;
                             best = floor.point;
                             bestNote = ring == 0 ? "the node itself" : radius.ToString("0") + " m from the node";
-                            bestNote += ": leaves " + s3;
+                            bestNote += ": leaves " + leaves;
                             bestNote += cl > 0 ? ", in " + cl + " bush clump(s)" : "";
-                            bestNote += over ? ", cramped" : "";
+                            bestNote += cramped ? ", cramped" : "";
                             bestNote += crowded ? ", next to another burrow" : "";
-                            bestNote += lit ? ", shaded" : ", in the sun";
+                            bestNote += shaded ? ", shaded" : ", in the sun";
                         }
                     }
                 }
