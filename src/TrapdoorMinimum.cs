@@ -74,10 +74,9 @@ namespace SpiderCocoon
                 if (Forced.Count == 0 || client == 0UL) return;
                 foreach (ulong id in Forced)
                 {
-                    ulong copy = id;
                     using (var writer = new FastBufferWriter(16, Unity.Collections.Allocator.Temp))
                     {
-                        writer.WriteValueSafe(copy);
+                        writer.WriteValueSafe(id);
                         nm.CustomMessagingManager.SendNamedMessage(Name, client, writer, NetworkDelivery.ReliableSequenced);
                     }
                 }
@@ -107,9 +106,9 @@ namespace SpiderCocoon
                 int wanted = Plugin.TrapdoorMinimumPerMoon.Value;
                 if (wanted <= 0 || !Plugin.TrapdoorEnabled.Value) return;
                 // Once per level.
-                int seed = sor.randomMapSeed * 31 + sor.currentLevelID;
-                if (seed == lastLevelKey) return;
-                lastLevelKey = seed;
+                int levelKey = sor.randomMapSeed * 31 + sor.currentLevelID;
+                if (levelKey == lastLevelKey) return;
+                lastLevelKey = levelKey;
 
                 if (!sor.currentLevel.spawnEnemiesAndScrap)
                 {
