@@ -158,7 +158,7 @@ internal static class BurrowSpots
             // SetDestinationToPosition serves as the reachability test and also sets the spider's
             // destination. The returned spot is the nav mesh point within 2 m, not the listed
             // point. An empty list returns false with spot at zero.
-            if (NavMesh.SamplePosition(cand, out NavMeshHit hit, 2f, NavMesh.AllAreas) && ((EnemyAI)s).SetDestinationToPosition(hit.position, true))
+            if (NavMesh.SamplePosition(cand, out NavMeshHit hit, 2f, NavMesh.AllAreas) && s.SetDestinationToPosition(hit.position, true))
             {
                 spot = hit.position;
                 return true;
