@@ -24,7 +24,7 @@ namespace SpiderCocoon
         private const float StillDelay = 0.5f;
         private const float StillRadius = 0.1f;
 
-        private class FS
+        private class FadeState
         {
             public SandSpiderAI Spider;
             // The waiting fade alone (1 = solid), before the local reveal: HiddenState reads it.
@@ -44,7 +44,7 @@ namespace SpiderCocoon
             public bool Dissolve;
         }
 
-        private static readonly Dictionary<int, FS> All = new Dictionary<int, FS>();
+        private static readonly Dictionary<int, FadeState> All = new Dictionary<int, FadeState>();
         private static float nextPrune;
         private static bool warned;
 
@@ -67,7 +67,7 @@ namespace SpiderCocoon
         {
             if (sp == null || !Plugin.WaitingFadeEnabled.Value)
                 return -1;
-            FS fs;
+            FadeState fs;
             // An entry not updated for a second belongs to a spider whose LateUpdate stopped running.
             if (!All.TryGetValue(sp.GetInstanceID(), out fs) || Time.time - fs.Stamp > 1f)
                 return -1;
@@ -110,7 +110,7 @@ namespace SpiderCocoon
             if (s == null)
                 return;
             int id = s.GetInstanceID();
-            FS fs;
+            FadeState fs;
             All.TryGetValue(id, out fs);
             // Exactly once per frame per spider, skipped ones too: on the owner the call is what
             // clears Ceiling's FadeActive once the cloak has ended.
@@ -131,7 +131,7 @@ namespace SpiderCocoon
             Vector3 pos = s.transform.position;
             if (fs == null)
             {
-                fs = new FS { Spider = s, Anchor = pos, StillSince = now };
+                fs = new FadeState { Spider = s, Anchor = pos, StillSince = now };
                 All[id] = fs;
             }
             fs.Stamp = now;
@@ -181,7 +181,7 @@ namespace SpiderCocoon
             return (me.transform.position - pos).sqrMagnitude < m * m;
         }
 
-        private static void Apply(FS fs)
+        private static void Apply(FadeState fs)
         {
             if (fs.Shown >= 0.999f)
             {
@@ -211,7 +211,7 @@ namespace SpiderCocoon
         // Each renderer gets transparent copies of the materials it has now (a tinted instance stays
         // tinted), disabled renderers included but never switched on: Ceiling.SetHidden and Trapdoor
         // decide their enabled state, and the copies are simply there when they return.
-        private static void SwapIn(FS fs, bool dissolveLook)
+        private static void SwapIn(FadeState fs, bool dissolveLook)
         {
             fs.Dissolve = dissolveLook;
             foreach (Renderer r in fs.Spider.GetComponentsInChildren<Renderer>(true))
@@ -243,7 +243,7 @@ namespace SpiderCocoon
         }
 
         // Back to the original materials at full opacity; the copies are thrown away.
-        private static void Restore(FS fs)
+        private static void Restore(FadeState fs)
         {
             for (int i = 0; i < fs.Rends.Count; i++)
             {
@@ -354,7 +354,7 @@ namespace SpiderCocoon
         {
             nextPrune = Time.time + 5f;
             List<int> gone = null;
-            foreach (KeyValuePair<int, FS> kv in All)
+            foreach (KeyValuePair<int, FadeState> kv in All)
             {
                 if (kv.Value.Spider == null)
                 {
