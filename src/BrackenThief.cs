@@ -220,31 +220,31 @@ internal static class BrackenThief {
         lure.LastSkipReason = -1;
 
         if (lure.AmbushId >= 0) {
-            if (!active.TryGetValue(lure.AmbushId, out CocoonState as1) || !Interesting(as1, out DeadBodyInfo ab)
-                || Time.time > lure.AmbushUntil || as1.Claim != b) {
+            if (!active.TryGetValue(lure.AmbushId, out CocoonState ambushed) || !Interesting(ambushed, out DeadBodyInfo ambushBody)
+                || Time.time > lure.AmbushUntil || ambushed.Claim != b) {
                 Plugin.Log.LogInfo("Bracken gives up its ambush.");
                 Abandon(b, lure, active);
                 return;
             }
-            DeadBodyInfo asBody;
-            bool open = StealableByBracken(as1, out asBody);
+            DeadBodyInfo stealBody;
+            bool open = StealableByBracken(ambushed, out stealBody);
             // Leaving cover needs three things: the cocoon is stealable, the steal delay since
             // hanging has passed, and no player is within scared range. On top of that, either the
             // spider is gone or the patience time since hanging has run out.
-            bool nobody = open && Time.time - as1.HungAt >= Plugin.BrackenStealDelaySeconds.Value
-                && !PlayerNear(ab.bodyParts[6].transform.position, null);
-            bool gone = nobody && SpiderIsGone(as1, lure);
-            bool patient = nobody && Time.time - as1.HungAt >= Plugin.BrackenAmbushPatienceSeconds.Value;
+            bool nobody = open && Time.time - ambushed.HungAt >= Plugin.BrackenStealDelaySeconds.Value
+                && !PlayerNear(ambushBody.bodyParts[6].transform.position, null);
+            bool gone = nobody && SpiderIsGone(ambushed, lure);
+            bool patient = nobody && Time.time - ambushed.HungAt >= Plugin.BrackenAmbushPatienceSeconds.Value;
             if (gone || patient) {
                 int cocoon = lure.AmbushId;
                 // The claim is kept so the Bracken goes straight to following the same cocoon,
                 // with at least 5 s to reach it.
-                EndAmbush(b, lure, as1, false);
+                EndAmbush(b, lure, ambushed, false);
                 lure.VictimId = cocoon;
                 lure.Until = Time.time + Mathf.Max(5f, Plugin.BrackenGiveUpSeconds.Value);
                 Plugin.Log.LogInfo((gone
                     ? "Bracken leaves its hiding place: the cocoon is hung and the spider is out of sight."
-                    : "Bracken leaves its hiding place: it has waited " + (Time.time - as1.HungAt).ToString("F0")
+                    : "Bracken leaves its hiding place: it has waited " + (Time.time - ambushed.HungAt).ToString("F0")
                       + " s since the cocoon was hung and the spider is still about."));
             }
             return;
