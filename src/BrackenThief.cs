@@ -260,15 +260,14 @@ internal static class BrackenThief {
                 lure.VictimId = -1;
                 return;
             }
-            Vector3 bv = vb.bodyParts[6].transform.position;
-            Vector3 dv = b.transform.position - bv;
-            dv.y = 0f;
+            Vector3 offset = b.transform.position - vb.bodyParts[6].transform.position;
+            offset.y = 0f;
             DeadBodyInfo stealBody;
             // Reach is measured flat, and the Bracken must be within 2.5 m of the floor under the
             // head. One directly above or below on another level does not count.
             bool inReach = StealableByBracken(vs, out stealBody)
                 && Time.time - vs.HungAt >= Plugin.BrackenStealDelaySeconds.Value
-                && dv.magnitude <= Plugin.BrackenReachMeters.Value
+                && offset.magnitude <= Plugin.BrackenReachMeters.Value
                 && Mathf.Abs(b.transform.position.y - FloorUnder(vb).y) < 2.5f;
             if (inReach) {
                 int id = lure.VictimId;
