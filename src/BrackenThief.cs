@@ -137,10 +137,10 @@ internal static class BrackenThief {
                 threat = fb.transform.position;
                 any = true;
             }
-            if (Cocoon.ActiveStates.TryGetValue(e.Value, out CocoonState ms) && Interesting(ms, out DeadBodyInfo mb)) {
-                Vector3 bp = mb.bodyParts[6].transform.position;
-                float md = Vector3.Distance(bp, pos);
-                if (md < best) { best = md; threat = bp; any = true; }
+            if (Cocoon.ActiveStates.TryGetValue(e.Value, out CocoonState pursued) && Interesting(pursued, out DeadBodyInfo pursuedBody)) {
+                Vector3 head = pursuedBody.bodyParts[6].transform.position;
+                float headDist = Vector3.Distance(head, pos);
+                if (headDist < best) { best = headDist; threat = head; any = true; }
             }
         }
         // Dead or destroyed Brackens are removed after the loop because the dictionary cannot
@@ -160,9 +160,9 @@ internal static class BrackenThief {
             // Only an owner with a target records a pursuit. Every other case removes the entry,
             // so PursuerNear does not see a stale target. The ambush id wins when both ids are
             // set.
-            if (b != null && b.IsOwner && !b.isEnemyDead && Lures.TryGetValue(b, out Lure lf)
-                && (lf.AmbushId >= 0 || lf.VictimId >= 0)) {
-                Pursuers[b] = lf.AmbushId >= 0 ? lf.AmbushId : lf.VictimId;
+            if (b != null && b.IsOwner && !b.isEnemyDead && Lures.TryGetValue(b, out Lure lure)
+                && (lure.AmbushId >= 0 || lure.VictimId >= 0)) {
+                Pursuers[b] = lure.AmbushId >= 0 ? lure.AmbushId : lure.VictimId;
             } else if (b != null) {
                 Pursuers.Remove(b);
             }
