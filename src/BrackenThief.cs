@@ -617,14 +617,14 @@ internal static class BrackenThief {
                 // Config distances are in metres, but the point is a child of the scaled Bracken.
                 // Dividing by the world y scale keeps them in metres: CarryHeight 1.5 at scale 1.5
                 // gives a local 1.0. The 0.01 floor avoids dividing by zero.
-                float height = Mathf.Max(0.01f, Mathf.Abs(b.transform.lossyScale.y));
+                float scale = Mathf.Max(0.01f, Mathf.Abs(b.transform.lossyScale.y));
                 if (string.Equals(style.Trim(), "Drag", StringComparison.OrdinalIgnoreCase)) {
                     point.transform.localPosition = new Vector3(0f,
-                        Plugin.BrackenDragHeight.Value / height, -Plugin.BrackenDragDistance.Value / height);
+                        Plugin.BrackenDragHeight.Value / scale, -Plugin.BrackenDragDistance.Value / scale);
                 } else {
                     point.transform.localPosition = new Vector3(
-                        Plugin.BrackenCarrySide.Value / height, Plugin.BrackenCarryHeight.Value / height,
-                        -Plugin.BrackenCarryBack.Value / height);
+                        Plugin.BrackenCarrySide.Value / scale, Plugin.BrackenCarryHeight.Value / scale,
+                        -Plugin.BrackenCarryBack.Value / scale);
                     point.transform.localRotation = Quaternion.Euler(Plugin.BrackenCarryPitch.Value,
                         Plugin.BrackenCarryYaw.Value, Plugin.BrackenCarryRoll.Value);
                 }
