@@ -790,12 +790,12 @@ internal static class BrackenThief {
             // already standing out of sight of the body: stay put instead of walking to
             // another node
             Vector3 here = b.transform.position;
-            float here_d = Vector3.Distance(here, bodyPos);
+            float hereDist = Vector3.Distance(here, bodyPos);
             // The current spot is accepted without a path check.
-            if (here_d >= min && here_d <= max && HiddenReason(here, bodyPos) == 0) {
+            if (hereDist >= min && hereDist <= max && HiddenReason(here, bodyPos) == 0) {
                 lure.HidePos = here;
                 lure.Waiting = false;
-                Plugin.Dbg("Bracken is already out of sight " + here_d.ToString("F1")
+                Plugin.Dbg("Bracken is already out of sight " + hereDist.ToString("F1")
                     + " m from the victim and waits there.");
                 return true;
             }
