@@ -964,12 +964,12 @@ internal static class BrackenThief {
 
             Transform cocoon = s.BrackenDragPoint.parent != null ? s.BrackenDragPoint.parent : b.transform;
             float modelH = Mathf.Max(0.01f, Mathf.Abs(b.transform.lossyScale.y));
-            float side2 = t.Right ? 1f : -1f;
+            float sideSign = t.Right ? 1f : -1f;
             // The carry point and the arm offsets are in the Bracken's scaled local space, so
             // metre values are divided by the model height. At a scale of 2, an ArmUp of 0.4 m
             // becomes 0.2 local units.
             Vector3 localTarget = s.BrackenDragPoint.localPosition
-                + new Vector3(-side2 * Plugin.BrackenArmIn.Value / modelH, Plugin.BrackenArmUp.Value / modelH,
+                + new Vector3(-sideSign * Plugin.BrackenArmIn.Value / modelH, Plugin.BrackenArmUp.Value / modelH,
                               Plugin.BrackenArmForward.Value / modelH);
             Vector3 target = cocoon.TransformPoint(localTarget);
 
@@ -986,7 +986,7 @@ internal static class BrackenThief {
             // the same line.
             reach = Mathf.Min(reach, (l1 + l2) * 0.995f);
             Vector3 dir = toTarget.normalized;
-            Vector3 pole = b.transform.right * side2 + b.transform.up * 0.6f;
+            Vector3 pole = b.transform.right * sideSign + b.transform.up * 0.6f;
             // Removes the part of the pole that lies along the reach direction, so the elbow is
             // pushed out at right angles to it. If the pole was parallel to dir, nothing is left
             // and up is used instead.
