@@ -715,9 +715,9 @@ namespace SpiderCocoon
                 else if (s.x >= s.y && s.x >= s.z) r = Quaternion.Euler(0f, 0f, 90f);
 
                 // Scaled so its longest side is 1.9 m.
-                float handled = Mathf.Max(s.x, Mathf.Max(s.y, s.z));
+                float longest = Mathf.Max(s.x, Mathf.Max(s.y, s.z));
                 // A longest side of 0.95 m gives a scale of 2.
-                float scale = 1.9f / handled;
+                float scale = 1.9f / longest;
                 len = 1.9f;
 
                 GameObject m = new GameObject("Mesh");
