@@ -733,14 +733,14 @@ namespace SpiderCocoon
             else
             {
                 // No mesh to be had: a stretched sphere, at least, so it reads as a cocoon and not a strand.
-                GameObject box = GameObject.CreatePrimitive(PrimitiveType.Sphere);
-                Collider boxCol = box.GetComponent<Collider>();
-                if (boxCol != null) UnityEngine.Object.Destroy(boxCol);
-                box.transform.SetParent(bodyGo.transform, false);
+                GameObject sphere = GameObject.CreatePrimitive(PrimitiveType.Sphere);
+                Collider sphereCol = sphere.GetComponent<Collider>();
+                if (sphereCol != null) UnityEngine.Object.Destroy(sphereCol);
+                sphere.transform.SetParent(bodyGo.transform, false);
                 // The unit sphere is 1 m across, so this gives a body 1.8 m tall, about 0.5 m by
                 // 0.45 m wide.
-                box.transform.localScale = new Vector3(0.5f, len, 0.45f);
-                box.GetComponent<Renderer>().sharedMaterial = fallbackMat;
+                sphere.transform.localScale = new Vector3(0.5f, len, 0.45f);
+                sphere.GetComponent<Renderer>().sharedMaterial = fallbackMat;
             }
 
             // Hanging half a metre above the floor.
