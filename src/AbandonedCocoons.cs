@@ -1065,8 +1065,8 @@ namespace SpiderCocoon
                     NetworkObject spawned;
                     if (r.TryGet(out spawned))
                     {
-                        float f = Mathf.Clamp(Plugin.AbandonedCocoonSpiderScale.Value, 0.15f, 1f);
-                        SendSmall(spawned.NetworkObjectId, f);
+                        float scale = Mathf.Clamp(Plugin.AbandonedCocoonSpiderScale.Value, 0.15f, 1f);
+                        SendSmall(spawned.NetworkObjectId, scale);
 
                         SandSpiderAI spider = spawned.GetComponentInChildren<SandSpiderAI>();
                         if (spider != null && target != null)
