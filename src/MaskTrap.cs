@@ -207,9 +207,8 @@ internal static class MaskTrap
             using (FastBufferWriter w = new FastBufferWriter(32, Allocator.Temp, -1))
             {
                 w.WriteValueSafe(in netId);
-                int vidInt = (int)victim.playerClientId;
                 // playerClientId is narrowed to a byte, the same way OnMimic reads vid.
-                w.WriteByteSafe((byte)vidInt);
+                w.WriteByteSafe((byte)victim.playerClientId);
                 w.WriteValueSafe(in maskType);
                 w.WriteValueSafe(in outside);
                 nm.CustomMessagingManager.SendNamedMessageToAll(MimicName, w, NetworkDelivery.ReliableSequenced);
