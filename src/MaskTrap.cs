@@ -52,17 +52,17 @@ internal static class MaskTrap
             string how;
             // A buried victim has no body at the cocoon, so the search starts at the dig spot and
             // looks within 4 m.
-            if (s.Buried && NavMesh.SamplePosition(s.DigSpot, out NavMeshHit bn, 4f, NavMesh.AllAreas))
+            if (s.Buried && NavMesh.SamplePosition(s.DigSpot, out NavMeshHit navHit, 4f, NavMesh.AllAreas))
             {
-                spot = bn.position;
+                spot = navHit.position;
                 how = "on the ground at the burrow";
             }
             else if (Physics.Raycast(anchor + Vector3.up * 0.3f, Vector3.down, out RaycastHit ray, 40f,
                 StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore)
-                && NavMesh.SamplePosition(ray.point, out bn, 3f, NavMesh.AllAreas)
-                && Mathf.Abs(bn.position.y - ray.point.y) < 1.5f)
+                && NavMesh.SamplePosition(ray.point, out navHit, 3f, NavMesh.AllAreas)
+                && Mathf.Abs(navHit.position.y - ray.point.y) < 1.5f)
             {
-                spot = bn.position;
+                spot = navHit.position;
                 how = "floor under the cocoon";
             }
             else
