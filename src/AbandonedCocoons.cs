@@ -997,11 +997,11 @@ namespace SpiderCocoon
             {
                 Dictionary<string, int> d = Load();
                 string key = SaveName() + ";" + moon;
-                int a;
-                d.TryGetValue(key, out a);
+                int waiting;
+                d.TryGetValue(key, out waiting);
                 // Never goes below zero. Save leaves a zero out, so a moon with none left has no
                 // line.
-                d[key] = Mathf.Max(0, a - 1);
+                d[key] = Mathf.Max(0, waiting - 1);
                 Save(d);
             }
 
