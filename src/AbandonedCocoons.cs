@@ -715,9 +715,9 @@ namespace SpiderCocoon
                 else if (s.x >= s.y && s.x >= s.z) r = Quaternion.Euler(0f, 0f, 90f);
 
                 // Scaled so its longest side is 1.9 m.
-                float handled = Mathf.Max(s.x, Mathf.Max(s.y, s.z));
+                float longest = Mathf.Max(s.x, Mathf.Max(s.y, s.z));
                 // A longest side of 0.95 m gives a scale of 2.
-                float scale = 1.9f / handled;
+                float scale = 1.9f / longest;
                 len = 1.9f;
 
                 GameObject m = new GameObject("Mesh");
@@ -733,14 +733,14 @@ namespace SpiderCocoon
             else
             {
                 // No mesh to be had: a stretched sphere, at least, so it reads as a cocoon and not a strand.
-                GameObject box = GameObject.CreatePrimitive(PrimitiveType.Sphere);
-                Collider boxCol = box.GetComponent<Collider>();
-                if (boxCol != null) UnityEngine.Object.Destroy(boxCol);
-                box.transform.SetParent(bodyGo.transform, false);
+                GameObject sphere = GameObject.CreatePrimitive(PrimitiveType.Sphere);
+                Collider sphereCol = sphere.GetComponent<Collider>();
+                if (sphereCol != null) UnityEngine.Object.Destroy(sphereCol);
+                sphere.transform.SetParent(bodyGo.transform, false);
                 // The unit sphere is 1 m across, so this gives a body 1.8 m tall, about 0.5 m by
                 // 0.45 m wide.
-                box.transform.localScale = new Vector3(0.5f, len, 0.45f);
-                box.GetComponent<Renderer>().sharedMaterial = fallbackMat;
+                sphere.transform.localScale = new Vector3(0.5f, len, 0.45f);
+                sphere.GetComponent<Renderer>().sharedMaterial = fallbackMat;
             }
 
             // Hanging half a metre above the floor.
@@ -997,11 +997,11 @@ namespace SpiderCocoon
             {
                 Dictionary<string, int> d = Load();
                 string key = SaveName() + ";" + moon;
-                int a;
-                d.TryGetValue(key, out a);
+                int waiting;
+                d.TryGetValue(key, out waiting);
                 // Never goes below zero. Save leaves a zero out, so a moon with none left has no
                 // line.
-                d[key] = Mathf.Max(0, a - 1);
+                d[key] = Mathf.Max(0, waiting - 1);
                 Save(d);
             }
 
@@ -1065,8 +1065,8 @@ namespace SpiderCocoon
                     NetworkObject spawned;
                     if (r.TryGet(out spawned))
                     {
-                        float f = Mathf.Clamp(Plugin.AbandonedCocoonSpiderScale.Value, 0.15f, 1f);
-                        SendSmall(spawned.NetworkObjectId, f);
+                        float scale = Mathf.Clamp(Plugin.AbandonedCocoonSpiderScale.Value, 0.15f, 1f);
+                        SendSmall(spawned.NetworkObjectId, scale);
 
                         SandSpiderAI spider = spawned.GetComponentInChildren<SandSpiderAI>();
                         if (spider != null && target != null)

@@ -137,10 +137,10 @@ internal static class BrackenThief {
                 threat = fb.transform.position;
                 any = true;
             }
-            if (Cocoon.ActiveStates.TryGetValue(e.Value, out CocoonState ms) && Interesting(ms, out DeadBodyInfo mb)) {
-                Vector3 bp = mb.bodyParts[6].transform.position;
-                float md = Vector3.Distance(bp, pos);
-                if (md < best) { best = md; threat = bp; any = true; }
+            if (Cocoon.ActiveStates.TryGetValue(e.Value, out CocoonState pursued) && Interesting(pursued, out DeadBodyInfo pursuedBody)) {
+                Vector3 head = pursuedBody.bodyParts[6].transform.position;
+                float headDist = Vector3.Distance(head, pos);
+                if (headDist < best) { best = headDist; threat = head; any = true; }
             }
         }
         // Dead or destroyed Brackens are removed after the loop because the dictionary cannot
@@ -160,9 +160,9 @@ internal static class BrackenThief {
             // Only an owner with a target records a pursuit. Every other case removes the entry,
             // so PursuerNear does not see a stale target. The ambush id wins when both ids are
             // set.
-            if (b != null && b.IsOwner && !b.isEnemyDead && Lures.TryGetValue(b, out Lure lf)
-                && (lf.AmbushId >= 0 || lf.VictimId >= 0)) {
-                Pursuers[b] = lf.AmbushId >= 0 ? lf.AmbushId : lf.VictimId;
+            if (b != null && b.IsOwner && !b.isEnemyDead && Lures.TryGetValue(b, out Lure lure)
+                && (lure.AmbushId >= 0 || lure.VictimId >= 0)) {
+                Pursuers[b] = lure.AmbushId >= 0 ? lure.AmbushId : lure.VictimId;
             } else if (b != null) {
                 Pursuers.Remove(b);
             }
@@ -220,31 +220,31 @@ internal static class BrackenThief {
         lure.LastSkipReason = -1;
 
         if (lure.AmbushId >= 0) {
-            if (!active.TryGetValue(lure.AmbushId, out CocoonState as1) || !Interesting(as1, out DeadBodyInfo ab)
-                || Time.time > lure.AmbushUntil || as1.Claim != b) {
+            if (!active.TryGetValue(lure.AmbushId, out CocoonState ambushed) || !Interesting(ambushed, out DeadBodyInfo ambushBody)
+                || Time.time > lure.AmbushUntil || ambushed.Claim != b) {
                 Plugin.Log.LogInfo("Bracken gives up its ambush.");
                 Abandon(b, lure, active);
                 return;
             }
-            DeadBodyInfo asBody;
-            bool open = StealableByBracken(as1, out asBody);
+            DeadBodyInfo stealBody;
+            bool open = StealableByBracken(ambushed, out stealBody);
             // Leaving cover needs three things: the cocoon is stealable, the steal delay since
             // hanging has passed, and no player is within scared range. On top of that, either the
             // spider is gone or the patience time since hanging has run out.
-            bool nobody = open && Time.time - as1.HungAt >= Plugin.BrackenStealDelaySeconds.Value
-                && !PlayerNear(ab.bodyParts[6].transform.position, null);
-            bool gone = nobody && SpiderIsGone(as1, lure);
-            bool patient = nobody && Time.time - as1.HungAt >= Plugin.BrackenAmbushPatienceSeconds.Value;
+            bool nobody = open && Time.time - ambushed.HungAt >= Plugin.BrackenStealDelaySeconds.Value
+                && !PlayerNear(ambushBody.bodyParts[6].transform.position, null);
+            bool gone = nobody && SpiderIsGone(ambushed, lure);
+            bool patient = nobody && Time.time - ambushed.HungAt >= Plugin.BrackenAmbushPatienceSeconds.Value;
             if (gone || patient) {
                 int cocoon = lure.AmbushId;
                 // The claim is kept so the Bracken goes straight to following the same cocoon,
                 // with at least 5 s to reach it.
-                EndAmbush(b, lure, as1, false);
+                EndAmbush(b, lure, ambushed, false);
                 lure.VictimId = cocoon;
                 lure.Until = Time.time + Mathf.Max(5f, Plugin.BrackenGiveUpSeconds.Value);
                 Plugin.Log.LogInfo((gone
                     ? "Bracken leaves its hiding place: the cocoon is hung and the spider is out of sight."
-                    : "Bracken leaves its hiding place: it has waited " + (Time.time - as1.HungAt).ToString("F0")
+                    : "Bracken leaves its hiding place: it has waited " + (Time.time - ambushed.HungAt).ToString("F0")
                       + " s since the cocoon was hung and the spider is still about."));
             }
             return;
@@ -260,15 +260,14 @@ internal static class BrackenThief {
                 lure.VictimId = -1;
                 return;
             }
-            Vector3 bv = vb.bodyParts[6].transform.position;
-            Vector3 dv = b.transform.position - bv;
-            dv.y = 0f;
+            Vector3 offset = b.transform.position - vb.bodyParts[6].transform.position;
+            offset.y = 0f;
             DeadBodyInfo stealBody;
             // Reach is measured flat, and the Bracken must be within 2.5 m of the floor under the
             // head. One directly above or below on another level does not count.
             bool inReach = StealableByBracken(vs, out stealBody)
                 && Time.time - vs.HungAt >= Plugin.BrackenStealDelaySeconds.Value
-                && dv.magnitude <= Plugin.BrackenReachMeters.Value
+                && offset.magnitude <= Plugin.BrackenReachMeters.Value
                 && Mathf.Abs(b.transform.position.y - FloorUnder(vb).y) < 2.5f;
             if (inReach) {
                 int id = lure.VictimId;
@@ -618,14 +617,14 @@ internal static class BrackenThief {
                 // Config distances are in metres, but the point is a child of the scaled Bracken.
                 // Dividing by the world y scale keeps them in metres: CarryHeight 1.5 at scale 1.5
                 // gives a local 1.0. The 0.01 floor avoids dividing by zero.
-                float height = Mathf.Max(0.01f, Mathf.Abs(b.transform.lossyScale.y));
+                float scale = Mathf.Max(0.01f, Mathf.Abs(b.transform.lossyScale.y));
                 if (string.Equals(style.Trim(), "Drag", StringComparison.OrdinalIgnoreCase)) {
                     point.transform.localPosition = new Vector3(0f,
-                        Plugin.BrackenDragHeight.Value / height, -Plugin.BrackenDragDistance.Value / height);
+                        Plugin.BrackenDragHeight.Value / scale, -Plugin.BrackenDragDistance.Value / scale);
                 } else {
                     point.transform.localPosition = new Vector3(
-                        Plugin.BrackenCarrySide.Value / height, Plugin.BrackenCarryHeight.Value / height,
-                        -Plugin.BrackenCarryBack.Value / height);
+                        Plugin.BrackenCarrySide.Value / scale, Plugin.BrackenCarryHeight.Value / scale,
+                        -Plugin.BrackenCarryBack.Value / scale);
                     point.transform.localRotation = Quaternion.Euler(Plugin.BrackenCarryPitch.Value,
                         Plugin.BrackenCarryYaw.Value, Plugin.BrackenCarryRoll.Value);
                 }
@@ -791,12 +790,12 @@ internal static class BrackenThief {
             // already standing out of sight of the body: stay put instead of walking to
             // another node
             Vector3 here = b.transform.position;
-            float here_d = Vector3.Distance(here, bodyPos);
+            float hereDist = Vector3.Distance(here, bodyPos);
             // The current spot is accepted without a path check.
-            if (here_d >= min && here_d <= max && HiddenReason(here, bodyPos) == 0) {
+            if (hereDist >= min && hereDist <= max && HiddenReason(here, bodyPos) == 0) {
                 lure.HidePos = here;
                 lure.Waiting = false;
-                Plugin.Dbg("Bracken is already out of sight " + here_d.ToString("F1")
+                Plugin.Dbg("Bracken is already out of sight " + hereDist.ToString("F1")
                     + " m from the victim and waits there.");
                 return true;
             }
@@ -965,12 +964,12 @@ internal static class BrackenThief {
 
             Transform cocoon = s.BrackenDragPoint.parent != null ? s.BrackenDragPoint.parent : b.transform;
             float modelH = Mathf.Max(0.01f, Mathf.Abs(b.transform.lossyScale.y));
-            float side2 = t.Right ? 1f : -1f;
+            float sideSign = t.Right ? 1f : -1f;
             // The carry point and the arm offsets are in the Bracken's scaled local space, so
             // metre values are divided by the model height. At a scale of 2, an ArmUp of 0.4 m
             // becomes 0.2 local units.
             Vector3 localTarget = s.BrackenDragPoint.localPosition
-                + new Vector3(-side2 * Plugin.BrackenArmIn.Value / modelH, Plugin.BrackenArmUp.Value / modelH,
+                + new Vector3(-sideSign * Plugin.BrackenArmIn.Value / modelH, Plugin.BrackenArmUp.Value / modelH,
                               Plugin.BrackenArmForward.Value / modelH);
             Vector3 target = cocoon.TransformPoint(localTarget);
 
@@ -987,7 +986,7 @@ internal static class BrackenThief {
             // the same line.
             reach = Mathf.Min(reach, (l1 + l2) * 0.995f);
             Vector3 dir = toTarget.normalized;
-            Vector3 pole = b.transform.right * side2 + b.transform.up * 0.6f;
+            Vector3 pole = b.transform.right * sideSign + b.transform.up * 0.6f;
             // Removes the part of the pole that lies along the reach direction, so the elbow is
             // pushed out at right angles to it. If the pole was parallel to dir, nothing is left
             // and up is used instead.
