@@ -561,15 +561,15 @@ namespace SpiderCocoon
             Vector3 mid = (a + b) * 0.5f;
             for (int w = 0; w < laid.Strands.Count; w++)
             {
-                Vector3 other0 = laid.Strands[w][0];
-                Vector3 other1 = laid.Strands[w][1];
-                Vector3 otherMid = (other0 + other1) * 0.5f;
+                Vector3 otherStart = laid.Strands[w][0];
+                Vector3 otherEnd = laid.Strands[w][1];
+                Vector3 otherMid = (otherStart + otherEnd) * 0.5f;
                 if (Vector3.Distance(mid, otherMid) < gap)
                 {
                     return true;
                 }
                 float endGap = gap * 0.5f;
-                if (Vector3.Distance(a, other0) < endGap || Vector3.Distance(a, other1) < endGap || Vector3.Distance(b, other0) < endGap || Vector3.Distance(b, other1) < endGap)
+                if (Vector3.Distance(a, otherStart) < endGap || Vector3.Distance(a, otherEnd) < endGap || Vector3.Distance(b, otherStart) < endGap || Vector3.Distance(b, otherEnd) < endGap)
                 {
                     return true;
                 }
