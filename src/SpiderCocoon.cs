@@ -177,7 +177,7 @@ namespace SpiderCocoon
                 if (Time.time >= nextLog)
                 {
                     nextLog = Time.time + 1f;
-                    Plugin.Log.LogInfo((object)("Depth message sent: spider " + networkObjectId + " depth " + state.Depth.ToString("F2") + ", hidden " + (state.Hidden.Count > 0)));
+                    Plugin.Log.LogInfo("Depth message sent: spider " + networkObjectId + " depth " + state.Depth.ToString("F2") + ", hidden " + (state.Hidden.Count > 0));
                 }
             }
             foreach (Ceiling.CS ceiling in Ceiling.AllStates())
@@ -258,7 +258,7 @@ namespace SpiderCocoon
                     // target is about zero and the change exceeds 5 cm. Steady updates stay quiet.
                     if (Mathf.Abs(info.Target - depth) > 0.05f && (Mathf.Abs(depth) <= 0.001f || Mathf.Abs(info.Target) <= 0.001f))
                     {
-                        Plugin.Log.LogInfo((object)("Depth message received: spider " + id + " depth " + depth.ToString("F2") + ", hidden " + hidden));
+                        Plugin.Log.LogInfo("Depth message received: spider " + id + " depth " + depth.ToString("F2") + ", hidden " + hidden);
                     }
                     info.Target = depth;
                     info.Hidden = hidden;
@@ -269,7 +269,7 @@ namespace SpiderCocoon
             }
             catch (Exception e)
             {
-                Plugin.Log.LogError((object)("Depth sync failed: " + e));
+                Plugin.Log.LogError("Depth sync failed: " + e);
             }
         }
     }
@@ -300,7 +300,7 @@ namespace SpiderCocoon
                     return;
                 }
                 __instance.isOutside = true;
-                Plugin.Log.LogInfo((object)"Spider side sync: this spider stands outdoors, so it is now treated as an outdoor monster on this game too.");
+                Plugin.Log.LogInfo("Spider side sync: this spider stands outdoors, so it is now treated as an outdoor monster on this game too.");
             }
             catch (Exception)
             {
@@ -403,13 +403,13 @@ namespace SpiderCocoon
                     if (spider != null && !spider.isOutside)
                     {
                         spider.isOutside = true;
-                        Plugin.Log.LogInfo((object)"Outdoor sync: the host says this spider is outdoors, so it is now treated as an outdoor monster on this game too.");
+                        Plugin.Log.LogInfo("Outdoor sync: the host says this spider is outdoors, so it is now treated as an outdoor monster on this game too.");
                     }
                 }
             }
             catch (Exception e)
             {
-                Plugin.Log.LogError((object)("Outdoor sync failed: " + e));
+                Plugin.Log.LogError("Outdoor sync failed: " + e);
             }
         }
     }
@@ -428,7 +428,7 @@ namespace SpiderCocoon
             }
             catch (Exception e)
             {
-                Plugin.Log.LogError((object)("Trapdoor interval failed: " + e));
+                Plugin.Log.LogError("Trapdoor interval failed: " + e);
                 // On failure the original AI runs, so the spider is not frozen.
                 return true;
             }
@@ -454,7 +454,7 @@ namespace SpiderCocoon
             }
             catch (Exception e)
             {
-                Plugin.Log.LogError((object)("Trapdoor frame failed: " + e));
+                Plugin.Log.LogError("Trapdoor frame failed: " + e);
             }
         }
     }
@@ -498,7 +498,7 @@ namespace SpiderCocoon
             }
             catch (Exception e)
             {
-                Plugin.Log.LogWarning((object)("Could not hide advanced settings from the LethalConfig menu: " + e.Message));
+                Plugin.Log.LogWarning("Could not hide advanced settings from the LethalConfig menu: " + e.Message);
             }
         }
 
@@ -529,7 +529,7 @@ namespace SpiderCocoon
                     shown++;
                 }
             }
-            Plugin.Log.LogInfo((object)("LethalConfig menu: " + shown + " settings shown, " + hidden + " advanced/testing settings hidden (set ShowAdvancedInMenu = true to show them)."));
+            Plugin.Log.LogInfo("LethalConfig menu: " + shown + " settings shown, " + hidden + " advanced/testing settings hidden (set ShowAdvancedInMenu = true to show them).");
         }
     }
 
@@ -850,7 +850,7 @@ namespace SpiderCocoon
             }
             catch (Exception e)
             {
-                Plugin.Log.LogError((object)("SpiderHangPatch failed: " + e));
+                Plugin.Log.LogError("SpiderHangPatch failed: " + e);
                 // On any error, the original hang runs instead.
                 return true;
             }
