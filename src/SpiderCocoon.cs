@@ -369,8 +369,7 @@ namespace SpiderCocoon
             writer.WriteValueSafe(in count);
             foreach (ulong id in ids)
             {
-                ulong value = id;
-                writer.WriteValueSafe(in value);
+                writer.WriteValueSafe(in id);
             }
             manager.CustomMessagingManager.SendNamedMessageToAll(Name, writer, NetworkDelivery.ReliableSequenced);
         }
