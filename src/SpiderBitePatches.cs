@@ -30,7 +30,7 @@ namespace SpiderCocoon
         /// Entries are weakly keyed, so a destroyed spider leaves nothing behind. StrongBox lets
         /// the time be changed in place.
         /// </summary>
-        static readonly ConditionalWeakTable<SandSpiderAI, StrongBox<float>> Last = new();
+        static readonly ConditionalWeakTable<SandSpiderAI, StrongBox<float>> NextLog = new();
 
         [HarmonyPriority(Priority.First)]
         static void Prefix(SandSpiderAI __instance, Collider other, float ___timeSinceHittingPlayer, bool ___onWall, bool ___spoolingPlayerBody, DeadBodyInfo ___currentlyHeldBody)
@@ -39,7 +39,7 @@ namespace SpiderCocoon
             try
             {
                 if (!Plugin.DebugLogging.Value || !Plugin.VerboseLogs.Value || __instance == null) return;
-                StrongBox<float> next = Last.GetValue(__instance, _ => new StrongBox<float>(0f));
+                StrongBox<float> next = NextLog.GetValue(__instance, _ => new StrongBox<float>(0f));
                 // Limits the log to once a second per spider.
                 if (Time.time < next.Value) return;
                 next.Value = Time.time + 1f;
