@@ -235,7 +235,7 @@ namespace SpiderCocoon
             // On failure the spot stays at the spider's own position.
             spot = here;
             if (spider.allAINodes == null || spider.allAINodes.Length == 0) return false;
-            Vector3 player = v.transform.position;
+            Vector3 playerPos = v.transform.position;
             for (int pass = 0; pass < 2; pass++)
             {
                 // The second pass widens both ends. With minD 8 and maxD 24, the first pass covers
@@ -246,7 +246,7 @@ namespace SpiderCocoon
                 {
                     if (node == null) continue;
                     Vector3 p = node.transform.position;
-                    float d = Vector3.Distance(p, player);
+                    float d = Vector3.Distance(p, playerPos);
                     if (d < lo || d > hi) continue;
                     inRange++;
                     // not back to a spot where it got stuck
@@ -261,7 +261,7 @@ namespace SpiderCocoon
                     if (spider.SetDestinationToPosition(candidates[k].Value, checkForPath: true))
                     {
                         spot = candidates[k].Value;
-                        Plugin.Verbose("Spider hiding spot: " + Vector3.Distance(spot, player).ToString("0.0") + " m from the player, "
+                        Plugin.Verbose("Spider hiding spot: " + Vector3.Distance(spot, playerPos).ToString("0.0") + " m from the player, "
                             + Vector3.Distance(spot, here).ToString("0.0") + " m away (" + candidates.Count + " hidden of " + inRange + " nodes between " + lo.ToString("0") + " and " + hi.ToString("0") + " m).");
                         return true;
                     }
