@@ -37,17 +37,17 @@ internal static class CocoonNet
         try
         {
             mgr.RegisterNamedMessageHandler(RequestName, OnRequest);
-            mgr.RegisterNamedMessageHandler("HungToDry.AbSpawn", AbandonedCocoons.OnSpawn);
-            mgr.RegisterNamedMessageHandler("HungToDry.AbCutReq", AbandonedCocoons.OnRequest);
-            mgr.RegisterNamedMessageHandler("HungToDry.AbOpen", AbandonedCocoons.OnOpen);
-            mgr.RegisterNamedMessageHandler("HungToDry.AbWarn", AbandonedCocoons.OnWarn);
-            mgr.RegisterNamedMessageHandler("HungToDry.AbSmall", AbandonedCocoons.OnSmall);
-            mgr.RegisterNamedMessageHandler("HungToDry.MaskCorpse", MaskCorpse.OnMessage);
-            mgr.RegisterNamedMessageHandler("HungToDry.Jumper", Jumper.OnMessage);
-            mgr.RegisterNamedMessageHandler("HungToDry.JumperBite", Jumper.OnBite);
-            mgr.RegisterNamedMessageHandler("HungToDry.JumperMode", Jumper.OnMode);
-            mgr.RegisterNamedMessageHandler("HungToDry.JumperCling", Jumper.OnCling);
-            mgr.RegisterNamedMessageHandler("HungToDry.Version", VersionCheck.OnMessage);
+            mgr.RegisterNamedMessageHandler(AbandonedCocoons.SpawnName, AbandonedCocoons.OnSpawn);
+            mgr.RegisterNamedMessageHandler(AbandonedCocoons.RequestName, AbandonedCocoons.OnRequest);
+            mgr.RegisterNamedMessageHandler(AbandonedCocoons.OpenName, AbandonedCocoons.OnOpen);
+            mgr.RegisterNamedMessageHandler(AbandonedCocoons.WarnName, AbandonedCocoons.OnWarn);
+            mgr.RegisterNamedMessageHandler(AbandonedCocoons.SmallName, AbandonedCocoons.OnSmall);
+            mgr.RegisterNamedMessageHandler(MaskCorpse.Name, MaskCorpse.OnMessage);
+            mgr.RegisterNamedMessageHandler(Jumper.Name, Jumper.OnMessage);
+            mgr.RegisterNamedMessageHandler(Jumper.BiteName, Jumper.OnBite);
+            mgr.RegisterNamedMessageHandler(Jumper.ModeName, Jumper.OnMode);
+            mgr.RegisterNamedMessageHandler(Jumper.ClingName, Jumper.OnCling);
+            mgr.RegisterNamedMessageHandler(VersionCheck.Name, VersionCheck.OnMessage);
             mgr.RegisterNamedMessageHandler(ReleaseName, OnRelease);
             mgr.RegisterNamedMessageHandler(StealRequestName, OnStealRequest);
             mgr.RegisterNamedMessageHandler(StealName, OnSteal);
@@ -55,18 +55,18 @@ internal static class CocoonNet
             mgr.RegisterNamedMessageHandler(DropName, OnDrop);
             mgr.RegisterNamedMessageHandler(ConfigSync.RequestName, ConfigSync.OnRequest);
             mgr.RegisterNamedMessageHandler(ConfigSync.DataName, ConfigSync.OnData);
-            mgr.RegisterNamedMessageHandler("SpiderCocoon.Outdoor", OutdoorSync.OnMessage);
-            mgr.RegisterNamedMessageHandler("SpiderCocoon.Depth", DepthSync.OnMessage);
-            mgr.RegisterNamedMessageHandler("SpiderCocoon.Web", SpiderWeb.OnMessage);
-            mgr.RegisterNamedMessageHandler("HungToDry.HangPos", HangSync.OnMessage);
-            mgr.RegisterNamedMessageHandler("HungToDry.TdGrip", TrapdoorGrip.OnMessage);
-            mgr.RegisterNamedMessageHandler("HungToDry.TdBurrow", TrapdoorBurrow.OnPlace);
-            mgr.RegisterNamedMessageHandler("HungToDry.MaskSpring", MaskTrap.OnSpring);
+            mgr.RegisterNamedMessageHandler(OutdoorSync.Name, OutdoorSync.OnMessage);
+            mgr.RegisterNamedMessageHandler(DepthSync.Name, DepthSync.OnMessage);
+            mgr.RegisterNamedMessageHandler(SpiderWeb.Name, SpiderWeb.OnMessage);
+            mgr.RegisterNamedMessageHandler(HangSync.Name, HangSync.OnMessage);
+            mgr.RegisterNamedMessageHandler(TrapdoorGrip.Name, TrapdoorGrip.OnMessage);
+            mgr.RegisterNamedMessageHandler(TrapdoorBurrow.PlaceName, TrapdoorBurrow.OnPlace);
+            mgr.RegisterNamedMessageHandler(MaskTrap.SpringName, MaskTrap.OnSpring);
             mgr.RegisterNamedMessageHandler(DormantReqName, OnDormantRequest);
             mgr.RegisterNamedMessageHandler(DormantName, OnDormant);
-            mgr.RegisterNamedMessageHandler("HungToDry.MaskMimic", MaskTrap.OnMimic);
-            mgr.RegisterNamedMessageHandler("HungToDry.TdForce", TrapdoorMinimum.OnMessage);
-            mgr.RegisterNamedMessageHandler("HungToDry.DbgCollapse", Cocoon.OnDebugCollapse);
+            mgr.RegisterNamedMessageHandler(MaskTrap.MimicName, MaskTrap.OnMimic);
+            mgr.RegisterNamedMessageHandler(TrapdoorMinimum.Name, TrapdoorMinimum.OnMessage);
+            mgr.RegisterNamedMessageHandler(Cocoon.CollapseName, Cocoon.OnDebugCollapse);
             registeredWith = mgr;
             Plugin.Log.LogInfo("Hung to Dry network messages registered.");
         }
