@@ -189,31 +189,31 @@ internal static class MaskCorpse
         catch (Exception e) { Plugin.Log.LogWarning("Mask corpse: message failed: " + e.Message); }
     }
 
-    private static void Apply(ulong id, Vector3 at, float yaw, byte on, ulong extra = 0, float t0 = 0f)
+    private static void Apply(ulong id, Vector3 at, float yaw, byte kind, ulong extra = 0, float t0 = 0f)
     {
         try
         {
             // The grab returns early and leaves the corpse and lock maps untouched.
-            if (on == 4) // the whole grab, from the host's instant
+            if (kind == 4) // the whole grab, from the host's instant
             {
                 TrapdoorGrip.MaskHoldStart(id, extra);
                 CocoonRunner.Run(TugMove(id, extra, at, yaw, t0));
                 return;
             }
-            if (on == 1) TrapdoorGrip.MaskHoldCorpse(id);
-            if (on == 2) // let the lid go
+            if (kind == 1) TrapdoorGrip.MaskHoldCorpse(id);
+            if (kind == 2) // let the lid go
             {
                 LidHold.Remove(id);
                 LidLate[id] = Time.time;
                 return;
             }
-            if (on == 3) // the pull is over
+            if (kind == 3) // the pull is over
             {
                 LidLate.Remove(id);
                 TrapdoorGrip.MaskHoldEnd(id);
                 return;
             }
-            if (on == 1) LidHold[id] = Time.time;
+            if (kind == 1) LidHold[id] = Time.time;
 
             // Only kinds 0 and 1 (or an unknown kind) reach this point.
             var sp = Find(id);
@@ -224,7 +224,7 @@ internal static class MaskCorpse
             }
             Locked.Remove(id);
             // Every kind except 1 ends here, leaving the spider with no corpse.
-            if (on != 1) return;
+            if (kind != 1) return;
 
             var round = StartOfRound.Instance;
             if (sp == null || round == null || round.playerRagdolls == null || round.playerRagdolls.Count == 0) return;
