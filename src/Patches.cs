@@ -301,15 +301,15 @@ internal static class MaskCorpse
             var end = new Vector3(center.x, y, center.z) + dir * d0;
             // The body swings round from where it was to the front of the mouth.
             var front = FaceFront(sp, y);
-            var aw = end - center; aw.y = 0f;
-            var fw = front - center; fw.y = 0f;
-            float a0 = Mathf.Atan2(aw.x, aw.z) * Mathf.Rad2Deg;
-            float a1 = Mathf.Atan2(fw.x, fw.z) * Mathf.Rad2Deg;
+            var toEnd = end - center; toEnd.y = 0f;
+            var toFront = front - center; toFront.y = 0f;
+            float a0 = Mathf.Atan2(toEnd.x, toEnd.z) * Mathf.Rad2Deg;
+            float a1 = Mathf.Atan2(toFront.x, toFront.z) * Mathf.Rad2Deg;
             // DeltaAngle takes the shorter way round. From 170 to -170 it turns 20 degrees, not
             // 340.
             float azi = a0 + Mathf.DeltaAngle(a0, a1) * smooth;
             // Its distance eases between the two, with a wobble that dies away as it arrives.
-            float dist = Mathf.Lerp(Mathf.Max(0.9f, aw.magnitude), Mathf.Max(0.9f, fw.magnitude), smooth) + 0.4f * Mathf.Sin(t * 9f + 1.2f) * (1f - u);
+            float dist = Mathf.Lerp(Mathf.Max(0.9f, toEnd.magnitude), Mathf.Max(0.9f, toFront.magnitude), smooth) + 0.4f * Mathf.Sin(t * 9f + 1.2f) * (1f - u);
             var dn = new Vector3(Mathf.Sin(azi * Mathf.Deg2Rad), 0f, Mathf.Cos(azi * Mathf.Deg2Rad));
             // The wobble can pull dist under 0.9, so this 0.8 m floor keeps the body out of the
             // spider.
