@@ -10,14 +10,14 @@ namespace SpiderCocoon {
     internal static class VoiceMuffle {
         static float nextRefresh;
         static float next;
-        static readonly HashSet<int> On = new HashSet<int>();
+        static readonly HashSet<int> Muffled = new HashSet<int>();
         static readonly HashSet<int> NoSrcLogged = new HashSet<int>();
 
         internal static void Tick() {
             try {
                 // Keeps running after the setting is switched off until every muffled player has
                 // been restored.
-                if (!Plugin.MuffleVoices.Value && On.Count == 0) return;
+                if (!Plugin.MuffleVoices.Value && Muffled.Count == 0) return;
                 if (Time.time < next) return;
                 next = Time.time + 0.25f;
                 StartOfRound round = StartOfRound.Instance;
@@ -27,7 +27,7 @@ namespace SpiderCocoon {
                     if (p == null) continue;
                     int id = (int)p.playerClientId;
                     bool want = Plugin.MuffleVoices.Value && Cocoon.IsCocooned(p) && !p.isPlayerDead;
-                    bool was = On.Contains(id);
+                    bool was = Muffled.Contains(id);
                     if (!want && !was) continue;
                     AudioSource src = p.currentVoiceChatAudioSource;
                     // Voice objects are refreshed at most once every 3 s, shared across all
@@ -44,7 +44,7 @@ namespace SpiderCocoon {
                             Plugin.Log.LogInfo("Voice muffle: player " + id + " is wrapped but has no voice source in this game (normal for your own player when playing alone).");
                         }
                         if (!want) {
-                            On.Remove(id);
+                            Muffled.Remove(id);
                             NoSrcLogged.Remove(id);
                             p.voiceMuffledByEnemy = false;
                         }
@@ -61,7 +61,7 @@ namespace SpiderCocoon {
                             occlude.lowPassOverride = Plugin.MuffleCutoff.Value;
                         }
                         p.voiceMuffledByEnemy = true;
-                        if (On.Add(id)) {
+                        if (Muffled.Add(id)) {
                             Plugin.Log.LogInfo("Voice muffle: player " + id + " is muffled while wrapped.");
                         }
                     } else {
@@ -73,8 +73,8 @@ namespace SpiderCocoon {
                             occlude.lowPassOverride = 20000f;
                         }
                         p.voiceMuffledByEnemy = false;
-                        On.Remove(id);
-                        // Logged once, because On no longer holds the id and the next pass skips
+                        Muffled.Remove(id);
+                        // Logged once, because Muffled no longer holds the id and the next pass skips
                         // this player.
                         Plugin.Log.LogInfo("Voice muffle: player " + id + " sounds normal again.");
                     }
