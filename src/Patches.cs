@@ -189,31 +189,31 @@ internal static class MaskCorpse
         catch (Exception e) { Plugin.Log.LogWarning("Mask corpse: message failed: " + e.Message); }
     }
 
-    private static void Apply(ulong id, Vector3 at, float yaw, byte on, ulong extra = 0, float t0 = 0f)
+    private static void Apply(ulong id, Vector3 at, float yaw, byte kind, ulong extra = 0, float t0 = 0f)
     {
         try
         {
             // The grab returns early and leaves the corpse and lock maps untouched.
-            if (on == 4) // the whole grab, from the host's instant
+            if (kind == 4) // the whole grab, from the host's instant
             {
                 TrapdoorGrip.MaskHoldStart(id, extra);
                 CocoonRunner.Run(TugMove(id, extra, at, yaw, t0));
                 return;
             }
-            if (on == 1) TrapdoorGrip.MaskHoldCorpse(id);
-            if (on == 2) // let the lid go
+            if (kind == 1) TrapdoorGrip.MaskHoldCorpse(id);
+            if (kind == 2) // let the lid go
             {
                 LidHold.Remove(id);
                 LidLate[id] = Time.time;
                 return;
             }
-            if (on == 3) // the pull is over
+            if (kind == 3) // the pull is over
             {
                 LidLate.Remove(id);
                 TrapdoorGrip.MaskHoldEnd(id);
                 return;
             }
-            if (on == 1) LidHold[id] = Time.time;
+            if (kind == 1) LidHold[id] = Time.time;
 
             // Only kinds 0 and 1 (or an unknown kind) reach this point.
             var sp = Find(id);
@@ -224,7 +224,7 @@ internal static class MaskCorpse
             }
             Locked.Remove(id);
             // Every kind except 1 ends here, leaving the spider with no corpse.
-            if (on != 1) return;
+            if (kind != 1) return;
 
             var round = StartOfRound.Instance;
             if (sp == null || round == null || round.playerRagdolls == null || round.playerRagdolls.Count == 0) return;
@@ -301,15 +301,15 @@ internal static class MaskCorpse
             var end = new Vector3(center.x, y, center.z) + dir * d0;
             // The body swings round from where it was to the front of the mouth.
             var front = FaceFront(sp, y);
-            var aw = end - center; aw.y = 0f;
-            var fw = front - center; fw.y = 0f;
-            float a0 = Mathf.Atan2(aw.x, aw.z) * Mathf.Rad2Deg;
-            float a1 = Mathf.Atan2(fw.x, fw.z) * Mathf.Rad2Deg;
+            var toEnd = end - center; toEnd.y = 0f;
+            var toFront = front - center; toFront.y = 0f;
+            float a0 = Mathf.Atan2(toEnd.x, toEnd.z) * Mathf.Rad2Deg;
+            float a1 = Mathf.Atan2(toFront.x, toFront.z) * Mathf.Rad2Deg;
             // DeltaAngle takes the shorter way round. From 170 to -170 it turns 20 degrees, not
             // 340.
             float azi = a0 + Mathf.DeltaAngle(a0, a1) * smooth;
             // Its distance eases between the two, with a wobble that dies away as it arrives.
-            float dist = Mathf.Lerp(Mathf.Max(0.9f, aw.magnitude), Mathf.Max(0.9f, fw.magnitude), smooth) + 0.4f * Mathf.Sin(t * 9f + 1.2f) * (1f - u);
+            float dist = Mathf.Lerp(Mathf.Max(0.9f, toEnd.magnitude), Mathf.Max(0.9f, toFront.magnitude), smooth) + 0.4f * Mathf.Sin(t * 9f + 1.2f) * (1f - u);
             var dn = new Vector3(Mathf.Sin(azi * Mathf.Deg2Rad), 0f, Mathf.Cos(azi * Mathf.Deg2Rad));
             // The wobble can pull dist under 0.9, so this 0.8 m floor keeps the body out of the
             // spider.
