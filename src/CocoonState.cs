@@ -37,7 +37,7 @@ internal class CocoonState
         /// Starts at -100 so a drop counts as long past. At Time.time 5, any cooldown check sees
         /// 105 s elapsed.
         /// </summary>
-        public float LastDropAt = -100f;   // last time we sent DropBody earlier
+        public float LastDropAt = -100f;   // last time a drop of this body was asked for or applied
         public float DropAppliedAt = -100f; // when the drop was actually observed after a drop attempt
         public float BeganAt;
         public float DeadSeenAt = -1f;     // when the raw death signal was first seen
@@ -96,5 +96,5 @@ internal class CocoonState
     public Vector3 GhostFor;
     public Vector3 DigSpot;          // where the burial happened, for the sweep-by-sweep check
 
-    public GameObject Marker;        // the flagged body during a masked-likeness inspection
+    public GameObject Marker;        // the disturbed-earth mound over a trapdoor victim's dig spot
     }
