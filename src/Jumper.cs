@@ -50,7 +50,7 @@ namespace SpiderCocoon
         private const float BodyLift = 0.4f;
         private const float LegPull = 0.7f;
         // The layer tree colliders are on.
-        private const int TreeMask = 33554432;
+        private const int TreeMask = 1 << 25;
 
         // The drawn pose each jumper shows, as its owner announces it.
         private const int PoseNone = 0;
@@ -439,7 +439,7 @@ namespace SpiderCocoon
                 else
                 {
                     if (mode == PoseRear) { continue; }
-                    pt = origin - fw * 0.3f * scale + side * lr * 1.5f * scale + Vector3.up * 0.0f;
+                    pt = origin - fw * 0.3f * scale + side * lr * 1.5f * scale;
                 }
                 tg.position = Vector3.Lerp(tg.position, pt, w);
             }
