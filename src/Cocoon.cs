@@ -1436,7 +1436,7 @@ namespace SpiderCocoon
         internal static IEnumerator WrapWhenReady(SandSpiderAI spider)
         {
             bool ok = false;
-            yield return CocoonRunnerWait(spider, r => ok = r);
+            yield return WaitForHeldBody(spider, r => ok = r);
             // A wrap that another path already started is not started again.
             if (!ok || CoroutineField.GetValue(spider) != null)
             {
@@ -1454,7 +1454,7 @@ namespace SpiderCocoon
         internal static IEnumerator HangWhenReady(SandSpiderAI spider)
         {
             bool ok = false;
-            yield return CocoonRunnerWait(spider, r => ok = r);
+            yield return WaitForHeldBody(spider, r => ok = r);
             if (!ok)
             {
                 // If no body was ever held, the cocoon is marked hung by its spider. OnBodyHung
@@ -1484,10 +1484,6 @@ namespace SpiderCocoon
             {
                 Plugin.Log.LogError("Late hang failed: " + e);
             }
-        }
-        private static IEnumerator CocoonRunnerWait(SandSpiderAI spider, Action<bool> ready)
-        {
-            return WaitForHeldBody(spider, ready);
         }
         private static IEnumerator FailsafeRelease(int id, CocoonState owner, float seconds)
         {
