@@ -9,7 +9,7 @@ namespace SpiderCocoon;
 
 /// <summary>
 /// The burrow geometry from a Wavefront OBJ file: "trapdoor_burrow.obj" next to the mod DLL,
-/// with parts named by <c>o</c> lines (Burrow_Ground, Burrow_Rim, Burrow_Liner, Burrow_Lid),
+/// with parts named by <c>o</c> lines (Burrow_Lid, Burrow_Rim, Burrow_Tunnel, Burrow_Silk, Burrow_Root…),
 /// loaded once and cached. No file means the hole made in code.
 /// </summary>
 internal static class BurrowModel
