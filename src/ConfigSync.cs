@@ -114,10 +114,10 @@ internal static class ConfigSync
 
     private static void Apply(string payload)
     {
-        Dictionary<string, ConfigEntryBase> bySig = new Dictionary<string, ConfigEntryBase>();
+        Dictionary<string, ConfigEntryBase> byKey = new Dictionary<string, ConfigEntryBase>();
         foreach (ConfigEntryBase e in Plugin.Cfg.GetConfigEntries())
         {
-            bySig[e.Definition.Section + "/" + e.Definition.Key] = e;
+            byKey[e.Definition.Section + "/" + e.Definition.Key] = e;
         }
 
         // Setting values rewrites the config file once per entry if this were left
@@ -141,7 +141,7 @@ internal static class ConfigSync
                 }
 
                 if (parts.Length < 3) continue;
-                if (!bySig.TryGetValue(parts[0] + "/" + parts[1], out ConfigEntryBase entry) || IsLocalOnly(entry))
+                if (!byKey.TryGetValue(parts[0] + "/" + parts[1], out ConfigEntryBase entry) || IsLocalOnly(entry))
                 {
                     unknown++;
                     continue;
