@@ -22,7 +22,6 @@ namespace SpiderCocoon {
             public Vector3 Latest;
             public float Stamp;
             public bool Running;
-            public Follow() { }
         }
 
         /// <summary>
