@@ -79,7 +79,7 @@ namespace SpiderCocoon.Tests
             return mate;
         }
 
-        // ---- issue 3 ---------------------------------------------------------------------------
+        // ---- burrows, grips and burials ---------------------------------------------------------
 
         [Fact]
         public void TrapdoorSpiderWalksToASiteBuildsItsBurrowAndSinksToTrapdoorDepth()
@@ -310,7 +310,7 @@ namespace SpiderCocoon.Tests
             Assert.Equal(Plugin.TrapdoorDepth.Value, Trapdoor.Remote[spider.NetworkObjectId].Target, 2);
         }
 
-        // ---- issue 18 --------------------------------------------------------------------------
+        // ---- the buried dead and round end ------------------------------------------------------
 
         // Whoever dies buried is brought up at the dig spot, on their own game and on the others.
         [Theory]
@@ -361,7 +361,7 @@ namespace SpiderCocoon.Tests
             Assert.False(TrapdoorGrip.Gripping(spider));
         }
 
-        // ---- issue 5: the files shipped next to the plug-in --------------------------------------
+        // ---- the files shipped next to the plug-in ----------------------------------------------
 
         private static readonly string Dir = Path.GetDirectoryName(typeof(Plugin).Assembly.Location);
 
