@@ -1418,7 +1418,7 @@ namespace SpiderCocoon
             }
         }
 
-        private static bool SpiderHoldsBody(SandSpiderAI spider)
+        internal static bool SpiderHoldsBody(SandSpiderAI spider)
         {
             return spider != null && HeldBodyField.GetValue(spider) != null;
         }

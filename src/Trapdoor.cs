@@ -744,7 +744,7 @@ namespace SpiderCocoon
             for (int attempt = 0; attempt < 3; attempt++)
             {
                 float waited = 0f;
-                while (Alive(s) && td.M == Mode.Carry && Holding(s) && waited < 30f
+                while (Alive(s) && td.M == Mode.Carry && Cocoon.SpiderHoldsBody(s) && waited < 30f
                     && (s.currentBehaviourStateIndex == 2 || (td.HasHome && Flat(s.transform.position, td.Home) > 1.5f)))
                 {
                     waited += Time.deltaTime;
@@ -752,7 +752,7 @@ namespace SpiderCocoon
                 }
                 if (!Alive(s) || td.M != Mode.Carry)
                     yield break;
-                if (attempt > 0 && !Holding(s))
+                if (attempt > 0 && !Cocoon.SpiderHoldsBody(s))
                     break;
                 if (!wrapped)
                 {
@@ -783,11 +783,6 @@ namespace SpiderCocoon
         private static bool Alive(SandSpiderAI s)
         {
             return s != null && !s.isEnemyDead;
-        }
-
-        private static bool Holding(SandSpiderAI s)
-        {
-            return HeldBody != null && HeldBody.GetValue(s) != null;
         }
 
         // The owner's hang of a trapdoor spider: the body goes under with it instead of up a wall.
