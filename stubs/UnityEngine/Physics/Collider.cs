@@ -31,13 +31,15 @@ namespace UnityEngine
         {
             float minX = float.MaxValue, minY = float.MaxValue, minZ = float.MaxValue;
             float maxX = float.MinValue, maxY = float.MinValue, maxZ = float.MinValue;
+            bool carried = t != null;
+            Matrix4x4 m = carried ? t.localToWorldMatrix : default;
             for (int i = 0; i < 8; i++)
             {
                 Vector3 local = new Vector3(
                     center.x + size.x * ((i & 1) == 0 ? -0.5f : 0.5f),
                     center.y + size.y * ((i & 2) == 0 ? -0.5f : 0.5f),
                     center.z + size.z * ((i & 4) == 0 ? -0.5f : 0.5f));
-                Vector3 w = t != null ? t.TransformPoint(local) : local;
+                Vector3 w = carried ? m.MultiplyPoint3x4(local) : local;
                 if (w.x < minX) minX = w.x;
                 if (w.y < minY) minY = w.y;
                 if (w.z < minZ) minZ = w.z;
