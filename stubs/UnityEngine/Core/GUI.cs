@@ -19,12 +19,12 @@ namespace UnityEngine
         public static void Label(Rect position, string text, GUIStyle style)
         {
             Color tint = style != null ? style.normal.textColor * color : color;
-            Engine.Drawn.Add(new GuiDraw("Label", position, text, null, tint, style != null ? new GUIStyle(style) : null));
+            Engine.Drawn.Add(new GuiDraw("Label", position, text, null, tint));
         }
 
         public static void DrawTexture(Rect position, Texture image)
         {
-            Engine.Drawn.Add(new GuiDraw("DrawTexture", position, null, image, color, null));
+            Engine.Drawn.Add(new GuiDraw("DrawTexture", position, null, image, color));
         }
     }
 

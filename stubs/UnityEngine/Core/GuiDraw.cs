@@ -3,14 +3,13 @@ namespace UnityEngine.StandIn
 {
     public sealed class GuiDraw
     {
-        internal GuiDraw(string kind, Rect rect, string text, Texture texture, Color color, GUIStyle style)
+        internal GuiDraw(string kind, Rect rect, string text, Texture texture, Color color)
         {
             Kind = kind;
             Rect = rect;
             Text = text;
             Texture = texture;
             Color = color;
-            Style = style;
         }
 
         // "Label" or "DrawTexture".
@@ -21,8 +20,6 @@ namespace UnityEngine.StandIn
         public Texture Texture { get; }
         // The colour it was drawn in: GUI.color, times the style's text colour for a label.
         public Color Color { get; }
-        // A copy of the label's style at the time.
-        public GUIStyle Style { get; }
 
         public override string ToString() => Kind + " " + Rect + " " + (Text ?? Texture?.name) + " " + Color;
     }
