@@ -72,7 +72,7 @@ namespace UnityEngine.AI
         {
             foreach (NavMeshAgent a in Object.FindObjectsOfType<NavMeshAgent>())
             {
-                if (a != null && a.enabled && a.gameObject.activeInHierarchy) a.Step(dt);
+                if (a.enabled) a.Step(dt);
             }
         }
 

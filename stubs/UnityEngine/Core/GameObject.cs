@@ -86,9 +86,9 @@ namespace UnityEngine
         public static GameObject[] FindGameObjectsWithTag(string tag)
         {
             List<GameObject> found = new List<GameObject>();
-            foreach (Object o in Live.ToArray())
+            foreach (Object o in Live)
             {
-                if (o is GameObject g && !g.destroyed && g.tag == tag && g.activeInHierarchy && !g.IsAsset)
+                if (o is GameObject g && g.tag == tag && Found(g, false))
                 {
                     found.Add(g);
                 }

@@ -106,7 +106,7 @@ namespace UnityEngine
         public static T[] FindObjectsOfType<T>() where T : Object
         {
             List<T> found = new List<T>();
-            foreach (Object o in Live.ToArray())
+            foreach (Object o in Live)
             {
                 if (o is T t && Found(o, false))
                 {
@@ -121,7 +121,7 @@ namespace UnityEngine
         public static Object[] FindObjectsOfType(Type type, bool includeInactive)
         {
             List<Object> found = new List<Object>();
-            foreach (Object o in Live.ToArray())
+            foreach (Object o in Live)
             {
                 if (type.IsInstanceOfType(o) && Found(o, includeInactive))
                 {
@@ -131,7 +131,7 @@ namespace UnityEngine
             return found.ToArray();
         }
 
-        private static bool Found(Object o, bool includeInactive)
+        internal static bool Found(Object o, bool includeInactive)
         {
             if (o.destroyed || !o.InScene)
             {
@@ -187,7 +187,7 @@ namespace UnityEngine
         public static T[] FindObjectsOfTypeAll<T>() where T : Object
         {
             List<T> found = new List<T>();
-            foreach (Object o in Object.Live.ToArray())
+            foreach (Object o in Object.Live)
             {
                 if (o is T t && !o.destroyed)
                 {
