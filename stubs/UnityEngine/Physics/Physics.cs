@@ -61,7 +61,7 @@ namespace UnityEngine
             {
                 Bounds b = c.bounds;
                 Vector3 min = b.min, max = b.max;
-                Vector3 closest = new Vector3(Clamp(position.x, min.x, max.x), Clamp(position.y, min.y, max.y), Clamp(position.z, min.z, max.z));
+                Vector3 closest = new Vector3(Mathf.Clamp(position.x, min.x, max.x), Mathf.Clamp(position.y, min.y, max.y), Mathf.Clamp(position.z, min.z, max.z));
                 float d = (closest - position).magnitude;
                 if (d <= radius) found.Add(new KeyValuePair<float, Collider>(d, c));
             }
@@ -148,11 +148,6 @@ namespace UnityEngine
         static float Get(Vector3 v, int i)
         {
             return i == 0 ? v.x : (i == 1 ? v.y : v.z);
-        }
-
-        static float Clamp(float v, float lo, float hi)
-        {
-            return v < lo ? lo : (v > hi ? hi : v);
         }
     }
 }
