@@ -96,7 +96,7 @@ namespace UnityEngine
         {
             foreach (Collider c in Object.FindObjectsOfType<Collider>())
             {
-                if (c == null || !c.enabled || !c.gameObject.activeInHierarchy) continue;
+                if (!c.enabled) continue;
                 if ((layerMask & (1 << c.gameObject.layer)) == 0) continue;
                 if (c.isTrigger && q == QueryTriggerInteraction.Ignore) continue;
                 yield return c;
