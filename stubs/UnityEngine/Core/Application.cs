@@ -9,25 +9,7 @@ namespace UnityEngine
         // Raised once a frame after LateUpdate, before OnGUI.
         public static event Action onBeforeRender;
 
-        internal static void RaiseBeforeRender()
-        {
-            Action handlers = onBeforeRender;
-            if (handlers == null)
-            {
-                return;
-            }
-            foreach (Action a in handlers.GetInvocationList())
-            {
-                try
-                {
-                    a();
-                }
-                catch (Exception e)
-                {
-                    Engine.LogException(e);
-                }
-            }
-        }
+        internal static void RaiseBeforeRender() => Engine.CallEach(onBeforeRender, a => a());
     }
 
     public static class Screen

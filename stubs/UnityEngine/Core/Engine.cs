@@ -51,14 +51,14 @@ namespace UnityEngine.StandIn
                 Lifecycle.StartIfDue(mb);
             }
             Pass(all, "Update");
-            Raise(Tick, dt);
+            CallEach(Tick, a => a(dt));
             Coroutines.RunFrame();
             Pass(all, "LateUpdate");
             Application.RaiseBeforeRender();
 
             Drawn.Clear();
             Event.current = new Event { type = EventType.Repaint };
-            foreach (MonoBehaviour mb in MonoBehaviour.All.ToArray())
+            foreach (MonoBehaviour mb in all)
             {
                 if (mb.started && Lifecycle.Runs(mb) && Lifecycle.Has(mb, "OnGUI"))
                 {
@@ -69,21 +69,7 @@ namespace UnityEngine.StandIn
             Event.current = null;
 
             Lifecycle.DestroyDue();
-            Action end = FrameEnd;
-            if (end != null)
-            {
-                foreach (Action a in end.GetInvocationList())
-                {
-                    try
-                    {
-                        a();
-                    }
-                    catch (Exception e)
-                    {
-                        LogException(e);
-                    }
-                }
-            }
+            CallEach(FrameEnd, a => a());
         }
 
         private static void Pass(MonoBehaviour[] all, string message)
@@ -97,17 +83,18 @@ namespace UnityEngine.StandIn
             }
         }
 
-        private static void Raise(Action<float> handlers, float dt)
+        // Calls each handler of an event in turn; one that throws is logged and the rest still run.
+        internal static void CallEach<T>(T handlers, Action<T> call) where T : Delegate
         {
             if (handlers == null)
             {
                 return;
             }
-            foreach (Action<float> a in handlers.GetInvocationList())
+            foreach (T a in handlers.GetInvocationList())
             {
                 try
                 {
-                    a(dt);
+                    call(a);
                 }
                 catch (Exception e)
                 {
