@@ -56,17 +56,11 @@ public partial class StandInRound
 
     /// <summary>
     /// Sets up a landed round as the game would on the host and runs one frame so that Start runs
-    /// (StartOfRound.Start among them). With resetEngine the engine is emptied first
-    /// (UnityEngine.StandIn.Engine.Reset: that also destroys a loaded plug-in's objects and sets the
-    /// clock back to 0); otherwise the previous round's objects are destroyed (one frame).
+    /// (StartOfRound.Start among them); the previous round's objects are destroyed first (one frame).
     /// </summary>
-    public static StandInRound Host(bool resetEngine = false)
+    public static StandInRound Host()
     {
-        if (resetEngine)
-        {
-            Engine.Reset();
-        }
-        else if (Current != null)
+        if (Current != null)
         {
             Current.Destroy();
             Engine.Frame();

@@ -113,38 +113,6 @@ namespace UnityEngine.StandIn
             }
         }
 
-        // Destroys every object and asset at once (OnDisable/OnDestroy run) and starts the clock,
-        // the registries, the GUI record and the random sequence afresh.
-        public static void Reset()
-        {
-            foreach (Object o in Object.Live.ToArray())
-            {
-                if (o is GameObject go && go.transform.parentT == null)
-                {
-                    Lifecycle.DestroyNow(go);
-                }
-            }
-            foreach (Object o in Object.Live.ToArray())
-            {
-                Lifecycle.DestroyNow(o);
-            }
-            Object.Live.Clear();
-            MonoBehaviour.All.Clear();
-            Coroutines.Running.Clear();
-            Lifecycle.Clear();
-            Shader.ForgetAll();
-            Drawn.Clear();
-            Exceptions.Clear();
-            Event.current = null;
-            GUI.color = Color.white;
-            GUI.skin = null;
-            Time.time = 0f;
-            Time.deltaTime = 0f;
-            Time.frameCount = 0;
-            Time.realtimeSinceStartup = 0f;
-            Random.Reseed(1);
-        }
-
         // Makes go (and everything under it) an asset, a prefab: not in the scene, no messages.
         // Mark it before adding components so that none of them wakes; Instantiate makes live
         // scene copies.

@@ -6,15 +6,9 @@ namespace UnityEngine
 {
     public static class GUI
     {
-        private static GUISkin currentSkin;
-
         public static Color color { get; set; } = Color.white;
 
-        public static GUISkin skin
-        {
-            get => currentSkin ??= new GUISkin();
-            set => currentSkin = value;
-        }
+        public static GUISkin skin { get; } = new GUISkin();
 
         public static void Label(Rect position, string text, GUIStyle style)
         {

@@ -258,10 +258,5 @@ namespace UnityEngine.StandIn
                 MonoBehaviour.All.Remove(mb);
             }
         }
-
-        internal static void Clear()
-        {
-            pending.Clear();
-        }
     }
 }

@@ -130,11 +130,6 @@ namespace UnityEngine
             }
             return s;
         }
-
-        internal static void ForgetAll()
-        {
-            byName.Clear();
-        }
     }
 
     public class Texture : Object

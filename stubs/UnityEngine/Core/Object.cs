@@ -10,7 +10,7 @@ namespace UnityEngine
     {
         private static int lastId;
 
-        // Every live Object, in creation order (Engine.Reset clears it).
+        // Every live Object, in creation order.
         internal static readonly List<Object> Live = new List<Object>();
 
         internal int id;
