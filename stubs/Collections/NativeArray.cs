@@ -11,7 +11,7 @@ namespace Unity.Collections
     }
 
     /// <summary>Holds a copy of the given elements in a managed array.</summary>
-    public struct NativeArray<T> : System.IDisposable where T : struct
+    public struct NativeArray<T> where T : struct
     {
         T[] items;
 
@@ -20,16 +20,9 @@ namespace Unity.Collections
             items = (T[])array.Clone();
         }
 
-        public int Length => items != null ? items.Length : 0;
-
         public T[] ToArray()
         {
             return items != null ? (T[])items.Clone() : new T[0];
-        }
-
-        public void Dispose()
-        {
-            items = null;
         }
     }
 }

@@ -4,12 +4,10 @@ namespace UnityEngine.InputSystem.Controls
     /// <summary>One key: held (isPressed) and went down this frame (wasPressedThisFrame); the keyboard sets both.</summary>
     public class KeyControl
     {
-        internal KeyControl(Key key)
+        internal KeyControl()
         {
-            keyCode = key;
         }
 
-        public Key keyCode { get; }
         public bool isPressed { get; internal set; }
         public bool wasPressedThisFrame { get; internal set; }
     }

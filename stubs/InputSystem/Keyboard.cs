@@ -21,7 +21,7 @@ namespace UnityEngine.InputSystem
         readonly Dictionary<Key, KeyControl> keys = new Dictionary<Key, KeyControl>();
 
         /// <summary>Down while either shift key is.</summary>
-        public KeyControl shiftKey { get; } = new KeyControl(Key.None);
+        public KeyControl shiftKey { get; } = new KeyControl();
         public KeyControl f9Key => this[Key.F9];
 
         /// <summary>The key's control; none for Key.None.</summary>
@@ -30,7 +30,7 @@ namespace UnityEngine.InputSystem
             get
             {
                 if (key == Key.None) return null;
-                if (!keys.TryGetValue(key, out KeyControl k)) keys[key] = k = new KeyControl(key);
+                if (!keys.TryGetValue(key, out KeyControl k)) keys[key] = k = new KeyControl();
                 return k;
             }
         }

@@ -14,9 +14,8 @@ namespace UnityEngine
 
     public static class Screen
     {
-        // Engine.SetScreenSize changes them.
-        public static int width { get; internal set; } = 1920;
-        public static int height { get; internal set; } = 1080;
+        public static int width { get; } = 1920;
+        public static int height { get; } = 1080;
     }
 
     public static class Cursor

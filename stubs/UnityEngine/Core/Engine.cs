@@ -1,5 +1,5 @@
 // Stand-in-only (no Unity counterpart): the frame driver a host calls to run the engine stand-in,
-// and the few settings a host makes (assets, layer names, screen size, shader properties).
+// and the few settings a host makes (assets, layer names).
 using System;
 using System.Collections.Generic;
 
@@ -119,18 +119,6 @@ namespace UnityEngine.StandIn
         public static void MarkAsset(GameObject go)
         {
             go.assetMark = true;
-        }
-
-        public static void SetScreenSize(int width, int height)
-        {
-            Screen.width = width;
-            Screen.height = height;
-        }
-
-        // Declares the properties a shader has (Material.HasProperty answers from them).
-        public static void DeclareShaderProperties(string shader, params string[] names)
-        {
-            Shader.Find(shader).properties.UnionWith(names);
         }
 
         // Like Unity's console: an exception is printed and the frame goes on.

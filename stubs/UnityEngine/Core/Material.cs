@@ -53,11 +53,11 @@ namespace UnityEngine
             set => SetColor("_Color", value);
         }
 
-        // A property exists when the shader declares it or a value was set on this material.
+        // A property exists when a value was set on this material.
         public bool HasProperty(string name)
         {
             return colors.ContainsKey(name) || floats.ContainsKey(name) || textures.ContainsKey(name)
-                || scales.ContainsKey(name) || (shader != null && shader.properties.Contains(name));
+                || scales.ContainsKey(name);
         }
 
         public Color GetColor(string name) => colors.TryGetValue(name, out Color c) ? c : default;
@@ -79,8 +79,6 @@ namespace UnityEngine
             textures[name] = value;
         }
 
-        internal Texture GetTexture(string name) => textures.TryGetValue(name, out Texture t) ? t : null;
-
         public Vector2 GetTextureScale(string name) => scales.TryGetValue(name, out Vector2 s) ? s : Vector2.one;
 
         public void SetTextureScale(string name, Vector2 value)
@@ -93,23 +91,12 @@ namespace UnityEngine
             keywords.Remove(keyword);
         }
 
-        internal void EnableKeyword(string keyword)
-        {
-            if (!keywords.Contains(keyword))
-            {
-                keywords.Add(keyword);
-            }
-        }
-
         internal override Object CloneSelf() => new Material(this);
     }
 
     public class Shader : Object
     {
         private static readonly Dictionary<string, Shader> byName = new Dictionary<string, Shader>();
-
-        // The property names this shader declares (Engine.DeclareShaderProperties fills them).
-        internal readonly HashSet<string> properties = new HashSet<string>();
 
         private Shader()
         {
