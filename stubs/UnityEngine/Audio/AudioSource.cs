@@ -4,10 +4,9 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     /// <summary>
-    /// Plays nothing aloud: Play and PlayOneShot record the clip (per source in PlayedClips, and
-    /// for every source in AudioSource.Played) so that a host can read what sounded. A clip
-    /// started with Play is playing until Stop, or until its length (over pitch) has passed
-    /// unless it loops; a clip of no known length plays until Stop.
+    /// Plays nothing aloud: Play and PlayOneShot record the clip in PlayedClips so that a host can
+    /// read what sounded. A clip started with Play is playing until Stop, or until its length (over
+    /// pitch) has passed unless it loops; a clip of no known length plays until Stop.
     /// </summary>
     public class AudioSource : Behaviour
     {
@@ -22,9 +21,6 @@ namespace UnityEngine
         public float maxDistance { get; set; } = 500f;
         public AudioRolloffMode rolloffMode { get; set; } = AudioRolloffMode.Logarithmic;
         public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
-
-        /// <summary>Stand-in only: every sound started by any source, in order. A host may clear it.</summary>
-        public static readonly List<PlayedSound> Played = new List<PlayedSound>();
 
         List<AudioClip> playedClips;
         AudioClip playing;
@@ -48,7 +44,7 @@ namespace UnityEngine
             if (clip == null) return;
             playing = clip;
             startedAt = Time.time;
-            Record(clip, 1f, false);
+            PlayedClips.Add(clip);
         }
 
         public void Stop()
@@ -64,32 +60,7 @@ namespace UnityEngine
         public void PlayOneShot(AudioClip clip, float volumeScale)
         {
             if (clip == null) return;
-            Record(clip, volumeScale, true);
+            PlayedClips.Add(clip);
         }
-
-        void Record(AudioClip c, float volumeScale, bool oneShot)
-        {
-            PlayedClips.Add(c);
-            Played.Add(new PlayedSound(this, c, volumeScale, oneShot, Time.time));
-        }
-    }
-
-    /// <summary>Stand-in only: one sound a source started.</summary>
-    public sealed class PlayedSound
-    {
-        public PlayedSound(AudioSource source, AudioClip clip, float volumeScale, bool oneShot, float time)
-        {
-            Source = source;
-            Clip = clip;
-            VolumeScale = volumeScale;
-            OneShot = oneShot;
-            Time = time;
-        }
-
-        public AudioSource Source { get; }
-        public AudioClip Clip { get; }
-        public float VolumeScale { get; }
-        public bool OneShot { get; }
-        public float Time { get; }
     }
 }
