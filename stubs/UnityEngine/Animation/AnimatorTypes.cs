@@ -8,14 +8,13 @@ namespace UnityEngine
 
     public struct AnimatorClipInfo
     {
-        public AnimationClip clip { get; set; }
-        public float weight { get; set; }
+        public AnimationClip clip { get; }
     }
 
     public struct AnimatorStateInfo
     {
-        public int shortNameHash { get; set; }
-        public float normalizedTime { get; set; }
+        public int shortNameHash { get; }
+        public float normalizedTime { get; }
     }
 
     public class AnimatorControllerParameter
