@@ -207,7 +207,7 @@ public class EnemyAI : NetworkBehaviour
         return round != null && round.allPlayerScripts != null ? round.allPlayerScripts : new PlayerControllerB[0];
     }
 
-    private static int SightMask()
+    internal static int SightMask()
     {
         return StartOfRound.Instance != null ? StartOfRound.Instance.collidersAndRoomMaskAndDefault : -5;
     }

@@ -272,7 +272,7 @@ namespace GameNetcodeStuff
             {
                 return false;
             }
-            int mask = layerMask != -1 ? layerMask : (StartOfRound.Instance != null ? StartOfRound.Instance.collidersAndRoomMaskAndDefault : -5);
+            int mask = layerMask != -1 ? layerMask : EnemyAI.SightMask();
             return !Physics.Linecast(eye.position, pos, mask, QueryTriggerInteraction.Ignore);
         }
 

@@ -445,7 +445,7 @@ public class SandSpiderAI : EnemyAI
         {
             return;
         }
-        int mask = StartOfRound.Instance != null ? StartOfRound.Instance.collidersAndRoomMaskAndDefault : -5;
+        int mask = SightMask();
         Vector3 from = abdomen != null ? abdomen.position : transform.position + Vector3.up;
         Vector3 top = Physics.Raycast(from, Vector3.up, out RaycastHit ceiling, 25f, mask, QueryTriggerInteraction.Ignore)
             ? ceiling.point
@@ -525,7 +525,7 @@ public class SandSpiderAI : EnemyAI
         {
             return false;
         }
-        int mask = StartOfRound.Instance != null ? StartOfRound.Instance.collidersAndRoomMaskAndDefault : -5;
+        int mask = SightMask();
         Vector3 from = abdomen != null ? abdomen.position : transform.position + Vector3.up * 0.5f;
         float first = Random.Range(0f, 180f);
         for (int i = 0; i < 4; i++)
