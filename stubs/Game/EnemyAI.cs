@@ -189,7 +189,7 @@ public class EnemyAI : NetworkBehaviour
             return null;
         }
         PlayerControllerB component = other.GetComponentInParent<PlayerControllerB>();
-        if (component == null || GameNetworkManager.Instance == null || component != GameNetworkManager.Instance.localPlayerController)
+        if (component == null || component != GameNetworkManager.LocalPlayer())
         {
             return null;
         }

@@ -13,14 +13,9 @@ public class Landmine : NetworkBehaviour
 
     private bool localPlayerOnMine;
 
-    private static PlayerControllerB LocalPlayer()
-    {
-        return GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
-    }
-
     private void Update()
     {
-        PlayerControllerB local = LocalPlayer();
+        PlayerControllerB local = GameNetworkManager.LocalPlayer();
         if (localPlayerOnMine && (local == null || local.isPlayerDead))
         {
             localPlayerOnMine = false;
@@ -36,7 +31,7 @@ public class Landmine : NetworkBehaviour
         if (other.CompareTag("Player"))
         {
             PlayerControllerB p = other.gameObject.GetComponent<PlayerControllerB>();
-            if (p != null && p == LocalPlayer() && !p.isPlayerDead)
+            if (p != null && p == GameNetworkManager.LocalPlayer() && !p.isPlayerDead)
             {
                 localPlayerOnMine = true;
             }
@@ -54,7 +49,7 @@ public class Landmine : NetworkBehaviour
             return;
         }
         PlayerControllerB p = other.gameObject.GetComponent<PlayerControllerB>();
-        if (p != null && p == LocalPlayer())
+        if (p != null && p == GameNetworkManager.LocalPlayer())
         {
             localPlayerOnMine = false;
             Detonate();

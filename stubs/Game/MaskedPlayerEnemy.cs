@@ -22,7 +22,7 @@ public class MaskedPlayerEnemy : EnemyAI
 
     public void SetVisibilityOfMaskedEnemy()
     {
-        PlayerControllerB local = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
+        PlayerControllerB local = GameNetworkManager.LocalPlayer();
         visibleToLocalPlayer = !(mimickingPlayer != null && mimickingPlayer == local && !local.isPlayerDead);
     }
 }

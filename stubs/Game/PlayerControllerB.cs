@@ -92,11 +92,6 @@ namespace GameNetcodeStuff
             }
         }
 
-        private static PlayerControllerB LocalPlayer()
-        {
-            return GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
-        }
-
         public bool AllowPlayerDeath()
         {
             StartOfRound round = StartOfRound.Instance;
@@ -150,7 +145,7 @@ namespace GameNetcodeStuff
             {
                 round.UpdatePlayersDead();
             }
-            if (this == LocalPlayer() && HUDManager.Instance != null && HUDManager.Instance.gameOverAnimator != null)
+            if (this == GameNetworkManager.LocalPlayer() && HUDManager.Instance != null && HUDManager.Instance.gameOverAnimator != null)
             {
                 HUDManager.Instance.gameOverAnimator.SetTrigger("gameOver");
             }

@@ -8,15 +8,10 @@ public class QuicksandTrigger : MonoBehaviour
 {
     public bool sinkingLocalPlayer;
 
-    private static PlayerControllerB LocalPlayer()
-    {
-        return GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
-    }
-
     private void OnTriggerStay(Collider other)
     {
         PlayerControllerB p = other != null ? other.gameObject.GetComponent<PlayerControllerB>() : null;
-        if (p == null || p != LocalPlayer() || sinkingLocalPlayer)
+        if (p == null || p != GameNetworkManager.LocalPlayer() || sinkingLocalPlayer)
         {
             return;
         }
@@ -31,7 +26,7 @@ public class QuicksandTrigger : MonoBehaviour
     private void OnTriggerExit(Collider other)
     {
         PlayerControllerB p = other != null ? other.gameObject.GetComponent<PlayerControllerB>() : null;
-        if (p == null || p != LocalPlayer() || !sinkingLocalPlayer)
+        if (p == null || p != GameNetworkManager.LocalPlayer() || !sinkingLocalPlayer)
         {
             return;
         }

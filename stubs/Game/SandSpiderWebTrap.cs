@@ -19,14 +19,9 @@ public class SandSpiderWebTrap : MonoBehaviour
 
     private const float SlowFactor = 3.5f;
 
-    private static PlayerControllerB LocalPlayer()
-    {
-        return GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
-    }
-
     private void Update()
     {
-        PlayerControllerB local = LocalPlayer();
+        PlayerControllerB local = GameNetworkManager.LocalPlayer();
         if (local == null)
         {
             return;
@@ -54,7 +49,7 @@ public class SandSpiderWebTrap : MonoBehaviour
             return;
         }
         PlayerControllerB player = other.GetComponentInParent<PlayerControllerB>();
-        if (player == null || player != LocalPlayer() || player.isPlayerDead)
+        if (player == null || player != GameNetworkManager.LocalPlayer() || player.isPlayerDead)
         {
             return;
         }
@@ -99,7 +94,7 @@ public class SandSpiderWebTrap : MonoBehaviour
     {
         if (hinderingLocalPlayer)
         {
-            PlayerLeaveWeb(LocalPlayer());
+            PlayerLeaveWeb(GameNetworkManager.LocalPlayer());
         }
     }
 

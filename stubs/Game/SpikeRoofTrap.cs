@@ -16,7 +16,7 @@ public class SpikeRoofTrap : NetworkBehaviour
             return;
         }
         PlayerControllerB p = other.gameObject.GetComponent<PlayerControllerB>();
-        PlayerControllerB local = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
+        PlayerControllerB local = GameNetworkManager.LocalPlayer();
         if (p != null && p == local && !p.isPlayerDead)
         {
             p.KillPlayer(Vector3.down * 17f, true, CauseOfDeath.Crushing, 0);
