@@ -271,7 +271,6 @@ public class SandSpiderAI : EnemyAI
 
     public override void KillEnemy(bool destroy = false)
     {
-        DropHeldBody();
         CancelSpoolingBody();
         foreach (SandSpiderWebTrap web in webTraps)
         {
@@ -309,14 +308,20 @@ public class SandSpiderAI : EnemyAI
         }
         currentlyHeldBody = body;
         body.attachedTo = mouthTarget != null ? mouthTarget : transform;
-        if (body.bodyParts != null && body.bodyParts.Length > 0)
-        {
-            body.attachedLimb = body.bodyParts[Mathf.Min(6, body.bodyParts.Length - 1)];
-        }
+        AttachByPartSix(body);
         body.matchPositionExactly = true;
         if (creatureAnimator != null)
         {
             creatureAnimator.SetBool("carryingBody", true);
+        }
+    }
+
+    /// <summary>The body is held and hung by bodyParts[6], or by its last part when it has fewer.</summary>
+    private static void AttachByPartSix(DeadBodyInfo body)
+    {
+        if (body.bodyParts != null && body.bodyParts.Length > 0)
+        {
+            body.attachedLimb = body.bodyParts[Mathf.Min(6, body.bodyParts.Length - 1)];
         }
     }
 
@@ -450,9 +455,7 @@ public class SandSpiderAI : EnemyAI
         Vector3 top = Physics.Raycast(from, Vector3.up, out RaycastHit ceiling, 25f, mask, QueryTriggerInteraction.Ignore)
             ? ceiling.point
             : from + Vector3.up * 4f;
-        Transform parent = RoundManager.Instance != null && RoundManager.Instance.mapPropsContainer != null
-            ? RoundManager.Instance.mapPropsContainer.transform
-            : null;
+        Transform parent = MapPropsParent();
         GameObject rope = hangBodyPhysicsPrefab != null
             ? Instantiate(hangBodyPhysicsPrefab, top, Quaternion.identity, parent)
             : MakeRope(top, parent);
@@ -472,10 +475,7 @@ public class SandSpiderAI : EnemyAI
         Transform limb = body.attachedLimb != null ? body.attachedLimb.transform : body.transform;
         line.target.position = new Vector3(top.x, Mathf.Min(limb.position.y, top.y - 0.5f), top.z);
         body.attachedTo = line.target;
-        if (body.bodyParts != null && body.bodyParts.Length > 0)
-        {
-            body.attachedLimb = body.bodyParts[Mathf.Min(6, body.bodyParts.Length - 1)];
-        }
+        AttachByPartSix(body);
         body.matchPositionExactly = false;
         if (body.bodyAudio != null && hangPlayerSFX != null)
         {
@@ -487,6 +487,14 @@ public class SandSpiderAI : EnemyAI
         {
             creatureAnimator.SetBool("carryingBody", false);
         }
+    }
+
+    /// <summary>The round's map props container (null when there is none): ropes and webs go under it.</summary>
+    private static Transform MapPropsParent()
+    {
+        return RoundManager.Instance != null && RoundManager.Instance.mapPropsContainer != null
+            ? RoundManager.Instance.mapPropsContainer.transform
+            : null;
     }
 
     private static Transform NewChild(Transform parent, string name, Vector3 position)
@@ -560,9 +568,7 @@ public class SandSpiderAI : EnemyAI
         Vector3 along = endPosition - startPosition;
         float length = along.magnitude;
         Quaternion rotation = length > 0.01f ? Quaternion.LookRotation(along) : Quaternion.identity;
-        Transform parent = RoundManager.Instance != null && RoundManager.Instance.mapPropsContainer != null
-            ? RoundManager.Instance.mapPropsContainer.transform
-            : null;
+        Transform parent = MapPropsParent();
         GameObject go;
         if (webTrapPrefab != null)
         {
