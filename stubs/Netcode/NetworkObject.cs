@@ -2,7 +2,6 @@
 // identity in one process. Spawn gives the next id and enters the object in the spawn table;
 // ownership is a client id compared with the local one.
 using System;
-using System.Collections.Generic;
 using UnityEngine;
 
 namespace Unity.Netcode
@@ -95,7 +94,6 @@ namespace Unity.Netcode
             DestroyWithScene = destroyWithScene;
             spawnedIn = nm.SpawnManager;
             spawnedIn.SpawnedObjects[id] = this;
-            foreach (NetworkBehaviour b in OwnBehaviours()) b.OnNetworkSpawn();
         }
 
         /// <summary>On the server: takes the object out of the spawn table, and destroys it when destroy is true.</summary>
@@ -104,7 +102,6 @@ namespace Unity.Netcode
             NetworkManager nm = ListeningManager("despawn");
             if (!nm.IsServer) throw new InvalidOperationException("Only the server can despawn network objects.");
             if (!IsSpawned) throw new InvalidOperationException("The object " + name + " is not spawned.");
-            spawnedIn.SpawnedObjects.Remove(networkObjectId);
             MarkDespawned();
             if (destroy) Destroy(gameObject);
         }
@@ -130,18 +127,6 @@ namespace Unity.Netcode
             if (spawnedIn.SpawnedObjects.TryGetValue(networkObjectId, out listed) && ReferenceEquals(listed, this))
                 spawnedIn.SpawnedObjects.Remove(networkObjectId);
             spawnedIn = null;
-            foreach (NetworkBehaviour b in OwnBehaviours()) b.OnNetworkDespawn();
-        }
-
-        // The behaviours that belong to this object: on it or below it, up to a nested NetworkObject.
-        private List<NetworkBehaviour> OwnBehaviours()
-        {
-            List<NetworkBehaviour> result = new List<NetworkBehaviour>();
-            foreach (NetworkBehaviour b in GetComponentsInChildren<NetworkBehaviour>(true))
-            {
-                if (b != null && ReferenceEquals(b.NetworkObject, this)) result.Add(b);
-            }
-            return result;
         }
 
         private static NetworkManager ListeningManager(string what)
@@ -252,18 +237,7 @@ namespace Unity.Netcode
                 NetworkManager nm = NetworkManager.Singleton;
                 return nm != null && nm.IsListening && nm.IsHost;
             }
-        }
-
-        /// <summary>Called when its NetworkObject is spawned.</summary>
-        public virtual void OnNetworkSpawn()
-        {
-        }
-
-        /// <summary>Called when its NetworkObject is despawned.</summary>
-        public virtual void OnNetworkDespawn()
-        {
-        }
-    }
+        }    }
 
     /// <summary>A spawned NetworkObject by id, resolved through the spawn table.</summary>
     public struct NetworkObjectReference
