@@ -29,8 +29,6 @@ namespace Unity.Netcode
         /// <summary>The payload as written.</summary>
         public byte[] Data { get; internal set; }
 
-        public NetworkDelivery Delivery { get; internal set; }
-
         public bool IsFor(ulong clientId)
         {
             return Array.IndexOf(Targets, clientId) >= 0;
@@ -94,13 +92,7 @@ namespace Unity.Netcode
 
         public void SendNamedMessage(string messageName, ulong clientId, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
         {
-            Send(messageName, new[] { clientId }, messageStream, networkDelivery);
-        }
-
-        public void SendNamedMessage(string messageName, IReadOnlyList<ulong> clientIds, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
-        {
-            if (clientIds == null) throw new ArgumentNullException("clientIds");
-            Send(messageName, new List<ulong>(clientIds).ToArray(), messageStream, networkDelivery);
+            Send(messageName, new[] { clientId }, messageStream);
         }
 
         /// <summary>
@@ -109,10 +101,10 @@ namespace Unity.Netcode
         /// </summary>
         public void SendNamedMessageToAll(string messageName, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
         {
-            Send(messageName, new List<ulong>(manager.ConnectedClientsIds).ToArray(), messageStream, networkDelivery);
+            Send(messageName, new List<ulong>(manager.ConnectedClientsIds).ToArray(), messageStream);
         }
 
-        private void Send(string messageName, ulong[] targets, FastBufferWriter messageStream, NetworkDelivery delivery)
+        private void Send(string messageName, ulong[] targets, FastBufferWriter messageStream)
         {
             if (messageName == null) throw new ArgumentNullException("messageName");
             if (Closed || !manager.IsListening)
@@ -136,7 +128,6 @@ namespace Unity.Netcode
                     Sender = self,
                     Targets = others.ToArray(),
                     Data = data,
-                    Delivery = delivery,
                 });
             }
             if (toSelf) Receive(messageName, self, data);

@@ -1,6 +1,6 @@
 // Stand-in for Unity.Netcode (NetworkManager): the session in one process. The host sets the local
-// peer's role (StartHost / StartServer / StartClient), who else is connected (ConnectClient /
-// DisconnectClient), and ends it with Shutdown. Each start makes a new CustomMessagingManager.
+// peer's role (StartHost / StartClient), who else is connected (ConnectClient), and ends it with
+// Shutdown. Each start makes a new CustomMessagingManager.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -70,9 +70,6 @@ namespace Unity.Netcode
             get { return new NetworkTime(Time.time); }
         }
 
-        public event Action<ulong> OnClientConnectedCallback;
-        public event Action<ulong> OnClientDisconnectCallback;
-
         private void Awake()
         {
             if (singleton == null) singleton = this;
@@ -88,12 +85,6 @@ namespace Unity.Netcode
         public bool StartHost()
         {
             return Begin(true, true, ServerClientId);
-        }
-
-        /// <summary>Stand-in: a server that is not itself a client.</summary>
-        public bool StartServer()
-        {
-            return Begin(true, false, ServerClientId);
         }
 
         /// <summary>Stand-in: a client with the given id, connected to the server (id 0).</summary>
@@ -130,29 +121,6 @@ namespace Unity.Netcode
             if (!IsListening) throw new InvalidOperationException("Netcode stand-in: start the NetworkManager first.");
             if (connectedClientsIds.Contains(clientId)) return;
             connectedClientsIds.Add(clientId);
-            Action<ulong> handler = OnClientConnectedCallback;
-            if (handler != null) handler(clientId);
-        }
-
-        /// <summary>
-        /// A client left. What it owned goes back to the server. Disconnecting this client's own id
-        /// ends its session.
-        /// </summary>
-        public void DisconnectClient(ulong clientId)
-        {
-            if (!IsListening) return;
-            if (!IsServer && clientId == LocalClientId)
-            {
-                Shutdown();
-                return;
-            }
-            if (!connectedClientsIds.Remove(clientId)) return;
-            foreach (NetworkObject no in new List<NetworkObject>(SpawnManager.SpawnedObjects.Values))
-            {
-                if (no != null && no.OwnerClientId == clientId) no.SetOwner(ServerClientId);
-            }
-            Action<ulong> handler = OnClientDisconnectCallback;
-            if (handler != null) handler(clientId);
         }
 
         /// <summary>

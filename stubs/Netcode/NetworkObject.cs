@@ -22,8 +22,6 @@ namespace Unity.Netcode
             get { return ownerClientId; }
         }
 
-        public bool DestroyWithScene { get; set; }
-
         public NetworkManager NetworkManager
         {
             get { return NetworkManager.Singleton; }
@@ -53,11 +51,6 @@ namespace Unity.Netcode
             }
         }
 
-        public bool IsOwnedByServer
-        {
-            get { return ownerClientId == NetworkManager.ServerClientId; }
-        }
-
         /// <summary>On the server: gives the object the next id, owned by the server.</summary>
         public void Spawn(bool destroyWithScene = false)
         {
@@ -70,28 +63,27 @@ namespace Unity.Netcode
             NetworkManager nm = ListeningManager("spawn");
             if (!nm.IsServer) throw new InvalidOperationException("Only the server can spawn network objects.");
             if (IsSpawned) throw new InvalidOperationException("The object " + name + " is already spawned (id " + networkObjectId + ").");
-            Enter(nm, nm.SpawnManager.NextId(), clientId, destroyWithScene);
+            Enter(nm, nm.SpawnManager.NextId(), clientId);
         }
 
         /// <summary>
         /// Stand-in only: enters the object under a given id and owner, as a client has the server's
         /// objects (or a host driver mirrors one). An object already under that id is replaced.
         /// </summary>
-        public void SpawnAs(ulong id, ulong ownerClientId = NetworkManager.ServerClientId, bool destroyWithScene = false)
+        public void SpawnAs(ulong id, ulong ownerClientId = NetworkManager.ServerClientId)
         {
             NetworkManager nm = ListeningManager("spawn");
             if (IsSpawned) throw new InvalidOperationException("The object " + name + " is already spawned (id " + networkObjectId + ").");
             NetworkObject previous;
             if (nm.SpawnManager.SpawnedObjects.TryGetValue(id, out previous) && previous != null && !ReferenceEquals(previous, this))
                 previous.MarkDespawned();
-            Enter(nm, id, ownerClientId, destroyWithScene);
+            Enter(nm, id, ownerClientId);
         }
 
-        private void Enter(NetworkManager nm, ulong id, ulong owner, bool destroyWithScene)
+        private void Enter(NetworkManager nm, ulong id, ulong owner)
         {
             networkObjectId = id;
             ownerClientId = owner;
-            DestroyWithScene = destroyWithScene;
             spawnedIn = nm.SpawnManager;
             spawnedIn.SpawnedObjects[id] = this;
         }
@@ -113,11 +105,6 @@ namespace Unity.Netcode
             if (!nm.IsServer) throw new InvalidOperationException("Only the server can change ownership.");
             if (!IsSpawned) throw new InvalidOperationException("The object " + name + " is not spawned.");
             ownerClientId = newOwnerClientId;
-        }
-
-        internal void SetOwner(ulong clientId)
-        {
-            ownerClientId = clientId;
         }
 
         internal void MarkDespawned()
@@ -191,15 +178,6 @@ namespace Unity.Netcode
             {
                 NetworkObject no = NetworkObject;
                 return no != null && no.IsOwner;
-            }
-        }
-
-        public bool IsOwnedByServer
-        {
-            get
-            {
-                NetworkObject no = NetworkObject;
-                return no != null && no.IsOwnedByServer;
             }
         }
 
