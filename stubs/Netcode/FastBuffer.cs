@@ -19,7 +19,6 @@ namespace Unity.Netcode
         {
             internal byte[] Buffer;
             internal int Position;
-            internal int Length;
             internal int MaxCapacity;
             internal bool Disposed;
         }
@@ -37,28 +36,6 @@ namespace Unity.Netcode
             };
         }
 
-        public bool IsInitialized
-        {
-            get { return handle != null && !handle.Disposed; }
-        }
-
-        /// <summary>Where the next write goes.</summary>
-        public int Position
-        {
-            get { return H.Position; }
-        }
-
-        /// <summary>The bytes written so far (the furthest position reached).</summary>
-        public int Length
-        {
-            get { Handle h = H; return Math.Max(h.Length, h.Position); }
-        }
-
-        public int MaxCapacity
-        {
-            get { return H.MaxCapacity; }
-        }
-
         private Handle H
         {
             get
@@ -74,20 +51,11 @@ namespace Unity.Netcode
             if (handle != null) handle.Disposed = true;
         }
 
-        /// <summary>Moves the write position (within what was written or allocated).</summary>
-        public void Seek(int where)
-        {
-            Handle h = H;
-            if (where < 0 || where > h.Buffer.Length) throw new ArgumentOutOfRangeException("where");
-            h.Length = Math.Max(h.Length, h.Position);
-            h.Position = where;
-        }
-
         /// <summary>The written bytes, copied.</summary>
         public byte[] ToArray()
         {
             Handle h = H;
-            byte[] result = new byte[Math.Max(h.Length, h.Position)];
+            byte[] result = new byte[h.Position];
             Array.Copy(h.Buffer, result, result.Length);
             return result;
         }
@@ -117,7 +85,6 @@ namespace Unity.Netcode
             Handle h = H;
             Span<byte> span = new Span<byte>(h.Buffer, h.Position, bytes);
             h.Position += bytes;
-            h.Length = Math.Max(h.Length, h.Position);
             return span;
         }
 
@@ -130,15 +97,6 @@ namespace Unity.Netcode
         public void WriteValueSafe<T>(in T value) where T : unmanaged
         {
             MemoryMarshal.Write(Reserve(Unsafe.SizeOf<T>()), in value);
-        }
-
-        /// <summary>Writes each element's raw bytes after an int count.</summary>
-        public void WriteValueSafe<T>(T[] value) where T : unmanaged
-        {
-            if (value == null) throw new ArgumentNullException("value");
-            int count = value.Length;
-            WriteValueSafe(in count);
-            MemoryMarshal.AsBytes(new ReadOnlySpan<T>(value)).CopyTo(Reserve(count * Unsafe.SizeOf<T>()));
         }
 
         /// <summary>A uint character count, then each character as two bytes (one with oneByteChars).</summary>
@@ -164,11 +122,6 @@ namespace Unity.Netcode
         {
             return sizeof(uint) + s.Length * (oneByteChars ? 1 : sizeof(char));
         }
-
-        public static int GetWriteSize<T>() where T : unmanaged
-        {
-            return Unsafe.SizeOf<T>();
-        }
     }
 
     /// <summary>A reader over a copy of some bytes; like the writer, copies share one read position.</summary>
@@ -191,17 +144,6 @@ namespace Unity.Netcode
             byte[] copy = new byte[length];
             Array.Copy(buffer, offset, copy, 0, length);
             handle = new Handle { Buffer = copy };
-        }
-
-        /// <summary>Reads what the writer has written so far.</summary>
-        public FastBufferReader(FastBufferWriter writer, Allocator allocator, int length = -1, int offset = 0)
-            : this(writer.ToArray(), allocator, length, offset)
-        {
-        }
-
-        public bool IsInitialized
-        {
-            get { return handle != null && !handle.Disposed; }
         }
 
         public int Length
@@ -229,13 +171,6 @@ namespace Unity.Netcode
             if (handle != null) handle.Disposed = true;
         }
 
-        public void Seek(int where)
-        {
-            Handle h = H;
-            if (where < 0 || where > h.Buffer.Length) throw new ArgumentOutOfRangeException("where");
-            h.Position = where;
-        }
-
         public byte[] ToArray()
         {
             return (byte[])H.Buffer.Clone();
@@ -260,15 +195,6 @@ namespace Unity.Netcode
         public void ReadValueSafe<T>(out T value) where T : unmanaged
         {
             value = MemoryMarshal.Read<T>(Take(Unsafe.SizeOf<T>()));
-        }
-
-        public void ReadValueSafe<T>(out T[] value) where T : unmanaged
-        {
-            int count;
-            ReadValueSafe(out count);
-            if (count < 0) throw new OverflowException("A negative array length was read.");
-            ReadOnlySpan<byte> bytes = Take(checked(count * Unsafe.SizeOf<T>()));
-            value = MemoryMarshal.Cast<byte, T>(bytes).ToArray();
         }
 
         public void ReadValueSafe(out string s, bool oneByteChars = false)
