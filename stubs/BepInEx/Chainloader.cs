@@ -20,9 +20,6 @@ namespace BepInEx.Bootstrap
         /// <summary>Every loaded plug-in by GUID.</summary>
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
 
-        /// <summary>The plug-in components added so far.</summary>
-        public static List<BaseUnityPlugin> Plugins { get; } = new List<BaseUnityPlugin>();
-
         /// <summary>
         /// Stand-in only: loads every plug-in in Paths.PluginPath (and its sub-folders). Each type that
         /// derives from BaseUnityPlugin and carries [BepInPlugin] is added to a new GameObject of its
@@ -141,7 +138,6 @@ namespace BepInEx.Bootstrap
                 GameObject go = new GameObject(metadata.Name);
                 BaseUnityPlugin plugin = (BaseUnityPlugin)go.AddComponent(type);
                 info.Instance = plugin;
-                Plugins.Add(plugin);
             }
             catch (Exception e)
             {

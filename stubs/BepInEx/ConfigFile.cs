@@ -33,13 +33,6 @@ namespace BepInEx.Configuration
         /// <summary>Raised after any setting of this file changed value.</summary>
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
-        /// <summary>Raised after Reload read the file again.</summary>
-        public event EventHandler ConfigReloaded;
-
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null)
-        {
-        }
-
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
             if (configPath == null) throw new ArgumentNullException("configPath");
@@ -72,16 +65,6 @@ namespace BepInEx.Configuration
             get { lock (ioLock) { return entries[key]; } }
         }
 
-        public ConfigEntryBase this[string section, string key]
-        {
-            get { return this[new ConfigDefinition(section, key)]; }
-        }
-
-        public bool ContainsKey(ConfigDefinition key)
-        {
-            lock (ioLock) { return entries.ContainsKey(key); }
-        }
-
         /// <summary>Every bound setting, in the order they were bound.</summary>
         public ConfigEntryBase[] GetConfigEntries()
         {
@@ -90,21 +73,6 @@ namespace BepInEx.Configuration
                 ConfigEntryBase[] result = new ConfigEntryBase[order.Count];
                 for (int i = 0; i < order.Count; i++) result[i] = entries[order[i]];
                 return result;
-            }
-        }
-
-        public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry)
-        {
-            lock (ioLock)
-            {
-                ConfigEntryBase found;
-                if (entries.TryGetValue(new ConfigDefinition(section, key), out found))
-                {
-                    entry = found as ConfigEntry<T>;
-                    return entry != null;
-                }
-                entry = null;
-                return false;
             }
         }
 
@@ -167,15 +135,13 @@ namespace BepInEx.Configuration
         }
 
         /// <summary>
-        /// Reads the file again: bound settings take its values (raising SettingChanged where one
-        /// changes); the rest are kept for a later Bind.
+        /// Reads the file, when the ConfigFile is made (nothing is bound yet): each value is kept for
+        /// its setting's Bind.
         /// </summary>
-        public void Reload()
+        private void Reload()
         {
-            List<KeyValuePair<ConfigEntryBase, string>> toApply = new List<KeyValuePair<ConfigEntryBase, string>>();
             lock (ioLock)
             {
-                orphaned.Clear();
                 string section = "";
                 foreach (string raw in File.ReadAllLines(ConfigFilePath))
                 {
@@ -199,23 +165,9 @@ namespace BepInEx.Configuration
                     {
                         continue;
                     }
-                    ConfigEntryBase entry;
-                    if (entries.TryGetValue(def, out entry)) toApply.Add(new KeyValuePair<ConfigEntryBase, string>(entry, value));
-                    else orphaned[def] = value;
+                    orphaned[def] = value;
                 }
             }
-            bool saving = SaveOnConfigSet;
-            SaveOnConfigSet = false;
-            try
-            {
-                foreach (KeyValuePair<ConfigEntryBase, string> kv in toApply) kv.Key.SetSerializedValue(kv.Value);
-            }
-            finally
-            {
-                SaveOnConfigSet = saving;
-            }
-            EventHandler handler = ConfigReloaded;
-            if (handler != null) handler(this, EventArgs.Empty);
         }
 
         /// <summary>Writes every setting (and every unbound value read from the file) to the .cfg file.</summary>

@@ -34,8 +34,8 @@ namespace BepInEx.Logging
     }
 
     /// <summary>
-    /// The log's sink. Every source writes through here. Lines (stand-in only) is what a host reads
-    /// back; the console and LogOutput.log get the same text.
+    /// The log's sink. Every source writes through here. LineTexts (stand-in only) is what a host
+    /// reads back; the console and LogOutput.log get the same text.
     /// </summary>
     public static class Logger
     {
@@ -45,13 +45,10 @@ namespace BepInEx.Logging
         /// <summary>Stand-in only: false keeps the lines off the console (file and memory still get them).</summary>
         public static bool ConsoleEnabled = true;
 
-        /// <summary>Stand-in only: a copy of every line logged so far (since the last ClearLines).</summary>
-        public static List<LogLine> Lines
-        {
-            get { lock (Gate) { return new List<LogLine>(lines); } }
-        }
-
-        /// <summary>Stand-in only: the lines as text, "[Level : Source] text".</summary>
+        /// <summary>
+        /// Stand-in only: every line logged so far (since the last ClearLines), as text
+        /// "[Level : Source] text".
+        /// </summary>
         public static List<string> LineTexts
         {
             get
@@ -70,9 +67,6 @@ namespace BepInEx.Logging
         {
             lock (Gate) { lines.Clear(); }
         }
-
-        /// <summary>Stand-in only: raised after each line is recorded.</summary>
-        public static event Action<LogLine> LineLogged;
 
         /// <summary>The file the lines are appended to; null while Paths has no game root.</summary>
         public static string LogFilePath
@@ -118,8 +112,6 @@ namespace BepInEx.Logging
                     }
                 }
             }
-            Action<LogLine> handler = LineLogged;
-            if (handler != null) handler(line);
         }
     }
 
