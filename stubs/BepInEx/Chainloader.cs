@@ -50,11 +50,10 @@ namespace BepInEx.Bootstrap
             // Dependencies before dependants: a plug-in is taken once all its hard dependencies that
             // are among the found ones have been taken.
             List<KeyValuePair<Type, string>> pending = new List<KeyValuePair<Type, string>>(found);
-            HashSet<string> foundGuids = new HashSet<string>(found.Select(p => BaseUnityPlugin.MetadataOf(p.Key).GUID));
             while (pending.Count > 0)
             {
                 int index = pending.FindIndex(p => Dependencies(p.Key).All(d =>
-                    !foundGuids.Contains(d.DependencyGUID) || PluginInfos.ContainsKey(d.DependencyGUID)
+                    PluginInfos.ContainsKey(d.DependencyGUID)
                     || !pending.Any(q => BaseUnityPlugin.MetadataOf(q.Key).GUID == d.DependencyGUID)));
                 if (index < 0) index = 0; // a cycle: take them in the order found
                 KeyValuePair<Type, string> next = pending[index];
