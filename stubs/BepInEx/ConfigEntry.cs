@@ -146,8 +146,6 @@ namespace BepInEx.Configuration
 
         protected internal ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType, object defaultValue, ConfigDescription configDescription)
         {
-            if (!ConfigValueText.CanConvert(settingType))
-                throw new ArgumentException("Type " + settingType + " can't be stored in a config file");
             if (configDescription != null && configDescription.AcceptableValues != null
                 && !settingType.IsAssignableFrom(configDescription.AcceptableValues.ValueType))
                 throw new ArgumentException("The acceptable values are of type " + configDescription.AcceptableValues.ValueType
