@@ -18,7 +18,6 @@ public class DeadBodyInfo : MonoBehaviour
     public bool canBeGrabbedBackByPlayers = true;
     public GrabbableObject grabBodyObject;
     public AudioSource bodyAudio;
-    public bool deactivated;
 
     private void LateUpdate()
     {
@@ -51,7 +50,6 @@ public class DeadBodyInfo : MonoBehaviour
 
     public void DeactivateBody(bool setActive)
     {
-        deactivated = !setActive;
         gameObject.SetActive(setActive);
         if (!setActive && grabBodyObject != null)
         {

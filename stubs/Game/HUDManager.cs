@@ -13,8 +13,6 @@ public class HUDManager : NetworkBehaviour
     {
         public string Header;
         public string Body;
-        public bool IsWarning;
-        public float Time;
 
         public override string ToString()
         {
@@ -53,6 +51,6 @@ public class HUDManager : NetworkBehaviour
 
     public void DisplayTip(string headerText, string bodyText, bool isWarning = false, bool useSave = false, string prefsKey = "LC_Tip1")
     {
-        TipsShown.Add(new Tip { Header = headerText, Body = bodyText, IsWarning = isWarning, Time = UnityEngine.Time.time });
+        TipsShown.Add(new Tip { Header = headerText, Body = bodyText });
     }
 }

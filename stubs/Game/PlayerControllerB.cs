@@ -3,10 +3,9 @@
 // externalForces and clears them; DamagePlayer lowers health and kills at 0; KillPlayer marks the
 // player dead with its cause, no longer controlled, drops what they hold and leaves a
 // DeadBodyInfo (SpawnDeadBody) and, on the host, its RagdollGrabbableObject; TeleportPlayer moves
-// them; JumpToFearLevel, ChangeAudioListenerToObject
-// and ShowNameBillboard remember what they were asked (fearLevel, audioListenerObject,
-// nameBillboardShownAt) for a host to read.
-using System.Collections.Generic;
+// them; JumpToFearLevel and ShowNameBillboard remember what they were asked (fearLevel,
+// nameBillboardShownAt) for a host to read; ChangeAudioListenerToObject does nothing (there is no
+// audio listener).
 using TMPro;
 using Unity.Netcode;
 using UnityEngine;
@@ -64,14 +63,10 @@ namespace GameNetcodeStuff
 
         private float cameraUp;
 
-        /// <summary>Stand-in only: the object ChangeAudioListenerToObject last moved the listener to.</summary>
-        public GameObject audioListenerObject;
         /// <summary>Stand-in only: the fear level JumpToFearLevel last set.</summary>
         public float fearLevel;
         /// <summary>Stand-in only: Time.time of the last ShowNameBillboard (-1: never).</summary>
         public float nameBillboardShownAt = -1f;
-        /// <summary>Stand-in only: every teleport target, in order.</summary>
-        public readonly List<Vector3> teleports = new List<Vector3>();
 
         private void Awake()
         {
@@ -243,7 +238,6 @@ namespace GameNetcodeStuff
             {
                 transform.rotation = Quaternion.Euler(0f, rot, 0f);
             }
-            teleports.Add(pos);
         }
 
         public void JumpToFearLevel(float targetFearLevel, bool onlyGoUp = true)
@@ -273,7 +267,6 @@ namespace GameNetcodeStuff
 
         public void ChangeAudioListenerToObject(GameObject addToObject)
         {
-            audioListenerObject = addToObject;
         }
 
         public bool CheckConditionsForSinkingInQuicksand()

@@ -1,6 +1,6 @@
 // Stand-in for the game's RoundManager (Assembly-CSharp): the level's singleton. Instance is set in
-// Awake. LoadNewLevel sets currentLevel; FinishGeneratingNewLevelClientRpc marks the level generated
-// (dungeonFinishedGeneratingCount counts it); SpawnEnemyGameObject makes an enemy from its EnemyType
+// Awake. LoadNewLevel sets currentLevel; FinishGeneratingNewLevelClientRpc (the level is generated)
+// does nothing itself; SpawnEnemyGameObject makes an enemy from its EnemyType
 // on the ground and spawns it; GetNavMeshPosition samples the NavMesh; GetOutsideAINodes collects
 // the "OutsideAINode" objects.
 using System.Collections.Generic;
@@ -23,12 +23,6 @@ public class RoundManager : NetworkBehaviour
     public int totalScrapValueInLevel;
     public bool GotNavMeshPositionResult;
 
-    /// <summary>Stand-in only: set by FinishGeneratingNewLevelClientRpc, cleared by LoadNewLevel.</summary>
-    public bool dungeonFinishedGenerating;
-    public int dungeonFinishedGeneratingCount;
-    /// <summary>Stand-in only: the scrap values SyncScrapValuesClientRpc was given, by network object id.</summary>
-    public readonly Dictionary<ulong, int> syncedScrapValues = new Dictionary<ulong, int>();
-
     private void Awake()
     {
         Instance = this;
@@ -45,7 +39,6 @@ public class RoundManager : NetworkBehaviour
     public void LoadNewLevel(int randomSeed, SelectableLevel newLevel)
     {
         currentLevel = newLevel;
-        dungeonFinishedGenerating = false;
         if (StartOfRound.Instance != null)
         {
             StartOfRound.Instance.randomMapSeed = randomSeed;
@@ -54,8 +47,6 @@ public class RoundManager : NetworkBehaviour
 
     public void FinishGeneratingNewLevelClientRpc()
     {
-        dungeonFinishedGenerating = true;
-        dungeonFinishedGeneratingCount++;
     }
 
     public Vector3 GetNavMeshPosition(Vector3 pos, NavMeshHit navMeshHit = default(NavMeshHit), float sampleRadius = 5f, int areaMask = -1)
@@ -139,7 +130,6 @@ public class RoundManager : NetworkBehaviour
         {
             if (spawnedScrap[i].TryGet(out NetworkObject no))
             {
-                syncedScrapValues[no.NetworkObjectId] = allScrapValue[i];
                 GrabbableObject item = no.GetComponent<GrabbableObject>();
                 if (item != null)
                 {

@@ -57,12 +57,8 @@ public class SandSpiderAI : EnemyAI
     public Vector3 meshContainerServerPosition;
     public Vector3 meshContainerServerRotation;
 
-    /// <summary>Stand-in only: the last player id HitPlayerClientRpc was called with (-1: none).</summary>
-    public int lastHitPlayerId = -1;
-    /// <summary>Stand-in only: the last web trip (trap id, player number) and how many there were.</summary>
+    /// <summary>Stand-in only: the trap id of the last web trip (-1: none).</summary>
     public int lastTripTrapID = -1;
-    public int lastTripPlayerNum = -1;
-    public int webTripCount;
 
     private DeadBodyInfo currentlyHeldBody;
     private bool decidedChanceToHangBodyEarly;
@@ -247,7 +243,6 @@ public class SandSpiderAI : EnemyAI
 
     public void HitPlayerClientRpc(int playerId)
     {
-        lastHitPlayerId = playerId;
         if (creatureAnimator != null)
         {
             creatureAnimator.SetTrigger("attack");
@@ -631,8 +626,6 @@ public class SandSpiderAI : EnemyAI
     public void PlayerTripWebClientRpc(int trapID, int playerNum)
     {
         lastTripTrapID = trapID;
-        lastTripPlayerNum = playerNum;
-        webTripCount++;
         if (trapID >= 0 && trapID < webTraps.Count && webTraps[trapID] != null && webTraps[trapID].webAudio != null && hitWebSFX != null)
         {
             webTraps[trapID].webAudio.PlayOneShot(hitWebSFX);

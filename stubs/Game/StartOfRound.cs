@@ -1,8 +1,9 @@
 // Stand-in for the game's StartOfRound (Assembly-CSharp): the round and ship singleton. Instance is
 // set in Awake and in Start. It holds the players (allPlayerScripts, ClientPlayerList), the body
 // prefabs (playerRagdolls, ragdollGrabbableObjectPrefab), the level and the sight masks.
-// ReviveDeadPlayers brings every player back; ResetShip and RefreshPlayerVoicePlaybackObjects only
-// count their calls; SwitchCamera remembers the camera (activeCamera).
+// ReviveDeadPlayers brings every player back; ResetShip puts the ship back in orbit;
+// RefreshPlayerVoicePlaybackObjects does nothing in the stand-in; SwitchCamera remembers the camera
+// (activeCamera).
 using System.Collections.Generic;
 using GameNetcodeStuff;
 using Unity.Netcode;
@@ -40,12 +41,6 @@ public class StartOfRound : NetworkBehaviour
 
     /// <summary>Stand-in only: the camera SwitchCamera last switched to.</summary>
     public Camera activeCamera;
-    /// <summary>Stand-in only: how often ResetShip / RefreshPlayerVoicePlaybackObjects / ReviveDeadPlayers ran.</summary>
-    public int shipResets;
-    public int voicePlaybackRefreshes;
-    public int revives;
-    /// <summary>Stand-in only: the round's fear level (PlayerControllerB.JumpToFearLevel keeps its own too).</summary>
-    public float fearLevel;
 
     private void Awake()
     {
@@ -89,7 +84,6 @@ public class StartOfRound : NetworkBehaviour
 
     public void ReviveDeadPlayers()
     {
-        revives++;
         foreach (PlayerControllerB p in allPlayerScripts)
         {
             // A player slot nobody has joined stays empty.
@@ -122,7 +116,6 @@ public class StartOfRound : NetworkBehaviour
 
     public void ResetShip()
     {
-        shipResets++;
         shipHasLanded = false;
         inShipPhase = true;
         timeSinceRoundStarted = 0f;
@@ -135,6 +128,5 @@ public class StartOfRound : NetworkBehaviour
 
     public void RefreshPlayerVoicePlaybackObjects()
     {
-        voicePlaybackRefreshes++;
     }
 }

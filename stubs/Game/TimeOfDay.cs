@@ -1,6 +1,5 @@
 // Stand-in for the game's TimeOfDay (Assembly-CSharp): the day's weather and lighting. Instance is
-// set in Awake. SetInsideLightingDimness remembers what it was asked (insideLightingDimness: 1 when
-// set to full dimness, else 0) so a host can read it.
+// set in Awake. SetInsideLightingDimness turns the sun off when set to full dimness, on otherwise.
 using Unity.Netcode;
 using UnityEngine;
 
@@ -11,9 +10,6 @@ public class TimeOfDay : NetworkBehaviour
     public LevelWeatherType currentLevelWeather = LevelWeatherType.None;
     public bool insideLighting;
     public Light sunDirect;
-
-    /// <summary>Stand-in only: the last dimness set by SetInsideLightingDimness.</summary>
-    public float insideLightingDimness;
 
     private void Awake()
     {
@@ -30,7 +26,6 @@ public class TimeOfDay : NetworkBehaviour
 
     public void SetInsideLightingDimness(bool doNotLerp = false, bool setDimnessToOne = false)
     {
-        insideLightingDimness = setDimnessToOne ? 1f : 0f;
         if (sunDirect != null)
         {
             sunDirect.enabled = !setDimnessToOne;

@@ -3,7 +3,7 @@
 // angleRangeCheck) with nothing in between; Update keeps that player as targetPlayerWithRotation
 // and TurnTowardsTargetIfHasLOS turns the turret to them unless the target is dead
 // (targetingDeadPlayer), then shoots them every fireInterval seconds (50 damage, Gunshots) when it
-// has line of sight. shotsFired counts the shots.
+// has line of sight.
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
@@ -17,7 +17,6 @@ public class Turret : NetworkBehaviour
     public float fireInterval = 0.5f;
     public bool turretActive = true;
     public bool hasLineOfSight;
-    public int shotsFired;
 
     private PlayerControllerB targetPlayerWithRotation;
     private bool targetingDeadPlayer;
@@ -45,7 +44,6 @@ public class Turret : NetworkBehaviour
         if (hasLineOfSight && targetPlayerWithRotation != null && fireTimer <= 0f)
         {
             fireTimer = fireInterval;
-            shotsFired++;
             targetPlayerWithRotation.DamagePlayer(50, true, true, CauseOfDeath.Gunshots, 0, false, Center().forward * 40f);
         }
     }
