@@ -148,8 +148,7 @@ namespace GameNetcodeStuff
 
         /// <summary>
         /// Leaves a body: an instance of StartOfRound.playerRagdolls[deathAnimation] (or [0]) at the
-        /// player's position, or, when there is none, a plain body of 11 parts. Sets deadBody on
-        /// deadPlayerController.
+        /// player's position. Sets deadBody on deadPlayerController.
         /// </summary>
         public void SpawnDeadBody(int playerId, Vector3 bodyVelocity, int causeOfDeath, PlayerControllerB deadPlayerController, int deathAnimation = 0)
         {
@@ -159,26 +158,11 @@ namespace GameNetcodeStuff
             }
             Transform at = deadPlayerController.thisPlayerBody != null ? deadPlayerController.thisPlayerBody : deadPlayerController.transform;
             StartOfRound round = StartOfRound.Instance;
-            GameObject prefab = null;
-            if (round != null && round.playerRagdolls != null && round.playerRagdolls.Count > 0)
-            {
-                prefab = deathAnimation >= 0 && deathAnimation < round.playerRagdolls.Count && round.playerRagdolls[deathAnimation] != null
-                    ? round.playerRagdolls[deathAnimation]
-                    : round.playerRagdolls[0];
-            }
-            Transform parent = round != null ? round.propsContainer : null;
-            GameObject go = prefab != null
-                ? Instantiate(prefab, at.position, at.rotation, parent)
-                : MakePlainBody(at.position, at.rotation, parent);
+            GameObject prefab = deathAnimation >= 0 && deathAnimation < round.playerRagdolls.Count && round.playerRagdolls[deathAnimation] != null
+                ? round.playerRagdolls[deathAnimation]
+                : round.playerRagdolls[0];
+            GameObject go = Instantiate(prefab, at.position, at.rotation, round.propsContainer);
             DeadBodyInfo body = go.GetComponent<DeadBodyInfo>();
-            if (body == null)
-            {
-                body = go.AddComponent<DeadBodyInfo>();
-            }
-            if (body.bodyParts == null || body.bodyParts.Length == 0)
-            {
-                body.bodyParts = go.GetComponentsInChildren<Rigidbody>(true);
-            }
             body.playerScript = deadPlayerController;
             body.playerObjectId = playerId;
             body.causeOfDeath = (CauseOfDeath)causeOfDeath;
@@ -190,31 +174,6 @@ namespace GameNetcodeStuff
                 }
             }
             deadPlayerController.deadBody = body;
-        }
-
-        private static GameObject MakePlainBody(Vector3 position, Quaternion rotation, Transform parent)
-        {
-            GameObject go = new GameObject("PlayerRagdoll");
-            go.tag = "PlayerRagdoll";
-            if (parent != null)
-            {
-                go.transform.SetParent(parent, false);
-            }
-            go.transform.position = position;
-            go.transform.rotation = rotation;
-            // 11 parts from the head (1.8 m) down to the legs (0.8 m); index 5/6 are about the hips.
-            var parts = new Rigidbody[11];
-            for (int i = 0; i < parts.Length; i++)
-            {
-                GameObject part = new GameObject("BodyPart" + i);
-                part.transform.SetParent(go.transform, false);
-                part.transform.localPosition = new Vector3(0f, 1.8f - i * 0.1f, 0f);
-                parts[i] = part.AddComponent<Rigidbody>();
-            }
-            DeadBodyInfo body = go.AddComponent<DeadBodyInfo>();
-            body.bodyParts = parts;
-            body.bodyAudio = go.AddComponent<AudioSource>();
-            return go;
         }
 
         public void DropAllHeldItemsAndSync(Vector3 targetFloorPosition, Vector3 itemPosition, Vector3 itemRotation, Vector3 eyePosition, Vector3 eyeRotation)

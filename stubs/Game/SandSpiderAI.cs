@@ -435,8 +435,8 @@ public class SandSpiderAI : EnemyAI
     }
 
     /// <summary>
-    /// Hangs the held body from a rope (an instance of hangBodyPhysicsPrefab, or a plain rope when
-    /// there is none) anchored at the ceiling straight above the abdomen, then lets go of it.
+    /// Hangs the held body from a rope (an instance of hangBodyPhysicsPrefab) anchored at the ceiling
+    /// straight above the abdomen, then lets go of it.
     /// </summary>
     public void HangBodyFromCeiling()
     {
@@ -450,23 +450,8 @@ public class SandSpiderAI : EnemyAI
         Vector3 top = Physics.Raycast(from, Vector3.up, out RaycastHit ceiling, 25f, mask, QueryTriggerInteraction.Ignore)
             ? ceiling.point
             : from + Vector3.up * 4f;
-        Transform parent = MapPropsParent();
-        GameObject rope = hangBodyPhysicsPrefab != null
-            ? Instantiate(hangBodyPhysicsPrefab, top, Quaternion.identity, parent)
-            : MakeRope(top, parent);
+        GameObject rope = Instantiate(hangBodyPhysicsPrefab, top, Quaternion.identity, MapPropsParent());
         SetLineRendererPoints line = rope.GetComponentInChildren<SetLineRendererPoints>();
-        if (line == null)
-        {
-            line = rope.AddComponent<SetLineRendererPoints>();
-        }
-        if (line.anchor == null)
-        {
-            line.anchor = NewChild(rope.transform, "Anchor", top);
-        }
-        if (line.target == null)
-        {
-            line.target = NewChild(rope.transform, "Target", top);
-        }
         Transform limb = body.attachedLimb != null ? body.attachedLimb.transform : body.transform;
         line.target.position = new Vector3(top.x, Mathf.Min(limb.position.y, top.y - 0.5f), top.z);
         body.attachedTo = line.target;
@@ -490,30 +475,6 @@ public class SandSpiderAI : EnemyAI
         return RoundManager.Instance != null && RoundManager.Instance.mapPropsContainer != null
             ? RoundManager.Instance.mapPropsContainer.transform
             : null;
-    }
-
-    private static Transform NewChild(Transform parent, string name, Vector3 position)
-    {
-        GameObject go = new GameObject(name);
-        go.transform.SetParent(parent, false);
-        go.transform.position = position;
-        return go.transform;
-    }
-
-    private static GameObject MakeRope(Vector3 top, Transform parent)
-    {
-        GameObject rope = new GameObject("HangBodyRope");
-        if (parent != null)
-        {
-            rope.transform.SetParent(parent, false);
-        }
-        rope.transform.position = top;
-        rope.AddComponent<LineRenderer>();
-        SetLineRendererPoints line = rope.AddComponent<SetLineRendererPoints>();
-        line.line = rope.GetComponent<LineRenderer>();
-        line.anchor = NewChild(rope.transform, "Anchor", top);
-        line.target = NewChild(rope.transform, "Target", top - Vector3.up * 2f);
-        return rope;
     }
 
     // ---- webs -----------------------------------------------------------------------------
@@ -563,55 +524,15 @@ public class SandSpiderAI : EnemyAI
         Vector3 along = endPosition - startPosition;
         float length = along.magnitude;
         Quaternion rotation = length > 0.01f ? Quaternion.LookRotation(along) : Quaternion.identity;
-        Transform parent = MapPropsParent();
-        GameObject go;
-        if (webTrapPrefab != null)
-        {
-            go = Instantiate(webTrapPrefab, startPosition, rotation, parent);
-            // The prefab's trigger is stretched to the strand, so it trips where the web is drawn.
-            BoxCollider stretched = go.GetComponent<BoxCollider>();
-            if (stretched != null)
-            {
-                stretched.center = new Vector3(stretched.center.x, stretched.center.y, length / 2f);
-                stretched.size = new Vector3(stretched.size.x, stretched.size.y, Mathf.Max(0.1f, length));
-            }
-        }
-        else
-        {
-            go = new GameObject("SpiderWebTrap");
-            if (parent != null)
-            {
-                go.transform.SetParent(parent, false);
-            }
-            go.transform.position = startPosition;
-            go.transform.rotation = rotation;
-            // Web traps sit on a layer outside the sight masks, as triggers.
-            go.layer = 13;
-            BoxCollider box = go.AddComponent<BoxCollider>();
-            box.isTrigger = true;
-            box.center = new Vector3(0f, 0f, length / 2f);
-            box.size = new Vector3(1f, 1f, Mathf.Max(0.1f, length));
-            go.AddComponent<AudioSource>();
-        }
+        GameObject go = Instantiate(webTrapPrefab, startPosition, rotation, MapPropsParent());
+        // The prefab's trigger is stretched to the strand, so it trips where the web is drawn.
+        BoxCollider stretched = go.GetComponent<BoxCollider>();
+        stretched.center = new Vector3(stretched.center.x, stretched.center.y, length / 2f);
+        stretched.size = new Vector3(stretched.size.x, stretched.size.y, Mathf.Max(0.1f, length));
         SandSpiderWebTrap trap = go.GetComponentInChildren<SandSpiderWebTrap>();
-        if (trap == null)
-        {
-            trap = go.AddComponent<SandSpiderWebTrap>();
-        }
         trap.mainScript = this;
         trap.trapID = webTraps.Count;
-        if (trap.webAudio == null)
-        {
-            trap.webAudio = go.GetComponent<AudioSource>();
-        }
-        if (trap.centerOfWeb == null)
-        {
-            trap.centerOfWeb = NewChild(go.transform, "CenterOfWeb", (startPosition + endPosition) / 2f);
-        }
-        else
-        {
-            trap.centerOfWeb.position = (startPosition + endPosition) / 2f;
-        }
+        trap.centerOfWeb.position = (startPosition + endPosition) / 2f;
         webTraps.Add(trap);
     }
 
