@@ -20,9 +20,6 @@ namespace BepInEx.Bootstrap
         /// <summary>Every loaded plug-in by GUID.</summary>
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
 
-        /// <summary>The plug-in components added so far.</summary>
-        public static List<BaseUnityPlugin> Plugins { get; } = new List<BaseUnityPlugin>();
-
         /// <summary>
         /// Stand-in only: loads every plug-in in Paths.PluginPath (and its sub-folders). Each type that
         /// derives from BaseUnityPlugin and carries [BepInPlugin] is added to a new GameObject of its
@@ -53,11 +50,10 @@ namespace BepInEx.Bootstrap
             // Dependencies before dependants: a plug-in is taken once all its hard dependencies that
             // are among the found ones have been taken.
             List<KeyValuePair<Type, string>> pending = new List<KeyValuePair<Type, string>>(found);
-            HashSet<string> foundGuids = new HashSet<string>(found.Select(p => BaseUnityPlugin.MetadataOf(p.Key).GUID));
             while (pending.Count > 0)
             {
                 int index = pending.FindIndex(p => Dependencies(p.Key).All(d =>
-                    !foundGuids.Contains(d.DependencyGUID) || PluginInfos.ContainsKey(d.DependencyGUID)
+                    PluginInfos.ContainsKey(d.DependencyGUID)
                     || !pending.Any(q => BaseUnityPlugin.MetadataOf(q.Key).GUID == d.DependencyGUID)));
                 if (index < 0) index = 0; // a cycle: take them in the order found
                 KeyValuePair<Type, string> next = pending[index];
@@ -141,7 +137,6 @@ namespace BepInEx.Bootstrap
                 GameObject go = new GameObject(metadata.Name);
                 BaseUnityPlugin plugin = (BaseUnityPlugin)go.AddComponent(type);
                 info.Instance = plugin;
-                Plugins.Add(plugin);
             }
             catch (Exception e)
             {

@@ -189,7 +189,7 @@ public class EnemyAI : NetworkBehaviour
             return null;
         }
         PlayerControllerB component = other.GetComponentInParent<PlayerControllerB>();
-        if (component == null || GameNetworkManager.Instance == null || component != GameNetworkManager.Instance.localPlayerController)
+        if (component == null || component != GameNetworkManager.LocalPlayer())
         {
             return null;
         }
@@ -207,7 +207,7 @@ public class EnemyAI : NetworkBehaviour
         return round != null && round.allPlayerScripts != null ? round.allPlayerScripts : new PlayerControllerB[0];
     }
 
-    private static int SightMask()
+    internal static int SightMask()
     {
         return StartOfRound.Instance != null ? StartOfRound.Instance.collidersAndRoomMaskAndDefault : -5;
     }

@@ -57,12 +57,8 @@ public class SandSpiderAI : EnemyAI
     public Vector3 meshContainerServerPosition;
     public Vector3 meshContainerServerRotation;
 
-    /// <summary>Stand-in only: the last player id HitPlayerClientRpc was called with (-1: none).</summary>
-    public int lastHitPlayerId = -1;
-    /// <summary>Stand-in only: the last web trip (trap id, player number) and how many there were.</summary>
+    /// <summary>Stand-in only: the trap id of the last web trip (-1: none).</summary>
     public int lastTripTrapID = -1;
-    public int lastTripPlayerNum = -1;
-    public int webTripCount;
 
     private DeadBodyInfo currentlyHeldBody;
     private bool decidedChanceToHangBodyEarly;
@@ -247,7 +243,6 @@ public class SandSpiderAI : EnemyAI
 
     public void HitPlayerClientRpc(int playerId)
     {
-        lastHitPlayerId = playerId;
         if (creatureAnimator != null)
         {
             creatureAnimator.SetTrigger("attack");
@@ -271,7 +266,6 @@ public class SandSpiderAI : EnemyAI
 
     public override void KillEnemy(bool destroy = false)
     {
-        DropHeldBody();
         CancelSpoolingBody();
         foreach (SandSpiderWebTrap web in webTraps)
         {
@@ -309,14 +303,20 @@ public class SandSpiderAI : EnemyAI
         }
         currentlyHeldBody = body;
         body.attachedTo = mouthTarget != null ? mouthTarget : transform;
-        if (body.bodyParts != null && body.bodyParts.Length > 0)
-        {
-            body.attachedLimb = body.bodyParts[Mathf.Min(6, body.bodyParts.Length - 1)];
-        }
+        AttachByPartSix(body);
         body.matchPositionExactly = true;
         if (creatureAnimator != null)
         {
             creatureAnimator.SetBool("carryingBody", true);
+        }
+    }
+
+    /// <summary>The body is held and hung by bodyParts[6], or by its last part when it has fewer.</summary>
+    private static void AttachByPartSix(DeadBodyInfo body)
+    {
+        if (body.bodyParts != null && body.bodyParts.Length > 0)
+        {
+            body.attachedLimb = body.bodyParts[Mathf.Min(6, body.bodyParts.Length - 1)];
         }
     }
 
@@ -435,8 +435,8 @@ public class SandSpiderAI : EnemyAI
     }
 
     /// <summary>
-    /// Hangs the held body from a rope (an instance of hangBodyPhysicsPrefab, or a plain rope when
-    /// there is none) anchored at the ceiling straight above the abdomen, then lets go of it.
+    /// Hangs the held body from a rope (an instance of hangBodyPhysicsPrefab) anchored at the ceiling
+    /// straight above the abdomen, then lets go of it.
     /// </summary>
     public void HangBodyFromCeiling()
     {
@@ -445,37 +445,17 @@ public class SandSpiderAI : EnemyAI
         {
             return;
         }
-        int mask = StartOfRound.Instance != null ? StartOfRound.Instance.collidersAndRoomMaskAndDefault : -5;
+        int mask = SightMask();
         Vector3 from = abdomen != null ? abdomen.position : transform.position + Vector3.up;
         Vector3 top = Physics.Raycast(from, Vector3.up, out RaycastHit ceiling, 25f, mask, QueryTriggerInteraction.Ignore)
             ? ceiling.point
             : from + Vector3.up * 4f;
-        Transform parent = RoundManager.Instance != null && RoundManager.Instance.mapPropsContainer != null
-            ? RoundManager.Instance.mapPropsContainer.transform
-            : null;
-        GameObject rope = hangBodyPhysicsPrefab != null
-            ? Instantiate(hangBodyPhysicsPrefab, top, Quaternion.identity, parent)
-            : MakeRope(top, parent);
+        GameObject rope = Instantiate(hangBodyPhysicsPrefab, top, Quaternion.identity, MapPropsParent());
         SetLineRendererPoints line = rope.GetComponentInChildren<SetLineRendererPoints>();
-        if (line == null)
-        {
-            line = rope.AddComponent<SetLineRendererPoints>();
-        }
-        if (line.anchor == null)
-        {
-            line.anchor = NewChild(rope.transform, "Anchor", top);
-        }
-        if (line.target == null)
-        {
-            line.target = NewChild(rope.transform, "Target", top);
-        }
         Transform limb = body.attachedLimb != null ? body.attachedLimb.transform : body.transform;
         line.target.position = new Vector3(top.x, Mathf.Min(limb.position.y, top.y - 0.5f), top.z);
         body.attachedTo = line.target;
-        if (body.bodyParts != null && body.bodyParts.Length > 0)
-        {
-            body.attachedLimb = body.bodyParts[Mathf.Min(6, body.bodyParts.Length - 1)];
-        }
+        AttachByPartSix(body);
         body.matchPositionExactly = false;
         if (body.bodyAudio != null && hangPlayerSFX != null)
         {
@@ -489,28 +469,12 @@ public class SandSpiderAI : EnemyAI
         }
     }
 
-    private static Transform NewChild(Transform parent, string name, Vector3 position)
+    /// <summary>The round's map props container (null when there is none): ropes and webs go under it.</summary>
+    private static Transform MapPropsParent()
     {
-        GameObject go = new GameObject(name);
-        go.transform.SetParent(parent, false);
-        go.transform.position = position;
-        return go.transform;
-    }
-
-    private static GameObject MakeRope(Vector3 top, Transform parent)
-    {
-        GameObject rope = new GameObject("HangBodyRope");
-        if (parent != null)
-        {
-            rope.transform.SetParent(parent, false);
-        }
-        rope.transform.position = top;
-        rope.AddComponent<LineRenderer>();
-        SetLineRendererPoints line = rope.AddComponent<SetLineRendererPoints>();
-        line.line = rope.GetComponent<LineRenderer>();
-        line.anchor = NewChild(rope.transform, "Anchor", top);
-        line.target = NewChild(rope.transform, "Target", top - Vector3.up * 2f);
-        return rope;
+        return RoundManager.Instance != null && RoundManager.Instance.mapPropsContainer != null
+            ? RoundManager.Instance.mapPropsContainer.transform
+            : null;
     }
 
     // ---- webs -----------------------------------------------------------------------------
@@ -525,7 +489,7 @@ public class SandSpiderAI : EnemyAI
         {
             return false;
         }
-        int mask = StartOfRound.Instance != null ? StartOfRound.Instance.collidersAndRoomMaskAndDefault : -5;
+        int mask = SightMask();
         Vector3 from = abdomen != null ? abdomen.position : transform.position + Vector3.up * 0.5f;
         float first = Random.Range(0f, 180f);
         for (int i = 0; i < 4; i++)
@@ -560,57 +524,15 @@ public class SandSpiderAI : EnemyAI
         Vector3 along = endPosition - startPosition;
         float length = along.magnitude;
         Quaternion rotation = length > 0.01f ? Quaternion.LookRotation(along) : Quaternion.identity;
-        Transform parent = RoundManager.Instance != null && RoundManager.Instance.mapPropsContainer != null
-            ? RoundManager.Instance.mapPropsContainer.transform
-            : null;
-        GameObject go;
-        if (webTrapPrefab != null)
-        {
-            go = Instantiate(webTrapPrefab, startPosition, rotation, parent);
-            // The prefab's trigger is stretched to the strand, so it trips where the web is drawn.
-            BoxCollider stretched = go.GetComponent<BoxCollider>();
-            if (stretched != null)
-            {
-                stretched.center = new Vector3(stretched.center.x, stretched.center.y, length / 2f);
-                stretched.size = new Vector3(stretched.size.x, stretched.size.y, Mathf.Max(0.1f, length));
-            }
-        }
-        else
-        {
-            go = new GameObject("SpiderWebTrap");
-            if (parent != null)
-            {
-                go.transform.SetParent(parent, false);
-            }
-            go.transform.position = startPosition;
-            go.transform.rotation = rotation;
-            // Web traps sit on a layer outside the sight masks, as triggers.
-            go.layer = 13;
-            BoxCollider box = go.AddComponent<BoxCollider>();
-            box.isTrigger = true;
-            box.center = new Vector3(0f, 0f, length / 2f);
-            box.size = new Vector3(1f, 1f, Mathf.Max(0.1f, length));
-            go.AddComponent<AudioSource>();
-        }
+        GameObject go = Instantiate(webTrapPrefab, startPosition, rotation, MapPropsParent());
+        // The prefab's trigger is stretched to the strand, so it trips where the web is drawn.
+        BoxCollider stretched = go.GetComponent<BoxCollider>();
+        stretched.center = new Vector3(stretched.center.x, stretched.center.y, length / 2f);
+        stretched.size = new Vector3(stretched.size.x, stretched.size.y, Mathf.Max(0.1f, length));
         SandSpiderWebTrap trap = go.GetComponentInChildren<SandSpiderWebTrap>();
-        if (trap == null)
-        {
-            trap = go.AddComponent<SandSpiderWebTrap>();
-        }
         trap.mainScript = this;
         trap.trapID = webTraps.Count;
-        if (trap.webAudio == null)
-        {
-            trap.webAudio = go.GetComponent<AudioSource>();
-        }
-        if (trap.centerOfWeb == null)
-        {
-            trap.centerOfWeb = NewChild(go.transform, "CenterOfWeb", (startPosition + endPosition) / 2f);
-        }
-        else
-        {
-            trap.centerOfWeb.position = (startPosition + endPosition) / 2f;
-        }
+        trap.centerOfWeb.position = (startPosition + endPosition) / 2f;
         webTraps.Add(trap);
     }
 
@@ -625,8 +547,6 @@ public class SandSpiderAI : EnemyAI
     public void PlayerTripWebClientRpc(int trapID, int playerNum)
     {
         lastTripTrapID = trapID;
-        lastTripPlayerNum = playerNum;
-        webTripCount++;
         if (trapID >= 0 && trapID < webTraps.Count && webTraps[trapID] != null && webTraps[trapID].webAudio != null && hitWebSFX != null)
         {
             webTraps[trapID].webAudio.PlayOneShot(hitWebSFX);

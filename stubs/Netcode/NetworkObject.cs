@@ -2,7 +2,6 @@
 // identity in one process. Spawn gives the next id and enters the object in the spawn table;
 // ownership is a client id compared with the local one.
 using System;
-using System.Collections.Generic;
 using UnityEngine;
 
 namespace Unity.Netcode
@@ -22,8 +21,6 @@ namespace Unity.Netcode
         {
             get { return ownerClientId; }
         }
-
-        public bool DestroyWithScene { get; set; }
 
         public NetworkManager NetworkManager
         {
@@ -54,11 +51,6 @@ namespace Unity.Netcode
             }
         }
 
-        public bool IsOwnedByServer
-        {
-            get { return ownerClientId == NetworkManager.ServerClientId; }
-        }
-
         /// <summary>On the server: gives the object the next id, owned by the server.</summary>
         public void Spawn(bool destroyWithScene = false)
         {
@@ -71,31 +63,29 @@ namespace Unity.Netcode
             NetworkManager nm = ListeningManager("spawn");
             if (!nm.IsServer) throw new InvalidOperationException("Only the server can spawn network objects.");
             if (IsSpawned) throw new InvalidOperationException("The object " + name + " is already spawned (id " + networkObjectId + ").");
-            Enter(nm, nm.SpawnManager.NextId(), clientId, destroyWithScene);
+            Enter(nm, nm.SpawnManager.NextId(), clientId);
         }
 
         /// <summary>
         /// Stand-in only: enters the object under a given id and owner, as a client has the server's
         /// objects (or a host driver mirrors one). An object already under that id is replaced.
         /// </summary>
-        public void SpawnAs(ulong id, ulong ownerClientId = NetworkManager.ServerClientId, bool destroyWithScene = false)
+        public void SpawnAs(ulong id, ulong ownerClientId = NetworkManager.ServerClientId)
         {
             NetworkManager nm = ListeningManager("spawn");
             if (IsSpawned) throw new InvalidOperationException("The object " + name + " is already spawned (id " + networkObjectId + ").");
             NetworkObject previous;
             if (nm.SpawnManager.SpawnedObjects.TryGetValue(id, out previous) && previous != null && !ReferenceEquals(previous, this))
                 previous.MarkDespawned();
-            Enter(nm, id, ownerClientId, destroyWithScene);
+            Enter(nm, id, ownerClientId);
         }
 
-        private void Enter(NetworkManager nm, ulong id, ulong owner, bool destroyWithScene)
+        private void Enter(NetworkManager nm, ulong id, ulong owner)
         {
             networkObjectId = id;
             ownerClientId = owner;
-            DestroyWithScene = destroyWithScene;
             spawnedIn = nm.SpawnManager;
             spawnedIn.SpawnedObjects[id] = this;
-            foreach (NetworkBehaviour b in OwnBehaviours()) b.OnNetworkSpawn();
         }
 
         /// <summary>On the server: takes the object out of the spawn table, and destroys it when destroy is true.</summary>
@@ -104,7 +94,6 @@ namespace Unity.Netcode
             NetworkManager nm = ListeningManager("despawn");
             if (!nm.IsServer) throw new InvalidOperationException("Only the server can despawn network objects.");
             if (!IsSpawned) throw new InvalidOperationException("The object " + name + " is not spawned.");
-            spawnedIn.SpawnedObjects.Remove(networkObjectId);
             MarkDespawned();
             if (destroy) Destroy(gameObject);
         }
@@ -118,11 +107,6 @@ namespace Unity.Netcode
             ownerClientId = newOwnerClientId;
         }
 
-        internal void SetOwner(ulong clientId)
-        {
-            ownerClientId = clientId;
-        }
-
         internal void MarkDespawned()
         {
             if (spawnedIn == null) return;
@@ -130,18 +114,6 @@ namespace Unity.Netcode
             if (spawnedIn.SpawnedObjects.TryGetValue(networkObjectId, out listed) && ReferenceEquals(listed, this))
                 spawnedIn.SpawnedObjects.Remove(networkObjectId);
             spawnedIn = null;
-            foreach (NetworkBehaviour b in OwnBehaviours()) b.OnNetworkDespawn();
-        }
-
-        // The behaviours that belong to this object: on it or below it, up to a nested NetworkObject.
-        private List<NetworkBehaviour> OwnBehaviours()
-        {
-            List<NetworkBehaviour> result = new List<NetworkBehaviour>();
-            foreach (NetworkBehaviour b in GetComponentsInChildren<NetworkBehaviour>(true))
-            {
-                if (b != null && ReferenceEquals(b.NetworkObject, this)) result.Add(b);
-            }
-            return result;
         }
 
         private static NetworkManager ListeningManager(string what)
@@ -209,15 +181,6 @@ namespace Unity.Netcode
             }
         }
 
-        public bool IsOwnedByServer
-        {
-            get
-            {
-                NetworkObject no = NetworkObject;
-                return no != null && no.IsOwnedByServer;
-            }
-        }
-
         public bool IsSpawned
         {
             get
@@ -252,18 +215,7 @@ namespace Unity.Netcode
                 NetworkManager nm = NetworkManager.Singleton;
                 return nm != null && nm.IsListening && nm.IsHost;
             }
-        }
-
-        /// <summary>Called when its NetworkObject is spawned.</summary>
-        public virtual void OnNetworkSpawn()
-        {
-        }
-
-        /// <summary>Called when its NetworkObject is despawned.</summary>
-        public virtual void OnNetworkDespawn()
-        {
-        }
-    }
+        }    }
 
     /// <summary>A spawned NetworkObject by id, resolved through the spawn table.</summary>
     public struct NetworkObjectReference
