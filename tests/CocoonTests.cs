@@ -203,7 +203,7 @@ namespace SpiderCocoon.Tests
         }
 
         [Fact]
-        public void HungIndoorsAtTheSetHeightAndDiesWhenTheHangTimeIsUp()
+        public void HungIndoorsAtTheSetHeightAndSuffocatesWhenTheHangTimeIsUp()
         {
             Plugin.VenomSeconds.Value = 0f;
             Plugin.HangSeconds.Value = 3f;
@@ -219,6 +219,7 @@ namespace SpiderCocoon.Tests
             Assert.False(Victim.isPlayerDead);
             Engine.Run(1f, 0.05f);
             Assert.True(Victim.isPlayerDead);
+            Assert.Equal(CauseOfDeath.Suffocation, Victim.causeOfDeath);
         }
 
         [Fact]

@@ -10,22 +10,6 @@ namespace SpiderCocoon.Tests
     public class SlipTests : RoundTest
     {
         [Fact]
-        public void VictimWhoDiesInTheCocoonSuffocates()
-        {
-            Plugin.VenomSeconds.Value = 0f;
-            Plugin.HangSeconds.Value = 2f;
-            PlayerControllerB victim = Round.LocalPlayer;
-            SandSpiderAI spider = Round.SpawnSpider(Round.Indoors + new Vector3(1f, 0f, 0f));
-            Engine.Run(1.5f);
-            spider.OnCollideWithPlayer(victim.playerCollider);
-            Engine.Run(6f);
-            spider.SpiderHangBodyServerRpc();
-            Engine.Run(4f);
-            Assert.True(victim.isPlayerDead);
-            Assert.Equal(CauseOfDeath.Suffocation, victim.causeOfDeath);
-        }
-
-        [Fact]
         public void HostThatHostsAgainForgetsTheClientsOfItsLastLobby()
         {
             Round.AddPlayer(1, Round.Indoors + new Vector3(2f, 0f, 0f));
