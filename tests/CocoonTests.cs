@@ -46,6 +46,7 @@ namespace SpiderCocoon.Tests
             Bite(spider);
             Assert.True(Cocoon.IsVenomed(Victim));
             Assert.Equal(100, Victim.health);
+            Assert.False(Victim.isPlayerDead);
             Assert.True(Logged("Spider hit intercepted: no damage"));
         }
 
