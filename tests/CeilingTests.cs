@@ -2,7 +2,6 @@ using System;
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
-using UnityEngine.InputSystem;
 using UnityEngine.StandIn;
 using Xunit;
 
@@ -168,12 +167,7 @@ namespace SpiderCocoon.Tests
             Round.MovePlayer(Player, spider.transform.position + new Vector3(2f, 0f, 0f));
             Assert.True(RunUntil(() => Logged("Stalker grab: the spider has hold of player 0"), 0.5f));
             for (int i = 0; i < 30 && !Logged("broke free"); i++)
-            {
-                Keyboard.current.Press(Plugin.StruggleKey.Value);
-                Engine.Frame();
-                Keyboard.current.Release(Plugin.StruggleKey.Value);
-                Engine.Frame();
-            }
+                Tap(Plugin.StruggleKey.Value);
             Assert.True(Logged("Stalker grab: player 0 broke free; the spider leaves them alone for 3 s"));
             Assert.False(Cocoon.IsCocooned(Player));
 

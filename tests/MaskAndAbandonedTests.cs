@@ -62,12 +62,7 @@ namespace SpiderCocoon.Tests
             spider.HitEnemy(1, mate, true);
             Engine.Run(1f, 0.05f);
             for (int i = 0; i < 8; i++)
-            {
-                Keyboard.current.Press(Plugin.StruggleKey.Value);
-                Engine.Frame(0.05f);
-                Keyboard.current.Release(Plugin.StruggleKey.Value);
-                Engine.Frame(0.05f);
-            }
+                Tap(Plugin.StruggleKey.Value, 0.05f);
             Engine.Run(3f, 0.05f);
             Assert.True(Logged("Player 0 struggled free of the cocoon."));
             Assert.False(victim.isPlayerDead);

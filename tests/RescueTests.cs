@@ -50,14 +50,6 @@ namespace SpiderCocoon.Tests
             spider.OnCollideWithPlayer(Me.playerCollider);
         }
 
-        private static void Tap(Key key)
-        {
-            Keyboard.current.Press(key);
-            Engine.Frame();
-            Keyboard.current.Release(key);
-            Engine.Frame();
-        }
-
         private static void Hold(float seconds)
         {
             Keyboard.current.Press(Key.E);

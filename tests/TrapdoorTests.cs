@@ -41,14 +41,6 @@ namespace SpiderCocoon.Tests
             return part == null ? root : root.GetComponentsInChildren<Transform>().First(t => t.name == part);
         }
 
-        private static void Tap(Key key)
-        {
-            Keyboard.current.Press(key);
-            Engine.Frame(0.05f);
-            Keyboard.current.Release(key);
-            Engine.Frame(0.05f);
-        }
-
         // The host player steps onto the lines and is gripped.
         private SandSpiderAI Gripped()
         {
@@ -117,7 +109,7 @@ namespace SpiderCocoon.Tests
             GuiDraw fill = Engine.Drawn.Last(d => d.Kind == "DrawTexture" && d.Rect.height == 16f);
             Assert.InRange(fill.Rect.width / (Screen.width * 0.3f), 0.37f, 0.4f);
             for (int i = 0; i < 12 && TrapdoorGrip.Gripping(spider); i++)
-                Tap(Key.E);
+                Tap(Key.E, 0.05f);
             Assert.True(Logged("Trapdoor grip on player 0 ended: they broke free"));
             Assert.True(Logged("player 0 broke free; it sinks back"));
             Assert.False(Cocoon.IsCocooned(Me));

@@ -5,6 +5,7 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using SpiderCocoon;
+using UnityEngine.InputSystem;
 using UnityEngine.StandIn;
 using Xunit;
 
@@ -96,6 +97,15 @@ namespace SpiderCocoon.Tests
             for (float t = 0f; t < seconds && !done(); t += 0.05f)
                 Engine.Frame(0.05f);
             return done();
+        }
+
+        /// <summary>Presses the key for one frame of dt and lets it up for the next.</summary>
+        protected static void Tap(Key key, float dt = 1f / 60f)
+        {
+            Keyboard.current.Press(key);
+            Engine.Frame(dt);
+            Keyboard.current.Release(key);
+            Engine.Frame(dt);
         }
 
         protected static List<string> Log => BepInEx.Logging.Logger.LineTexts;
