@@ -9,8 +9,6 @@ namespace SpiderCocoon.Tests
 {
     public class CocoonTests : RoundTest
     {
-        static readonly FieldInfo Held = typeof(SandSpiderAI).GetField("currentlyHeldBody", BindingFlags.NonPublic | BindingFlags.Instance);
-
         PlayerControllerB Victim => Round.LocalPlayer;
 
         // A spider beside the local player, its hit timer run past the game's one second.
@@ -80,7 +78,7 @@ namespace SpiderCocoon.Tests
             Engine.Run(1.5f, 0.05f);
             Assert.True(Logged("the spider cannot walk to them"));
             Assert.True(Cocoon.IsCocooned(Victim));
-            Assert.Null(Held.GetValue(spider));
+            Assert.Null(HeldBody.GetValue(spider));
             Engine.Run(8f, 0.05f);
             Assert.False(Cocoon.IsCocooned(Victim));
             Assert.True(Cocoon.IsImmune(Victim));
@@ -98,7 +96,7 @@ namespace SpiderCocoon.Tests
             Engine.Run(2f, 0.05f);
             Assert.True(Logged("another spider is close by and takes over"));
             Assert.Same(heir, State.Spider);
-            Assert.Same(Victim.deadBody, Held.GetValue(heir));
+            Assert.Same(Victim.deadBody, HeldBody.GetValue(heir));
         }
 
         [Fact]
@@ -110,7 +108,7 @@ namespace SpiderCocoon.Tests
             Round.MovePlayer(Victim, Round.Outdoors);
             Engine.Run(1.5f, 0.05f);
             Assert.True(Logged("the spider cannot reach them (inside/outside the facility)"));
-            Assert.Null(Held.GetValue(spider));
+            Assert.Null(HeldBody.GetValue(spider));
         }
 
         [Fact]

@@ -100,7 +100,7 @@ namespace SpiderCocoon.Tests
             JoinAsClient();
             client.CustomMessagingManager.TakeOutbox();
             PlayerControllerB victim = Round.LocalPlayer;
-            SandSpiderAI spider = TestingKeyTests.CarryingSpider(Round);
+            SandSpiderAI spider = CarryingSpider();
             Round.Net.CustomMessagingManager.TakeOutbox();
 
             AsClient(() => CocoonNet.RequestDrop(0, 1));
@@ -251,7 +251,7 @@ namespace SpiderCocoon.Tests
         {
             Plugin.DebugLogging.Value = true;
             Plugin.VerboseLogs.Value = false;
-            SandSpiderAI spider = TestingKeyTests.CarryingSpider(Round);
+            SandSpiderAI spider = CarryingSpider();
             Assert.True(Logged("Grab: spider="));
             Assert.False(Logged("Spider touch ["));
 

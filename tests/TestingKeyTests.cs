@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using BepInEx;
 using GameNetcodeStuff;
 using UnityEngine;
@@ -12,20 +11,6 @@ namespace SpiderCocoon.Tests
 {
     public class TestingKeyTests : RoundTest
     {
-        static readonly FieldInfo HeldBody = typeof(SandSpiderAI).GetField("currentlyHeldBody", BindingFlags.Instance | BindingFlags.NonPublic);
-
-        /// <summary>A spider that bit the local player (venom off) and now carries their wrapped body.</summary>
-        internal static SandSpiderAI CarryingSpider(StandInRound round)
-        {
-            Plugin.VenomSeconds.Value = 0f;
-            SandSpiderAI spider = round.SpawnSpider(round.Indoors + new Vector3(1f, 0f, 0f));
-            Engine.Run(1.5f);
-            spider.OnCollideWithPlayer(round.LocalPlayer.playerCollider);
-            for (int i = 0; i < 100 && HeldBody.GetValue(spider) == null; i++) Engine.Run(0.1f);
-            Assert.NotNull(HeldBody.GetValue(spider));
-            return spider;
-        }
-
         static void Press(Key key, bool shift = false)
         {
             if (shift) Keyboard.current.Press(Key.LeftShift);
@@ -109,7 +94,7 @@ namespace SpiderCocoon.Tests
             Plugin.EnableDebugSpawn.Value = true;
             Press(Key.Numpad4);
             Assert.True(Logged("Fake hit key: no spider is carrying anyone right now."));
-            SandSpiderAI spider = CarryingSpider(Round);
+            SandSpiderAI spider = CarryingSpider();
             Assert.False(Logged("Grab: spider="));
             Press(Key.Numpad4);
             Assert.True(Logged("Fake hit key: dropping player 0 as if the spider had been hit."));

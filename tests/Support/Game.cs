@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using SpiderCocoon;
+using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.StandIn;
 using Xunit;
@@ -52,6 +54,9 @@ namespace SpiderCocoon.Tests
     [Collection("Game")]
     public abstract class RoundTest : IDisposable
     {
+        /// <summary>The game's private field for the body a spider is carrying.</summary>
+        protected static readonly FieldInfo HeldBody = typeof(SandSpiderAI).GetField("currentlyHeldBody", BindingFlags.Instance | BindingFlags.NonPublic);
+
         protected readonly StandInRound Round;
         private readonly Dictionary<ConfigEntryBase, string> settings = new Dictionary<ConfigEntryBase, string>();
 
@@ -67,6 +72,18 @@ namespace SpiderCocoon.Tests
             UnityEngine.Random.InitState(1);
             Round = StandInRound.Host();
             BepInEx.Logging.Logger.ClearLines();
+        }
+
+        /// <summary>A spider that bit the local player (venom off) and now carries their wrapped body.</summary>
+        protected SandSpiderAI CarryingSpider()
+        {
+            Plugin.VenomSeconds.Value = 0f;
+            SandSpiderAI spider = Round.SpawnSpider(Round.Indoors + new Vector3(1f, 0f, 0f));
+            Engine.Run(1.5f);
+            spider.OnCollideWithPlayer(Round.LocalPlayer.playerCollider);
+            for (int i = 0; i < 100 && HeldBody.GetValue(spider) == null; i++) Engine.Run(0.1f);
+            Assert.NotNull(HeldBody.GetValue(spider));
+            return spider;
         }
 
         /// <summary>
