@@ -227,18 +227,7 @@ namespace SpiderCocoon.Tests
         }
 
         // The spider bites the player outdoors beside a tree and, when it has wrapped them, hangs them.
-        private SandSpiderAI CatchOutdoors()
-        {
-            Plugin.VenomSeconds.Value = 0f;
-            Vector3 at = StandInRound.TreeSpots[0] + new Vector3(3f, 0f, 0f);
-            Round.MovePlayer(Player, at);
-            SandSpiderAI spider = Round.SpawnSpider(at + new Vector3(1f, 0f, 0f));
-            Engine.Run(1.5f);
-            spider.OnCollideWithPlayer(Player.playerCollider);
-            Engine.Run(6f);
-            spider.SpiderHangBodyServerRpc();
-            return spider;
-        }
+        private SandSpiderAI CatchOutdoors() => BittenAndHungAt(StandInRound.TreeSpots[0] + new Vector3(3f, 0f, 0f));
 
         [Fact]
         public void TreeSpiderHangsItsCatchFromATree()

@@ -12,15 +12,9 @@ namespace SpiderCocoon.Tests
 
         private SandSpiderAI Hang(Vector3 at)
         {
-            Plugin.VenomSeconds.Value = 0f;
             Plugin.BrackenStealChancePercent.Value = 100f;
             Plugin.BrackenStealDelaySeconds.Value = 0f;
-            Round.MovePlayer(Victim, at);
-            SandSpiderAI spider = Round.SpawnSpider(at + new Vector3(1f, 0f, 0f));
-            Engine.Run(1.5f);
-            spider.OnCollideWithPlayer(Victim.playerCollider);
-            Engine.Run(6f);
-            spider.SpiderHangBodyServerRpc();
+            SandSpiderAI spider = BittenAndHungAt(at);
             Engine.Frame();
             return spider;
         }

@@ -87,6 +87,22 @@ namespace SpiderCocoon.Tests
         }
 
         /// <summary>
+        /// The local player, moved to the spot, is bitten (venom off) by a spider 1 m beside them and,
+        /// once it has wrapped them, the spider hangs them.
+        /// </summary>
+        protected SandSpiderAI BittenAndHungAt(Vector3 at)
+        {
+            Plugin.VenomSeconds.Value = 0f;
+            Round.MovePlayer(Round.LocalPlayer, at);
+            SandSpiderAI spider = Round.SpawnSpider(at + new Vector3(1f, 0f, 0f));
+            Engine.Run(1.5f);
+            spider.OnCollideWithPlayer(Round.LocalPlayer.playerCollider);
+            Engine.Run(6f);
+            spider.SpiderHangBodyServerRpc();
+            return spider;
+        }
+
+        /// <summary>
         /// Runs a check on client 1's game: the host's session ends, this process joins as client 1
         /// with the object entered under its id (and owner), and the host's session comes back afterwards.
         /// </summary>
