@@ -54,19 +54,17 @@ namespace SpiderCocoon.Tests
         {
             Plugin.EnableDebugSpawn.Value = true;
             SandSpiderAI spider = Round.SpawnSpider(Round.Indoors + new Vector3(5f, 0f, 0f));
-            Round.Net.Shutdown();
-            Round.Net.StartClient(1);
-            Engine.Frame();
-            Press(Key.Numpad1);
-            Press(Key.Numpad4);
-            Press(Key.Numpad6);
-            Assert.True(Logged("Spawn key: only the host can spawn a bunker spider."));
-            Assert.True(Logged("Fake hit key: only the host can use it."));
-            Assert.True(Logged("Clear key: only the host can kill enemies."));
-            Assert.Single(Object.FindObjectsOfType<EnemyAI>());
-            Assert.False(spider.isEnemyDead);
-            Round.Net.Shutdown();
-            Round.Net.StartHost();
+            OnClient(spider.NetworkObject, () =>
+            {
+                Press(Key.Numpad1);
+                Press(Key.Numpad4);
+                Press(Key.Numpad6);
+                Assert.True(Logged("Spawn key: only the host can spawn a bunker spider."));
+                Assert.True(Logged("Fake hit key: only the host can use it."));
+                Assert.True(Logged("Clear key: only the host can kill enemies."));
+                Assert.Single(Object.FindObjectsOfType<EnemyAI>());
+                Assert.False(spider.isEnemyDead);
+            });
             Engine.Frame();
         }
 
