@@ -11,8 +11,6 @@ namespace SpiderCocoon.Tests
 {
     public class RescueTests : RoundTest
     {
-        public RescueTests() { Keyboard.current.ReleaseAll(); }
-
         private PlayerControllerB Me => Round.LocalPlayer;
 
         private PlayerControllerB WrapTeammate(out SandSpiderAI spider)

@@ -47,9 +47,9 @@ namespace SpiderCocoon.Tests
     public class GameCollection { }
 
     /// <summary>
-    /// Each test gets a fresh round with the local player (the host) standing indoors; after it the
-    /// round ends and the ship is reset as the game does, and every setting the test changed is put
-    /// back.
+    /// Each test gets a fresh round with the local player (the host) standing indoors and no key held
+    /// (a test before may have left one down); after it the round ends and the ship is reset as the
+    /// game does, and every setting the test changed is put back.
     /// </summary>
     [Collection("Game")]
     public abstract class RoundTest : IDisposable
@@ -72,6 +72,7 @@ namespace SpiderCocoon.Tests
             UnityEngine.Random.InitState(1);
             Round = StandInRound.Host();
             BepInEx.Logging.Logger.ClearLines();
+            Keyboard.current.ReleaseAll();
         }
 
         /// <summary>A spider that bit the local player (venom off) and now carries their wrapped body.</summary>
