@@ -192,23 +192,24 @@ namespace SpiderCocoon.Tests
             SandSpiderAI spider = DugIn();
             Transform lid = Burrow(spider, "LidHinge");
             Round.MovePlayer(Me, Home(spider) + new Vector3(6f, 0f, 0f));
-            float most = 0f;
-            for (int i = 0; i < 300; i++)
+            // The widest the lid opens in 300 frames of 0.05 s.
+            float Widest()
             {
-                Engine.Frame(0.05f);
-                most = Mathf.Max(most, 360f - lid.localEulerAngles.x < 180f ? 360f - lid.localEulerAngles.x : 0f);
+                float most = 0f;
+                for (int i = 0; i < 300; i++)
+                {
+                    Engine.Frame(0.05f);
+                    most = Mathf.Max(most, 360f - lid.localEulerAngles.x < 180f ? 360f - lid.localEulerAngles.x : 0f);
+                }
+                return most;
             }
-            Assert.InRange(most, 1f, 60f);
+            float widest = Widest();
+            Assert.InRange(widest, 1f, 60f);
             Assert.False(TrapdoorGrip.Gripping(spider));
 
             Plugin.TrapdoorPeek.Value = false;
-            most = 0f;
-            for (int i = 0; i < 300; i++)
-            {
-                Engine.Frame(0.05f);
-                most = Mathf.Max(most, 360f - lid.localEulerAngles.x < 180f ? 360f - lid.localEulerAngles.x : 0f);
-            }
-            Assert.True(most < 0.5f, "lid at " + most);
+            widest = Widest();
+            Assert.True(widest < 0.5f, "lid at " + widest);
         }
 
         [Fact]
