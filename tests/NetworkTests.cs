@@ -13,7 +13,7 @@ using Xunit;
 
 namespace SpiderCocoon.Tests
 {
-    public class NetworkTests : RoundTest, IDisposable
+    public class NetworkTests : RoundTest
     {
         static readonly string[] Names =
         {
@@ -69,7 +69,7 @@ namespace SpiderCocoon.Tests
             return names;
         }
 
-        public new void Dispose()
+        public override void Dispose()
         {
             VersionCheck.Override = null;
             NetworkManager.SetSingleton(Round.Net);

@@ -145,7 +145,7 @@ namespace SpiderCocoon.Tests
         protected static List<string> Log => BepInEx.Logging.Logger.LineTexts;
         protected static bool Logged(string part) => Log.Exists(l => l.Contains(part));
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             Round.EndRound();
             Round.ResetShip();
