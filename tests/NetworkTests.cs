@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
@@ -200,13 +201,13 @@ namespace SpiderCocoon.Tests
             {
                 string d = e.Description != null ? e.Description.Description : "";
                 bool advanced = e.Definition.Section == "Testing" || d.StartsWith("Advanced. ") || d.Contains("Testing only");
-                Assert.True(advanced == ContainsEntry(skipped, e), e.Definition.ToString());
+                Assert.True(advanced == skipped.Contains(e), e.Definition.ToString());
                 if (advanced) hidden++;
             }
             Assert.Equal(hidden, skipped.Count);
-            Assert.True(ContainsEntry(skipped, Plugin.StrugglePresses));
-            Assert.True(ContainsEntry(skipped, Plugin.DebugLogging));
-            Assert.False(ContainsEntry(skipped, Plugin.HangSeconds));
+            Assert.True(skipped.Contains(Plugin.StrugglePresses));
+            Assert.True(skipped.Contains(Plugin.DebugLogging));
+            Assert.False(skipped.Contains(Plugin.HangSeconds));
         }
 
         [Fact]
@@ -238,12 +239,6 @@ namespace SpiderCocoon.Tests
                 LethalConfigManager.ClearSkipped();
                 foreach (ConfigEntryBase e in atLoad) LethalConfigManager.SkipAutoGenFor(e);
             }
-        }
-
-        static bool ContainsEntry(IReadOnlyList<ConfigEntryBase> list, ConfigEntryBase e)
-        {
-            foreach (ConfigEntryBase x in list) if (ReferenceEquals(x, e)) return true;
-            return false;
         }
 
         [Fact]
