@@ -153,7 +153,7 @@ namespace SpiderCocoon.Tests
             Hang(Round.Indoors);
             FlowermanAI b = Round.SpawnBracken(Round.Indoors + new Vector3(0f, 0f, 8f));
             b.creatureAnimator.SetLayerWeight(1, 1f);
-            for (int i = 0; i < 100 && !b.carryingPlayerBody; i++) Engine.Frame(0.05f);
+            RunUntil(() => b.carryingPlayerBody, 5f);
             Engine.Run(0.3f, 0.05f);
             Transform at = Victim.deadBody.attachedTo;
             Assert.Equal(style == "Hand", b.creatureAnimator.GetBool("carryingBody"));
@@ -188,7 +188,7 @@ namespace SpiderCocoon.Tests
             Plugin.LootBugRearUpDegrees.Value = 40f;
             Hang(Round.Indoors);
             HoarderBugAI h = Round.SpawnLootBug(Round.Indoors + new Vector3(0f, 0f, 11f));
-            for (int i = 0; i < 100 && !Logged("A loot bug carries"); i++) Engine.Frame(0.05f);
+            RunUntil(() => Logged("A loot bug carries"), 5f);
             Engine.Run(0.5f, 0.05f);
             Transform at = Victim.deadBody.attachedTo;
             Assert.Equal(h.transform, at.parent);
