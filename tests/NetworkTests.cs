@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
@@ -13,7 +14,7 @@ using Xunit;
 
 namespace SpiderCocoon.Tests
 {
-    public class NetworkTests : RoundTest, IDisposable
+    public class NetworkTests : RoundTest
     {
         static readonly string[] Names =
         {
@@ -69,7 +70,7 @@ namespace SpiderCocoon.Tests
             return names;
         }
 
-        public new void Dispose()
+        public override void Dispose()
         {
             VersionCheck.Override = null;
             NetworkManager.SetSingleton(Round.Net);
@@ -100,7 +101,7 @@ namespace SpiderCocoon.Tests
             JoinAsClient();
             client.CustomMessagingManager.TakeOutbox();
             PlayerControllerB victim = Round.LocalPlayer;
-            SandSpiderAI spider = TestingKeyTests.CarryingSpider(Round);
+            SandSpiderAI spider = CarryingSpider();
             Round.Net.CustomMessagingManager.TakeOutbox();
 
             AsClient(() => CocoonNet.RequestDrop(0, 1));
@@ -200,13 +201,13 @@ namespace SpiderCocoon.Tests
             {
                 string d = e.Description != null ? e.Description.Description : "";
                 bool advanced = e.Definition.Section == "Testing" || d.StartsWith("Advanced. ") || d.Contains("Testing only");
-                Assert.True(advanced == ContainsEntry(skipped, e), e.Definition.ToString());
+                Assert.True(advanced == skipped.Contains(e), e.Definition.ToString());
                 if (advanced) hidden++;
             }
             Assert.Equal(hidden, skipped.Count);
-            Assert.True(ContainsEntry(skipped, Plugin.StrugglePresses));
-            Assert.True(ContainsEntry(skipped, Plugin.DebugLogging));
-            Assert.False(ContainsEntry(skipped, Plugin.HangSeconds));
+            Assert.True(skipped.Contains(Plugin.StrugglePresses));
+            Assert.True(skipped.Contains(Plugin.DebugLogging));
+            Assert.False(skipped.Contains(Plugin.HangSeconds));
         }
 
         [Fact]
@@ -240,18 +241,12 @@ namespace SpiderCocoon.Tests
             }
         }
 
-        static bool ContainsEntry(IReadOnlyList<ConfigEntryBase> list, ConfigEntryBase e)
-        {
-            foreach (ConfigEntryBase x in list) if (ReferenceEquals(x, e)) return true;
-            return false;
-        }
-
         [Fact]
         public void DebugLoggingAndVerboseLogsGateTheirLines()
         {
             Plugin.DebugLogging.Value = true;
             Plugin.VerboseLogs.Value = false;
-            SandSpiderAI spider = TestingKeyTests.CarryingSpider(Round);
+            SandSpiderAI spider = CarryingSpider();
             Assert.True(Logged("Grab: spider="));
             Assert.False(Logged("Spider touch ["));
 

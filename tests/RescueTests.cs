@@ -11,8 +11,6 @@ namespace SpiderCocoon.Tests
 {
     public class RescueTests : RoundTest
     {
-        public RescueTests() { Keyboard.current.ReleaseAll(); }
-
         private PlayerControllerB Me => Round.LocalPlayer;
 
         private PlayerControllerB WrapTeammate(out SandSpiderAI spider)
@@ -48,14 +46,6 @@ namespace SpiderCocoon.Tests
         {
             while (Cocoon.IsImmune(Me)) Engine.Run(0.5f, 0.05f);
             spider.OnCollideWithPlayer(Me.playerCollider);
-        }
-
-        private static void Tap(Key key)
-        {
-            Keyboard.current.Press(key);
-            Engine.Frame();
-            Keyboard.current.Release(key);
-            Engine.Frame();
         }
 
         private static void Hold(float seconds)

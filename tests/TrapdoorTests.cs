@@ -41,14 +41,6 @@ namespace SpiderCocoon.Tests
             return part == null ? root : root.GetComponentsInChildren<Transform>().First(t => t.name == part);
         }
 
-        private static void Tap(Key key)
-        {
-            Keyboard.current.Press(key);
-            Engine.Frame(0.05f);
-            Keyboard.current.Release(key);
-            Engine.Frame(0.05f);
-        }
-
         // The host player steps onto the lines and is gripped.
         private SandSpiderAI Gripped()
         {
@@ -117,7 +109,7 @@ namespace SpiderCocoon.Tests
             GuiDraw fill = Engine.Drawn.Last(d => d.Kind == "DrawTexture" && d.Rect.height == 16f);
             Assert.InRange(fill.Rect.width / (Screen.width * 0.3f), 0.37f, 0.4f);
             for (int i = 0; i < 12 && TrapdoorGrip.Gripping(spider); i++)
-                Tap(Key.E);
+                Tap(Key.E, 0.05f);
             Assert.True(Logged("Trapdoor grip on player 0 ended: they broke free"));
             Assert.True(Logged("player 0 broke free; it sinks back"));
             Assert.False(Cocoon.IsCocooned(Me));
@@ -200,23 +192,24 @@ namespace SpiderCocoon.Tests
             SandSpiderAI spider = DugIn();
             Transform lid = Burrow(spider, "LidHinge");
             Round.MovePlayer(Me, Home(spider) + new Vector3(6f, 0f, 0f));
-            float most = 0f;
-            for (int i = 0; i < 300; i++)
+            // The widest the lid opens in 300 frames of 0.05 s.
+            float Widest()
             {
-                Engine.Frame(0.05f);
-                most = Mathf.Max(most, 360f - lid.localEulerAngles.x < 180f ? 360f - lid.localEulerAngles.x : 0f);
+                float most = 0f;
+                for (int i = 0; i < 300; i++)
+                {
+                    Engine.Frame(0.05f);
+                    most = Mathf.Max(most, 360f - lid.localEulerAngles.x < 180f ? 360f - lid.localEulerAngles.x : 0f);
+                }
+                return most;
             }
-            Assert.InRange(most, 1f, 60f);
+            float widest = Widest();
+            Assert.InRange(widest, 1f, 60f);
             Assert.False(TrapdoorGrip.Gripping(spider));
 
             Plugin.TrapdoorPeek.Value = false;
-            most = 0f;
-            for (int i = 0; i < 300; i++)
-            {
-                Engine.Frame(0.05f);
-                most = Mathf.Max(most, 360f - lid.localEulerAngles.x < 180f ? 360f - lid.localEulerAngles.x : 0f);
-            }
-            Assert.True(most < 0.5f, "lid at " + most);
+            widest = Widest();
+            Assert.True(widest < 0.5f, "lid at " + widest);
         }
 
         [Fact]

@@ -1,10 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using SpiderCocoon;
+using UnityEngine;
+using UnityEngine.InputSystem;
 using UnityEngine.StandIn;
 using Xunit;
 
@@ -44,13 +47,16 @@ namespace SpiderCocoon.Tests
     public class GameCollection { }
 
     /// <summary>
-    /// Each test gets a fresh round with the local player (the host) standing indoors; after it the
-    /// round ends and the ship is reset as the game does, and every setting the test changed is put
-    /// back.
+    /// Each test gets a fresh round with the local player (the host) standing indoors and no key held
+    /// (a test before may have left one down); after it the round ends and the ship is reset as the
+    /// game does, and every setting the test changed is put back.
     /// </summary>
     [Collection("Game")]
     public abstract class RoundTest : IDisposable
     {
+        /// <summary>The game's private field for the body a spider is carrying.</summary>
+        protected static readonly FieldInfo HeldBody = typeof(SandSpiderAI).GetField("currentlyHeldBody", BindingFlags.Instance | BindingFlags.NonPublic);
+
         protected readonly StandInRound Round;
         private readonly Dictionary<ConfigEntryBase, string> settings = new Dictionary<ConfigEntryBase, string>();
 
@@ -66,6 +72,35 @@ namespace SpiderCocoon.Tests
             UnityEngine.Random.InitState(1);
             Round = StandInRound.Host();
             BepInEx.Logging.Logger.ClearLines();
+            Keyboard.current.ReleaseAll();
+        }
+
+        /// <summary>A spider that bit the local player (venom off) and now carries their wrapped body.</summary>
+        protected SandSpiderAI CarryingSpider()
+        {
+            Plugin.VenomSeconds.Value = 0f;
+            SandSpiderAI spider = Round.SpawnSpider(Round.Indoors + new Vector3(1f, 0f, 0f));
+            Engine.Run(1.5f);
+            spider.OnCollideWithPlayer(Round.LocalPlayer.playerCollider);
+            for (int i = 0; i < 100 && HeldBody.GetValue(spider) == null; i++) Engine.Run(0.1f);
+            Assert.NotNull(HeldBody.GetValue(spider));
+            return spider;
+        }
+
+        /// <summary>
+        /// The local player, moved to the spot, is bitten (venom off) by a spider 1 m beside them and,
+        /// once it has wrapped them, the spider hangs them.
+        /// </summary>
+        protected SandSpiderAI BittenAndHungAt(Vector3 at)
+        {
+            Plugin.VenomSeconds.Value = 0f;
+            Round.MovePlayer(Round.LocalPlayer, at);
+            SandSpiderAI spider = Round.SpawnSpider(at + new Vector3(1f, 0f, 0f));
+            Engine.Run(1.5f);
+            spider.OnCollideWithPlayer(Round.LocalPlayer.playerCollider);
+            Engine.Run(6f);
+            spider.SpiderHangBodyServerRpc();
+            return spider;
         }
 
         /// <summary>
@@ -98,10 +133,19 @@ namespace SpiderCocoon.Tests
             return done();
         }
 
+        /// <summary>Presses the key for one frame of dt and lets it up for the next.</summary>
+        protected static void Tap(Key key, float dt = 1f / 60f)
+        {
+            Keyboard.current.Press(key);
+            Engine.Frame(dt);
+            Keyboard.current.Release(key);
+            Engine.Frame(dt);
+        }
+
         protected static List<string> Log => BepInEx.Logging.Logger.LineTexts;
         protected static bool Logged(string part) => Log.Exists(l => l.Contains(part));
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             Round.EndRound();
             Round.ResetShip();
