@@ -13,8 +13,8 @@ using UnityEngine.StandIn;
 
 public partial class StandInRound
 {
-    // The assets are made once and kept, as the game keeps its loaded assets from round to round
-    // (the plug-in may hold on to them); they are made again after Engine.Reset destroyed them.
+    // The assets are made by the first round and kept, as the game keeps its loaded assets from
+    // round to round (the plug-in may hold on to them).
     public static EnemyType SpiderType;
     public static EnemyType BrackenType;
     public static EnemyType LootBugType;
