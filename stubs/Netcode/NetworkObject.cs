@@ -215,7 +215,8 @@ namespace Unity.Netcode
                 NetworkManager nm = NetworkManager.Singleton;
                 return nm != null && nm.IsListening && nm.IsHost;
             }
-        }    }
+        }
+    }
 
     /// <summary>A spawned NetworkObject by id, resolved through the spawn table.</summary>
     public struct NetworkObjectReference
